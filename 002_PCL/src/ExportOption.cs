@@ -1,0 +1,6 @@
+namespace PCL;
+
+/// <summary>
+/// 导出整合包选项。
+/// </summary>
+public class ExportOption : PCLCS.ModpackExportOptionData;

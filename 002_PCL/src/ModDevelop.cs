@@ -1,0 +1,10 @@
+namespace PCL
+{
+    public class ModDevelop
+    {
+        public static void Start()
+        {
+        }
+
+    }
+}
