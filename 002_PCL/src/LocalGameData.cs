@@ -17,7 +17,7 @@ internal sealed class LocalGameData
     public static JObject ReadJson(string Name) => Store.ReadJson(Name);
     public static void WriteJson(string Name, JObject Value) => Store.WriteJson(Name, Value);
     public static string Hash(byte[] Bytes) => LocalGameDataStore.Hash(Bytes);
-    public static void AtomicWrite(string FileName, byte[] Bytes, string ExpectedHash, bool Backup) => LocalGameDataStore.AtomicWrite(FileName, Bytes, ExpectedHash, Backup);
+    public static void AtomicWrite(string FileName, byte[] Bytes, string ExpectedHash = null, bool Backup = false) => LocalGameDataStore.AtomicWrite(FileName, Bytes, ExpectedHash, Backup);
     public static bool ProcessMatches(int Id, long StartedUtc) => LocalGameDataStore.ProcessMatches(Id, StartedUtc);
     private static readonly LocalGameDataStore Store = new(() => Root, (Root, FileName) => InstanceResourceStore.EnsureWithin(Root, FileName, false));
 }

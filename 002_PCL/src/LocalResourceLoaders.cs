@@ -9,7 +9,7 @@ using System.Threading;
 
 namespace PCL;
 
-public static class LocalResourceLoaders
+internal static class LocalResourceLoaders
 {
     private static LocalResourceLoaderEngine<LocalResourceFile, ResourceProject, ResourceVersion> CreateResourceEngine()
     {

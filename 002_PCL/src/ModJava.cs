@@ -3,7 +3,6 @@ using MeloongCore.Extensions;
 using MeloongCore.Wpf;
 using Newtonsoft.Json.Linq;
 using PCLCS;
-using PCLLF.MMCC.Core;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
@@ -90,7 +89,7 @@ public static partial class ModJava
             },
             SwitchToInstanceSetup = SwitchToInstanceSetup,
             Message = static (Caption, Title, IsWarn, ForceWait) =>
-                ModMain.MyMsgBox(Caption, Title, "确定", IsWarning: IsWarn, ForceWait: ForceWait),
+                ModMain.MyMsgBox(Caption, Title, "确定", IsWarn: IsWarn, ForceWait: ForceWait),
             DisableJavaSettings = DisableJavaSettings,
             RestoreJavaSettings = RestoreJavaSettings,
             VersionListOrder = static (Official, Mirror) => ModDownload.DlVersionListOrder(Official, Mirror!),

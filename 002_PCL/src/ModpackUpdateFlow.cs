@@ -8,13 +8,13 @@ using Newtonsoft.Json.Linq;
 using MeloongCore;
 using MeloongCore.Wpf;
 using PCLCS;
-using static ModBase;
-using static ModLoader;
-using static ModNet;
-using static ModWatcher;
-using static ModLaunch;
-using static ModMain;
-using static ModMinecraft;
+using static PCL.ModBase;
+using static PCL.ModLoader;
+using static PCL.ModNet;
+using static PCL.ModWatcher;
+using static PCL.ModLaunch;
+using static PCL.ModMain;
+using static PCL.ModMinecraft;
 
 namespace PCL;
 

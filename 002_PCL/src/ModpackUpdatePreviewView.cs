@@ -12,7 +12,7 @@ namespace PCL;
 internal sealed class ModpackUpdatePreviewView : ModpackDialogView
 {
     private readonly List<PackUpdateChange> Changes;
-    internal readonly Dictionary<ChangeKind, int> Counts;
+    internal readonly Dictionary<ChangeKind, int> Counts = new();
     private ChangeKind Kind;
     private readonly ModpackUpdatePreviewController<PackUpdateFile, PackUpdatePackage, PackUpdateChange, PackUpdatePlan, ChangeKind, Button, ScrollViewer> Controller;
 

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using PCLCS;
-using ModMinecraft;
+using static PCL.ModMinecraft;
 
 namespace PCL;
 

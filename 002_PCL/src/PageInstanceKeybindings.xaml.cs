@@ -8,8 +8,8 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using MeloongCore;
-using ModLoader;
-using ModMinecraft;
+using static PCL.ModLoader;
+using static PCL.ModMinecraft;
 using PCLCS;
 using PCLLF.Wpf.Glass;
 
@@ -257,7 +257,7 @@ public partial class PageInstanceKeybindings : GlassWorkspacePage, IRefreshable
         BindingForVersion = PersonalGameSettings.BindingForVersion,
         Save = InstanceKeybindings.Save,
         CaptureEditedBinding = PersonalGameSettings.CaptureEditedBinding,
-        Message = (Text, Title, First, Second, Warning) => ModMain.MyMsgBox(Text, Title, First, Second, Button4: "", WarningBar: Warning, forceWait: true),
+        Message = (Text, Title, First, Second, Warning) => ModMain.MyMsgBox(Text, Title, First, Second, "", Warning, ForceWait: true),
         Hint = (Text, Success) => ModMain.Hint(Text, Success ? ModMain.HintType.Finish : ModMain.HintType.Critical),
         Warn = (ErrorValue, Message) => Logger.Warn(ErrorValue, Message, LogBehavior.Hint),
         Error = (ErrorValue, Message) => Logger.Error(ErrorValue, Message, LogBehavior.MsgBox),

@@ -7,7 +7,7 @@ using PCLCS;
 
 namespace PCL;
 
-public class ResourceSearcher
+internal class ResourceSearcher
 {
 
 

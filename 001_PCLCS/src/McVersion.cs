@@ -1,0 +1,82 @@
+using System.Text.RegularExpressions;
+using Newtonsoft.Json.Linq;
+
+namespace PCLCS;
+
+/// <summary>模组加载器（可组合的标志）。</summary>
+[Flags]
+public enum ModLoaders
+{
+    None = 0,
+    Forge = 1,
+    NeoForge = 2,
+    Fabric = 4,
+    Quilt = 8,
+    OptiFine = 16,
+    LiteLoader = 32,
+    LabyMod = 64,
+    Cleanroom = 128
+}
+
+/// <summary>游戏版本号：Major 是有意义的那一位（1.20.1 → 20），Minor 是其后一位（1.20.1 → 1）。</summary>
+public sealed record McVanillaVersion(int Major, int Minor);
+
+/// <summary>实例的版本信息，从实例的版本 json 读出。</summary>
+public class McVersion
+{
+    /// <summary>版本信息是否能被可靠地读出。</summary>
+    public bool Reliable { get; set; }
+    /// <summary>是否为可识别的版本。</summary>
+    public bool Valid => VanillaName != "Unknown";
+    public string VanillaName { get; set; } = "Unknown";
+    public McVanillaVersion Vanilla { get; set; } = new(0, 0);
+    public bool IsFool { get; set; }
+    public bool IsSnapshot { get; set; }
+    public ModLoaders ModLoaders { get; set; }
+    public Dictionary<ModLoaders, string> ModLoaderVersions { get; set; } = [];
+    public bool HasOptiFine => ModLoaders.HasFlag(ModLoaders.OptiFine);
+    /// <summary>OptiFine 是作为模组放在 mods 文件夹中，而不是装进版本里。</summary>
+    public bool OptiFineAsMod { get; set; }
+    public string? OptiFine => ModLoaderVersions.GetValueOrDefault(ModLoaders.OptiFine);
+
+    /// <summary>从版本 json 读出版本信息。</summary>
+    public static McVersion FromJson(JObject? Json)
+    {
+        var Result = new McVersion();
+        if (Json == null) return Result;
+        string Text = Json.ToString(Newtonsoft.Json.Formatting.None);
+        string? Name = (string?)Json["clientVersion"] ?? (string?)Json["inheritsFrom"] ?? (string?)Json["id"];
+        var Match = Name == null ? null : Regex.Match(Name, @"^1\.(\d+)(?:\.(\d+))?");
+        if (Match is { Success: true })
+        {
+            Result.VanillaName = Match.Value;
+            Result.Vanilla = new(int.Parse(Match.Groups[1].Value), Match.Groups[2].Success ? int.Parse(Match.Groups[2].Value) : 0);
+            Result.Reliable = true;
+        }
+        else if (Name != null && Regex.IsMatch(Name, @"^\d\dw\d\d[a-z]$"))
+        {
+            Result.VanillaName = Name;
+            Result.IsSnapshot = true;
+            Result.Reliable = true;
+        }
+        Result.IsSnapshot |= (string?)Json["type"] == "snapshot" || Name?.Contains("-pre") == true || Name?.Contains("-rc") == true;
+        Result.IsFool = (string?)Json["type"] == "fool" || Name is "20w14infinite" or "3D Shareware v1.34" or "22w13oneblockatatime" or "23w13a_or_b" or "24w14potato";
+        foreach (var (Loader, Pattern) in new[]
+        {
+            (ModLoaders.NeoForge, @"net\.neoforged[:\.]neoforge:([^""\s]+)"),
+            (ModLoaders.Forge, @"net\.minecraftforge:(?:forge|fmlloader):[0-9.]+-([0-9.]+)"),
+            (ModLoaders.Fabric, @"net\.fabricmc:fabric-loader:([^""\s]+)"),
+            (ModLoaders.Quilt, @"org\.quiltmc:quilt-loader:([^""\s]+)"),
+            (ModLoaders.OptiFine, @"optifine:OptiFine:[0-9.]+_([^""\s]+)"),
+            (ModLoaders.LiteLoader, @"com\.mumfrey:liteloader:([^""\s]+)"),
+            (ModLoaders.Cleanroom, @"com\.cleanroommc:cleanroom:([^""\s]+)")
+        })
+        {
+            var Found = Regex.Match(Text, Pattern);
+            if (!Found.Success) continue;
+            Result.ModLoaders |= Loader;
+            Result.ModLoaderVersions[Loader] = Found.Groups[1].Value;
+        }
+        return Result;
+    }
+}

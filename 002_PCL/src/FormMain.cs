@@ -1,0 +1,252 @@
+using System.Diagnostics;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Threading;
+using static PCL.ModBase;
+using static PCL.ModMain;
+
+namespace PCL;
+
+/// <summary>主窗口：左侧为页面导航，右侧为当前页面，底部为提示与任务。</summary>
+public sealed class FormMain : Window
+{
+    public enum PageType { Launch, Download, Setup, Tools, InstanceSelect, InstanceSetup, Music }
+
+    public enum PageSubType
+    {
+        Default,
+        DownloadInstall, DownloadMod, DownloadMap, ToolDownloadFavorites, HelpOtherLink,
+        SetupLaunch, SetupPage, SetupSystem, SetupPlus,
+        InstanceOverall, InstanceSave, InstanceBackup, InstanceExport, InstanceJava, InstanceRestorePoints,
+        InstanceModDisabled, InstanceClone, InstanceKeybindings
+    }
+
+    public PageType PageCurrent { get; private set; } = PageType.Launch;
+    public PageSubType PageCurrentSub { get; private set; } = PageSubType.Default;
+    /// <summary>右侧当前显示的页面。</summary>
+    public FrameworkElement? PageRight { get; private set; }
+    internal readonly InstanceNavigation GlassInstanceNavigation = new();
+    /// <summary>是否在实例列表中显示隐藏的实例。</summary>
+    public bool ShowHiddenInstances { get; set; }
+    public bool GlassShellActive => IsLoaded && IsVisible;
+    public bool CanRefreshDirectPage => PageRight is IRefreshable;
+    /// <summary>是否有本窗口的弹窗正打开。</summary>
+    public bool HasOpenGlassDialog => OwnedWindows.Count > 0;
+    /// <summary>Page 是否为当前显示的页面。</summary>
+    public bool IsCurrentGlassPage(FrameworkElement Page) => ReferenceEquals(PageRight, Page);
+
+    private readonly ContentControl PanPage = new();
+    private readonly TextBlock LabHint = new() { Margin = new Thickness(12, 6, 12, 6), TextWrapping = TextWrapping.Wrap };
+    private readonly Button BtnTask = new() { Margin = new Thickness(12, 6, 12, 6), Visibility = Visibility.Collapsed };
+    private readonly DispatcherTimer HintTimer = new() { Interval = TimeSpan.FromSeconds(4) };
+    private readonly DateTime StartTime = DateTime.Now;
+    private readonly Stopwatch StartWatch = Stopwatch.StartNew();
+
+    public FormMain()
+    {
+        Title = "PCL";
+        Width = 1000;
+        Height = 640;
+        MinWidth = 720;
+        MinHeight = 480;
+        WindowStartupLocation = WindowStartupLocation.CenterScreen;
+
+        var Nav = new StackPanel { Width = 160, Margin = new Thickness(8) };
+        void Entry(string Text, PageType Type, PageSubType Sub)
+        {
+            var Button = GlassDialogControls.Button(Text);
+            Button.Margin = new Thickness(0, 0, 0, 6);
+            Button.Click += (_, _) => PageChange(Type, Sub);
+            Nav.Children.Add(Button);
+        }
+        Entry("禁用的模组", PageType.InstanceSetup, PageSubType.InstanceModDisabled);
+        Entry("复制实例", PageType.InstanceSetup, PageSubType.InstanceClone);
+        Entry("按键绑定", PageType.InstanceSetup, PageSubType.InstanceKeybindings);
+        Entry("还原点", PageType.InstanceSetup, PageSubType.InstanceRestorePoints);
+        Entry("系统设置", PageType.Setup, PageSubType.SetupSystem);
+        Entry("更多设置", PageType.Setup, PageSubType.SetupPlus);
+        Entry("音乐", PageType.Music, PageSubType.Default);
+
+        BtnTask.Click += (_, _) => RefreshTaskButton();
+        var Bottom = new DockPanel();
+        DockPanel.SetDock(BtnTask, Dock.Right);
+        Bottom.Children.Add(BtnTask);
+        Bottom.Children.Add(LabHint);
+
+        var Root = new DockPanel();
+        DockPanel.SetDock(Nav, Dock.Left);
+        DockPanel.SetDock(Bottom, Dock.Bottom);
+        Root.Children.Add(Nav);
+        Root.Children.Add(Bottom);
+        Root.Children.Add(PanPage);
+        Content = Root;
+
+        HintTimer.Tick += (_, _) => { LabHint.Text = ""; HintTimer.Stop(); };
+        Closed += (_, _) => Application.Current?.Shutdown();
+    }
+
+    #region 页面
+
+    /// <summary>实例设置中的子页面，每种只创建一次。</summary>
+    internal sealed class InstanceNavigation
+    {
+        private readonly Dictionary<PageSubType, FrameworkElement> Pages = [];
+
+        public FrameworkElement GetPage(PageSubType Sub)
+        {
+            if (Pages.TryGetValue(Sub, out var Page)) return Page;
+            Page = Sub switch
+            {
+                PageSubType.InstanceClone => new PageInstanceClone(),
+                PageSubType.InstanceKeybindings => new PageInstanceKeybindings(),
+                PageSubType.InstanceRestorePoints => new PageInstanceRestorePoints(),
+                _ => FrmInstanceModDisabled ??= new PageInstanceModDisabled()
+            };
+            Pages[Sub] = Page;
+            return Page;
+        }
+    }
+
+    /// <summary>切换到某类页面；显示的是该类中本程序具有的页面。</summary>
+    public void PageChange(PageType Type, PageSubType Sub = PageSubType.Default)
+    {
+        FrameworkElement? Page = Type switch
+        {
+            PageType.InstanceSetup => GlassInstanceNavigation.GetPage(Sub),
+            PageType.Setup => Sub == PageSubType.SetupSystem
+                ? FrmSetupSystem ??= new PageSetupSystem()
+                : FrmSetupPlus ??= new PagePlusSettings(),
+            PageType.Music => new PageMusic(),
+            _ => null
+        };
+        PageCurrent = Type;
+        PageCurrentSub = Sub;
+        PageRight = Page;
+        PanPage.Content = Page;
+        PageNameRefresh();
+    }
+
+    /// <summary>依当前页面刷新窗口标题。</summary>
+    public void PageNameRefresh() => UpdateTitleBar();
+
+    public void UpdateTitleBar() =>
+        Title = PageCurrentSub == PageSubType.Default ? $"PCL - {PageCurrent}" : $"PCL - {PageCurrent} - {PageCurrentSub}";
+
+    /// <summary>刷新当前页面；页面不支持刷新时返回 false。</summary>
+    public bool TryRefreshDirectPage()
+    {
+        if (PageRight is not IRefreshable Page) return false;
+        Page.Refresh();
+        return true;
+    }
+
+    #endregion
+
+    #region 外壳
+
+    /// <summary>在底栏显示提示，几秒后消失。</summary>
+    internal void ShowHint(string Text, HintType Type)
+    {
+        LabHint.Text = Text;
+        LabHint.SetResourceReference(TextBlock.ForegroundProperty, Type == HintType.Red ? "GlassPresentationWarnText" : "GlassPresentationText");
+        HintTimer.Stop();
+        HintTimer.Start();
+    }
+
+    /// <summary>按任务列表刷新任务按钮：显示正在进行的任务数与总进度。</summary>
+    public void RefreshTaskButton(bool Pulse = false)
+    {
+        List<ModLoader.LoaderBase> Running;
+        lock (ModLoader.LoaderTaskbar) Running = ModLoader.LoaderTaskbar.Where(L => L.Show && L.State == LoadState.Loading).ToList();
+        BtnTask.Visibility = Running.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
+        BtnTask.Content = Running.Count == 0 ? "" : $"{Running.Count} 个任务 · {Running.Average(L => L.Progress):P0}";
+        BtnTask.ToolTip = string.Join("\n", Running.Select(L => L.Name));
+        if (Pulse && Running.Count > 0) BtnTask.Focus();
+    }
+
+    /// <summary>重绘外壳：标题、任务按钮与当前页面。</summary>
+    public void RefreshGlassShell()
+    {
+        UpdateTitleBar();
+        RefreshTaskButton();
+        TryRefreshDirectPage();
+    }
+
+    public void RefreshGlassPackUpdate() => RefreshGlassShell();
+
+    /// <summary>Java 列表改变后刷新显示 Java 的页面。</summary>
+    public void RefreshJavaPages()
+    {
+        if (PageCurrentSub is PageSubType.InstanceJava or PageSubType.SetupLaunch) TryRefreshDirectPage();
+    }
+
+    public void ReloadGlassHelp()
+    {
+        if (PageCurrentSub == PageSubType.HelpOtherLink) TryRefreshDirectPage();
+    }
+
+    public void ShowWindowToTop()
+    {
+        if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
+        Show();
+        Activate();
+        Topmost = true;
+        Topmost = false;
+    }
+
+    /// <summary>自启动以来系统时间是否被改动过（与单调计时相差超过一分钟）。</summary>
+    public bool IsSystemTimeChanged => Math.Abs((DateTime.Now - StartTime - StartWatch.Elapsed).TotalMinutes) > 1;
+
+    /// <summary>结束程序；SendWarning 时若有任务进行则先询问。</summary>
+    public void EndProgram(bool SendWarning)
+    {
+        if (SendWarning && ModNet.HasDownloadingTask() &&
+            MyMsgBox("还有下载任务正在进行，确定要退出吗？", "提示", "退出", "取消") != 1) return;
+        Logger.Info("[System] 程序退出");
+        Close();
+        Application.Current?.Shutdown();
+    }
+
+    #endregion
+
+    #region 其他页面的刷新
+
+    // 下列页面不在本程序中，它们的刷新没有可做的事。
+    internal static void RefreshHomepage() { }
+    internal static void RefreshLaunchAccount() { }
+    internal static void RefreshLaunchDependencyOptions() { }
+    internal static void RefreshRecentWorlds() { }
+    internal static void RefreshRecentWorldVisibility() { }
+
+    /// <summary>整合包模式改变后重建设置页。</summary>
+    internal static void RefreshLauncherSettingsForModpackMode()
+    {
+        FrmSetupSystem = null;
+        if (FrmMain?.PageCurrent == PageType.Setup) FrmMain.PageChange(PageType.Setup, FrmMain.PageCurrentSub);
+    }
+
+    #endregion
+
+    #region 更新日志
+
+    /// <summary>本版本的更新说明是否被设为不再显示。</summary>
+    internal static bool IsCurrentUpdateLogSuppressed =>
+        Settings.Get<string>("SystemUpdateLogSuppressed") == typeof(FormMain).Assembly.GetName().Version?.ToString();
+
+    internal static void PersistUpdateLogSuppression(bool Suppressed) =>
+        Settings.Set("SystemUpdateLogSuppressed", Suppressed ? typeof(FormMain).Assembly.GetName().Version?.ToString() : "");
+
+    #endregion
+}
+
+/// <summary>实例概览页；本程序中只在整合包模式改变时被通知。</summary>
+internal sealed class PageInstanceOverall : GlassWorkspacePage
+{
+    internal void RefreshModpackVisibility() => InvalidateVisual();
+}
+
+/// <summary>下载中的整合包修改页；本程序中只在整合包模式改变时被通知。</summary>
+internal sealed class PageDownloadModify : GlassWorkspacePage
+{
+    internal void RefreshModpackRestrictions() => InvalidateVisual();
+}

@@ -1,0 +1,235 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Media;
+using PCLLF.Wpf.Glass;
+
+namespace PCL;
+
+/// <summary>可以被要求重新读取内容的页面。</summary>
+public interface IRefreshable
+{
+    void Refresh();
+}
+
+/// <summary>弹窗内容：可给出希望的宽度。</summary>
+public interface IGlassDialogContent
+{
+    double PreferredWidth { get; }
+}
+
+/// <summary>主窗口右侧工作区中的页面。</summary>
+public class GlassWorkspacePage : UserControl
+{
+    /// <summary>页面内容。</summary>
+    public UIElement? Child
+    {
+        get => Content as UIElement;
+        set => Content = value;
+    }
+
+    /// <summary>页面主滚动区域。</summary>
+    public ScrollViewer? PageScroll { get; private set; }
+
+    /// <summary>登记页面的主滚动区域；ResetOnLoad 时每次进入页面都回到顶部。</summary>
+    public void AttachScroll(ScrollViewer Scroll, bool ResetOnLoad)
+    {
+        PageScroll = Scroll;
+        if (ResetOnLoad) Loaded += (_, _) => Scroll.ScrollToHome();
+    }
+
+    /// <summary>文本框为空时在其中显示灰色的提示文字。</summary>
+    public void AttachPlaceholder(TextBox Box, string Text)
+    {
+        var Hint = new VisualBrush(new TextBlock { Text = Text, Foreground = Brushes.Gray, Margin = new Thickness(6, 0, 0, 0) })
+        { AlignmentX = AlignmentX.Left, AlignmentY = AlignmentY.Center, Stretch = Stretch.None };
+        var Normal = Box.Background;
+        void Update() => Box.Background = string.IsNullOrEmpty(Box.Text) ? Hint : Normal;
+        Box.TextChanged += (_, _) => Update();
+        Update();
+    }
+}
+
+/// <summary>页面侧栏中的一项；IsHeader 的项只是分组标题。</summary>
+internal sealed class GlassSidebarItem
+{
+    public string Label { get; init; } = "";
+    public string? IconData { get; init; }
+    public bool IsHeader { get; init; }
+    public bool IsSelected { get; init; }
+    public Action? Invoked { get; init; }
+}
+
+/// <summary>按名称取主题资源。</summary>
+internal static class Theme
+{
+    internal static Style? Style(string Key) => Application.Current?.TryFindResource(Key) as Style;
+
+    internal static TextBlock Text(string Content)
+    {
+        var Block = new TextBlock { Text = Content, TextWrapping = TextWrapping.Wrap };
+        Block.SetResourceReference(TextBlock.ForegroundProperty, "GlassPresentationText");
+        return Block;
+    }
+
+    internal static TextBlock Note(string Content, double FontSize = 13)
+    {
+        var Block = new TextBlock { Text = Content, FontSize = FontSize, TextWrapping = TextWrapping.Wrap };
+        Block.SetResourceReference(TextBlock.ForegroundProperty, "GlassPresentationSecondary");
+        return Block;
+    }
+}
+
+/// <summary>页面用到的通用小部件。</summary>
+internal static class GlassPageResources
+{
+    /// <summary>文本框为空时显示占位提示。</summary>
+    internal static void BindTextPlaceholder(TextBox Box, TextBlock Placeholder)
+    {
+        void Update() => Placeholder.Visibility = string.IsNullOrEmpty(Box.Text) ? Visibility.Visible : Visibility.Collapsed;
+        Box.TextChanged += (_, _) => Update();
+        Update();
+    }
+
+    internal static Button Pill(string Text, bool Primary = false) => new()
+    {
+        Content = Text,
+        Padding = new Thickness(16, 4, 16, 4),
+        Style = Theme.Style(Primary ? "GlassPresentationAccentButton" : "GlassPresentationButton")
+    };
+
+    internal static GlassSurface Plate(UIElement Child, Thickness Margin) => new() { Content = Child, Margin = Margin, Padding = new Thickness(16) };
+
+    /// <summary>拖动滑块时在其上方显示当前值。</summary>
+    internal sealed class SliderDragHint
+    {
+        private readonly ToolTip Tip = new() { Placement = PlacementMode.Top };
+
+        internal SliderDragHint(Slider Slider)
+        {
+            Tip.PlacementTarget = Slider;
+            Slider.ToolTip = Tip;
+            Slider.PreviewMouseDown += (_, _) => Tip.IsOpen = true;
+            Slider.PreviewMouseUp += (_, _) => Tip.IsOpen = false;
+            Slider.LostMouseCapture += (_, _) => Tip.IsOpen = false;
+        }
+
+        internal void SetText(string Text) => Tip.Content = Text;
+    }
+}
+
+/// <summary>弹窗与设置页用到的控件。</summary>
+internal static class GlassDialogControls
+{
+    internal static Style? Style(string Key) => Theme.Style(Key);
+
+    internal static ScrollViewer Scroll() => new()
+    {
+        VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+        HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
+        Padding = new Thickness(12)
+    };
+
+    internal static Button Button(string Text) => new()
+    {
+        Content = Text,
+        MinWidth = 96,
+        Padding = new Thickness(12, 4, 12, 4),
+        Style = Style("GlassPresentationButton")
+    };
+
+    /// <summary>带语气颜色的提示条。</summary>
+    internal static FrameworkElement Notice(string Text, DialogTone Tone)
+    {
+        var Block = new TextBlock { Text = Text, TextWrapping = TextWrapping.Wrap };
+        Block.SetResourceReference(TextBlock.ForegroundProperty, Tone == DialogTone.Info ? "GlassPresentationText" : "GlassPresentationWarnText");
+        return new Border { Child = Block, Padding = new Thickness(12, 8, 12, 8), Margin = new Thickness(0, 0, 0, 10), CornerRadius = new CornerRadius(8), BorderThickness = new Thickness(1), BorderBrush = Brushes.Orange };
+    }
+}
+
+/// <summary>设置页中一组设置的外框。</summary>
+internal class GlassSettingGroup : ContentControl
+{
+    public GlassSettingGroup() => Margin = new Thickness(0, 0, 0, 14);
+}
+
+/// <summary>设置页中的一行设置。</summary>
+internal class GlassSettingItem : ContentControl
+{
+    public GlassSettingItem() => Margin = new Thickness(0, 4, 0, 4);
+}
+
+/// <summary>用代码搭建的设置行。</summary>
+internal static class GlassSettingRows
+{
+    /// <summary>在 Parent 中加入带标题的一组，返回放置行的面板。</summary>
+    internal static StackPanel Group(Panel Parent, string Title)
+    {
+        var Rows = new StackPanel();
+        var Heading = Theme.Text(Title);
+        Heading.FontWeight = FontWeights.SemiBold;
+        Heading.Margin = new Thickness(0, 0, 0, 8);
+        Rows.Children.Add(Heading);
+        Parent.Children.Add(new GlassSettingGroup { Content = Rows });
+        return Rows;
+    }
+
+    /// <summary>加入一行：左侧标题与说明，右侧控件；ShowDivider 时在行下加分隔线。</summary>
+    internal static Grid Row(Panel Group, string Title, string Hint, FrameworkElement Control, bool ShowDivider = true)
+    {
+        var Row = new Grid { Margin = new Thickness(0, 6, 0, 6) };
+        Row.ColumnDefinitions.Add(new ColumnDefinition());
+        Row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        var Label = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 12, 0) };
+        Label.Children.Add(Theme.Text(Title));
+        if (!string.IsNullOrEmpty(Hint)) Label.Children.Add(Theme.Note(Hint, 12));
+        Row.Children.Add(Label);
+        Grid.SetColumn(Control, 1);
+        Row.Children.Add(Control);
+        Group.Children.Add(Row);
+        if (ShowDivider)
+        {
+            var Line = new Border { Height = 1, Margin = new Thickness(0, 2, 0, 2) };
+            Line.SetResourceReference(Border.BackgroundProperty, "GlassPresentationSeparator");
+            Group.Children.Add(Line);
+        }
+        return Row;
+    }
+
+    /// <summary>与布尔设置 Key 绑定的开关。</summary>
+    internal static CheckBox Switch(string Key)
+    {
+        var Box = new CheckBox { Style = Theme.Style("GlassPresentationSwitch"), VerticalAlignment = VerticalAlignment.Center, IsChecked = Settings.Get<bool>(Key) };
+        Box.Checked += (_, _) => Settings.Set(Key, true);
+        Box.Unchecked += (_, _) => Settings.Set(Key, false);
+        return Box;
+    }
+}
+
+/// <summary>弹窗中的单选行：同一 Group 中只有一行被选中。</summary>
+internal sealed class GlassDialogChoiceRow : RadioButton
+{
+    public event EventHandler? Selected;
+    public event EventHandler? SelectionChanged;
+
+    public GlassDialogChoiceRow(string Group)
+    {
+        GroupName = Group;
+        Margin = new Thickness(0, 2, 0, 2);
+        Checked += (_, _) => { Selected?.Invoke(this, EventArgs.Empty); SelectionChanged?.Invoke(this, EventArgs.Empty); };
+        Unchecked += (_, _) => SelectionChanged?.Invoke(this, EventArgs.Empty);
+    }
+
+    public bool IsSelected => IsChecked == true;
+
+    /// <summary>设置标题、附加信息、关联的值与提示。</summary>
+    public void Configure(string Title, string Info, object Value, string ToolTip)
+    {
+        var Panel = new StackPanel();
+        Panel.Children.Add(Theme.Text(Title));
+        if (!string.IsNullOrEmpty(Info)) Panel.Children.Add(Theme.Note(Info, 12));
+        Content = Panel;
+        Tag = Value;
+        this.ToolTip = string.IsNullOrEmpty(ToolTip) ? null : ToolTip;
+    }
+}

@@ -1,0 +1,10 @@
+namespace PCL;
+
+/// <summary>
+/// 启动器的游戏文件夹列表与其实例选择。
+/// </summary>
+internal static class LauncherGameFolders
+{
+    /// <summary>重新读取当前文件夹的实例列表并刷新实例选择。</summary>
+    internal static void RefreshInstances() => throw new NotImplementedException();
+}

@@ -1,0 +1,269 @@
+using static PCL.ModBase;
+
+namespace PCL;
+
+/// <summary>加载器：在后台线程执行的任务，带状态、进度与取消。</summary>
+internal static class ModLoader
+{
+    internal abstract class LoaderBase
+    {
+        public string Name { get; set; }
+        public bool Show { get; set; } = true;
+        public Exception? Error { get; set; }
+        public double ProgressWeight { get; set; } = 1;
+        public virtual double Progress { get; set; }
+        public Action<LoaderBase>? OnStateChanged { get; set; }
+        /// <summary>在组合加载器中：为 true 时等它结束再开始下一个，否则与后续加载器同时进行。</summary>
+        public bool Block { get; set; } = true;
+        /// <summary>状态改变时在改变状态的线程上触发：(加载器, 新状态, 旧状态)。</summary>
+        public event Action<LoaderBase, LoadState, LoadState>? OnStateChangedThread;
+        /// <summary>状态改变时在界面线程触发：(加载器, 新状态, 旧状态)。</summary>
+        public event Action<LoaderBase, LoadState, LoadState>? OnStateChangedUi;
+
+        protected LoaderBase(string Name) => this.Name = Name;
+
+        private LoadState _State = LoadState.Waiting;
+        public LoadState State
+        {
+            get => _State;
+            set
+            {
+                var Old = _State;
+                if (Old == value) return;
+                _State = value;
+                OnStateChanged?.Invoke(this);
+                OnStateChangedThread?.Invoke(this, value, Old);
+                if (OnStateChangedUi != null) RunInUi(() => OnStateChangedUi?.Invoke(this, value, Old));
+            }
+        }
+
+        protected CancellationTokenSource Cancellation = new();
+        public bool IsCanceled => Cancellation.IsCancellationRequested;
+        public CancellationToken CreateCancellationToken() => Cancellation.Token;
+
+        public abstract void Start(object? Input = null, bool isForceRestart = false);
+
+        public virtual void Cancel()
+        {
+            Cancellation.Cancel();
+            if (State == LoadState.Loading || State == LoadState.Waiting) State = LoadState.Canceled;
+        }
+
+        /// <summary>等待加载器结束（StartIfNeeded 时先开始尚未开始的加载器）；失败时抛出其错误，取消时抛出 OperationCanceledException。</summary>
+        public void WaitForExit(object? Input = null, LoaderBase? RelatedLoader = null, bool IsForceRestart = false,
+            CancellationToken Token = default, ProgressProvider? Progress = null, bool StartIfNeeded = true)
+        {
+            if (StartIfNeeded && (IsForceRestart || State == LoadState.Waiting)) Start(Input, IsForceRestart);
+            while (State == LoadState.Loading || State == LoadState.Waiting && !StartIfNeeded)
+            {
+                if (Token.IsCancellationRequested) { Cancel(); Token.ThrowIfCancellationRequested(); }
+                if (RelatedLoader != null && RelatedLoader.IsCanceled) { Cancel(); throw new OperationCanceledException(); }
+                Progress?.Set(this.Progress);
+                Thread.Sleep(20);
+            }
+            switch (State)
+            {
+                case LoadState.Failed: throw Error ?? new Exception($"{Name} 失败");
+                case LoadState.Canceled: throw new OperationCanceledException($"{Name} 已取消");
+            }
+        }
+    }
+
+    /// <summary>在新线程中执行 Work 的加载器。</summary>
+    internal class LoaderTask<TInput, TOutput> : LoaderBase
+    {
+        public TInput Input { get; set; }
+        public TOutput Output { get; set; }
+        private readonly Action<LoaderTask<TInput, TOutput>> Work;
+        private readonly Func<TInput>? InputGetter;
+        private readonly ThreadPriority Priority;
+        private readonly object StartLock = new();
+
+        public LoaderTask(string Name, Action<LoaderTask<TInput, TOutput>> Work, Func<TInput>? InputGetter = null,
+            ThreadPriority Priority = ThreadPriority.Normal) : base(Name)
+        {
+            this.Work = Work;
+            this.InputGetter = InputGetter;
+            this.Priority = Priority;
+        }
+
+        /// <summary>上次成功后的这段时间（毫秒）内，以相同输入再次 Start 不会重新执行；小于 0 时总是执行。</summary>
+        public int ReloadTimeout { get; set; } = -1;
+        private DateTime LastFinish = DateTime.MinValue;
+        private Thread? RunThread;
+
+        /// <summary>由 Worker 线程开始的那次执行是否已被取消或被新的执行取代。</summary>
+        public bool IsCanceledWithThread(Thread Worker) => IsCanceled || !ReferenceEquals(Worker, RunThread);
+
+        /// <summary>把 [Start, Finish] 区间的进度同步到本加载器。</summary>
+        public ProgressProvider CreateSyncProgressProvider(double Start, double Finish)
+        {
+            var Provider = new ProgressProvider(Start, Finish);
+            Provider.ProgressChanged += Value => Progress = Start + Value * (Finish - Start);
+            return Provider;
+        }
+
+        public override void Start(object? Input = null, bool isForceRestart = false)
+        {
+            lock (StartLock)
+            {
+                if (State == LoadState.Loading && !isForceRestart) return;
+                if (!isForceRestart && State == LoadState.Finished && ReloadTimeout >= 0 &&
+                    (DateTime.Now - LastFinish).TotalMilliseconds < ReloadTimeout && (Input == null || Equals(Input, this.Input))) return;
+                if (State == LoadState.Loading) Cancellation.Cancel();
+                Cancellation = new CancellationTokenSource();
+                var Token = Cancellation.Token;
+                this.Input = Input is TInput Value ? Value : InputGetter != null ? InputGetter() : this.Input;
+                Error = null;
+                Progress = 0;
+                State = LoadState.Loading;
+                RunInNewThread(() =>
+                {
+                    RunThread = Thread.CurrentThread;
+                    try
+                    {
+                        Work(this);
+                        if (Token.IsCancellationRequested) return;
+                        Progress = 1;
+                        LastFinish = DateTime.Now;
+                        State = LoadState.Finished;
+                    }
+                    catch (Exception ex)
+                    {
+                        if (Token.IsCancellationRequested || ex is OperationCanceledException || ex is ThreadInterruptedException)
+                        {
+                            if (!Token.IsCancellationRequested) State = LoadState.Canceled;
+                            return;
+                        }
+                        Error = ex;
+                        Logger.Warn(ex, $"{Name} 失败");
+                        State = LoadState.Failed;
+                    }
+                }, "Loader " + Name, Priority);
+            }
+        }
+    }
+
+    /// <summary>依次执行一组加载器。</summary>
+    internal class LoaderCombo<T> : LoaderBase
+    {
+        public T Input { get; set; }
+        public List<LoaderBase> Loaders { get; }
+
+        public LoaderCombo(string Name, IEnumerable<LoaderBase> Loaders) : base(Name) => this.Loaders = Loaders.ToList();
+
+        public override double Progress
+        {
+            get
+            {
+                double Total = Loaders.Sum(L => L.ProgressWeight);
+                return Total <= 0 ? (State == LoadState.Finished ? 1 : 0) : Loaders.Sum(L => L.Progress * L.ProgressWeight) / Total;
+            }
+            set { }
+        }
+
+        public override void Start(object? Input = null, bool isForceRestart = false)
+        {
+            if (State == LoadState.Loading && !isForceRestart) return;
+            Cancellation = new CancellationTokenSource();
+            var Token = Cancellation.Token;
+            if (Input is T Value) this.Input = Value;
+            Error = null;
+            State = LoadState.Loading;
+            RunInNewThread(() =>
+            {
+                try
+                {
+                    object? Current = this.Input;
+                    var Parallel = new List<LoaderBase>();
+                    foreach (var Loader in Loaders)
+                    {
+                        if (!Loader.Block) { Loader.Start(Current, true); Parallel.Add(Loader); continue; }
+                        Loader.WaitForExit(Current, this, true, Token);
+                        if (Loader is LoaderTask<T, T> Task) Current = Task.Output;
+                    }
+                    foreach (var Loader in Parallel) Loader.WaitForExit(null, this, false, Token, null, false);
+                    if (!Token.IsCancellationRequested) State = LoadState.Finished;
+                }
+                catch (Exception ex)
+                {
+                    if (Token.IsCancellationRequested || ex is OperationCanceledException) { State = LoadState.Canceled; return; }
+                    Error = ex;
+                    State = LoadState.Failed;
+                }
+            }, "Loader Combo " + Name);
+        }
+
+        public override void Cancel()
+        {
+            base.Cancel();
+            foreach (var Loader in Loaders) Loader.Cancel();
+        }
+    }
+
+    #region 任务栏
+
+    /// <summary>显示在任务管理中的加载器。</summary>
+    internal static readonly List<LoaderBase> LoaderTaskbar = [];
+
+    internal static void LoaderTaskbarAdd(LoaderBase Loader)
+    {
+        lock (LoaderTaskbar)
+        {
+            LoaderTaskbar.RemoveAll(L => L.Name == Loader.Name && L.State != LoadState.Loading);
+            LoaderTaskbar.Add(Loader);
+        }
+        if (UiContext != null) RunInUi(() => ModMain.FrmMain?.RefreshTaskButton(true));
+    }
+
+    #endregion
+
+    #region 文件夹加载器
+
+    internal enum LoaderFolderRunType { RunOnUpdated, ForceRun, UpdateOnly }
+
+    private static readonly Dictionary<string, DateTime> FolderWriteTimes = [];
+
+    /// <summary>根据文件夹的修改时间决定是否运行加载器；返回是否启动了加载器。</summary>
+    internal static bool LoaderFolderRun(LoaderBase Loader, string FolderPath, LoaderFolderRunType Type, int MaxDepth = 0, string ExtraPath = "", bool WaitForExit = false)
+    {
+        string Folder = Path.Combine(FolderPath, ExtraPath.Replace('\\', Path.DirectorySeparatorChar));
+        DateTime Time = Directory.Exists(Folder) ? Directory.GetLastWriteTime(Folder) : DateTime.MinValue;
+        for (int Depth = 1; Depth <= MaxDepth && Directory.Exists(Folder); Depth++)
+            foreach (var Sub in Directory.GetDirectories(Folder))
+            {
+                var SubTime = Directory.GetLastWriteTime(Sub);
+                if (SubTime > Time) Time = SubTime;
+            }
+        bool Changed;
+        lock (FolderWriteTimes)
+        {
+            Changed = !FolderWriteTimes.TryGetValue(Folder, out var Old) || Old != Time;
+            FolderWriteTimes[Folder] = Time;
+        }
+        if (Type == LoaderFolderRunType.UpdateOnly || Type == LoaderFolderRunType.RunOnUpdated && !Changed) return false;
+        if (WaitForExit) Loader.WaitForExit(FolderPath, null, true);
+        else Loader.Start(FolderPath, true);
+        return true;
+    }
+
+    #endregion
+}
+
+/// <summary>把在某个版本文件夹上进行的加载器包装为同步的工作：开始加载器并等待其结束，失败时抛出错误。</summary>
+internal static class LoaderFileOperation
+{
+    internal static Action CreateWorkload(ModLoader.LoaderBase Loader, string Folder) => () =>
+    {
+        Logger.Info($"[Loader] 开始在 {Folder} 上的任务：{Loader.Name}");
+        Loader.WaitForExit(null, null, true);
+    };
+
+    internal static Action CreateWorkloadWithProgress(ModLoader.LoaderBase Loader, string Folder, Action<double> Progress) => () =>
+    {
+        Logger.Info($"[Loader] 开始在 {Folder} 上的任务：{Loader.Name}");
+        var Provider = new ProgressProvider();
+        Provider.ProgressChanged += Progress;
+        Loader.WaitForExit(null, null, true, default, Provider);
+    };
+}

@@ -1,0 +1,306 @@
+using System.Text.RegularExpressions;
+using Newtonsoft.Json.Linq;
+using PCLCS;
+using static PCL.ModBase;
+using static PCL.ModLoader;
+
+namespace PCL;
+
+/// <summary>游戏文件夹与实例。</summary>
+public static partial class ModMinecraft
+{
+    #region 文件夹
+
+    internal class McFolder
+    {
+        internal enum Types { Original, Vanilla, Custom }
+        public string Name { get; set; } = "";
+        /// <summary>文件夹路径，以路径分隔符结尾。</summary>
+        public string Location { get; set; } = "";
+        public Types Type { get; set; }
+    }
+
+    internal static List<McFolder> McFolderList = [];
+    private static string? _McFolderSelected;
+    /// <summary>当前选择的游戏文件夹，以路径分隔符结尾。</summary>
+    internal static string McFolderSelected
+    {
+        get => _McFolderSelected ?? McFolderList.FirstOrDefault()?.Location ?? Slash(Path.Combine(PathExe, ".minecraft"));
+        set => _McFolderSelected = Slash(value);
+    }
+
+    private static string Slash(string Folder) => Folder.TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
+
+    /// <summary>读取游戏文件夹列表：程序目录下的 .minecraft、官方启动器的 .minecraft 与自定义文件夹（设置 LaunchFolders，“名称>路径|…”）。</summary>
+    internal static readonly LoaderTask<int, int> McFolderListLoader = new("Minecraft Folder List", Loader =>
+    {
+        var List = new List<McFolder>();
+        void Add(string Name, string Folder, McFolder.Types Type)
+        {
+            Folder = Slash(Folder);
+            if (Directory.Exists(Folder) && !List.Any(F => string.Equals(F.Location, Folder, StringComparison.OrdinalIgnoreCase)))
+                List.Add(new McFolder { Name = Name, Location = Folder, Type = Type });
+        }
+        Add("当前文件夹", Path.Combine(PathExe, ".minecraft"), McFolder.Types.Original);
+        Add("官方启动器文件夹", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".minecraft"), McFolder.Types.Vanilla);
+        foreach (var Item in Settings.Get<string>("LaunchFolders").Split('|', StringSplitOptions.RemoveEmptyEntries))
+        {
+            var Parts = Item.Split('>', 2);
+            if (Parts.Length == 2) Add(Parts[0], Parts[1], McFolder.Types.Custom);
+        }
+        McFolderList = List;
+    });
+
+    #endregion
+
+    #region 实例
+
+    public enum McInstanceCardType { Auto, Hidden, Star, API, OriginalLike, Rubbish, Fool, Error }
+
+    internal static McInstance? McInstanceSelected;
+    internal static bool McInstanceListForceRefresh;
+    internal static Dictionary<McInstanceCardType, List<McInstance>> McInstanceList = [];
+
+    /// <summary>读取某个游戏文件夹（输入）下 versions 中的实例。</summary>
+    internal static readonly LoaderTask<string, int> McInstanceListLoader = new("Minecraft Instance List", Loader =>
+    {
+        var Result = new Dictionary<McInstanceCardType, List<McInstance>>();
+        string Versions = Path.Combine(Loader.Input ?? McFolderSelected, "versions");
+        if (Directory.Exists(Versions))
+            foreach (var Folder in Directory.GetDirectories(Versions))
+            {
+                if (Loader.IsCanceled) return;
+                var Instance = new McInstance(Folder).Load();
+                var Type = Instance.DisplayType;
+                if (!Result.TryGetValue(Type, out var List)) Result[Type] = List = [];
+                List.Add(Instance);
+            }
+        McInstanceList = Result;
+        McInstanceListForceRefresh = false;
+        if (McInstanceSelected != null && !Result.Values.Any(L => L.Any(I => I.PathVersion == McInstanceSelected.PathVersion))) McInstanceSelected = null;
+    });
+
+    public class McInstance
+    {
+        public enum McInstanceState { Original, Error }
+
+        /// <summary>版本文件夹，以路径分隔符结尾。</summary>
+        public string PathVersion { get; }
+        public string Name { get; }
+        public McInstanceState State { get; private set; }
+
+        /// <summary>由版本文件夹路径，或当前游戏文件夹下的实例名创建。</summary>
+        public McInstance(string PathOrName)
+        {
+            if (!Path.IsPathRooted(PathOrName)) PathOrName = Path.Combine(McFolderSelected, "versions", PathOrName);
+            PathVersion = Slash(PathOrName);
+            Name = Path.GetFileName(PathVersion.TrimEnd(Path.DirectorySeparatorChar));
+        }
+
+        /// <summary>实例所在的游戏文件夹（versions 的上一级）。</summary>
+        public string PathMinecraft => Slash(Path.GetFullPath(Path.Combine(PathVersion, "..", "..")));
+
+        /// <summary>游戏运行的文件夹：开启版本隔离时为版本文件夹，否则为游戏文件夹。</summary>
+        public string PathIndie => (Settings.HasSaved("VersionArgumentIndieV2", this)
+            ? Settings.Get<bool>("VersionArgumentIndieV2", this)
+            : Settings.Get<int>("LaunchArgumentIndieV2") != 0) ? PathVersion : PathMinecraft;
+
+        private JObject? _JsonObject;
+        public JObject JsonObject
+        {
+            get
+            {
+                if (_JsonObject != null) return _JsonObject;
+                string File = Path.Combine(PathVersion, Name + ".json");
+                if (!System.IO.File.Exists(File)) throw new FileNotFoundException($"未找到版本 {Name} 的 json 文件", File);
+                return _JsonObject = JObject.Parse(System.IO.File.ReadAllText(File));
+            }
+        }
+
+        private McVersion? _Version;
+        public McVersion Version => _Version ??= ReadVersion();
+        private McVersion ReadVersion()
+        {
+            try { return McVersion.FromJson(JsonObject); }
+            catch (Exception ex)
+            {
+                Logger.Warn(ex, $"读取版本 {Name} 的信息失败");
+                return new McVersion();
+            }
+        }
+
+        /// <summary>读取 json 与版本信息，出错时把状态设为 Error。</summary>
+        public McInstance Load()
+        {
+            try
+            {
+                _JsonObject = null;
+                _Version = null;
+                _ = JsonObject;
+                State = McInstanceState.Original;
+            }
+            catch (Exception ex)
+            {
+                State = McInstanceState.Error;
+                Logger.Warn(ex, $"读取实例 {Name} 失败");
+            }
+            return this;
+        }
+
+        /// <summary>实例设置文件。</summary>
+        public string Config => Path.Combine(PathVersion, "PCL", "Setup.ini");
+
+        public DateTime ReleaseTime
+        {
+            get
+            {
+                try { return (DateTime?)JsonObject["releaseTime"] ?? DateTime.MinValue; }
+                catch { return DateTime.MinValue; }
+            }
+        }
+
+        /// <summary>客户端 jar 中的 version.json；没有时为 null。</summary>
+        public JObject? JsonVersion
+        {
+            get
+            {
+                try
+                {
+                    using var Jar = System.IO.Compression.ZipFile.OpenRead(Path.Combine(PathVersion, Name + ".jar"));
+                    var Entry = Jar.GetEntry("version.json");
+                    if (Entry == null) return null;
+                    using var Reader = new StreamReader(Entry.Open());
+                    return JObject.Parse(Reader.ReadToEnd());
+                }
+                catch { return null; }
+            }
+        }
+
+        /// <summary>如“1.20.1, Fabric 0.15.0”。</summary>
+        public string VersionDisplayName() =>
+            string.Join(", ", Version.ModLoaderVersions.Select(Pair => $"{Pair.Key} {Pair.Value}").Prepend(Version.VanillaName));
+
+        /// <summary>卡片分类：设置 DisplayType 优先，否则按版本信息。</summary>
+        public McInstanceCardType DisplayType
+        {
+            get
+            {
+                int Saved = Settings.Get<int>("DisplayType", this);
+                if (Saved != 0) return (McInstanceCardType)Saved;
+                if (State == McInstanceState.Error) return McInstanceCardType.Error;
+                if (Version.IsFool) return McInstanceCardType.Fool;
+                return Version.ModLoaders != ModLoaders.None ? McInstanceCardType.API : McInstanceCardType.OriginalLike;
+            }
+        }
+
+        /// <summary>丢弃缓存的实例设置与版本信息。</summary>
+        public void ResetSettingsCache()
+        {
+            Settings.ClearInstanceCache(this);
+            _JsonObject = null;
+            _Version = null;
+        }
+    }
+
+    #endregion
+
+    #region 锁
+
+    /// <summary>
+    /// 实例文件夹的操作锁：完整锁独占；快照锁可以共存，但与其他持有者的完整锁互斥。
+    /// 持有者为 RedoableWorker 时，在其停止后自动释放。
+    /// </summary>
+    internal static class McInstanceLock
+    {
+        private sealed record Hold(object Owner, string Folder, bool Snapshot);
+        private static readonly List<Hold> Holds = [];
+
+        private static string Key(string Folder) => Path.GetFullPath(Folder).TrimEnd('\\', '/').ToLowerInvariant();
+
+        internal static bool TryAcquire(object Owner, string Folder) => Acquire(Owner, Folder, false);
+        internal static bool TryAcquireSnapshot(object Owner, string Folder) => Acquire(Owner, Folder, true);
+
+        private static bool Acquire(object Owner, string Folder, bool Snapshot)
+        {
+            string Target = Key(Folder);
+            lock (Holds)
+            {
+                if (Holds.Any(H => H.Folder == Target && !ReferenceEquals(H.Owner, Owner) && (!Snapshot || !H.Snapshot))) return false;
+                bool First = !Holds.Any(H => ReferenceEquals(H.Owner, Owner));
+                Holds.Add(new Hold(Owner, Target, Snapshot));
+                if (First && Owner is RedoableWorker Worker) Worker.Stopped += () => Release(Owner);
+            }
+            return true;
+        }
+
+        /// <summary>释放某个持有者的全部锁。</summary>
+        internal static void Release(object Owner)
+        {
+            lock (Holds) Holds.RemoveAll(H => ReferenceEquals(H.Owner, Owner));
+        }
+
+        internal static bool IsAnyLocked { get { lock (Holds) return Holds.Count > 0; } }
+
+        internal static bool IsLocked(string Folder)
+        {
+            string Target = Key(Folder);
+            lock (Holds) return Holds.Any(H => H.Folder == Target);
+        }
+
+        internal static bool IsLocked(McInstance Instance) => IsLocked(Instance.PathVersion);
+
+        /// <summary>实例被锁定时不能进入它的页面。</summary>
+        internal static bool BlocksNavigation(McInstance Instance) => Instance != null && IsLocked(Instance);
+    }
+
+    #endregion
+
+    #region 支持库与日志过滤
+
+    internal sealed class McLibToken
+    {
+        public string Name { get; init; } = "";
+        public string LocalPath { get; init; } = "";
+    }
+
+    /// <summary>实例（及其继承的版本）json 中列出的支持库文件。</summary>
+    internal static List<McLibToken> McLibListGet(McInstance Instance, bool IncludeInherited)
+    {
+        var Result = new List<McLibToken>();
+        var Seen = new HashSet<string>();
+        McInstance? Current = Instance;
+        while (Current != null)
+        {
+            foreach (var Library in Current.JsonObject["libraries"] as JArray ?? [])
+            {
+                string? Name = (string?)Library["name"];
+                if (Name == null || !Seen.Add(Name)) continue;
+                var Parts = Name.Split(':');
+                if (Parts.Length < 3) continue;
+                string File = $"{Parts[1]}-{Parts[2]}{(Parts.Length > 3 ? "-" + Parts[3] : "")}.jar";
+                Result.Add(new McLibToken
+                {
+                    Name = Name,
+                    LocalPath = Path.Combine(Instance.PathMinecraft, "libraries", Path.Combine(Parts[0].Split('.')), Parts[1], Parts[2], File)
+                });
+            }
+            string? Parent = (string?)Current.JsonObject["inheritsFrom"];
+            Current = IncludeInherited && Parent != null && Directory.Exists(Path.Combine(Instance.PathMinecraft, "versions", Parent))
+                ? new McInstance(Path.Combine(Instance.PathMinecraft, "versions", Parent)) : null;
+        }
+        return Result;
+    }
+
+    /// <summary>隐去文本中的系统用户名。</summary>
+    internal static string FilterUserName(string Text)
+    {
+        string User = Environment.UserName;
+        return string.IsNullOrEmpty(User) || User.Length < 2 ? Text : Text.Replace(User, new string('*', User.Length));
+    }
+
+    /// <summary>隐去文本中的登录令牌。</summary>
+    internal static string FilterAccessToken(string Text) =>
+        Regex.Replace(Text, @"(?<=--accessToken\s+)\S+|ey[\w-]{10,}\.[\w-]{10,}\.[\w-]+", "*****");
+
+    #endregion
+}

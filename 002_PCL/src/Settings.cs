@@ -1,0 +1,132 @@
+using static PCL.ModBase;
+using static PCL.ModMinecraft;
+
+namespace PCL;
+
+/// <summary>设置：启动器设置存于程序目录下的 PCL\Setup.ini，实例设置（以 Version 开头的键）存于实例的 PCL\Setup.ini。</summary>
+internal static class Settings
+{
+    internal sealed class Entry(string Key, object Default)
+    {
+        public string Key { get; } = Key;
+        public object Default { get; } = Default;
+        public bool IsInstance => Key.StartsWith("Version", StringComparison.Ordinal);
+        /// <summary>已读取的值，键为实例的版本文件夹（启动器设置为 ""）。</summary>
+        public Dictionary<string, object?> ValueCache { get; } = [];
+    }
+
+    internal sealed class EntryList
+    {
+        private readonly Dictionary<string, Entry> Items = [];
+        public Entry this[string Key]
+        {
+            get
+            {
+                lock (Items)
+                {
+                    if (!Items.TryGetValue(Key, out var Item)) Items[Key] = Item = new Entry(Key, Defaults.GetValueOrDefault(Key, ""));
+                    return Item;
+                }
+            }
+        }
+    }
+
+    /// <summary>各键的默认值；未列出的键默认为空字符串（读为数字时为 0，读为布尔值时为 false）。</summary>
+    private static readonly Dictionary<string, object> Defaults = new()
+    {
+        ["LaunchArgumentIndieV2"] = 0,
+        ["LaunchFolders"] = "",
+        ["LaunchRecentWorlds"] = true,
+        ["LaunchPersonalOptionsExcluded"] = "[]",
+        ["LaunchPersonalOptionsSync"] = false,
+        ["LaunchPersonalOptionsKeys"] = true,
+        ["LaunchPersonalOptionsMouse"] = true,
+        ["LaunchPersonalOptionsView"] = true,
+        ["LaunchPersonalOptionsAccessibility"] = true,
+        ["LaunchPersonalOptionsAudio"] = true,
+        ["LaunchWorldBackupKeepAll"] = false,
+        ["LaunchEnvironmentHistoryAutoCleanup"] = true,
+        ["ToolLauncherUpdateAutoCheck"] = true,
+        ["ToolLauncherUpdateChannel"] = 0,
+        ["ToolLauncherUpdateSource"] = 0,
+        ["UiMusicProvider"] = 0,
+        ["UiLanguage"] = "zh_CN",
+        ["VersionPersonalOptionsSync"] = 0,
+        ["VersionArgumentIndieV2"] = false,
+        ["DisplayType"] = 0
+    };
+
+    internal static readonly EntryList Entries = new();
+
+    internal static string LauncherFile => Path.Combine(PathExe, "PCL", "Setup.ini");
+    private static string FileOf(Entry Item, McInstance? Instance) => Item.IsInstance && Instance != null ? Instance.Config : LauncherFile;
+    private static string CacheKey(Entry Item, McInstance? Instance) => Item.IsInstance && Instance != null ? Instance.PathVersion : "";
+
+    internal static T Get<T>(string Key, McInstance? Instance = null) => (T)Convert(GetRaw(Key, Instance), typeof(T))!;
+
+    private static object? GetRaw(string Key, McInstance? Instance)
+    {
+        var Item = Entries[Key];
+        string Cache = CacheKey(Item, Instance);
+        lock (Item.ValueCache)
+        {
+            if (Item.ValueCache.TryGetValue(Cache, out var Value)) return Value;
+            Value = ReadIni(FileOf(Item, Instance), Key, null) is { } Text ? Convert(Text, Item.Default.GetType()) : Item.Default;
+            Item.ValueCache[Cache] = Value;
+            return Value;
+        }
+    }
+
+    internal static void Set(string Key, object? Value, McInstance? Instance = null)
+    {
+        var Item = Entries[Key];
+        Value = Convert(Value ?? Item.Default, Item.Default.GetType());
+        lock (Item.ValueCache)
+        {
+            WriteIni(FileOf(Item, Instance), Key, Value is bool B ? (B ? "True" : "False") : System.Convert.ToString(Value, System.Globalization.CultureInfo.InvariantCulture));
+            Item.ValueCache[CacheKey(Item, Instance)] = Value;
+        }
+    }
+
+    /// <summary>把文本值转为该键的类型后写入；无法转换时记录并忽略。</summary>
+    internal static void SetSafe(string Key, string Value, McInstance? Instance = null)
+    {
+        try { Set(Key, Convert(Value, Entries[Key].Default.GetType()), Instance); }
+        catch (Exception ex) { Logger.Warn(ex, $"无法写入设置 {Key}：{Value}"); }
+    }
+
+    /// <summary>该键是否被写过（否则使用默认值）。</summary>
+    internal static bool HasSaved(string Key, McInstance? Instance = null) => ReadIni(FileOf(Entries[Key], Instance), Key, null) != null;
+
+    /// <summary>把该键恢复为默认值。</summary>
+    internal static void Reset(string Key, McInstance? Instance = null)
+    {
+        var Item = Entries[Key];
+        lock (Item.ValueCache)
+        {
+            WriteIni(FileOf(Item, Instance), Key, null);
+            Item.ValueCache.Remove(CacheKey(Item, Instance));
+        }
+    }
+
+    /// <summary>丢弃某个实例已读取的设置。</summary>
+    internal static void ClearInstanceCache(McInstance Instance)
+    {
+        IniClearCache(Instance.Config);
+        foreach (var Key in Defaults.Keys.Where(K => Entries[K].IsInstance))
+            lock (Entries[Key].ValueCache) Entries[Key].ValueCache.Remove(Instance.PathVersion);
+    }
+
+    private static object? Convert(object? Value, Type Target)
+    {
+        if (Value == null) return Target.IsValueType ? Activator.CreateInstance(Target) : Target == typeof(string) ? "" : null;
+        if (Target.IsInstanceOfType(Value)) return Value;
+        var Text = System.Convert.ToString(Value, System.Globalization.CultureInfo.InvariantCulture) ?? "";
+        if (Text == "" && Target.IsValueType) return Activator.CreateInstance(Target);
+        if (Target.IsEnum) return int.TryParse(Text, out int Number) ? Enum.ToObject(Target, Number) : Enum.Parse(Target, Text, true);
+        if (Target == typeof(bool)) return Text.Equals("True", StringComparison.OrdinalIgnoreCase) || Text == "1";
+        if (Target == typeof(string)) return Text;
+        if (Target == typeof(object)) return Value;
+        return System.Convert.ChangeType(Text, Target, System.Globalization.CultureInfo.InvariantCulture);
+    }
+}

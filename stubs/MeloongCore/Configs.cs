@@ -1,0 +1,66 @@
+// Replacement for the outside library MeloongCore, written from the launcher's calls.
+using System.IO;
+using System.Text.Json;
+
+namespace MeloongCore;
+
+/// <summary>Edits a value in place.</summary>
+public delegate void RefEditor<T>(ref T value);
+
+/// <summary>The library's own settings, each kept as JSON in Paths.Base/PCL/Configs/{Key}.json.</summary>
+public static class Configs
+{
+    /// <summary>The known Java runtimes, in priority order.</summary>
+    public static ConfigItem<ConcurrentList<Java>?> JavaList { get; } = new("JavaList", null);
+}
+
+/// <summary>One setting: read from disk on first use, written back on each change.</summary>
+public class ConfigItem<T>(string key, T defaultValue)
+{
+    private readonly object Gate = new();
+    private bool Loaded;
+    private T Current = defaultValue;
+
+    public string Key { get; } = key;
+
+    public string FilePath => System.IO.Path.Combine(Paths.Base, "PCL", "Configs", Key + ".json");
+
+    /// <summary>Raised after the value changed.</summary>
+    public event Action<T>? Changed;
+
+    public T Value
+    {
+        get
+        {
+            lock (Gate)
+            {
+                Load();
+                return Current;
+            }
+        }
+        set => Edit((ref T old) => old = value);
+    }
+
+    /// <summary>Runs the editor on the stored value, then saves it and raises Changed.</summary>
+    public void Edit(RefEditor<T> edit)
+    {
+        T result;
+        lock (Gate)
+        {
+            Load();
+            edit(ref Current);
+            result = Current;
+            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(FilePath)!);
+            File.WriteAllText(FilePath, JsonSerializer.Serialize(Current));
+        }
+        Changed?.Invoke(result);
+    }
+
+    private void Load()
+    {
+        if (Loaded) return;
+        Loaded = true;
+        if (File.Exists(FilePath))
+            Current = JsonSerializer.Deserialize<T>(File.ReadAllText(FilePath))!;
+    }
+}

@@ -1,0 +1,46 @@
+// Replacement for the outside library PCLLF.WPF.Core, written from the launcher's calls.
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+
+namespace PCLLF.Wpf.Glass;
+
+/// <summary>A rounded, translucent card that hosts one piece of content inside its Padding.</summary>
+public class GlassSurface : ContentControl
+{
+    public static readonly DependencyProperty CornerRadiusProperty = DependencyProperty.Register(
+        nameof(CornerRadius), typeof(CornerRadius), typeof(GlassSurface), new FrameworkPropertyMetadata(new CornerRadius(12)));
+
+    private static readonly ControlTemplate SurfaceTemplate = CreateTemplate();
+
+    public GlassSurface()
+    {
+        Template = SurfaceTemplate;
+        Background = new SolidColorBrush(Color.FromArgb(0x99, 0xFF, 0xFF, 0xFF));
+        BorderBrush = new SolidColorBrush(Color.FromArgb(0x66, 0xFF, 0xFF, 0xFF));
+        BorderThickness = new Thickness(1);
+    }
+
+    public CornerRadius CornerRadius
+    {
+        get => (CornerRadius)GetValue(CornerRadiusProperty);
+        set => SetValue(CornerRadiusProperty, value);
+    }
+
+    private static ControlTemplate CreateTemplate()
+    {
+        var border = new FrameworkElementFactory(typeof(Border));
+        border.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(BackgroundProperty));
+        border.SetValue(Border.BorderBrushProperty, new TemplateBindingExtension(BorderBrushProperty));
+        border.SetValue(Border.BorderThicknessProperty, new TemplateBindingExtension(BorderThicknessProperty));
+        border.SetValue(Border.CornerRadiusProperty, new TemplateBindingExtension(CornerRadiusProperty));
+        border.SetValue(Border.PaddingProperty, new TemplateBindingExtension(PaddingProperty));
+        var presenter = new FrameworkElementFactory(typeof(ContentPresenter));
+        presenter.SetValue(HorizontalAlignmentProperty, new TemplateBindingExtension(HorizontalContentAlignmentProperty));
+        presenter.SetValue(VerticalAlignmentProperty, new TemplateBindingExtension(VerticalContentAlignmentProperty));
+        border.AppendChild(presenter);
+        var template = new ControlTemplate(typeof(GlassSurface)) { VisualTree = border };
+        template.Seal();
+        return template;
+    }
+}
