@@ -1,3 +1,4 @@
+using System.Windows;
 using System.Windows.Controls;
 
 namespace PCLCS;
@@ -20,7 +21,21 @@ internal sealed class InstanceModDisabledController
 
     public void OpenDownload() => DownloadPage();
 
-    public void OpenVersions() => throw new NotImplementedException();
+    /// <summary>
+    /// Modpack mode has no instance list, unless hidden instances are being shown: it goes to the launch page.
+    /// </summary>
+    private bool ToLaunch => Modpack() && !SelectShowHidden();
 
-    public void Loaded() => throw new NotImplementedException();
+    public void OpenVersions() => (ToLaunch ? LaunchPage : SelectPage)();
+
+    /// <summary>
+    /// The download button is hidden in modpack mode, and when the settings hide the download page unless hidden pages are forced to show.
+    /// </summary>
+    public void Loaded()
+    {
+        Download.Content = "下载模组加载器";
+        Download.Visibility = Modpack() || DownloadHidden() && !HiddenForceShow() ? Visibility.Collapsed : Visibility.Visible;
+        Version.Content = ToLaunch ? "返回启动页" : "选择其他实例";
+        Resize();
+    }
 }

@@ -35,8 +35,9 @@ namespace PCLCS
         public Func<string, TI?, string> ReadString { get; init; } = null!;
         public Func<string, TI?, int> ReadInteger { get; init; } = null!;
         public Action<string, int, TI?> WriteInteger { get; init; } = null!;
-        public Func<TI, object> Config { get; init; } = null!;
-        public Func<TI, object> Version { get; init; } = null!;
+        /// <summary>The instance setup file.</summary>
+        public Func<TI, string> Config { get; init; } = null!;
+        public Func<TI, McVersion> Version { get; init; } = null!;
         public Func<TI, string> VersionPath { get; init; } = null!;
         public Func<TI, string> InstanceName { get; init; } = null!;
         public Func<TI, string> VersionDisplayName { get; init; } = null!;
@@ -59,7 +60,7 @@ namespace PCLCS
         public Func<IEnumerable<string>, IEnumerable<string>?, IEnumerable<string>> VersionListOrder { get; init; } = null!;
         public Func<IEnumerable<string>, IEnumerable<string>?, IEnumerable<string>> SourceOrder { get; init; } = null!;
         /// <summary>The response of the first URL that answers.</summary>
-        public Func<IEnumerable<string>, object> RequestJson { get; init; } = null!;
+        public Func<IEnumerable<string>, string> RequestJson { get; init; } = null!;
         public Func<LegacyJavaDownloadPlan, LegacyJavaDownloadOperation> CreateDownload { get; init; } = null!;
     }
 

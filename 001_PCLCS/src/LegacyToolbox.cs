@@ -7,9 +7,17 @@ namespace PCLCS;
 /// </summary>
 internal static class LegacyMinecraftDirectoryScanner
 {
-    public static DirectoryInfo[] GetDirectories(string folder) => throw new NotImplementedException();
+    public static DirectoryInfo[] GetDirectories(string folder)
+    {
+        try { return Directory.Exists(folder) ? new DirectoryInfo(folder).GetDirectories() : []; }
+        catch (UnauthorizedAccessException) { return []; }
+    }
 
-    public static bool HasFiles(DirectoryInfo folder) => throw new NotImplementedException();
+    public static bool HasFiles(DirectoryInfo folder)
+    {
+        try { return folder.Exists && folder.EnumerateFiles("*", SearchOption.AllDirectories).Any(); }
+        catch (UnauthorizedAccessException) { return false; }
+    }
 }
 
 /// <summary>

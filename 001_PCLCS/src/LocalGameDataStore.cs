@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json.Linq;
@@ -19,7 +20,8 @@ internal sealed class LocalGameDataStore
     }
 
     /// <summary>测试根目录不为空时使用它，否则为默认的数据目录。</summary>
-    public static string GetRoot(string? testRoot) => throw new NotImplementedException();
+    public static string GetRoot(string? testRoot) =>
+        testRoot ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PCL_Max");
 
     /// <summary>根目录中指定文件的路径，且必须位于根目录内。</summary>
     public string Address(string name)
@@ -43,8 +45,27 @@ internal sealed class LocalGameDataStore
     public static string Hash(byte[] bytes) => Convert.ToHexStringLower(SHA256.HashData(bytes));
 
     /// <summary>先写临时文件再替换；expectedHash 不为 null 时，当前内容须与之一致。</summary>
-    public static void AtomicWrite(string fileName, byte[] bytes, string? expectedHash, bool backup) => throw new NotImplementedException();
+    public static void AtomicWrite(string fileName, byte[] bytes, string? expectedHash, bool backup)
+    {
+        var exists = File.Exists(fileName);
+        // 文件不存在时，预期的哈希须为空字符串
+        if (expectedHash != null && !string.Equals(expectedHash, exists ? Hash(File.ReadAllBytes(fileName)) : "", StringComparison.OrdinalIgnoreCase))
+            throw new IOException($"文件已被其他程序修改：{fileName}");
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(fileName))!);
+        var temp = fileName + "." + Guid.NewGuid().ToString("N")[..8] + ".tmp";
+        File.WriteAllBytes(temp, bytes);
+        if (exists) File.Replace(temp, fileName, backup ? fileName + ".bak" : null);
+        else File.Move(temp, fileName);
+    }
 
     /// <summary>该进程号的进程仍在运行，且启动时间与记录一致。</summary>
-    public static bool ProcessMatches(int id, long startedUtc) => throw new NotImplementedException();
+    public static bool ProcessMatches(int id, long startedUtc)
+    {
+        try
+        {
+            using var process = Process.GetProcessById(id);
+            return !process.HasExited && process.StartTime.ToUniversalTime().Ticks == startedUtc;
+        }
+        catch (Exception) { return false; }
+    }
 }

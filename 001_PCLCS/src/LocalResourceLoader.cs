@@ -1,4 +1,5 @@
 using System.Net.Http;
+using System.Security.Cryptography;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 
@@ -12,6 +13,19 @@ internal class LocalResourceCompatibilityContext
     public string Folder { get; set; } = "";
     public Func<string, CancellationToken, object> Inspect { get; set; }
     public Func<string, CancellationToken, Dictionary<string, string[]>> ReadIds { get; set; }
+}
+
+/// <summary>
+/// A local mod file: its path, the mod ids found in it, and what the platforms know of it.
+/// </summary>
+internal class LocalResourceFileData<TProject, TVersion>
+{
+    public string Path { get; protected set; } = "";
+    public string[] ModIds = [];
+    public TProject? Project;
+    public TVersion? CurrentVersion;
+    /// <summary>A newer version for the instance, when there is one.</summary>
+    public TVersion? LatestVersion;
 }
 
 internal class LocalResourceFileTask<TLocal>
@@ -60,13 +74,115 @@ internal class LocalResourceLoaderHost<TLocal, TProject, TVersion>
 /// <summary>
 /// Lists the local mod files of a folder, then fetches their online information.
 /// </summary>
-internal sealed class LocalResourceLoaderEngine<TLocal, TProject, TVersion>
+internal sealed class LocalResourceLoaderEngine<TLocal, TProject, TVersion> where TLocal : LocalResourceFileData<TProject, TVersion>
 {
     private readonly LocalResourceLoaderHost<TLocal, TProject, TVersion> Host;
 
     public LocalResourceLoaderEngine(LocalResourceLoaderHost<TLocal, TProject, TVersion> Host) => this.Host = Host;
 
-    public void LoadFiles(LocalResourceFileTask<TLocal> Task) => throw new NotImplementedException();
+    /// <summary>
+    /// Files read before, by path; reused while their size and time are unchanged.
+    /// </summary>
+    private readonly Dictionary<string, (long Size, DateTime Time, TLocal Local)> Files = new(StringComparer.OrdinalIgnoreCase);
 
-    public void LoadOnline(LocalResourceOnlineTask<TLocal> Task) => throw new NotImplementedException();
+    private string CacheFile => Path.Combine(Host.TempPath(), "Cache", "LocalResource.json");
+
+    public void LoadFiles(LocalResourceFileTask<TLocal> Task)
+    {
+        var Folder = Task.Input();
+        var Token = Task.CreateCancellationToken();
+        Host.SetLoadText("正在读取模组列表");
+        Host.SetShowProgress(true);
+        var Result = new List<TLocal>();
+        if (!Directory.Exists(Folder)) Host.Warning($"模组文件夹不存在：{Folder}");
+        var Names = Directory.Exists(Folder) ? Directory.GetFiles(Folder).Where(Name => InstanceResourceFileRules.AcceptFile(0, Path.GetFileName(Name))) : [];
+        foreach (var Name in Names)
+        {
+            if (Task.IsCanceled()) return;
+            var Info = new FileInfo(Name);
+            lock (Files)
+            {
+                if (!Files.TryGetValue(Name, out var Known) || Known.Size != Info.Length || Known.Time != Info.LastWriteTimeUtc)
+                    Files[Name] = Known = (Info.Length, Info.LastWriteTimeUtc, Host.CreateLocal(Name));
+                Result.Add(Known.Local);
+            }
+        }
+        if (Host.DebugMode()) Host.Trace($"[Mod] 在 {Folder} 中找到 {Result.Count} 个模组文件");
+        // The mod ids per archive come from the dependency inspection of the instance's mods folder.
+        var Compatibility = Host.ReadCompatibility();
+        if (Compatibility != null && string.Equals(Path.GetFullPath(Compatibility.Folder), Path.GetFullPath(Folder), StringComparison.OrdinalIgnoreCase))
+        {
+            try
+            {
+                var Ids = Compatibility.ReadIds(Folder, Token);
+                foreach (var Local in Result) Local.ModIds = Ids.GetValueOrDefault(Path.GetFullPath(Local.Path), []);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException) { Host.Warn(ex, "检查模组的兼容性失败"); }
+        }
+        if (Task.IsCanceled()) return;
+        Task.SetOutput(Result.OrderBy(Local => Path.GetFileName(Local.Path), StringComparer.OrdinalIgnoreCase).ToList());
+        Host.SetShowProgress(false);
+        Host.ReloadFolder();
+        // While the mods of the folder are being updated their files change, so no online lookup is made.
+        if (Result.Count == 0 || Host.IsUpdatingFolder(Folder)) return;
+        JObject Cache;
+        try
+        {
+            Cache = File.Exists(CacheFile) ? JObject.Parse(File.ReadAllText(CacheFile)) : [];
+            if ((int?)Cache["version"] != Host.CacheVersion()) Cache = [];
+        }
+        catch (Exception ex)
+        {
+            Host.WarnQuiet($"读取模组缓存失败：{ex.Message}");
+            Cache = [];
+        }
+        Cache["version"] = Host.CacheVersion();
+        Host.StartOnline(Result, Cache, Host.CurrentVersion());
+    }
+
+    /// <summary>
+    /// Looks the mods up on Modrinth by SHA-1. The version and project of each file are kept in the cache by hash;
+    /// the newest version is asked each time, for the instance's game version and loaders.
+    /// </summary>
+    public void LoadOnline(LocalResourceOnlineTask<TLocal> Task)
+    {
+        var (Mods, Cache, Target) = Task.Input();
+        var Worker = Thread.CurrentThread;
+        var Known = Cache["files"] as JObject ?? [];
+        Cache["files"] = Known;
+        var Hashes = Mods.ToDictionary(Local => Local, Local => Convert.ToHexStringLower(SHA1.HashData(File.ReadAllBytes(Local.Path))));
+        var Loaders = Enum.GetValues<ModLoaders>().Where(Loader => Loader != ModLoaders.None && Target?.ModLoaders.HasFlag(Loader) == true)
+            .Select(Loader => Loader.ToString().ToLowerInvariant()).ToList();
+        // Without network the cached versions and projects are still shown.
+        var Found = new Dictionary<string, (JObject Current, JObject? Latest, JObject? Project)>();
+        try
+        {
+            Found = ResourcePlatformLookup.Modrinth(Hashes.Values.Distinct().ToList(), Loaders.Count > 0 ? Loaders : null,
+                Target?.VanillaName ?? "", (Url, Method, Body) => Host.Request(Url, Method, Body, Body == null ? null : "application/json"));
+        }
+        catch (Exception ex) { Host.Warn(ex, "获取模组的在线信息失败"); }
+        if (Task.IsCanceledWithThread(Worker)) return;
+        foreach (var (Hash, Match) in Found)
+            Known[Hash] = new JObject { ["version"] = Match.Current, ["project"] = Match.Project };
+        foreach (var Local in Mods)
+        {
+            if (Known[Hashes[Local]] is not JObject Entry || Entry["version"] is not JObject Version) continue;
+            Local.CurrentVersion = Host.ReadVersion(Version, ResourceTypes.Mod);
+            if (Entry["project"] is JObject Project)
+                Local.Project = Host.ProjectCache().GetValueOrDefault(ResourceProjectKey.Get(ResourcePlatforms.Modrinth, Version["project_id"]?.ToString() ?? "")) ?? Host.CreateProject(Project);
+            Local.LatestVersion = Found.GetValueOrDefault(Hashes[Local]).Latest is JObject Latest && Latest["id"]?.ToString() != Version["id"]?.ToString()
+                ? Host.ReadVersion(Latest, ResourceTypes.Mod) : default;
+        }
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(CacheFile)!);
+            File.WriteAllText(CacheFile, Cache.ToString());
+        }
+        catch (Exception ex) { Host.Warn(ex, "保存模组缓存失败"); }
+        Host.Info($"[Mod] 已获取 {Found.Count} 个模组的在线信息");
+        if (Task.IsCanceledWithThread(Worker)) return;
+        // Under the update and duplicate filters the shown list depends on the online info, so it is built again.
+        if (Host.IsUpdateFilter()) Host.RefreshUi();
+        else Host.RefreshBars();
+    }
 }

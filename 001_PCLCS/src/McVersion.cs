@@ -3,7 +3,6 @@ using Newtonsoft.Json.Linq;
 
 namespace PCLCS;
 
-/// <summary>模组加载器（可组合的标志）。</summary>
 [Flags]
 public enum ModLoaders
 {
@@ -18,18 +17,16 @@ public enum ModLoaders
     Cleanroom = 128
 }
 
-/// <summary>游戏版本号：Major 是有意义的那一位（1.20.1 → 20），Minor 是其后一位（1.20.1 → 1）。</summary>
-public sealed record McVanillaVersion(int Major, int Minor);
+/// <summary>游戏版本号：Major 是有意义的那一位（1.20.1 → 20）。</summary>
+public sealed record McVanillaVersion(int Major);
 
-/// <summary>实例的版本信息，从实例的版本 json 读出。</summary>
 public class McVersion
 {
     /// <summary>版本信息是否能被可靠地读出。</summary>
     public bool Reliable { get; set; }
-    /// <summary>是否为可识别的版本。</summary>
     public bool Valid => VanillaName != "Unknown";
     public string VanillaName { get; set; } = "Unknown";
-    public McVanillaVersion Vanilla { get; set; } = new(0, 0);
+    public McVanillaVersion Vanilla { get; set; } = new(0);
     public bool IsFool { get; set; }
     public bool IsSnapshot { get; set; }
     public ModLoaders ModLoaders { get; set; }
@@ -39,18 +36,17 @@ public class McVersion
     public bool OptiFineAsMod { get; set; }
     public string? OptiFine => ModLoaderVersions.GetValueOrDefault(ModLoaders.OptiFine);
 
-    /// <summary>从版本 json 读出版本信息。</summary>
     public static McVersion FromJson(JObject? Json)
     {
         var Result = new McVersion();
         if (Json == null) return Result;
         string Text = Json.ToString(Newtonsoft.Json.Formatting.None);
         string? Name = (string?)Json["clientVersion"] ?? (string?)Json["inheritsFrom"] ?? (string?)Json["id"];
-        var Match = Name == null ? null : Regex.Match(Name, @"^1\.(\d+)(?:\.(\d+))?");
+        var Match = Name == null ? null : Regex.Match(Name, @"^1\.(\d+)(\.\d+)?");
         if (Match is { Success: true })
         {
             Result.VanillaName = Match.Value;
-            Result.Vanilla = new(int.Parse(Match.Groups[1].Value), Match.Groups[2].Success ? int.Parse(Match.Groups[2].Value) : 0);
+            Result.Vanilla = new(int.Parse(Match.Groups[1].Value));
             Result.Reliable = true;
         }
         else if (Name != null && Regex.IsMatch(Name, @"^\d\dw\d\d[a-z]$"))

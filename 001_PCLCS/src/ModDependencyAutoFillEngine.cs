@@ -122,15 +122,16 @@ internal sealed class ModDependencyAutoFillEngine<TContext, TMod, TDep, TEdge, T
 
     public void ResetIndexLookups() => throw new NotImplementedException();
 
-    public void SettingsChanged() => throw new NotImplementedException();
+    // The launch-check memory and the activation plan live with the inspection (issue 10).
+    public void SettingsChanged() => ModDependencyInspection<TContext, TMod, TDep, TEdge, TIssue, TImpact, TReport, TOProject, TODep, TOFile>.SettingsChanged();
 
-    public string Fingerprint(TReport Report) => throw new NotImplementedException();
+    public string Fingerprint(TReport Report) => ModDependencyInspection<TContext, TMod, TDep, TEdge, TIssue, TImpact, TReport, TOProject, TODep, TOFile>.Fingerprint(Report);
 
-    public bool WasAccepted(string Folder, TReport Report) => throw new NotImplementedException();
+    public bool WasAccepted(string Folder, TReport Report) => ModDependencyInspection<TContext, TMod, TDep, TEdge, TIssue, TImpact, TReport, TOProject, TODep, TOFile>.WasAccepted(Folder, Report);
 
-    public void Accept(string Folder, TReport Report) => throw new NotImplementedException();
+    public void Accept(string Folder, TReport Report) => ModDependencyInspection<TContext, TMod, TDep, TEdge, TIssue, TImpact, TReport, TOProject, TODep, TOFile>.Accept(Folder, Report);
 
-    public string IssueKey(TIssue Issue) => throw new NotImplementedException();
+    public string IssueKey(TIssue Issue) => ModDependencyInspection<TContext, TMod, TDep, TEdge, TIssue, TImpact, TReport, TOProject, TODep, TOFile>.IssueKey(Issue);
 
-    public TPlan Prepare(string Root, TReport Report, CancellationToken Token) => throw new NotImplementedException();
+    public TPlan Prepare(string Root, TReport Report, CancellationToken Token) => ModDependencyInspection<TContext, TMod, TDep, TEdge, TIssue, TImpact, TReport, TOProject, TODep, TOFile>.Prepare<TPlan, TItem, TActivation>(Root, Report, Token);
 }

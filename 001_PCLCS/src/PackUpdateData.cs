@@ -29,6 +29,8 @@ internal class PackUpdatePackageData<TFile>
     public List<TFile> Files = new();
     public ResourcePlatforms Format;
     public JObject? Source;
+    /// <summary>覆盖文件解压到、远程文件下载到的暂存文件夹：Stage/相对路径。</summary>
+    public string Stage = "";
 }
 
 /// <summary>
@@ -36,6 +38,7 @@ internal class PackUpdatePackageData<TFile>
 /// </summary>
 internal class PackUpdateChangeData<TFile>
 {
+    /// <summary>0 新增、1 更新、2 删除、3 保留。</summary>
     public int Kind;
     public string Relative = "";
     public TFile? Old;

@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace PCLCS;
 
@@ -95,13 +97,68 @@ internal sealed class QuickPlayHistory
         Factory = factory;
     }
 
-    public void ReadSessionLog(QuickPlaySessionData session) => throw new NotImplementedException();
+    private const string HistoryFile = "recent-worlds.json";
 
-    public void Remember(RecentWorldData world) => throw new NotImplementedException();
+    /// <summary>记住游戏日志（--quickPlayPath）中的单人世界，然后删除日志。</summary>
+    public void ReadSessionLog(QuickPlaySessionData session)
+    {
+        if (session.LogPath == "" || !File.Exists(session.LogPath)) return;
+        try
+        {
+            EnsureWithin(session.GameFolder, session.LogPath);
+            foreach (var item in JArray.Parse(File.ReadAllText(session.LogPath)).OfType<JObject>()
+                .Where(item => (string?)item["quickPlayType"] == "singleplayer" && (string?)item["id"] is { Length: > 0 }))
+            {
+                var world = Factory();
+                (world.VersionPath, world.GameFolder, world.Identifier) = (session.VersionPath, session.GameFolder, (string)item["id"]!);
+                world.Name = (string?)item["name"] ?? world.Identifier;
+                world.LastPlayed = (DateTime?)item["lastPlayedTime"] ?? DateTime.Now;
+                Remember(world);
+            }
+            File.Delete(session.LogPath);
+        }
+        catch (Exception ex)
+        {
+            Warn(ex, "读取快速游戏日志失败：" + session.LogPath);
+        }
+    }
 
-    public IEnumerable<RecentWorldData> ReadEntries() => throw new NotImplementedException();
+    public void Remember(RecentWorldData world) => Add(world, true);
 
-    public IEnumerable<RecentWorldData> Recent() => throw new NotImplementedException();
+    internal void Add(RecentWorldData world, bool replace)
+    {
+        if (!Enabled()) return;
+        lock (Gate)
+        {
+            var entries = ReadEntries().ToList();
+            var same = entries.FindIndex(item => item.Identifier == world.Identifier && SamePath(item.GameFolder, world.GameFolder));
+            if (same >= 0 && !replace) return;
+            if (same >= 0) entries.RemoveAt(same);
+            entries.Insert(0, world);
+            Store.WriteJson(HistoryFile, new JObject { ["worlds"] = JArray.FromObject(entries.Take(50)) });
+        }
+    }
+
+    public IEnumerable<RecentWorldData> ReadEntries()
+    {
+        lock (Gate)
+            return (Store.ReadJson(HistoryFile)["worlds"] as JArray ?? []).Select(item =>
+            {
+                var world = Factory();
+                JsonConvert.PopulateObject(item.ToString(), world);
+                return world;
+            }).ToList();
+    }
+
+    public IEnumerable<RecentWorldData> Recent()
+    {
+        if (!Enabled()) return [];
+        return ReadEntries().Where(world =>
+        {
+            try { return AllowsInstance(world.VersionPath) && Directory.Exists(QuickPlayWorldRules.WorldPath(world.GameFolder, world.Identifier, EnsureWithin)); }
+            catch (Exception ex) { Warn(ex, "跳过无效的最近世界：" + world.Identifier); return false; }
+        }).OrderByDescending(world => world.LastPlayed).ToList();
+    }
 }
 
 /// <summary>
@@ -131,19 +188,82 @@ internal sealed class QuickPlayFlow
         WorldFactory = worldFactory;
     }
 
-    public bool Supported(IQuickPlayInstance instance) => throw new NotImplementedException();
+    private const string SessionFile = "quick-play-sessions.json";
+    /// <summary>快速游戏随 23w14a（1.20 的快照）加入。</summary>
+    private static readonly DateTime FirstSnapshot = new(2023, 4, 5);
 
-    public QuickPlaySessionData Prepare(IQuickPlayInstance instance, string identifier, List<string> args, bool saveBatch) => throw new NotImplementedException();
+    public bool Supported(IQuickPlayInstance instance) => instance is not null && instance.VersionValid &&
+        (instance.VanillaMajor >= 20 || instance.IsSnapshot && instance.VanillaMajor == 0 && instance.ReleaseTime >= FirstSnapshot);
 
-    public void Track(QuickPlaySessionData session, Process game) => throw new NotImplementedException();
+    /// <summary>换成进入该单人世界的参数；记录开启时让游戏写下日志。</summary>
+    public QuickPlaySessionData Prepare(IQuickPlayInstance instance, string identifier, List<string> args, bool saveBatch)
+    {
+        QuickPlayWorldRules.RemoveArguments(args, ["--quickPlaySingleplayer", "--quickPlayMultiplayer", "--quickPlayRealms", "--quickPlayPath", "--server", "--port"]);
+        args.AddRange(["--quickPlaySingleplayer", identifier]);
+        var session = SessionFactory();
+        (session.VersionPath, session.GameFolder, session.Identifier, session.SaveBatch) = (instance.VersionPath, instance.GameFolder, identifier, saveBatch);
+        if (Enabled() && !saveBatch)
+        {
+            session.LogPath = Path.Combine(instance.GameFolder, "quickPlay", "log-" + Guid.NewGuid().ToString("N") + ".json");
+            EnsureWithin(instance.GameFolder, session.LogPath);
+            args.AddRange(["--quickPlayPath", session.LogPath]);
+        }
+        return session;
+    }
 
-    public void Finish(QuickPlaySessionData session) => throw new NotImplementedException();
+    public void Track(QuickPlaySessionData session, Process game)
+    {
+        session.ProcessId = game.Id;
+        session.StartedUtc = game.StartTime.ToUniversalTime().Ticks;
+        lock (Gate) WriteSessions(ReadSessions().Append(session));
+    }
 
-    public void DiscoverExistingWorlds(IQuickPlayInstance instance) => throw new NotImplementedException();
+    public void Finish(QuickPlaySessionData session)
+    {
+        lock (Gate) WriteSessions(ReadSessions().Where(item => item.ProcessId != session.ProcessId || item.StartedUtc != session.StartedUtc));
+        if (session.SaveBatch) return;
+        var world = WorldFactory();
+        (world.VersionPath, world.GameFolder, world.Identifier, world.Name, world.LastPlayed) = (session.VersionPath, session.GameFolder, session.Identifier, session.Identifier, DateTime.Now);
+        History.Remember(world);
+        History.ReadSessionLog(session);
+    }
 
-    public void RecoverExitedSessions() => throw new NotImplementedException();
+    public void DiscoverExistingWorlds(IQuickPlayInstance instance)
+    {
+        var saves = Path.Combine(instance.GameFolder, "saves");
+        if (!Enabled() || !Directory.Exists(saves)) return;
+        foreach (var folder in new DirectoryInfo(saves).GetDirectories().Where(folder => File.Exists(Path.Combine(folder.FullName, "level.dat"))))
+        {
+            var world = WorldFactory();
+            (world.VersionPath, world.GameFolder, world.Identifier, world.Name, world.LastPlayed) = (instance.VersionPath, instance.GameFolder, folder.Name, folder.Name, folder.LastWriteTime);
+            History.Add(world, false);
+        }
+    }
 
-    public bool HasRunningSessions() => throw new NotImplementedException();
+    public void RecoverExitedSessions()
+    {
+        foreach (var session in ReadSessions().Where(item => !LocalGameDataStore.ProcessMatches(item.ProcessId, item.StartedUtc)))
+        {
+            try { Finish(session); }
+            catch (Exception ex) { Warn(ex, "恢复快速游戏会话失败"); }
+        }
+    }
+
+    public bool HasRunningSessions() => ReadSessions().Any(item => LocalGameDataStore.ProcessMatches(item.ProcessId, item.StartedUtc));
+
+    private List<QuickPlaySessionData> ReadSessions()
+    {
+        lock (Gate)
+            return (Store.ReadJson(SessionFile)["sessions"] as JArray ?? []).Select(item =>
+            {
+                var session = SessionFactory();
+                JsonConvert.PopulateObject(item.ToString(), session);
+                return session;
+            }).ToList();
+    }
+
+    private void WriteSessions(IEnumerable<QuickPlaySessionData> sessions) =>
+        Store.WriteJson(SessionFile, new JObject { ["sessions"] = JArray.FromObject(sessions.ToList()) });
 }
 
 /// <summary>
@@ -172,5 +292,23 @@ internal sealed class RecentWorldQuickPlay<TInstance>(RecentWorldQuickPlayHost<T
 {
     private readonly RecentWorldQuickPlayHost<TInstance> Host = host;
 
-    public bool Start(TInstance instance, string identifier) => throw new NotImplementedException();
+    public bool Start(TInstance instance, string identifier)
+    {
+        try
+        {
+            if (instance is null || !Host.AllowsInstance(Host.VersionPath(instance))) throw new IOException("该实例当前不可用。");
+            Host.Load(instance);
+            if (!Host.Supported(instance)) throw new IOException("该版本不支持直接进入世界，需要 1.20 或更高版本。");
+            if (!Directory.Exists(Host.WorldPath(Host.GameFolder(instance), identifier))) throw new IOException("该世界已不存在。");
+            if (Host.HasRunningGame()) throw new IOException("游戏正在运行，请关闭游戏后再试。");
+        }
+        catch (Exception ex)
+        {
+            Host.HintError(ex.Message);
+            return false;
+        }
+        Host.NavigateLaunch();
+        Host.Launch(instance, identifier);
+        return true;
+    }
 }

@@ -1,3 +1,5 @@
+using Newtonsoft.Json.Linq;
+
 namespace PCLCS;
 
 internal enum RecentEnvironmentChangeKind
@@ -22,7 +24,19 @@ internal class RecentEnvironmentChangesReportData<TChange> where TChange : Recen
     public List<TChange> Changes { get; } = [];
 
     /// <summary>供崩溃分析使用的摘要，最多列出 maximum 项。</summary>
-    public string ToAnalysisText(int maximum) => throw new NotImplementedException();
+    public string ToAnalysisText(int maximum)
+    {
+        if (!HasBaseline) return "没有可供比较的环境还原点。";
+        if (Changes.Count == 0) return $"自环境还原点 {BaselineId} 以来，Mod、配置与版本文件没有变化。";
+        var lines = Changes.Take(maximum).Select(item => (item.Kind switch
+        {
+            RecentEnvironmentChangeKind.Added => "新增：",
+            RecentEnvironmentChangeKind.Modified => "修改：",
+            _ => "删除："
+        }) + item.Relative);
+        return $"自环境还原点 {BaselineId} 以来有 {Changes.Count} 处环境变化：\n" + string.Join("\n", lines) +
+            (Changes.Count > maximum ? $"\n……等共 {Changes.Count} 处" : "");
+    }
 }
 
 internal sealed class RecentEnvironmentHost<TInstance>
@@ -61,6 +75,41 @@ internal sealed class RecentEnvironmentChangesEngine<TInstance, TChange, TReport
     public TReport BuildInstance(TInstance instance, CancellationToken token) =>
         Build(Host.VersionPath(instance), Host.GameRootForInstance(instance), token);
 
-    public TReport Build(string versionFolder, string gameRoot, CancellationToken token) => throw new NotImplementedException();
-    public string AppendAnalysis(string analysis, TReport report) => throw new NotImplementedException();
+    /// <summary>
+    /// 基线是最新的健康还原点，没有标记时为最新的还原点。还原点记下的是实际运行的文件夹（开启版本隔离时为版本文件夹），
+    /// 这里按它列出当前文件，两边的内容都用 Host.Digest 计算，因此与还原点记录摘要的算法无关。
+    /// </summary>
+    public TReport Build(string versionFolder, string gameRoot, CancellationToken token)
+    {
+        var report = CreateReport();
+        gameRoot = Host.NormalizeRoot(gameRoot);
+        var points = History.Points(versionFolder).Where(item =>
+            Host.SamePath(item.Value<string>("gameRoot"), gameRoot) || Host.SamePath(item.Value<string>("gameRoot"), versionFolder)).ToList();
+        var baseline = points.Find(item => item.Value<bool?>("healthy") == true) ?? points.FirstOrDefault();
+        if (baseline == null) return report;
+        report.HasBaseline = true;
+        report.BaselineId = baseline.Value<string>("id");
+        var saved = (JObject)baseline["files"];
+        var current = History.FilesWithCoverage(versionFolder, baseline.Value<string>("gameRoot"), History.CoverageVersion(baseline));
+        void Add(string relative, RecentEnvironmentChangeKind kind)
+        {
+            var change = CreateChange();
+            change.Relative = relative;
+            change.Kind = kind;
+            report.Changes.Add(change);
+        }
+        foreach (var (relative, digest) in saved)
+        {
+            token.ThrowIfCancellationRequested();
+            if (!current.TryGetValue(relative, out var file)) Add(relative, RecentEnvironmentChangeKind.Removed);
+            else if (Host.Digest(file, token) != Host.Digest(History.ObjectFile(versionFolder, digest.ToString()), token)) Add(relative, RecentEnvironmentChangeKind.Modified);
+        }
+        foreach (var relative in current.Keys.Where(relative => saved[relative] is null)) Add(relative, RecentEnvironmentChangeKind.Added);
+        report.Changes.Sort((left, right) => string.CompareOrdinal(left.Relative, right.Relative));
+        return report;
+    }
+
+    /// <summary>有变化时把摘要接在分析文本之后。</summary>
+    public string AppendAnalysis(string analysis, TReport report) =>
+        report is not { HasBaseline: true, Changes.Count: > 0 } ? analysis : (string.IsNullOrEmpty(analysis) ? "" : analysis + "\n\n") + report.ToAnalysisText(10);
 }

@@ -2,7 +2,6 @@ using System.Windows;
 
 namespace PCL;
 
-/// <summary>程序入口：创建主窗口并显示。</summary>
 public partial class Application : System.Windows.Application
 {
     private void AppStartup(object sender, StartupEventArgs e)
@@ -15,11 +14,12 @@ public partial class Application : System.Windows.Application
             Args.Handled = true;
         };
         ModMinecraft.McFolderListLoader.Start();
+        LegacyResourceRecycleCleanup.ScheduleBackupCleanup();
         ModMain.FrmMain = new FormMain();
         MainWindow = ModMain.FrmMain;
         ModMain.FrmMain.Show();
     }
 
-    /// <summary>准备 WebP 解码器。</summary>
-    internal static void PrepareWebP() => throw new NotImplementedException();
+    /// <summary>准备 WebP 解码器：Imazen.WebP 把解码交给托管的 Sdcb.SimdCodecs.Webp，没有要释放或加载的本机库。</summary>
+    internal static void PrepareWebP() { }
 }

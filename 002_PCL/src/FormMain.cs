@@ -7,7 +7,6 @@ using static PCL.ModMain;
 
 namespace PCL;
 
-/// <summary>主窗口：左侧为页面导航，右侧为当前页面，底部为提示与任务。</summary>
 public sealed class FormMain : Window
 {
     public enum PageType { Launch, Download, Setup, Tools, InstanceSelect, InstanceSetup, Music }
@@ -23,16 +22,12 @@ public sealed class FormMain : Window
 
     public PageType PageCurrent { get; private set; } = PageType.Launch;
     public PageSubType PageCurrentSub { get; private set; } = PageSubType.Default;
-    /// <summary>右侧当前显示的页面。</summary>
     public FrameworkElement? PageRight { get; private set; }
     internal readonly InstanceNavigation GlassInstanceNavigation = new();
-    /// <summary>是否在实例列表中显示隐藏的实例。</summary>
     public bool ShowHiddenInstances { get; set; }
     public bool GlassShellActive => IsLoaded && IsVisible;
     public bool CanRefreshDirectPage => PageRight is IRefreshable;
-    /// <summary>是否有本窗口的弹窗正打开。</summary>
     public bool HasOpenGlassDialog => OwnedWindows.Count > 0;
-    /// <summary>Page 是否为当前显示的页面。</summary>
     public bool IsCurrentGlassPage(FrameworkElement Page) => ReferenceEquals(PageRight, Page);
 
     private readonly ContentControl PanPage = new();
@@ -44,28 +39,20 @@ public sealed class FormMain : Window
 
     public FormMain()
     {
-        Title = "PCL";
-        Width = 1000;
-        Height = 640;
-        MinWidth = 720;
-        MinHeight = 480;
+        (Title, Width, Height, MinWidth, MinHeight) = ("PCL", 1000, 640, 720, 480);
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
 
         var Nav = new StackPanel { Width = 160, Margin = new Thickness(8) };
-        void Entry(string Text, PageType Type, PageSubType Sub)
+        foreach (var (Text, Type, Sub) in new[] { ("禁用的模组", PageType.InstanceSetup, PageSubType.InstanceModDisabled),
+            ("复制实例", PageType.InstanceSetup, PageSubType.InstanceClone), ("按键绑定", PageType.InstanceSetup, PageSubType.InstanceKeybindings),
+            ("还原点", PageType.InstanceSetup, PageSubType.InstanceRestorePoints), ("系统设置", PageType.Setup, PageSubType.SetupSystem),
+            ("更多设置", PageType.Setup, PageSubType.SetupPlus), ("音乐", PageType.Music, PageSubType.Default) })
         {
             var Button = GlassDialogControls.Button(Text);
             Button.Margin = new Thickness(0, 0, 0, 6);
             Button.Click += (_, _) => PageChange(Type, Sub);
             Nav.Children.Add(Button);
         }
-        Entry("禁用的模组", PageType.InstanceSetup, PageSubType.InstanceModDisabled);
-        Entry("复制实例", PageType.InstanceSetup, PageSubType.InstanceClone);
-        Entry("按键绑定", PageType.InstanceSetup, PageSubType.InstanceKeybindings);
-        Entry("还原点", PageType.InstanceSetup, PageSubType.InstanceRestorePoints);
-        Entry("系统设置", PageType.Setup, PageSubType.SetupSystem);
-        Entry("更多设置", PageType.Setup, PageSubType.SetupPlus);
-        Entry("音乐", PageType.Music, PageSubType.Default);
 
         BtnTask.Click += (_, _) => RefreshTaskButton();
         var Bottom = new DockPanel();
@@ -85,9 +72,6 @@ public sealed class FormMain : Window
         Closed += (_, _) => Application.Current?.Shutdown();
     }
 
-    #region 页面
-
-    /// <summary>实例设置中的子页面，每种只创建一次。</summary>
     internal sealed class InstanceNavigation
     {
         private readonly Dictionary<PageSubType, FrameworkElement> Pages = [];
@@ -126,13 +110,11 @@ public sealed class FormMain : Window
         PageNameRefresh();
     }
 
-    /// <summary>依当前页面刷新窗口标题。</summary>
     public void PageNameRefresh() => UpdateTitleBar();
 
     public void UpdateTitleBar() =>
         Title = PageCurrentSub == PageSubType.Default ? $"PCL - {PageCurrent}" : $"PCL - {PageCurrent} - {PageCurrentSub}";
 
-    /// <summary>刷新当前页面；页面不支持刷新时返回 false。</summary>
     public bool TryRefreshDirectPage()
     {
         if (PageRight is not IRefreshable Page) return false;
@@ -140,11 +122,6 @@ public sealed class FormMain : Window
         return true;
     }
 
-    #endregion
-
-    #region 外壳
-
-    /// <summary>在底栏显示提示，几秒后消失。</summary>
     internal void ShowHint(string Text, HintType Type)
     {
         LabHint.Text = Text;
@@ -164,7 +141,6 @@ public sealed class FormMain : Window
         if (Pulse && Running.Count > 0) BtnTask.Focus();
     }
 
-    /// <summary>重绘外壳：标题、任务按钮与当前页面。</summary>
     public void RefreshGlassShell()
     {
         UpdateTitleBar();
@@ -174,7 +150,6 @@ public sealed class FormMain : Window
 
     public void RefreshGlassPackUpdate() => RefreshGlassShell();
 
-    /// <summary>Java 列表改变后刷新显示 Java 的页面。</summary>
     public void RefreshJavaPages()
     {
         if (PageCurrentSub is PageSubType.InstanceJava or PageSubType.SetupLaunch) TryRefreshDirectPage();
@@ -207,10 +182,6 @@ public sealed class FormMain : Window
         Application.Current?.Shutdown();
     }
 
-    #endregion
-
-    #region 其他页面的刷新
-
     // 下列页面不在本程序中，它们的刷新没有可做的事。
     internal static void RefreshHomepage() { }
     internal static void RefreshLaunchAccount() { }
@@ -218,25 +189,17 @@ public sealed class FormMain : Window
     internal static void RefreshRecentWorlds() { }
     internal static void RefreshRecentWorldVisibility() { }
 
-    /// <summary>整合包模式改变后重建设置页。</summary>
     internal static void RefreshLauncherSettingsForModpackMode()
     {
         FrmSetupSystem = null;
         if (FrmMain?.PageCurrent == PageType.Setup) FrmMain.PageChange(PageType.Setup, FrmMain.PageCurrentSub);
     }
 
-    #endregion
-
-    #region 更新日志
-
-    /// <summary>本版本的更新说明是否被设为不再显示。</summary>
     internal static bool IsCurrentUpdateLogSuppressed =>
         Settings.Get<string>("SystemUpdateLogSuppressed") == typeof(FormMain).Assembly.GetName().Version?.ToString();
 
     internal static void PersistUpdateLogSuppression(bool Suppressed) =>
         Settings.Set("SystemUpdateLogSuppressed", Suppressed ? typeof(FormMain).Assembly.GetName().Version?.ToString() : "");
-
-    #endregion
 }
 
 /// <summary>实例概览页；本程序中只在整合包模式改变时被通知。</summary>

@@ -6,39 +6,30 @@ using PCLLF.Wpf.Glass;
 
 namespace PCL;
 
-/// <summary>可以被要求重新读取内容的页面。</summary>
 public interface IRefreshable
 {
     void Refresh();
 }
 
-/// <summary>弹窗内容：可给出希望的宽度。</summary>
 public interface IGlassDialogContent
 {
     double PreferredWidth { get; }
 }
 
-/// <summary>主窗口右侧工作区中的页面。</summary>
 public class GlassWorkspacePage : UserControl
 {
-    /// <summary>页面内容。</summary>
     public UIElement? Child
     {
         get => Content as UIElement;
         set => Content = value;
     }
 
-    /// <summary>页面主滚动区域。</summary>
-    public ScrollViewer? PageScroll { get; private set; }
-
     /// <summary>登记页面的主滚动区域；ResetOnLoad 时每次进入页面都回到顶部。</summary>
     public void AttachScroll(ScrollViewer Scroll, bool ResetOnLoad)
     {
-        PageScroll = Scroll;
         if (ResetOnLoad) Loaded += (_, _) => Scroll.ScrollToHome();
     }
 
-    /// <summary>文本框为空时在其中显示灰色的提示文字。</summary>
     public void AttachPlaceholder(TextBox Box, string Text)
     {
         var Hint = new VisualBrush(new TextBlock { Text = Text, Foreground = Brushes.Gray, Margin = new Thickness(6, 0, 0, 0) })
@@ -60,30 +51,24 @@ internal sealed class GlassSidebarItem
     public Action? Invoked { get; init; }
 }
 
-/// <summary>按名称取主题资源。</summary>
 internal static class Theme
 {
     internal static Style? Style(string Key) => Application.Current?.TryFindResource(Key) as Style;
 
-    internal static TextBlock Text(string Content)
-    {
-        var Block = new TextBlock { Text = Content, TextWrapping = TextWrapping.Wrap };
-        Block.SetResourceReference(TextBlock.ForegroundProperty, "GlassPresentationText");
-        return Block;
-    }
+    internal static TextBlock Text(string Content) => Brushed(new TextBlock { Text = Content, TextWrapping = TextWrapping.Wrap }, "GlassPresentationText");
 
-    internal static TextBlock Note(string Content, double FontSize = 13)
+    internal static TextBlock Note(string Content, double FontSize = 13) =>
+        Brushed(new TextBlock { Text = Content, FontSize = FontSize, TextWrapping = TextWrapping.Wrap }, "GlassPresentationSecondary");
+
+    private static TextBlock Brushed(TextBlock Block, string Key)
     {
-        var Block = new TextBlock { Text = Content, FontSize = FontSize, TextWrapping = TextWrapping.Wrap };
-        Block.SetResourceReference(TextBlock.ForegroundProperty, "GlassPresentationSecondary");
+        Block.SetResourceReference(TextBlock.ForegroundProperty, Key);
         return Block;
     }
 }
 
-/// <summary>页面用到的通用小部件。</summary>
 internal static class GlassPageResources
 {
-    /// <summary>文本框为空时显示占位提示。</summary>
     internal static void BindTextPlaceholder(TextBox Box, TextBlock Placeholder)
     {
         void Update() => Placeholder.Visibility = string.IsNullOrEmpty(Box.Text) ? Visibility.Visible : Visibility.Collapsed;
@@ -100,7 +85,6 @@ internal static class GlassPageResources
 
     internal static GlassSurface Plate(UIElement Child, Thickness Margin) => new() { Content = Child, Margin = Margin, Padding = new Thickness(16) };
 
-    /// <summary>拖动滑块时在其上方显示当前值。</summary>
     internal sealed class SliderDragHint
     {
         private readonly ToolTip Tip = new() { Placement = PlacementMode.Top };
@@ -118,27 +102,13 @@ internal static class GlassPageResources
     }
 }
 
-/// <summary>弹窗与设置页用到的控件。</summary>
 internal static class GlassDialogControls
 {
     internal static Style? Style(string Key) => Theme.Style(Key);
+    internal static ScrollViewer Scroll() => new() { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Padding = new Thickness(12) };
 
-    internal static ScrollViewer Scroll() => new()
-    {
-        VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
-        HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
-        Padding = new Thickness(12)
-    };
+    internal static Button Button(string Text) => new() { Content = Text, MinWidth = 96, Padding = new Thickness(12, 4, 12, 4), Style = Style("GlassPresentationButton") };
 
-    internal static Button Button(string Text) => new()
-    {
-        Content = Text,
-        MinWidth = 96,
-        Padding = new Thickness(12, 4, 12, 4),
-        Style = Style("GlassPresentationButton")
-    };
-
-    /// <summary>带语气颜色的提示条。</summary>
     internal static FrameworkElement Notice(string Text, DialogTone Tone)
     {
         var Block = new TextBlock { Text = Text, TextWrapping = TextWrapping.Wrap };
@@ -147,19 +117,16 @@ internal static class GlassDialogControls
     }
 }
 
-/// <summary>设置页中一组设置的外框。</summary>
 internal class GlassSettingGroup : ContentControl
 {
     public GlassSettingGroup() => Margin = new Thickness(0, 0, 0, 14);
 }
 
-/// <summary>设置页中的一行设置。</summary>
 internal class GlassSettingItem : ContentControl
 {
     public GlassSettingItem() => Margin = new Thickness(0, 4, 0, 4);
 }
 
-/// <summary>用代码搭建的设置行。</summary>
 internal static class GlassSettingRows
 {
     /// <summary>在 Parent 中加入带标题的一组，返回放置行的面板。</summary>
@@ -187,16 +154,10 @@ internal static class GlassSettingRows
         Grid.SetColumn(Control, 1);
         Row.Children.Add(Control);
         Group.Children.Add(Row);
-        if (ShowDivider)
-        {
-            var Line = new Border { Height = 1, Margin = new Thickness(0, 2, 0, 2) };
-            Line.SetResourceReference(Border.BackgroundProperty, "GlassPresentationSeparator");
-            Group.Children.Add(Line);
-        }
+        if (ShowDivider) Group.Children.Add(new Separator());
         return Row;
     }
 
-    /// <summary>与布尔设置 Key 绑定的开关。</summary>
     internal static CheckBox Switch(string Key)
     {
         var Box = new CheckBox { Style = Theme.Style("GlassPresentationSwitch"), VerticalAlignment = VerticalAlignment.Center, IsChecked = Settings.Get<bool>(Key) };
@@ -222,7 +183,6 @@ internal sealed class GlassDialogChoiceRow : RadioButton
 
     public bool IsSelected => IsChecked == true;
 
-    /// <summary>设置标题、附加信息、关联的值与提示。</summary>
     public void Configure(string Title, string Info, object Value, string ToolTip)
     {
         var Panel = new StackPanel();

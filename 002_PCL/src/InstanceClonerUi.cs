@@ -161,4 +161,12 @@ internal sealed class InstanceClonerUi
     /// 实例克隆界面流程服务。
     /// </summary>
     internal static readonly PCLCS.InstanceCloneWorkflow<McInstance, InstanceCloneOptions, InstanceCloneResult, InstanceCloneMigrationChange, InstanceCloneMigrationPlan> Service = new PCLCS.InstanceCloneWorkflow<McInstance, InstanceCloneOptions, InstanceCloneResult, InstanceCloneMigrationChange, InstanceCloneMigrationPlan>(InstanceCloner.Service, CreateHost());
+
+    /// <summary>
+    /// Like a modpack update, a migration that changes the Minecraft version backs up the worlds first.
+    /// </summary>
+    static InstanceClonerUi()
+    {
+        BeforeMinecraftChangeHandler = (Instance, OldMinecraft, NewMinecraft, Token) => WorldBackups.BeforeMinecraftChange(Instance, OldMinecraft, NewMinecraft, Token);
+    }
 }

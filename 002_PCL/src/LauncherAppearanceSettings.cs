@@ -7,5 +7,12 @@ internal static class LauncherAppearanceSettings
     /// </summary>
     internal static bool HiddenForceShow { get; set; }
 
-    internal static void HiddenRefresh() => throw new NotImplementedException();
+    /// <summary>
+    /// Applies changed hiding settings to the shell and to the page that hides its download button.
+    /// </summary>
+    internal static void HiddenRefresh()
+    {
+        ModMain.FrmInstanceModDisabled?.BtnDownload_Loaded();
+        ModMain.FrmMain?.RefreshGlassShell();
+    }
 }

@@ -10,9 +10,17 @@ internal static class LauncherInstanceContext
     /// <summary>
     /// Whether the instance pages were opened from the MMC-style navigation.
     /// </summary>
-    internal static bool IsMmcNavigationContext => throw new NotImplementedException();
+    internal static bool IsMmcNavigationContext => ModMain.FrmMain?.PageCurrent == FormMain.PageType.InstanceSetup;
 
-    internal static void SyncInstanceContextIfLoaded() => throw new NotImplementedException();
+    /// <summary>
+    /// While the instance pages are open, they follow the selected instance.
+    /// </summary>
+    internal static void SyncInstanceContextIfLoaded()
+    {
+        if (!IsMmcNavigationContext || ModMinecraft.McInstanceSelected is null) return;
+        Instance = ModMinecraft.McInstanceSelected;
+        ModMain.FrmMain!.TryRefreshDirectPage();
+    }
 
-    internal static void ReloadCurrentJava() => throw new NotImplementedException();
+    internal static void ReloadCurrentJava() => ModMain.FrmMain?.RefreshJavaPages();
 }

@@ -4,7 +4,6 @@ using System.Text;
 
 namespace PCL;
 
-/// <summary>基础工具：线程调度、进程、路径与 ini 读写。</summary>
 internal static class ModBase
 {
     internal enum LoadState { Waiting, Loading, Finished, Failed, Canceled }
@@ -12,36 +11,25 @@ internal static class ModBase
 
     internal static bool ModeDebug = false;
 
-    /// <summary>程序所在文件夹，以路径分隔符结尾。</summary>
-    internal static readonly string PathExe = AppContext.BaseDirectory.TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
+    internal static readonly string PathExe = Paths.Base;
     internal static string PathTemp => Dir(Path.Combine(Path.GetTempPath(), "PCL") + Path.DirectorySeparatorChar);
     internal static string PathImage => Dir(PathExe + "PCL" + Path.DirectorySeparatorChar + "Pictures" + Path.DirectorySeparatorChar);
     private static string Dir(string Folder) { Directory.CreateDirectory(Folder); return Folder; }
 
-    #region 线程
-
     /// <summary>界面线程的同步上下文；由 App 启动时设置，没有界面时为 null（此时工作直接执行）。</summary>
     internal static SynchronizationContext? UiContext;
     internal static Thread? UiThread;
-    internal static bool RunInUiThread => UiContext == null || Thread.CurrentThread == UiThread;
     /// <summary>当前是否在界面线程（没有界面时视为是）。</summary>
-    internal static bool RunInUi() => RunInUiThread;
+    internal static bool RunInUi() => UiContext == null || Thread.CurrentThread == UiThread;
 
-    /// <summary>在界面线程执行；ForceWait 为 false 时不等待其完成。</summary>
     internal static void RunInUi(Action Work, bool ForceWait = false)
     {
-        if (RunInUiThread) Work();
+        if (RunInUi()) Work();
         else if (ForceWait) UiContext!.Send(_ => Work(), null);
         else UiContext!.Post(_ => Work(), null);
     }
 
-    internal static void RunInUiWait(Action Work)
-    {
-        if (RunInUiThread) { Work(); return; }
-        Exception? Error = null;
-        UiContext!.Send(_ => { try { Work(); } catch (Exception ex) { Error = ex; } }, null);
-        if (Error != null) throw Error;
-    }
+    internal static void RunInUiWait(Action Work) => RunInUi(Work, true);
 
     internal static T RunInUiWait<T>(Func<T> Work)
     {
@@ -53,7 +41,7 @@ internal static class ModBase
     /// <summary>在工作线程执行：若当前在界面线程则新开线程，否则直接执行。</summary>
     internal static void RunInThread(Action Work)
     {
-        if (UiContext != null && Thread.CurrentThread == UiThread) RunInNewThread(Work, "Runtime New Invoke " + GetUuid());
+        if (UiContext != null && RunInUi()) RunInNewThread(Work, "Runtime New Invoke " + GetUuid());
         else Work();
     }
 
@@ -68,10 +56,6 @@ internal static class ModBase
         Th.Start();
         return Th;
     }
-
-    #endregion
-
-    #region 进程与外部
 
     internal static void StartProcess(string FileName, string Arguments = "")
     {
@@ -89,56 +73,31 @@ internal static class ModBase
     internal static void OpenExplorer(string Location)
     {
         Location = Location.Replace('/', '\\');
-        if (File.Exists(Location)) StartProcess("explorer", $"/select,\"{Location}\"");
-        else StartProcess("explorer", $"\"{Location}\"");
+        StartProcess("explorer", (File.Exists(Location) ? "/select," : "") + $"\"{Location}\"");
     }
 
-    /// <summary>以管理员身份重新启动本程序，并附带参数。</summary>
-    internal static void RunAsAdmin(string Argument)
-    {
+    internal static void RunAsAdmin(string Argument) =>
         Process.Start(new ProcessStartInfo(Environment.ProcessPath!, Argument) { UseShellExecute = true, Verb = "runas" });
-    }
 
-    internal static void ClipboardSet(string Text, bool ShowSuccessHint = true)
+    internal static void ClipboardSet(string Text, bool ShowSuccessHint = true) => RunInUi(() =>
     {
-        RunInUi(() =>
-        {
-            System.Windows.Clipboard.SetText(Text);
-            if (ShowSuccessHint) ModMain.Hint("已成功复制！", ModMain.HintType.Green);
-        });
-    }
-
-    #endregion
-
-    #region 杂项
+        System.Windows.Clipboard.SetText(Text);
+        if (ShowSuccessHint) ModMain.Hint("已成功复制！", ModMain.HintType.Green);
+    });
 
     private static int UuidCount;
-    /// <summary>本次运行中唯一的递增编号。</summary>
     internal static int GetUuid() => Interlocked.Increment(ref UuidCount);
 
     internal static T RandomOne<T>(IList<T> Values) => Values[Random.Shared.Next(Values.Count)];
 
     /// <summary>本机的识别码：由机器名与用户名得到的稳定摘要。</summary>
-    internal static string Identify
-    {
-        get
-        {
-            var Hash = SHA256.HashData(Encoding.UTF8.GetBytes(Environment.MachineName + "|" + Environment.UserName));
-            return Convert.ToHexString(Hash, 0, 8);
-        }
-    }
-
-    #endregion
-
-    #region ini
+    internal static string Identify => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Environment.MachineName + "|" + Environment.UserName)), 0, 8);
 
     private static readonly Dictionary<string, Dictionary<string, string>> IniCache = new(StringComparer.OrdinalIgnoreCase);
-    private static readonly object IniLock = new();
 
-    /// <summary>清除某个 ini 文件的缓存。</summary>
     internal static void IniClearCache(string FileName)
     {
-        lock (IniLock) IniCache.Remove(FileName);
+        lock (IniCache) IniCache.Remove(FileName);
     }
 
     private static Dictionary<string, string> IniGet(string FileName)
@@ -158,12 +117,12 @@ internal static class ModBase
     /// <summary>读取 ini 文件（每行“键:值”）中的值，不存在时返回 DefaultValue。</summary>
     internal static string? ReadIni(string FileName, string Key, string? DefaultValue = "")
     {
-        lock (IniLock) return IniGet(FileName).TryGetValue(Key, out var Value) ? Value : DefaultValue;
+        lock (IniCache) return IniGet(FileName).TryGetValue(Key, out var Value) ? Value : DefaultValue;
     }
 
     internal static void WriteIni(string FileName, string Key, string? Value)
     {
-        lock (IniLock)
+        lock (IniCache)
         {
             var Values = IniGet(FileName);
             if (Value == null) Values.Remove(Key); else Values[Key] = Value.Replace("\r", "").Replace("\n", "");
@@ -171,6 +130,4 @@ internal static class ModBase
             File.WriteAllLines(FileName, Values.Select(Pair => Pair.Key + ":" + Pair.Value));
         }
     }
-
-    #endregion
 }

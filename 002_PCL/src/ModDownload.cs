@@ -3,7 +3,6 @@ using Newtonsoft.Json.Linq;
 
 namespace PCL;
 
-/// <summary>下载源与资源平台请求。</summary>
 internal static class ModDownload
 {
     /// <summary>按下载源设置（0：镜像优先，1：官方优先，2：仅官方）排列地址。</summary>
@@ -25,18 +24,6 @@ internal static class ModDownload
     /// <summary>Minecraft 各大版本（drop），以有意义的版本号表示（1.21 → 21），从新到旧。</summary>
     internal static IEnumerable<int> AllDrops => Enumerable.Range(0, 22).Reverse();
 
-    /// <summary>向资源平台发送请求并解析 JSON；依次尝试镜像与官方地址。</summary>
-    internal static JToken DlModRequest(string Url, HttpMethod? Method = null, string? Content = null, string? ContentType = null)
-    {
-        Exception? Last = null;
-        foreach (var Address in DlSourceModGet(Url))
-        {
-            try
-            {
-                return JToken.Parse(ModNet.NetRequestByClient(Address, Method?.Method, Content, ContentType, "application/json"));
-            }
-            catch (Exception ex) { Last = ex; }
-        }
-        throw Last ?? new HttpRequestException($"无法请求 {Url}");
-    }
+    internal static JToken DlModRequest(string Url, HttpMethod? Method = null, string? Content = null, string? ContentType = null) =>
+        JToken.Parse(ModNet.NetRequestByClient(Url, Method?.Method, Content, ContentType, "application/json"));
 }

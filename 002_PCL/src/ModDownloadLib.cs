@@ -1,3 +1,4 @@
+using Newtonsoft.Json.Linq;
 using PCLCS;
 using static PCL.ModBase;
 using static PCL.ModLoader;
@@ -5,24 +6,13 @@ using static PCL.ModMain;
 
 namespace PCL;
 
-/// <summary>安装游戏与加载器的任务。</summary>
 internal static class ModDownloadLib
 {
-    /// <summary>任务结束时只给出提示。</summary>
     internal static void LoaderStateChangedHintOnly(LoaderBase Loader)
     {
-        switch (Loader.State)
-        {
-            case LoadState.Finished:
-                Hint(Loader.Name + "成功！", HintType.Finish);
-                break;
-            case LoadState.Failed:
-                Hint(Loader.Name + "失败：" + (Loader.Error?.Message ?? "未知错误"), HintType.Critical);
-                break;
-            case LoadState.Canceled:
-                Hint(Loader.Name + "已取消！", HintType.Blue);
-                break;
-        }
+        if (Loader.State == LoadState.Finished) Hint(Loader.Name + "成功！", HintType.Finish);
+        else if (Loader.State == LoadState.Failed) Hint(Loader.Name + "失败：" + (Loader.Error?.Message ?? "未知错误"), HintType.Critical);
+        else if (Loader.State == LoadState.Canceled) Hint(Loader.Name + "已取消！", HintType.Blue);
         if (UiContext != null) RunInUi(() => FrmMain?.RefreshTaskButton());
     }
 
@@ -36,6 +26,32 @@ internal static class ModDownloadLib
         public string MinecraftFolder { get; set; } = "";
     }
 
-    /// <summary>安装 Minecraft 与所选加载器所需的加载器序列。</summary>
-    internal static List<LoaderBase> McInstallLoadersGet(McInstallRequest Request) => throw new NotImplementedException();
+    /// <summary>安装组件的加载器：写出记录组件的版本 json（继承原版，加载器列为支持库）；游戏文件由游戏宿主下载，不在本程序中。</summary>
+    internal static List<LoaderBase> McInstallLoadersGet(McInstallRequest Request) =>
+    [
+        new LoaderTask<string, string>("安装 " + Request.NewInstanceName, Loader =>
+        {
+            string Mc = Request.Components!.Minecraft;
+            string Folder = Request.InstanceFolder != "" ? Request.InstanceFolder : Path.Combine(Request.MinecraftFolder, "versions", Request.NewInstanceName);
+            var Libraries = Request.Components.Loaders.Select(Pair => new JObject
+            {
+                ["name"] = Pair.Key switch
+                {
+                    ModLoaders.Forge => $"net.minecraftforge:forge:{Mc}-{Pair.Value}",
+                    ModLoaders.NeoForge => $"net.neoforged:neoforge:{Pair.Value}",
+                    ModLoaders.Fabric => $"net.fabricmc:fabric-loader:{Pair.Value}",
+                    ModLoaders.Quilt => $"org.quiltmc:quilt-loader:{Pair.Value}",
+                    ModLoaders.OptiFine => $"optifine:OptiFine:{Mc}_{Pair.Value}",
+                    ModLoaders.LiteLoader => $"com.mumfrey:liteloader:{Pair.Value}",
+                    ModLoaders.Cleanroom => $"com.cleanroommc:cleanroom:{Pair.Value}",
+                    _ => $"net.labymod:labymod:{Pair.Value}"
+                }
+            });
+            Directory.CreateDirectory(Folder);
+            File.WriteAllText(Path.Combine(Folder, Request.NewInstanceName + ".json"),
+                new JObject { ["id"] = Request.NewInstanceName, ["inheritsFrom"] = Mc, ["libraries"] = new JArray(Libraries) }.ToString());
+            Loader.Output = Folder;
+            if (!Request.IsIntermediateOutput) ModMinecraft.McInstanceListForceRefresh = true;
+        })
+    ];
 }

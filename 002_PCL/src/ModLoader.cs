@@ -2,7 +2,6 @@ using static PCL.ModBase;
 
 namespace PCL;
 
-/// <summary>加载器：在后台线程执行的任务，带状态、进度与取消。</summary>
 internal static class ModLoader
 {
     internal abstract class LoaderBase
@@ -15,10 +14,8 @@ internal static class ModLoader
         public Action<LoaderBase>? OnStateChanged { get; set; }
         /// <summary>在组合加载器中：为 true 时等它结束再开始下一个，否则与后续加载器同时进行。</summary>
         public bool Block { get; set; } = true;
-        /// <summary>状态改变时在改变状态的线程上触发：(加载器, 新状态, 旧状态)。</summary>
-        public event Action<LoaderBase, LoadState, LoadState>? OnStateChangedThread;
-        /// <summary>状态改变时在界面线程触发：(加载器, 新状态, 旧状态)。</summary>
-        public event Action<LoaderBase, LoadState, LoadState>? OnStateChangedUi;
+        /// <summary>状态改变时，在改变状态的线程上与在界面线程上触发：(加载器, 新状态, 旧状态)。</summary>
+        public event Action<LoaderBase, LoadState, LoadState>? OnStateChangedThread, OnStateChangedUi;
 
         protected LoaderBase(string Name) => this.Name = Name;
 
@@ -49,7 +46,7 @@ internal static class ModLoader
             if (State == LoadState.Loading || State == LoadState.Waiting) State = LoadState.Canceled;
         }
 
-        /// <summary>等待加载器结束（StartIfNeeded 时先开始尚未开始的加载器）；失败时抛出其错误，取消时抛出 OperationCanceledException。</summary>
+        /// <summary>等待加载器结束（StartIfNeeded 时先开始它）；失败时抛出其错误，取消时抛出 OperationCanceledException。</summary>
         public void WaitForExit(object? Input = null, LoaderBase? RelatedLoader = null, bool IsForceRestart = false,
             CancellationToken Token = default, ProgressProvider? Progress = null, bool StartIfNeeded = true)
         {
@@ -69,7 +66,6 @@ internal static class ModLoader
         }
     }
 
-    /// <summary>在新线程中执行 Work 的加载器。</summary>
     internal class LoaderTask<TInput, TOutput> : LoaderBase
     {
         public TInput Input { get; set; }
@@ -92,10 +88,8 @@ internal static class ModLoader
         private DateTime LastFinish = DateTime.MinValue;
         private Thread? RunThread;
 
-        /// <summary>由 Worker 线程开始的那次执行是否已被取消或被新的执行取代。</summary>
         public bool IsCanceledWithThread(Thread Worker) => IsCanceled || !ReferenceEquals(Worker, RunThread);
 
-        /// <summary>把 [Start, Finish] 区间的进度同步到本加载器。</summary>
         public ProgressProvider CreateSyncProgressProvider(double Start, double Finish)
         {
             var Provider = new ProgressProvider(Start, Finish);
@@ -144,7 +138,6 @@ internal static class ModLoader
         }
     }
 
-    /// <summary>依次执行一组加载器。</summary>
     internal class LoaderCombo<T> : LoaderBase
     {
         public T Input { get; set; }
@@ -201,9 +194,6 @@ internal static class ModLoader
         }
     }
 
-    #region 任务栏
-
-    /// <summary>显示在任务管理中的加载器。</summary>
     internal static readonly List<LoaderBase> LoaderTaskbar = [];
 
     internal static void LoaderTaskbarAdd(LoaderBase Loader)
@@ -215,10 +205,6 @@ internal static class ModLoader
         }
         if (UiContext != null) RunInUi(() => ModMain.FrmMain?.RefreshTaskButton(true));
     }
-
-    #endregion
-
-    #region 文件夹加载器
 
     internal enum LoaderFolderRunType { RunOnUpdated, ForceRun, UpdateOnly }
 
@@ -246,18 +232,12 @@ internal static class ModLoader
         else Loader.Start(FolderPath, true);
         return true;
     }
-
-    #endregion
 }
 
-/// <summary>把在某个版本文件夹上进行的加载器包装为同步的工作：开始加载器并等待其结束，失败时抛出错误。</summary>
+/// <summary>把文件夹上的加载器包装为同步的工作：开始并等待其结束，失败时抛出错误。</summary>
 internal static class LoaderFileOperation
 {
-    internal static Action CreateWorkload(ModLoader.LoaderBase Loader, string Folder) => () =>
-    {
-        Logger.Info($"[Loader] 开始在 {Folder} 上的任务：{Loader.Name}");
-        Loader.WaitForExit(null, null, true);
-    };
+    internal static Action CreateWorkload(ModLoader.LoaderBase Loader, string Folder) => CreateWorkloadWithProgress(Loader, Folder, _ => { });
 
     internal static Action CreateWorkloadWithProgress(ModLoader.LoaderBase Loader, string Folder, Action<double> Progress) => () =>
     {

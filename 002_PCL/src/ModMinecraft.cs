@@ -6,23 +6,18 @@ using static PCL.ModLoader;
 
 namespace PCL;
 
-/// <summary>游戏文件夹与实例。</summary>
 public static partial class ModMinecraft
 {
-    #region 文件夹
-
     internal class McFolder
     {
         internal enum Types { Original, Vanilla, Custom }
         public string Name { get; set; } = "";
-        /// <summary>文件夹路径，以路径分隔符结尾。</summary>
         public string Location { get; set; } = "";
         public Types Type { get; set; }
     }
 
     internal static List<McFolder> McFolderList = [];
     private static string? _McFolderSelected;
-    /// <summary>当前选择的游戏文件夹，以路径分隔符结尾。</summary>
     internal static string McFolderSelected
     {
         get => _McFolderSelected ?? McFolderList.FirstOrDefault()?.Location ?? Slash(Path.Combine(PathExe, ".minecraft"));
@@ -31,7 +26,7 @@ public static partial class ModMinecraft
 
     private static string Slash(string Folder) => Folder.TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
 
-    /// <summary>读取游戏文件夹列表：程序目录下的 .minecraft、官方启动器的 .minecraft 与自定义文件夹（设置 LaunchFolders，“名称>路径|…”）。</summary>
+    /// <summary>游戏文件夹：程序目录与官方启动器的 .minecraft，及设置 LaunchFolders（“名称>路径|…”）。</summary>
     internal static readonly LoaderTask<int, int> McFolderListLoader = new("Minecraft Folder List", Loader =>
     {
         var List = new List<McFolder>();
@@ -42,18 +37,15 @@ public static partial class ModMinecraft
                 List.Add(new McFolder { Name = Name, Location = Folder, Type = Type });
         }
         Add("当前文件夹", Path.Combine(PathExe, ".minecraft"), McFolder.Types.Original);
-        Add("官方启动器文件夹", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".minecraft"), McFolder.Types.Vanilla);
+        Add("官方启动器文件夹", Path.Combine(Paths.AppData, ".minecraft"), McFolder.Types.Vanilla);
         foreach (var Item in Settings.Get<string>("LaunchFolders").Split('|', StringSplitOptions.RemoveEmptyEntries))
         {
             var Parts = Item.Split('>', 2);
             if (Parts.Length == 2) Add(Parts[0], Parts[1], McFolder.Types.Custom);
         }
         McFolderList = List;
+        LegacyResourceRecycleCleanup.Schedule(List.Select(F => F.Location));
     });
-
-    #endregion
-
-    #region 实例
 
     public enum McInstanceCardType { Auto, Hidden, Star, API, OriginalLike, Rubbish, Fool, Error }
 
@@ -84,7 +76,6 @@ public static partial class ModMinecraft
     {
         public enum McInstanceState { Original, Error }
 
-        /// <summary>版本文件夹，以路径分隔符结尾。</summary>
         public string PathVersion { get; }
         public string Name { get; }
         public McInstanceState State { get; private set; }
@@ -97,7 +88,6 @@ public static partial class ModMinecraft
             Name = Path.GetFileName(PathVersion.TrimEnd(Path.DirectorySeparatorChar));
         }
 
-        /// <summary>实例所在的游戏文件夹（versions 的上一级）。</summary>
         public string PathMinecraft => Slash(Path.GetFullPath(Path.Combine(PathVersion, "..", "..")));
 
         /// <summary>游戏运行的文件夹：开启版本隔离时为版本文件夹，否则为游戏文件夹。</summary>
@@ -129,7 +119,6 @@ public static partial class ModMinecraft
             }
         }
 
-        /// <summary>读取 json 与版本信息，出错时把状态设为 Error。</summary>
         public McInstance Load()
         {
             try
@@ -147,7 +136,6 @@ public static partial class ModMinecraft
             return this;
         }
 
-        /// <summary>实例设置文件。</summary>
         public string Config => Path.Combine(PathVersion, "PCL", "Setup.ini");
 
         public DateTime ReleaseTime
@@ -159,7 +147,6 @@ public static partial class ModMinecraft
             }
         }
 
-        /// <summary>客户端 jar 中的 version.json；没有时为 null。</summary>
         public JObject? JsonVersion
         {
             get
@@ -176,7 +163,6 @@ public static partial class ModMinecraft
             }
         }
 
-        /// <summary>如“1.20.1, Fabric 0.15.0”。</summary>
         public string VersionDisplayName() =>
             string.Join(", ", Version.ModLoaderVersions.Select(Pair => $"{Pair.Key} {Pair.Value}").Prepend(Version.VanillaName));
 
@@ -193,7 +179,6 @@ public static partial class ModMinecraft
             }
         }
 
-        /// <summary>丢弃缓存的实例设置与版本信息。</summary>
         public void ResetSettingsCache()
         {
             Settings.ClearInstanceCache(this);
@@ -202,14 +187,7 @@ public static partial class ModMinecraft
         }
     }
 
-    #endregion
-
-    #region 锁
-
-    /// <summary>
-    /// 实例文件夹的操作锁：完整锁独占；快照锁可以共存，但与其他持有者的完整锁互斥。
-    /// 持有者为 RedoableWorker 时，在其停止后自动释放。
-    /// </summary>
+    /// <summary>实例文件夹的锁：完整锁独占；快照锁可共存，但与他人的完整锁互斥。RedoableWorker 持有的锁在其停止后释放。</summary>
     internal static class McInstanceLock
     {
         private sealed record Hold(object Owner, string Folder, bool Snapshot);
@@ -233,7 +211,6 @@ public static partial class ModMinecraft
             return true;
         }
 
-        /// <summary>释放某个持有者的全部锁。</summary>
         internal static void Release(object Owner)
         {
             lock (Holds) Holds.RemoveAll(H => ReferenceEquals(H.Owner, Owner));
@@ -252,10 +229,6 @@ public static partial class ModMinecraft
         /// <summary>实例被锁定时不能进入它的页面。</summary>
         internal static bool BlocksNavigation(McInstance Instance) => Instance != null && IsLocked(Instance);
     }
-
-    #endregion
-
-    #region 支持库与日志过滤
 
     internal sealed class McLibToken
     {
@@ -291,16 +264,12 @@ public static partial class ModMinecraft
         return Result;
     }
 
-    /// <summary>隐去文本中的系统用户名。</summary>
     internal static string FilterUserName(string Text)
     {
         string User = Environment.UserName;
         return string.IsNullOrEmpty(User) || User.Length < 2 ? Text : Text.Replace(User, new string('*', User.Length));
     }
 
-    /// <summary>隐去文本中的登录令牌。</summary>
     internal static string FilterAccessToken(string Text) =>
         Regex.Replace(Text, @"(?<=--accessToken\s+)\S+|ey[\w-]{10,}\.[\w-]{10,}\.[\w-]+", "*****");
-
-    #endregion
 }

@@ -3,7 +3,6 @@ using static PCL.ModMinecraft;
 
 namespace PCL;
 
-/// <summary>监视由本程序启动的游戏进程。</summary>
 internal static class ModWatcher
 {
     internal sealed class Watcher
@@ -16,7 +15,6 @@ internal static class ModWatcher
 
     internal static readonly List<Watcher> McWatcherList = [];
 
-    /// <summary>是否有由本程序启动、仍在运行的游戏。</summary>
     internal static bool HasRunningMinecraft
     {
         get

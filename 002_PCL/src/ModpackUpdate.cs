@@ -191,7 +191,9 @@ namespace PCL
             // The string argument is the operation label passed to the capability check.
             PCLCS.MmcInstanceCapabilities.RequireLegacy(instance.PathVersion, "创建旧格式自动环境还原点");
             if (!BackupPreferences.HistoryAutoEnabled(instance)) return null;
-            return Service.CaptureInstance(instance, label, token);
+            var Id = Service.CaptureInstance(instance, label, token);
+            Service.ApplyRetention(instance, Id, token);
+            return Id;
         }
         internal static string CaptureWithProgress(string VersionFolder, string GameRoot, string Label, CancellationToken Token, Action<double> Progress, Dictionary<string, string> Dependencies = null, string Description = "") =>
             Service.CaptureWithProgress(VersionFolder, GameRoot, Label, Token, Progress, Dependencies, Description);

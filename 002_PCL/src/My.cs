@@ -2,7 +2,6 @@ using System.Runtime.InteropServices;
 
 namespace PCL.My;
 
-/// <summary>应用程序与本机信息。</summary>
 internal static class MyWpfExtension
 {
     internal static System.Windows.Application Application => System.Windows.Application.Current;

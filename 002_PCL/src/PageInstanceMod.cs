@@ -19,13 +19,34 @@ public class PageInstanceMod : GlassWorkspacePage
     internal Button BtnHintDownload = new();
     internal TextBlock LabEmptyHint = new();
 
-    internal void LoaderRun(ModLoader.LoaderFolderRunType Type) => throw new NotImplementedException();
+    /// <summary>
+    /// Loads the mods folder of the page's instance through the local list loader, as the run type asks.
+    /// </summary>
+    internal void LoaderRun(ModLoader.LoaderFolderRunType Type)
+    {
+        if (LauncherInstanceContext.Instance is { } Instance)
+            ModLoader.LoaderFolderRun(LocalResourceLoaders.LocalResourceLoader, Path.Combine(Instance.PathIndie, "mods"), Type);
+    }
 
-    internal void RefreshUI() => throw new NotImplementedException();
+    /// <summary>
+    /// The mods the filter shows: those with a newer version, or those that share a mod id with another file.
+    /// </summary>
+    internal List<LocalResourceFile> Shown()
+    {
+        var Mods = LocalResourceLoaders.LocalResourceLoader.Output ?? [];
+        return Filter switch
+        {
+            FilterType.CanUpdate => Mods.Where(Mod => Mod.LatestVersion != null).ToList(),
+            FilterType.Duplicate => Mods.Where(Mod => Mods.Any(Other => Other != Mod && Other.ModIds.Intersect(Mod.ModIds).Any())).ToList(),
+            _ => Mods
+        };
+    }
 
-    internal void RefreshBars() => throw new NotImplementedException();
+    internal void RefreshUI() => LabEmptyHint.Text = Shown().Count == 0 ? "没有符合条件的模组" : "";
 
-    internal void SetLoadingProgress(bool Value) => throw new NotImplementedException();
+    internal void RefreshBars() => BtnManageDownload.IsEnabled = (LocalResourceLoaders.LocalResourceLoader.Output ?? []).Any(Mod => Mod.LatestVersion != null);
 
-    internal void SetLoadingCaption(string Value) => throw new NotImplementedException();
+    internal void SetLoadingProgress(bool Value) => IsEnabled = !Value;
+
+    internal void SetLoadingCaption(string Value) => LabEmptyHint.Text = Value;
 }

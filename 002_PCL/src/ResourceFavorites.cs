@@ -5,5 +5,5 @@ internal static class ResourceFavorites
     /// <summary>
     /// Whether this project may be put into the favourites.
     /// </summary>
-    internal static bool CanFavorite(ResourceProject Project) => throw new NotImplementedException();
+    internal static bool CanFavorite(ResourceProject Project) => !string.IsNullOrWhiteSpace(Project.Id);
 }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using static PCL.ModBase;
 using static PCL.ModMinecraft;
 
@@ -20,14 +21,7 @@ internal static class Settings
         private readonly Dictionary<string, Entry> Items = [];
         public Entry this[string Key]
         {
-            get
-            {
-                lock (Items)
-                {
-                    if (!Items.TryGetValue(Key, out var Item)) Items[Key] = Item = new Entry(Key, Defaults.GetValueOrDefault(Key, ""));
-                    return Item;
-                }
-            }
+            get { lock (Items) return Items.TryGetValue(Key, out var Item) ? Item : Items[Key] = new Entry(Key, Defaults.GetValueOrDefault(Key, "")); }
         }
     }
 
@@ -46,6 +40,10 @@ internal static class Settings
         ["LaunchPersonalOptionsAudio"] = true,
         ["LaunchWorldBackupKeepAll"] = false,
         ["LaunchEnvironmentHistoryAutoCleanup"] = true,
+        ["LaunchWorldBackupAuto"] = true,
+        ["LaunchWorldBackupRetention"] = 10,
+        ["LaunchEnvironmentHistoryAuto"] = true,
+        ["LaunchEnvironmentHistoryRetention"] = 10,
         ["ToolLauncherUpdateAutoCheck"] = true,
         ["ToolLauncherUpdateChannel"] = 0,
         ["ToolLauncherUpdateSource"] = 0,
@@ -83,7 +81,7 @@ internal static class Settings
         Value = Convert(Value ?? Item.Default, Item.Default.GetType());
         lock (Item.ValueCache)
         {
-            WriteIni(FileOf(Item, Instance), Key, Value is bool B ? (B ? "True" : "False") : System.Convert.ToString(Value, System.Globalization.CultureInfo.InvariantCulture));
+            WriteIni(FileOf(Item, Instance), Key, Value is bool B ? (B ? "True" : "False") : System.Convert.ToString(Value, CultureInfo.InvariantCulture));
             Item.ValueCache[CacheKey(Item, Instance)] = Value;
         }
     }
@@ -95,10 +93,8 @@ internal static class Settings
         catch (Exception ex) { Logger.Warn(ex, $"无法写入设置 {Key}：{Value}"); }
     }
 
-    /// <summary>该键是否被写过（否则使用默认值）。</summary>
     internal static bool HasSaved(string Key, McInstance? Instance = null) => ReadIni(FileOf(Entries[Key], Instance), Key, null) != null;
 
-    /// <summary>把该键恢复为默认值。</summary>
     internal static void Reset(string Key, McInstance? Instance = null)
     {
         var Item = Entries[Key];
@@ -109,7 +105,6 @@ internal static class Settings
         }
     }
 
-    /// <summary>丢弃某个实例已读取的设置。</summary>
     internal static void ClearInstanceCache(McInstance Instance)
     {
         IniClearCache(Instance.Config);
@@ -121,12 +116,12 @@ internal static class Settings
     {
         if (Value == null) return Target.IsValueType ? Activator.CreateInstance(Target) : Target == typeof(string) ? "" : null;
         if (Target.IsInstanceOfType(Value)) return Value;
-        var Text = System.Convert.ToString(Value, System.Globalization.CultureInfo.InvariantCulture) ?? "";
+        var Text = System.Convert.ToString(Value, CultureInfo.InvariantCulture) ?? "";
         if (Text == "" && Target.IsValueType) return Activator.CreateInstance(Target);
         if (Target.IsEnum) return int.TryParse(Text, out int Number) ? Enum.ToObject(Target, Number) : Enum.Parse(Target, Text, true);
         if (Target == typeof(bool)) return Text.Equals("True", StringComparison.OrdinalIgnoreCase) || Text == "1";
         if (Target == typeof(string)) return Text;
         if (Target == typeof(object)) return Value;
-        return System.Convert.ChangeType(Text, Target, System.Globalization.CultureInfo.InvariantCulture);
+        return System.Convert.ChangeType(Text, Target, CultureInfo.InvariantCulture);
     }
 }

@@ -6,7 +6,6 @@ using Sdcb.SimdCodecs.Webp;
 
 namespace Imazen.WebP;
 
-/// <summary>Decodes a still WebP image (or the first frame of an animation).</summary>
 public class SimpleDecoder
 {
     /// <summary>Decodes the first length bytes of data into a frozen BGRA bitmap.</summary>

@@ -4,13 +4,11 @@ using System.Text.Json;
 
 namespace MeloongCore;
 
-/// <summary>Edits a value in place.</summary>
 public delegate void RefEditor<T>(ref T value);
 
 /// <summary>The library's own settings, each kept as JSON in Paths.Base/PCL/Configs/{Key}.json.</summary>
 public static class Configs
 {
-    /// <summary>The known Java runtimes, in priority order.</summary>
     public static ConfigItem<ConcurrentList<Java>?> JavaList { get; } = new("JavaList", null);
 }
 
@@ -21,27 +19,15 @@ public class ConfigItem<T>(string key, T defaultValue)
     private bool Loaded;
     private T Current = defaultValue;
 
-    public string Key { get; } = key;
-
-    public string FilePath => System.IO.Path.Combine(Paths.Base, "PCL", "Configs", Key + ".json");
-
-    /// <summary>Raised after the value changed.</summary>
+    public string FilePath => System.IO.Path.Combine(Paths.Base, "PCL", "Configs", key + ".json");
     public event Action<T>? Changed;
 
     public T Value
     {
-        get
-        {
-            lock (Gate)
-            {
-                Load();
-                return Current;
-            }
-        }
+        get { lock (Gate) { Load(); return Current; } }
         set => Edit((ref T old) => old = value);
     }
 
-    /// <summary>Runs the editor on the stored value, then saves it and raises Changed.</summary>
     public void Edit(RefEditor<T> edit)
     {
         T result;
@@ -60,7 +46,6 @@ public class ConfigItem<T>(string key, T defaultValue)
     {
         if (Loaded) return;
         Loaded = true;
-        if (File.Exists(FilePath))
-            Current = JsonSerializer.Deserialize<T>(File.ReadAllText(FilePath))!;
+        if (File.Exists(FilePath)) Current = JsonSerializer.Deserialize<T>(File.ReadAllText(FilePath))!;
     }
 }

@@ -9,28 +9,25 @@ public class FileChecker
 {
     public long MinSize { get; set; } = -1;
     public long ActualSize { get; set; } = -1;
-
     /// <summary>Hex digest; its length picks the algorithm (32 MD5, 40 SHA-1, 64 SHA-256, 128 SHA-512).</summary>
     public string? Hash { get; set; }
 
-    /// <summary>Checks the file; returns null when it passes, otherwise why it fails.</summary>
     public string? Check(string localPath)
     {
         var info = new FileInfo(localPath);
         if (!info.Exists) return "文件不存在：" + localPath;
-        if (MinSize >= 0 && info.Length < MinSize) return $"文件大小 {info.Length} B 小于最小要求 {MinSize} B";
+        if (info.Length < MinSize) return $"文件大小 {info.Length} B 小于最小要求 {MinSize} B";
         if (ActualSize >= 0 && info.Length != ActualSize) return $"文件大小 {info.Length} B 与期望的 {ActualSize} B 不一致";
         if (string.IsNullOrWhiteSpace(Hash)) return null;
         using var stream = File.OpenRead(localPath);
-        byte[] digest = Hash.Trim().Length switch
+        var actual = Convert.ToHexString(Hash.Trim().Length switch
         {
             32 => MD5.HashData(stream),
             40 => SHA1.HashData(stream),
             64 => SHA256.HashData(stream),
             128 => SHA512.HashData(stream),
             _ => throw new FormatException("无法识别的校验值：" + Hash)
-        };
-        var actual = Convert.ToHexString(digest);
-        return string.Equals(actual, Hash.Trim(), StringComparison.OrdinalIgnoreCase) ? null : $"文件校验值 {actual} 与期望的 {Hash} 不一致";
+        });
+        return actual.Equals(Hash.Trim(), StringComparison.OrdinalIgnoreCase) ? null : $"文件校验值 {actual} 与期望的 {Hash} 不一致";
     }
 }

@@ -1,25 +1,14 @@
 // Replacement for the outside library MeloongCore, written from the launcher's calls.
 using System.IO;
-using System.Diagnostics;
 
 namespace MeloongCore;
 
-/// <summary>What a log line does besides being written.</summary>
-public enum LogBehavior
-{
-    None,
-    SilentLog,
-    Trace,
-    Warning,
-    Hint,
-    MsgBox
-}
+public enum LogBehavior { None, SilentLog, Trace, Warning, Hint, MsgBox }
 
 /// <summary>Writes the launcher log: one line per call, appended to Paths.Base/PCL/Log.txt.</summary>
 public static class Logger
 {
     private static readonly object Gate = new();
-
     public static string LogFile => System.IO.Path.Combine(Paths.Base, "PCL", "Log.txt");
 
     public static void Trace(string message, LogBehavior behavior = LogBehavior.None) => Write("Trace", null, message, behavior);
@@ -31,19 +20,17 @@ public static class Logger
     private static void Write(string level, Exception? ex, string message, LogBehavior behavior)
     {
         var text = ex is null ? message : message + "：" + ex;
-        var line = $"[{DateTime.Now:HH:mm:ss.fff}] [{level}] {text}";
-        Debug.WriteLine(line);
         try
         {
             lock (Gate)
             {
                 Directory.CreateDirectory(System.IO.Path.GetDirectoryName(LogFile)!);
-                File.AppendAllText(LogFile, line + Environment.NewLine);
+                File.AppendAllText(LogFile, $"[{DateTime.Now:HH:mm:ss.fff}] [{level}] {text}{Environment.NewLine}");
             }
         }
         catch (IOException) { }
         catch (UnauthorizedAccessException) { }
-        // A box needs a running WPF application; without one (a test, a command line) the line is only logged.
+        // A box needs a running WPF application; in a test or a command line the line is only logged.
         if (behavior == LogBehavior.MsgBox && AppDomain.CurrentDomain.GetAssemblies().Any(a => a.GetName().Name == "PresentationFramework"))
             Wpf.Dialogs.ShowMessage(text, level);
     }

@@ -15,23 +15,13 @@ public class RedoableWorker
     private ProgressProvider? NextProgress;
     private TaskCompletionSource? Running;
 
-    public RedoableWorker(Action<CancellationToken?, ProgressProvider?> work, string? name = null)
-    {
-        Work = work;
-        Name = name;
-    }
+    public RedoableWorker(Action<CancellationToken?, ProgressProvider?> work, string? name = null) => (Work, Name) = (work, name);
 
     public RedoableWorker(Action work, string? name = null) : this((_, _) => work(), name) { }
 
     public string? Name { get; }
 
-    /// <summary>Whether the last finished run ended without an exception.</summary>
     public bool LastSucceeded { get; private set; }
-
-    public bool IsRunning
-    {
-        get { lock (Gate) return Running is not null; }
-    }
 
     public event Action? Started;
     public event Action? Stopped;
@@ -52,16 +42,12 @@ public class RedoableWorker
             }
             Running = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         }
-        var thread = new Thread(Loop) { IsBackground = true, Name = Name ?? nameof(RedoableWorker) };
-        thread.Start();
+        new Thread(Loop) { IsBackground = true, Name = Name ?? nameof(RedoableWorker) }.Start();
     }
 
-    /// <summary>Completes when no run is active (at once if none is).</summary>
     public Task WaitIfRunningAsync(CancellationToken cancellationToken = default)
     {
-        Task? task;
-        lock (Gate) task = Running?.Task;
-        return task is null ? Task.CompletedTask : task.WaitAsync(cancellationToken);
+        lock (Gate) return Running?.Task.WaitAsync(cancellationToken) ?? Task.CompletedTask;
     }
 
     private void Loop()
@@ -79,15 +65,9 @@ public class RedoableWorker
                 Current = source;
             }
             Exception? failure = null;
-            try
-            {
-                Work(source.Token, progress);
-            }
-            catch (Exception ex)
-            {
-                failure = ex;
-            }
-            TaskCompletionSource? done = null;
+            try { Work(source.Token, progress); }
+            catch (Exception ex) { failure = ex; }
+            TaskCompletionSource? done;
             lock (Gate)
             {
                 Current = null;

@@ -5,7 +5,6 @@ using System.Windows.Media;
 
 namespace PCLLF.Wpf.Glass;
 
-/// <summary>A rounded, translucent card that hosts one piece of content inside its Padding.</summary>
 public class GlassSurface : ContentControl
 {
     public static readonly DependencyProperty CornerRadiusProperty = DependencyProperty.Register(
@@ -30,17 +29,13 @@ public class GlassSurface : ContentControl
     private static ControlTemplate CreateTemplate()
     {
         var border = new FrameworkElementFactory(typeof(Border));
-        border.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(BackgroundProperty));
-        border.SetValue(Border.BorderBrushProperty, new TemplateBindingExtension(BorderBrushProperty));
-        border.SetValue(Border.BorderThicknessProperty, new TemplateBindingExtension(BorderThicknessProperty));
-        border.SetValue(Border.CornerRadiusProperty, new TemplateBindingExtension(CornerRadiusProperty));
-        border.SetValue(Border.PaddingProperty, new TemplateBindingExtension(PaddingProperty));
+        foreach (var (target, source) in new[] { (Border.BackgroundProperty, BackgroundProperty), (Border.BorderBrushProperty, BorderBrushProperty),
+            (Border.BorderThicknessProperty, BorderThicknessProperty), (Border.CornerRadiusProperty, CornerRadiusProperty), (Border.PaddingProperty, PaddingProperty) })
+            border.SetValue(target, new TemplateBindingExtension(source));
         var presenter = new FrameworkElementFactory(typeof(ContentPresenter));
         presenter.SetValue(HorizontalAlignmentProperty, new TemplateBindingExtension(HorizontalContentAlignmentProperty));
         presenter.SetValue(VerticalAlignmentProperty, new TemplateBindingExtension(VerticalContentAlignmentProperty));
         border.AppendChild(presenter);
-        var template = new ControlTemplate(typeof(GlassSurface)) { VisualTree = border };
-        template.Seal();
-        return template;
+        return new ControlTemplate(typeof(GlassSurface)) { VisualTree = border };
     }
 }
