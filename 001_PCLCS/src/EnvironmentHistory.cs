@@ -87,7 +87,7 @@ internal sealed class EnvironmentHistoryEngine<TInstance>
 
     public bool IsGameFile(string relative) => IsGameFileCovered(relative, Coverage);
     public bool IsGameFileCovered(string relative, int version) =>
-        FoldersForCoverage(version).Contains(Host.RelativePath(relative).Split('/', '\\')[0], StringComparer.OrdinalIgnoreCase);
+        FoldersForCoverage(version).Contains(Host.RelativePath(relative).Split('/')[0], StringComparer.OrdinalIgnoreCase);
 
     public Dictionary<string, string> Files(string versionFolder, string gameRoot) => FilesWithCoverage(versionFolder, gameRoot, Coverage);
 

@@ -63,7 +63,7 @@ internal sealed class InstanceCloneExportIsolationEngine<TChoice> where TChoice 
     public TChoice ReadArchiveChoice(ZipArchive archive, string archiveBaseFolder)
     {
         var prefix = NormalizeRelativeOrEmpty(archiveBaseFolder);
-        var entry = archive.Entries.FirstOrDefault(e => NormalizeRelativeOrEmpty(e.FullName) == prefix + "overrides/" + MarkerFile);
+        var entry = archive.Entries.FirstOrDefault(e => InstanceCloneExportIsolationRules.NormalizeRelative(e.FullName) == prefix + "overrides/" + MarkerFile);
         if (entry is null) return null;
         using var reader = new StreamReader(entry.Open());
         var values = reader.ReadToEnd().Split('\n').Select(l => l.TrimEnd('\r').Split(':', 2)).Where(l => l.Length == 2).ToDictionary(l => l[0], l => l[1]);

@@ -265,7 +265,7 @@ internal sealed class InstanceResourceTransactions
         catch
         {
             while (Undo.Count > 0)
-                try { Undo.Pop()(); } catch (Exception) { }
+                Undo.Pop();
             throw;
         }
     }
@@ -353,11 +353,9 @@ internal sealed class InstanceResourceTransactions
     {
         InstanceResourceEntryValidator.ValidateEntry(Root, Entry, Within);
         Token.ThrowIfCancellationRequested();
-        var Temporary = Destination + ".tmp";
-        File.Delete(Temporary);
-        if (Entry.IsFolder) ZipFile.CreateFromDirectory(Entry.FullPath, Temporary);
-        else File.Copy(Entry.FullPath, Temporary);
-        File.Move(Temporary, Destination, true);
+        File.Delete(Destination);
+        if (Entry.IsFolder) ZipFile.CreateFromDirectory(Entry.FullPath, Destination);
+        else File.Copy(Entry.FullPath, Destination);
     }
 
     public void ExportMany(string Root, IEnumerable<InstanceResourceEntryData> Items, string Folder, CancellationToken Token)

@@ -15,17 +15,14 @@ internal class LocalResourceCompatibilityContext
     public Func<string, CancellationToken, Dictionary<string, string[]>> ReadIds { get; set; }
 }
 
-/// <summary>
-/// A local mod file: its path, the mod ids found in it, and what the platforms know of it.
-/// </summary>
+/// <summary>A local mod file: its path, the mod ids in it, and what the platforms know of it.</summary>
 internal class LocalResourceFileData<TProject, TVersion>
 {
     public string Path { get; protected set; } = "";
     public string[] ModIds = [];
     public TProject? Project;
-    public TVersion? CurrentVersion;
-    /// <summary>A newer version for the instance, when there is one.</summary>
-    public TVersion? LatestVersion;
+    /// <summary>LatestVersion: a newer version for the instance, when there is one.</summary>
+    public TVersion? CurrentVersion, LatestVersion;
 }
 
 internal class LocalResourceFileTask<TLocal>
@@ -80,9 +77,7 @@ internal sealed class LocalResourceLoaderEngine<TLocal, TProject, TVersion> wher
 
     public LocalResourceLoaderEngine(LocalResourceLoaderHost<TLocal, TProject, TVersion> Host) => this.Host = Host;
 
-    /// <summary>
-    /// Files read before, by path; reused while their size and time are unchanged.
-    /// </summary>
+    /// <summary>Files read before, by path; reused while their size and time are unchanged.</summary>
     private readonly Dictionary<string, (long Size, DateTime Time, TLocal Local)> Files = new(StringComparer.OrdinalIgnoreCase);
 
     private string CacheFile => Path.Combine(Host.TempPath(), "Cache", "LocalResource.json");
@@ -95,8 +90,7 @@ internal sealed class LocalResourceLoaderEngine<TLocal, TProject, TVersion> wher
         Host.SetShowProgress(true);
         var Result = new List<TLocal>();
         if (!Directory.Exists(Folder)) Host.Warning($"模组文件夹不存在：{Folder}");
-        var Names = Directory.Exists(Folder) ? Directory.GetFiles(Folder).Where(Name => InstanceResourceFileRules.AcceptFile(0, Path.GetFileName(Name))) : [];
-        foreach (var Name in Names)
+        else foreach (var Name in Directory.GetFiles(Folder).Where(Name => InstanceResourceFileRules.AcceptFile(0, Path.GetFileName(Name))))
         {
             if (Task.IsCanceled()) return;
             var Info = new FileInfo(Name);
@@ -110,39 +104,32 @@ internal sealed class LocalResourceLoaderEngine<TLocal, TProject, TVersion> wher
         if (Host.DebugMode()) Host.Trace($"[Mod] 在 {Folder} 中找到 {Result.Count} 个模组文件");
         // The mod ids per archive come from the dependency inspection of the instance's mods folder.
         var Compatibility = Host.ReadCompatibility();
-        if (Compatibility != null && string.Equals(Path.GetFullPath(Compatibility.Folder), Path.GetFullPath(Folder), StringComparison.OrdinalIgnoreCase))
-        {
+        if (Compatibility != null && Path.GetFullPath(Compatibility.Folder).Equals(Path.GetFullPath(Folder), StringComparison.OrdinalIgnoreCase))
             try
             {
                 var Ids = Compatibility.ReadIds(Folder, Token);
                 foreach (var Local in Result) Local.ModIds = Ids.GetValueOrDefault(Path.GetFullPath(Local.Path), []);
             }
             catch (Exception ex) when (ex is not OperationCanceledException) { Host.Warn(ex, "检查模组的兼容性失败"); }
-        }
         if (Task.IsCanceled()) return;
         Task.SetOutput(Result.OrderBy(Local => Path.GetFileName(Local.Path), StringComparer.OrdinalIgnoreCase).ToList());
         Host.SetShowProgress(false);
         Host.ReloadFolder();
         // While the mods of the folder are being updated their files change, so no online lookup is made.
         if (Result.Count == 0 || Host.IsUpdatingFolder(Folder)) return;
-        JObject Cache;
+        JObject Cache = [];
         try
         {
-            Cache = File.Exists(CacheFile) ? JObject.Parse(File.ReadAllText(CacheFile)) : [];
-            if ((int?)Cache["version"] != Host.CacheVersion()) Cache = [];
+            if (File.Exists(CacheFile)) Cache = JObject.Parse(File.ReadAllText(CacheFile));
         }
-        catch (Exception ex)
-        {
-            Host.WarnQuiet($"读取模组缓存失败：{ex.Message}");
-            Cache = [];
-        }
-        Cache["version"] = Host.CacheVersion();
+        catch (Exception ex) { Host.WarnQuiet($"读取模组缓存失败：{ex.Message}"); }
+        if ((int?)Cache["version"] != Host.CacheVersion()) Cache = new() { ["version"] = Host.CacheVersion() };
         Host.StartOnline(Result, Cache, Host.CurrentVersion());
     }
 
     /// <summary>
-    /// Looks the mods up on Modrinth by SHA-1. The version and project of each file are kept in the cache by hash;
-    /// the newest version is asked each time, for the instance's game version and loaders.
+    /// Looks the mods up on Modrinth by SHA-1. The cache keeps each file's version and project by hash, for use
+    /// without network; the newest version is asked each time, for the instance's game version and loaders.
     /// </summary>
     public void LoadOnline(LocalResourceOnlineTask<TLocal> Task)
     {
@@ -153,7 +140,6 @@ internal sealed class LocalResourceLoaderEngine<TLocal, TProject, TVersion> wher
         var Hashes = Mods.ToDictionary(Local => Local, Local => Convert.ToHexStringLower(SHA1.HashData(File.ReadAllBytes(Local.Path))));
         var Loaders = Enum.GetValues<ModLoaders>().Where(Loader => Loader != ModLoaders.None && Target?.ModLoaders.HasFlag(Loader) == true)
             .Select(Loader => Loader.ToString().ToLowerInvariant()).ToList();
-        // Without network the cached versions and projects are still shown.
         var Found = new Dictionary<string, (JObject Current, JObject? Latest, JObject? Project)>();
         try
         {

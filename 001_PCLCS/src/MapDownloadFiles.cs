@@ -1,3 +1,5 @@
+using System.IO.Compression;
+
 namespace PCLCS;
 
 /// <summary>
@@ -17,7 +19,7 @@ internal sealed class MapDownloadFiles
     /// <summary>解压世界到存档文件夹中一个不重名的新文件夹，返回该文件夹。</summary>
     public string Install(string archive, string savesFolder, CancellationToken token)
     {
-        using var zip = System.IO.Compression.ZipFile.OpenRead(archive);
+        using var zip = ZipFile.OpenRead(archive);
         // 世界的根是最浅的 level.dat 所在的目录
         var level = zip.Entries.Where(e => e.Name == "level.dat").MinBy(e => e.FullName.Count(c => c == '/' || c == '\\'))
             ?? throw new InvalidDataException("压缩包中没有找到存档（level.dat）。");

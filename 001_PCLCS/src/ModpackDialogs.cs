@@ -111,8 +111,6 @@ internal sealed class ModpackUpdatePreviewController<TFile, TPackage, TChange, T
         if (kind >= 4)
         {
             list.Children.Add(PCL.Theme.Text(RuntimeSummary(Plan.Package, CurrentMinecraft, CurrentLoaders)));
-            var mods = Changes.Where(change => FolderName(change.Relative).Equals("mods", StringComparison.OrdinalIgnoreCase)).ToList();
-            list.Children.Add(PCL.Theme.Note($"模组：新增 {mods.Count(change => Classify(change) == 0)}，更新 {mods.Count(change => Classify(change) == 1)}，删除 {mods.Count(change => Classify(change) == 2)}，保留 {mods.Count(change => Classify(change) == 3)}"));
             if (CurrentMinecraft != Plan.Package.Minecraft || PackLoaders.Any(loader => CurrentLoaders.GetValueOrDefault(loader) != Plan.Package.Loaders.GetValueOrDefault(loader)))
                 list.Children.Add(Notice("游戏版本或模组加载器将改变：更新时会重新安装游戏组件，旧存档在新版本中打开前请先备份。"));
         }

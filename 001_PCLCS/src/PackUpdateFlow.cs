@@ -40,9 +40,10 @@ internal sealed class PackUpdateStageSnapshot
 internal sealed class PackUpdateStageProgress
 {
     private readonly object Gate = new();
-    private readonly PackUpdateStageState[] States = new PackUpdateStageState[Enum.GetValues<PackUpdateStage>().Length];
-    private readonly string[] Details = new string[Enum.GetValues<PackUpdateStage>().Length];
-    private readonly double[] Values = new double[Enum.GetValues<PackUpdateStage>().Length];
+    // 下标为 PackUpdateStage 的值。
+    private readonly PackUpdateStageState[] States = new PackUpdateStageState[8];
+    private readonly string[] Details = new string[8];
+    private readonly double[] Values = new double[8];
     private PackUpdateStage Current;
 
     public void Reset()
@@ -270,7 +271,8 @@ internal sealed class PackUpdateFlowEngine<TFile, TPackage, TChange, TPlan, TNet
         var platform = Enum.Parse<ResourcePlatforms>((string)record["Platform"]);
         var versions = GetAvailableVersions(record);
         TVersion chosen = default;
-        if (Preselected != null) chosen = versions.FirstOrDefault(item => (item as PCL.ResourceVersion)?.Id == Preselected);
+        if (Preselected != null)
+            chosen = versions.FirstOrDefault(item => (item as PCL.ResourceVersion)?.Id == Preselected) ?? throw new InvalidOperationException($"找不到整合包版本 {Preselected}。");
         else
         {
             var name = Host.Project((string)record["ProjectId"], platform)?.RawName ?? (string)baseline?["Name"] ?? "";

@@ -23,46 +23,27 @@ public class ResourceProjectModelData
     public DateTime? LastUpdate { get; set; }
     public List<string> GameVersions { get; set; } = new();
 
-    /// <summary>
-    /// Reads a Modrinth project (it has a title) or a CurseForge mod, and puts it into the cache.
-    /// </summary>
+    /// <summary>Reads a Modrinth project (it has a title) or a CurseForge mod, and puts it into the cache.</summary>
     private protected ResourceProjectModelData(JObject Data, ResourceProjectServices Services)
     {
-        if (Data["title"] != null)
+        static string Text(JToken? Token) => Token?.ToString() ?? "";
+        var Modrinth = Data["title"] != null;
+        Platform = Modrinth ? ResourcePlatforms.Modrinth : ResourcePlatforms.CurseForge;
+        Id = Text(Data["id"] ?? Data["project_id"]);
+        Slug = Text(Data["slug"]);
+        RawName = Text(Data[Modrinth ? "title" : "name"]);
+        Description = Text(Data[Modrinth ? "description" : "summary"]);
+        LogoUrl = Text(Modrinth ? Data["icon_url"] : Data["logo"]?["url"]);
+        Website = Modrinth ? $"https://modrinth.com/{Data["project_type"] ?? "mod"}/{(Slug.Length > 0 ? Slug : Id)}" : Text(Data["links"]?["websiteUrl"]);
+        Type = Text(Data[Modrinth ? "project_type" : "classId"]) switch
         {
-            Platform = ResourcePlatforms.Modrinth;
-            Id = (Data["id"] ?? Data["project_id"])?.ToString() ?? "";
-            RawName = Data["title"]!.ToString();
-            Description = Data["description"]?.ToString() ?? "";
-            LogoUrl = Data["icon_url"]?.ToString() ?? "";
-            Type = Data["project_type"]?.ToString() switch
-            {
-                "modpack" => ResourceTypes.Modpack, "resourcepack" => ResourceTypes.ResourcePack, "shader" => ResourceTypes.Shader, _ => ResourceTypes.Mod
-            };
-            DownloadCount = (int)Math.Min((long?)Data["downloads"] ?? 0, int.MaxValue);
-            LastUpdate = (DateTime?)(Data["updated"] ?? Data["date_modified"]);
-            GameVersions = (Data["game_versions"] ?? Data["versions"])?.Values<string>().ToList() ?? [];
-        }
-        else
-        {
-            Platform = ResourcePlatforms.CurseForge;
-            Id = Data["id"]?.ToString() ?? "";
-            RawName = Data["name"]?.ToString() ?? "";
-            Description = Data["summary"]?.ToString() ?? "";
-            LogoUrl = Data["logo"]?["url"]?.ToString() ?? "";
-            Website = Data["links"]?["websiteUrl"]?.ToString() ?? "";
-            Type = (int?)Data["classId"] switch
-            {
-                4471 => ResourceTypes.Modpack, 12 => ResourceTypes.ResourcePack, 6552 => ResourceTypes.Shader,
-                6945 => ResourceTypes.DataPack, 17 => ResourceTypes.World, _ => ResourceTypes.Mod
-            };
-            DownloadCount = (int)Math.Min((long?)Data["downloadCount"] ?? 0, int.MaxValue);
-            LastUpdate = (DateTime?)Data["dateModified"];
-            GameVersions = Data["latestFilesIndexes"]?.Select(Item => Item["gameVersion"]?.ToString() ?? "").Distinct().ToList() ?? [];
-        }
-        Slug = Data["slug"]?.ToString() ?? "";
-        if (Platform == ResourcePlatforms.Modrinth)
-            Website = $"https://modrinth.com/{Data["project_type"] ?? "mod"}/{(Slug.Length > 0 ? Slug : Id)}";
+            "modpack" or "4471" => ResourceTypes.Modpack, "resourcepack" or "12" => ResourceTypes.ResourcePack, "shader" or "6552" => ResourceTypes.Shader,
+            "6945" => ResourceTypes.DataPack, "17" => ResourceTypes.World, _ => ResourceTypes.Mod
+        };
+        DownloadCount = (int)Math.Min((long?)Data[Modrinth ? "downloads" : "downloadCount"] ?? 0, int.MaxValue);
+        LastUpdate = (DateTime?)(Modrinth ? Data["updated"] ?? Data["date_modified"] : Data["dateModified"]);
+        GameVersions = (Modrinth ? (Data["game_versions"] ?? Data["versions"])?.Values<string>() : Data["latestFilesIndexes"]?.Select(Item => Text(Item["gameVersion"])))
+            ?.Distinct().ToList() ?? [];
         Services.StoreCache(this);
     }
 

@@ -169,7 +169,7 @@ public sealed class FormMain : Window
         Topmost = false;
     }
 
-    /// <summary>自启动以来系统时间是否被改动过（与单调计时相差超过一分钟）。</summary>
+    /// <summary>系统时间自启动以来与单调计时相差是否超过一分钟。</summary>
     public bool IsSystemTimeChanged => Math.Abs((DateTime.Now - StartTime - StartWatch.Elapsed).TotalMinutes) > 1;
 
     /// <summary>结束程序；SendWarning 时若有任务进行则先询问。</summary>

@@ -6,5 +6,10 @@ namespace PCL;
 internal static class LauncherGameFolders
 {
     /// <summary>重新读取当前文件夹的实例列表并刷新实例选择。</summary>
-    internal static void RefreshInstances() => throw new NotImplementedException();
+    internal static void RefreshInstances()
+    {
+        ModLoader.LoaderFolderRun(ModMinecraft.McInstanceListLoader, ModMinecraft.McFolderSelected, ModLoader.LoaderFolderRunType.ForceRun, 1, "versions\\", true);
+        ModMinecraft.McInstanceSelected ??= ModMinecraft.McInstanceList.Values.SelectMany(List => List)
+            .FirstOrDefault(Instance => Instance.State != ModMinecraft.McInstance.McInstanceState.Error);
+    }
 }

@@ -10,16 +10,16 @@ internal static class LauncherInstanceContext
     /// <summary>
     /// Whether the instance pages were opened from the MMC-style navigation.
     /// </summary>
-    internal static bool IsMmcNavigationContext => ModMain.FrmMain?.PageCurrent == FormMain.PageType.InstanceSetup;
+    internal static bool IsMmcNavigationContext => Instance is { } Target && !PCLCS.MmcInstanceInspector.Read(Target.PathVersion).IsLegacy;
 
     /// <summary>
-    /// While the instance pages are open, they follow the selected instance.
+    /// While the instance pages are open, they are shown again (for the selected instance if they have none).
     /// </summary>
     internal static void SyncInstanceContextIfLoaded()
     {
-        if (!IsMmcNavigationContext || ModMinecraft.McInstanceSelected is null) return;
-        Instance = ModMinecraft.McInstanceSelected;
-        ModMain.FrmMain!.TryRefreshDirectPage();
+        if (ModMain.FrmMain?.PageCurrent != FormMain.PageType.InstanceSetup) return;
+        Instance ??= ModMinecraft.McInstanceSelected;
+        ModMain.FrmMain.TryRefreshDirectPage();
     }
 
     internal static void ReloadCurrentJava() => ModMain.FrmMain?.RefreshJavaPages();

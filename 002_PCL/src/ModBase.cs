@@ -16,7 +16,7 @@ internal static class ModBase
     internal static string PathImage => Dir(PathExe + "PCL" + Path.DirectorySeparatorChar + "Pictures" + Path.DirectorySeparatorChar);
     private static string Dir(string Folder) { Directory.CreateDirectory(Folder); return Folder; }
 
-    /// <summary>界面线程的同步上下文；由 App 启动时设置，没有界面时为 null（此时工作直接执行）。</summary>
+    /// <summary>界面线程的同步上下文，由 App 设置；没有界面时为 null，工作直接执行。</summary>
     internal static SynchronizationContext? UiContext;
     internal static Thread? UiThread;
     /// <summary>当前是否在界面线程（没有界面时视为是）。</summary>
@@ -29,7 +29,13 @@ internal static class ModBase
         else UiContext!.Post(_ => Work(), null);
     }
 
-    internal static void RunInUiWait(Action Work) => RunInUi(Work, true);
+    /// <summary>在界面线程执行并等待；工作中的异常在调用方抛出。</summary>
+    internal static void RunInUiWait(Action Work)
+    {
+        Exception? Error = null;
+        RunInUi(() => { try { Work(); } catch (Exception ex) { Error = ex; } }, true);
+        if (Error != null) throw Error;
+    }
 
     internal static T RunInUiWait<T>(Func<T> Work)
     {

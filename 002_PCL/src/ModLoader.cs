@@ -12,7 +12,7 @@ internal static class ModLoader
         public double ProgressWeight { get; set; } = 1;
         public virtual double Progress { get; set; }
         public Action<LoaderBase>? OnStateChanged { get; set; }
-        /// <summary>在组合加载器中：为 true 时等它结束再开始下一个，否则与后续加载器同时进行。</summary>
+        /// <summary>在组合加载器中是否等它结束再开始下一个。</summary>
         public bool Block { get; set; } = true;
         /// <summary>状态改变时，在改变状态的线程上与在界面线程上触发：(加载器, 新状态, 旧状态)。</summary>
         public event Action<LoaderBase, LoadState, LoadState>? OnStateChangedThread, OnStateChangedUi;
@@ -83,7 +83,7 @@ internal static class ModLoader
             this.Priority = Priority;
         }
 
-        /// <summary>上次成功后的这段时间（毫秒）内，以相同输入再次 Start 不会重新执行；小于 0 时总是执行。</summary>
+        /// <summary>上次成功后这么多毫秒内，以相同输入 Start 不再执行；小于 0 时总是执行。</summary>
         public int ReloadTimeout { get; set; } = -1;
         private DateTime LastFinish = DateTime.MinValue;
         private Thread? RunThread;

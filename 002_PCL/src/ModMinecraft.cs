@@ -230,11 +230,7 @@ public static partial class ModMinecraft
         internal static bool BlocksNavigation(McInstance Instance) => Instance != null && IsLocked(Instance);
     }
 
-    internal sealed class McLibToken
-    {
-        public string Name { get; init; } = "";
-        public string LocalPath { get; init; } = "";
-    }
+    internal sealed record McLibToken(string Name, string LocalPath);
 
     /// <summary>实例（及其继承的版本）json 中列出的支持库文件。</summary>
     internal static List<McLibToken> McLibListGet(McInstance Instance, bool IncludeInherited)
@@ -251,11 +247,7 @@ public static partial class ModMinecraft
                 var Parts = Name.Split(':');
                 if (Parts.Length < 3) continue;
                 string File = $"{Parts[1]}-{Parts[2]}{(Parts.Length > 3 ? "-" + Parts[3] : "")}.jar";
-                Result.Add(new McLibToken
-                {
-                    Name = Name,
-                    LocalPath = Path.Combine(Instance.PathMinecraft, "libraries", Path.Combine(Parts[0].Split('.')), Parts[1], Parts[2], File)
-                });
+                Result.Add(new(Name, Path.Combine(Instance.PathMinecraft, "libraries", Path.Combine(Parts[0].Split('.')), Parts[1], Parts[2], File)));
             }
             string? Parent = (string?)Current.JsonObject["inheritsFrom"];
             Current = IncludeInherited && Parent != null && Directory.Exists(Path.Combine(Instance.PathMinecraft, "versions", Parent))

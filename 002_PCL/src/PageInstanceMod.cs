@@ -19,18 +19,14 @@ public class PageInstanceMod : GlassWorkspacePage
     internal Button BtnHintDownload = new();
     internal TextBlock LabEmptyHint = new();
 
-    /// <summary>
-    /// Loads the mods folder of the page's instance through the local list loader, as the run type asks.
-    /// </summary>
+    /// <summary>Loads the mods folder of the page's instance through the local list loader, as the run type asks.</summary>
     internal void LoaderRun(ModLoader.LoaderFolderRunType Type)
     {
         if (LauncherInstanceContext.Instance is { } Instance)
             ModLoader.LoaderFolderRun(LocalResourceLoaders.LocalResourceLoader, Path.Combine(Instance.PathIndie, "mods"), Type);
     }
 
-    /// <summary>
-    /// The mods the filter shows: those with a newer version, or those that share a mod id with another file.
-    /// </summary>
+    /// <summary>The mods the filter shows: those with a newer version, or those that share a mod id with another file.</summary>
     internal List<LocalResourceFile> Shown()
     {
         var Mods = LocalResourceLoaders.LocalResourceLoader.Output ?? [];

@@ -18,7 +18,7 @@ internal sealed class ResourceCatalogRuntime
     internal static readonly PCLCS.ResourceProjectServices ProjectServices = new()
     {
         ReadVersion = (Data, Types) => ResourceVersion.FromPlatformJson(Data, Types),
-        StoreCache = Project => ResourceProject.Cache[PCLCS.ResourceProjectKey.Get(Project.Platform, Project.Id)] = (ResourceProject)Project,
+        StoreCache = Project => { lock (ResourceProject.Cache) ResourceProject.Cache[PCLCS.ResourceProjectKey.Get(Project.Platform, Project.Id)] = (ResourceProject)Project; },
         MirrorUrl = ModDownload.DlSourceModGet,
         AllDrops = () => ModDownload.AllDrops,
         ImageRoot = () => ModBase.PathImage,

@@ -112,8 +112,11 @@ internal class ResourceSearcher
                 }
             },
             ShowAvailable is not null && input.PresentationPageSize > 0 &&
-            (ModMain.FrmMain?.GlassShellActive ?? false)
+            GlassShellActive()
                 ? results => ShowAvailable(input, results)
                 : null);
+
+        // Kept apart so that a run without ShowAvailable never loads the window type.
+        static bool GlassShellActive() => ModMain.FrmMain?.GlassShellActive ?? false;
     }
 }

@@ -33,46 +33,31 @@ internal class ResourceVersion
     internal static Dictionary<string, List<ResourceVersion>> ProjectFilesCache = new();
 
     /// <summary>
-    /// 通过平台返回的 JSON 解析文件版本。
+    /// 通过平台返回的 JSON 解析文件版本。Modrinth 的版本带 project_id，取其主文件；CurseForge 的游戏版本列表中混有加载器名。
     /// </summary>
     internal static ResourceVersion FromPlatformJson(JObject Data, ResourceTypes Type)
     {
-        var Result = new ResourceVersion { ResourceType = Type, Id = Data["id"]?.ToString() ?? "" };
-        if (Data["project_id"] != null)
+        static string Text(JToken? Token) => Token?.ToString() ?? "";
+        var Modrinth = Data["project_id"] != null;
+        var File = Modrinth ? Data["files"]?.OfType<JObject>().OrderByDescending(Item => (bool?)Item["primary"] == true).FirstOrDefault() : Data;
+        var Versions = Data[Modrinth ? "game_versions" : "gameVersions"]?.Values<string>().ToList() ?? [];
+        var Url = Text(File?[Modrinth ? "url" : "downloadUrl"]);
+        return new ResourceVersion
         {
-            // Modrinth：一个版本可有多个文件，取主文件
-            var File = Data["files"]?.OfType<JObject>().OrderByDescending(Item => (bool?)Item["primary"] == true).FirstOrDefault();
-            Result.Platform = ResourcePlatforms.Modrinth;
-            Result.ProjectId = Data["project_id"].ToString();
-            Result.Display = Data["name"]?.ToString() ?? "";
-            Result.Version = Data["version_number"]?.ToString() ?? "";
-            Result.ReleaseType = Data["version_type"]?.ToString() switch { "beta" => ReleaseTypes.Beta, "alpha" => ReleaseTypes.Alpha, _ => ReleaseTypes.Release };
-            Result.ReleaseDate = (DateTime?)Data["date_published"] ?? default;
-            Result.GameVersions = Data["game_versions"]?.Values<string>().ToList() ?? [];
-            Result.ModLoaders = (Data["loaders"]?.Values<string>() ?? []).Select(Name => Enum.TryParse<ModLoaders>(Name, true, out var Loader) ? Loader : PCLCS.ModLoaders.None).Where(Loader => Loader != PCLCS.ModLoaders.None).ToList();
-            Result.FileName = File?["filename"]?.ToString() ?? "";
-            Result.Hash = File?["hashes"]?["sha1"]?.ToString() ?? "";
-            Result.Size = (long?)File?["size"] ?? 0;
-            Result.DownloadUrls = File?["url"] is { } Url ? [Url.ToString()] : [];
-        }
-        else
-        {
-            // CurseForge：游戏版本列表中混有加载器名
-            var Versions = Data["gameVersions"]?.Values<string>().ToList() ?? [];
-            Result.Platform = ResourcePlatforms.CurseForge;
-            Result.ProjectId = Data["modId"]?.ToString() ?? "";
-            Result.Display = Result.Version = Data["displayName"]?.ToString() ?? "";
-            Result.ReleaseType = (int?)Data["releaseType"] switch { 2 => ReleaseTypes.Beta, 3 => ReleaseTypes.Alpha, _ => ReleaseTypes.Release };
-            Result.ReleaseDate = (DateTime?)Data["fileDate"] ?? default;
-            Result.GameVersions = Versions.Where(Name => Name.StartsWith("1.")).ToList();
-            Result.ModLoaders = Versions.Select(Name => Enum.TryParse<ModLoaders>(Name, true, out var Loader) ? Loader : PCLCS.ModLoaders.None).Where(Loader => Loader != PCLCS.ModLoaders.None).ToList();
-            Result.FileName = Data["fileName"]?.ToString() ?? "";
-            Result.Hash = Data["hashes"]?.OfType<JObject>().FirstOrDefault(Item => (int?)Item["algo"] == 1)?["value"]?.ToString() ?? "";
-            Result.Size = (long?)Data["fileLength"] ?? 0;
-            Result.DownloadUrls = Data["downloadUrl"] is JValue { Type: JTokenType.String } Url ? [Url.ToString()] : [];
-        }
-        Result.DownloadAvailable = Result.DownloadUrls.Count > 0;
-        return Result;
+            Platform = Modrinth ? ResourcePlatforms.Modrinth : ResourcePlatforms.CurseForge, ResourceType = Type, Id = Text(Data["id"]),
+            ProjectId = Text(Data[Modrinth ? "project_id" : "modId"]), Display = Text(Data[Modrinth ? "name" : "displayName"]),
+            Version = Text(Data[Modrinth ? "version_number" : "displayName"]),
+            ReleaseType = Text(Data[Modrinth ? "version_type" : "releaseType"]) switch { "beta" or "2" => ReleaseTypes.Beta, "alpha" or "3" => ReleaseTypes.Alpha, _ => ReleaseTypes.Release },
+            ReleaseDate = (DateTime?)Data[Modrinth ? "date_published" : "fileDate"] ?? default,
+            GameVersions = Modrinth ? Versions : Versions.Where(Name => Name.StartsWith("1.")).ToList(),
+            ModLoaders = (Modrinth ? Data["loaders"]?.Values<string>() ?? [] : Versions)
+                .Select(Name => Enum.TryParse<ModLoaders>(Name, true, out var Loader) ? Loader : PCLCS.ModLoaders.None).Where(Loader => Loader != PCLCS.ModLoaders.None).ToList(),
+            FileName = Text(File?[Modrinth ? "filename" : "fileName"]),
+            Hash = Text(Modrinth ? File?["hashes"]?["sha1"] : Data["hashes"]?.FirstOrDefault(Item => (int?)Item["algo"] == 1)?["value"]),
+            Size = (long?)File?[Modrinth ? "size" : "fileLength"] ?? 0,
+            DownloadUrls = Url.Length > 0 ? [Url] : [],
+            DownloadAvailable = Url.Length > 0
+        };
     }
 
     /// <summary>

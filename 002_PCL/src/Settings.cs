@@ -4,7 +4,7 @@ using static PCL.ModMinecraft;
 
 namespace PCL;
 
-/// <summary>设置：启动器设置存于程序目录下的 PCL\Setup.ini，实例设置（以 Version 开头的键）存于实例的 PCL\Setup.ini。</summary>
+/// <summary>设置存于程序目录的 PCL\Setup.ini；以 Version 开头的键存于实例的 PCL\Setup.ini。</summary>
 internal static class Settings
 {
     internal sealed class Entry(string Key, object Default)

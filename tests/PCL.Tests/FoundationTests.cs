@@ -9,6 +9,11 @@ using Xunit;
 
 namespace PCL.Tests;
 
+/// <summary>Shared state (the Java list, instance locks) is touched, so these run apart from the parallel tests.</summary>
+[CollectionDefinition("Foundation", DisableParallelization = true)]
+public class FoundationCollection;
+
+[Collection("Foundation")]
 public class FoundationTests
 {
     /// <summary>A loopback HTTP server answering each request with Answer(context).</summary>
@@ -48,7 +53,8 @@ public class FoundationTests
     public void JavaPriorityMovesOnePlaceAndIgnoresMissingEntriesAndEnds()
     {
         Java A = new() { JavaExePath = "/a/java" }, B = new() { JavaExePath = "/b/java" }, C = new() { JavaExePath = "/c/java" };
-        lock (Configs.JavaList)
+        var Old = Configs.JavaList.Value;
+        try
         {
             Configs.JavaList.Value = new ConcurrentList<Java>([A, B, C]);
             JavaRuntimePriority.Move(C, -1);
@@ -60,6 +66,7 @@ public class FoundationTests
             JavaRuntimePriority.Move(A, 1);
             Assert.Equal([C, A, B], Configs.JavaList.Value!.ToList());
         }
+        finally { Configs.JavaList.Value = Old; }
     }
 
     [Fact]

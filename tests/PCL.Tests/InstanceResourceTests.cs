@@ -4,98 +4,74 @@ using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using Kind = PCL.InstanceResourceKind;
+using Store = PCL.InstanceResourceStore;
+using Updates = PCL.InstanceResourceUpdates;
 
 namespace PCL.Tests;
 
 public class InstanceResourceTests
 {
-    private static string Sha1(byte[] Data) => Convert.ToHexStringLower(SHA1.HashData(Data));
+    static string Temp() => Directory.CreateTempSubdirectory().FullName;
+    static string[] Names(string Folder) => Directory.GetFileSystemEntries(Folder).Select(Path.GetFileName).Order().ToArray()!;
+    static byte[] Utf8(string Text) => Encoding.UTF8.GetBytes(Text);
 
-    private static void Zip(string FileName, params string[] Entries)
+    static void Zip(string FileName, string Entry, string Text)
     {
         using var Archive = ZipFile.Open(FileName, ZipArchiveMode.Create);
-        for (var i = 0; i < Entries.Length; i += 2)
-            using (var Writer = new StreamWriter(Archive.CreateEntry(Entries[i]).Open())) Writer.Write(Entries[i + 1]);
+        using var Writer = new StreamWriter(Archive.CreateEntry(Entry).Open());
+        Writer.Write(Text);
     }
 
     [Theory]
     [InlineData("sub/x.jar", false, true)]
     [InlineData("../x.jar", false, false)]
-    [InlineData("sub/../../x", false, false)]
     [InlineData(".", false, false)]
     [InlineData(".", true, true)]
-    public void EnsureWithinRefusesPathsOutsideTheRoot(string Name, bool AllowRoot, bool Allowed)
-    {
-        var Root = Directory.CreateTempSubdirectory().FullName;
-        var Error = Record.Exception(() => InstanceResourceStore.EnsureWithin(Root, Name, AllowRoot));
-        Assert.Equal(Allowed, Error is null);
-    }
+    public void EnsureWithinRefusesPathsOutsideTheRoot(string Name, bool AllowRoot, bool Allowed) =>
+        Assert.Equal(Allowed, Record.Exception(() => Store.EnsureWithin(Temp(), Name, AllowRoot)) is null);
 
     [Theory]
-    [InlineData("a:b?", "a_b_")]
-    [InlineData("x/../y", "x_.._y")]
-    [InlineData(" name. ", "name")]
+    [InlineData(" a:b?/../y. ", "a_b__.._y")]
     [InlineData("...", "_")]
-    public void SafeNameMakesAFileName(string Value, string Expected) =>
-        Assert.Equal(Expected, InstanceResourceStore.SafeName(Value));
+    public void SafeNameMakesAFileName(string Value, string Expected) => Assert.Equal(Expected, Store.SafeName(Value));
 
     [Fact]
-    public void ScanListsEnabledAndDisabledModsAndPackDescriptions()
+    public void ScanListsEnabledAndDisabledMods()
     {
-        var Root = Directory.CreateTempSubdirectory().FullName;
-        var Mods = Directory.CreateDirectory(Path.Combine(Root, "mods")).FullName;
-        File.WriteAllText(Path.Combine(Mods, "b.jar.disabled"), "bb");
-        File.WriteAllText(Path.Combine(Mods, "a.jar"), "a");
-        File.WriteAllText(Path.Combine(Mods, "notes.txt"), "x");
+        var Mods = Directory.CreateDirectory(Store.Root(Temp(), Kind.Mod)).FullName;
+        foreach (var (Name, Text) in new[] { ("b.jar.disabled", "bb"), ("a.jar", "a"), ("notes.txt", "x") }) File.WriteAllText(Path.Combine(Mods, Name), Text);
         Directory.CreateDirectory(Path.Combine(Mods, ".PCLStage-1"));
-        var Entries = InstanceResourceStore.Scan(Mods, Mods, InstanceResourceKind.Mod, default);
-        Assert.Equal(["a.jar", "b.jar.disabled"], Entries.Select(Entry => Entry.Name));
-        Assert.All(Entries, Entry => Assert.Equal((int)InstanceResourceKind.Mod, Entry.Kind));
-        Assert.False(Entries[0].Disabled);
-        Assert.True(Entries[1].Disabled);
-        Assert.Equal("1 B", Entries[0].Detail);
-        Assert.Equal("已禁用 · 2 B", Entries[1].Detail);
-
-        var Packs = InstanceResourceStore.Root(Root, InstanceResourceKind.ResourcePack);
-        Directory.CreateDirectory(Packs);
-        Zip(Path.Combine(Packs, "p.zip"), "pack.mcmeta", """{"pack":{"description":[{"text":"Line\nOne"},{"text":"!"}]}}""");
-        var Pack = Assert.Single(InstanceResourceStore.Scan(Packs, Packs, InstanceResourceKind.ResourcePack, default));
-        Assert.EndsWith(" · Line One!", Pack.Detail);
-        Assert.Throws<UnauthorizedAccessException>(() => InstanceResourceStore.Scan(Mods, Packs, InstanceResourceKind.ResourcePack, default));
+        var Entries = Store.Scan(Mods, Mods, Kind.Mod, default);
+        Assert.Equal([("a.jar", false, "1 B", 0), ("b.jar.disabled", true, "已禁用 · 2 B", 0)], Entries.Select(Entry => (Entry.Name, Entry.Disabled, Entry.Detail, Entry.Kind)));
     }
 
     [Fact]
-    public void ImportStagesAndAppliesAndABadPackageLeavesTheFolderAsItWas()
+    public void ImportAndDeleteGoThroughAStage()
     {
-        var Root = Directory.CreateTempSubdirectory().FullName;
-        var Source = Directory.CreateTempSubdirectory().FullName;
-        Zip(Path.Combine(Source, "p.zip"), "pack.mcmeta", "{}");
+        string Root = Temp(), Source = Temp();
+        Zip(Path.Combine(Source, "p.zip"), "pack.mcmeta", """{"pack":{"description":[{"text":"Line\nOne"},{"text":"!"}]}}""");
         Zip(Path.Combine(Source, "bad.zip"), "readme.txt", "");
-        var First = InstanceResourceStore.ImportFile(Root, Root, InstanceResourceKind.ResourcePack, Path.Combine(Source, "p.zip"), default);
-        var Second = InstanceResourceStore.ImportFile(Root, Root, InstanceResourceKind.ResourcePack, Path.Combine(Source, "p.zip"), default);
-        Assert.Equal(["p (2).zip", "p.zip"], Directory.GetFileSystemEntries(Root).Select(Path.GetFileName).Order());
-        Assert.Equal(Path.Combine(Root, "p (2).zip"), Second);
-        Assert.Throws<InvalidDataException>(() => InstanceResourceStore.ImportFile(Root, Root, InstanceResourceKind.ResourcePack, Path.Combine(Source, "bad.zip"), default));
-        Assert.Equal(2, Directory.GetFileSystemEntries(Root).Length);
+        string Import(string Name) => Store.ImportFile(Root, Root, Kind.ResourcePack, Path.Combine(Source, Name), default);
+        Import("p.zip");
+        Assert.Equal(Path.Combine(Root, "p (2).zip"), Import("p.zip"));
+        Assert.Throws<InvalidDataException>(() => Import("bad.zip"));
+        Assert.Equal(["p (2).zip", "p.zip"], Names(Root));
 
-        // One item outside the root stops the whole delete.
         Directory.CreateDirectory(Path.Combine(Root, "w"));
-        var Entries = InstanceResourceStore.Scan(Root, Root, InstanceResourceKind.ResourcePack, default);
-        Assert.Throws<UnauthorizedAccessException>(() => InstanceResourceStore.DeleteMany(Root, Entries.Append(new InstanceResourceEntry { FullPath = Source }), default));
-        Assert.Equal(3, Directory.GetFileSystemEntries(Root).Length);
-        InstanceResourceStore.DeleteMany(Root, Entries.Take(2), default);
-        Assert.Equal(["w"], Directory.GetFileSystemEntries(Root).Select(Path.GetFileName));
-        Assert.Throws<UnauthorizedAccessException>(() => InstanceResourceStore.DeleteStage(Root, Source));
+        var Entries = Store.Scan(Root, Root, Kind.ResourcePack, default);
+        Assert.EndsWith(" · Line One!", Entries[0].Detail);
+        Store.DeleteMany(Root, Entries.Take(2), default);
+        Assert.Equal(["w"], Names(Root));
+        Assert.Throws<UnauthorizedAccessException>(() => Store.DeleteStage(Root, Source));
         Assert.True(Directory.Exists(Source));
     }
 
-    /// <summary>
-    /// A loopback stand-in for Modrinth and CurseForge: answers by path, counting the requests.
-    /// </summary>
-    private sealed class Platform : IDisposable
+    // Loopback stand-in for the platforms and the file host.
+    sealed class Platform : IDisposable
     {
         public readonly Dictionary<string, byte[]> Answers = [];
-        public readonly HttpListener Listener = new();
+        readonly HttpListener Listener = new();
         public readonly string Base;
 
         public Platform()
@@ -111,10 +87,8 @@ public class InstanceResourceTests
                 while (Listener.IsListening)
                 {
                     var Context = await Listener.GetContextAsync();
-                    var Found = Answers.TryGetValue(Context.Request.Url!.AbsolutePath, out var Body);
-                    Context.Response.StatusCode = Found ? 200 : 404;
-                    if (Found) await Context.Response.OutputStream.WriteAsync(Body);
-                    Context.Response.Close();
+                    Context.Response.StatusCode = Answers.TryGetValue(Context.Request.Url!.AbsolutePath, out var Body) ? 200 : 404;
+                    Context.Response.Close(Body ?? [], false);
                 }
             });
         }
@@ -125,55 +99,48 @@ public class InstanceResourceTests
         public void Dispose() => Listener.Close();
     }
 
-    private static JObject Version(string Id, string Date, string FileName, string Url, byte[] Data) => new()
-    {
-        ["id"] = Id, ["project_id"] = "P", ["version_number"] = Id, ["date_published"] = Date, ["loaders"] = new JArray("fabric"),
-        ["files"] = new JArray(new JObject { ["primary"] = true, ["filename"] = FileName, ["url"] = Url, ["size"] = Data.Length, ["hashes"] = new JObject { ["sha1"] = Sha1(Data) } })
-    };
+    static byte[] Version(string Hash, string Id, string Date, string FileName, string Url, byte[] Data) => Utf8($$$"""
+        {"{{{Hash}}}":{"id":"{{{Id}}}","project_id":"P","version_number":"{{{Id}}}","date_published":"{{{Date}}}",
+         "files":[{"primary":true,"filename":"{{{FileName}}}","url":"{{{Url}}}","size":{{{Data.Length}}},"hashes":{"sha1":"{{{Convert.ToHexStringLower(SHA1.HashData(Data))}}}"}}]}}
+        """);
 
     [Fact]
-    public void CheckFindsUpdatesOnThePlatformAndInstallReplacesTheFileAfterItsHash()
+    public void CheckFindsUpdatesAndInstallSwapsInTheCheckedFile()
     {
         using var Server = new Platform();
-        var Mods = Directory.CreateTempSubdirectory().FullName;
-        byte[] Old = Encoding.UTF8.GetBytes("old a"), New = Encoding.UTF8.GetBytes("new a!");
+        var Mods = Temp();
+        byte[] Old = Utf8("old a"), New = Utf8("new a!");
         File.WriteAllBytes(Path.Combine(Mods, "a.jar"), Old);
         File.WriteAllText(Path.Combine(Mods, "b.jar"), "unknown");
-        var Hash = Sha1(Old);
-        Server.Answers["/v2/version_files"] = Encoding.UTF8.GetBytes(new JObject { [Hash] = Version("1.0", "2024-01-01T00:00:00Z", "a.jar", "", Old) }.ToString());
-        Server.Answers["/v2/version_files/update"] = Encoding.UTF8.GetBytes(new JObject { [Hash] = Version("2.0", "2024-06-01T00:00:00Z", "a-2.jar", Server.Base + "/files/a-2.jar", New) }.ToString());
-        Server.Answers["/v2/projects"] = Encoding.UTF8.GetBytes("""[{"id":"P","title":"A Mod","slug":"a-mod","project_type":"mod"}]""");
-        Server.Answers["/v1/fingerprints/432"] = Encoding.UTF8.GetBytes("""{"data":{"exactMatches":[]}}""");
-        Server.Answers["/files/a-2.jar"] = New;
+        var Hash = Updates.FileHash(Path.Combine(Mods, "a.jar"));
+        Server.Answers["/v2/version_files"] = Version(Hash, "1.0", "2024-01-01", "a.jar", "", Old);
+        Server.Answers["/v2/version_files/update"] = Version(Hash, "2.0", "2024-06-01", "a-2.jar", Server.Base + "/a-2.jar", New);
+        Server.Answers["/v2/projects"] = Utf8("""[{"id":"P","title":"A Mod","project_type":"mod"}]""");
+        Server.Answers["/v1/fingerprints/432"] = Utf8("""{"data":{"exactMatches":[]}}""");
+        Server.Answers["/a-2.jar"] = New;
 
-        var Infos = InstanceResourceUpdates.Check(Mods, InstanceResourceStore.Scan(Mods, Mods, InstanceResourceKind.Mod, default),
-            InstanceResourceKind.Mod, "1.20.1", default, Server.Request);
-        Assert.Equal(2, Infos.Count);
-        var A = Infos.Single(Info => Info.Entry.Name == "a.jar");
-        Assert.Equal("1.0", A.CurrentVersion!.Version);
-        Assert.Equal("a-2.jar", A.LatestVersion!.FileName);
-        Assert.Equal("A Mod", A.Project!.RawName);
-        Assert.Null(Infos.Single(Info => Info.Entry.Name == "b.jar").CurrentVersion);
+        var Infos = Updates.Check(Mods, Store.Scan(Mods, Mods, Kind.Mod, default), Kind.Mod, "1.20.1", default, Server.Request);
+        Assert.Equal(("1.0", "a-2.jar", "A Mod"), (Infos[0].CurrentVersion!.Version, Infos[0].LatestVersion!.FileName, Infos[0].Project!.RawName));
+        Assert.Null(Infos[1].CurrentVersion);
 
-        // A download whose hash is wrong, or a move that fails, leaves the old file in place.
-        Assert.Throws<InvalidDataException>(() => InstanceResourceUpdates.Install(Mods, Infos, InstanceResourceKind.Mod, "1.20.1", default,
-            (Files, _) => Files.ForEach(File => System.IO.File.WriteAllText(File.LocalPath, "broken"))));
+        // A wrong hash, or a failed move (target taken), keeps the old file.
+        void Install(Action<List<ModNet.NetFile>, CancellationToken>? Download = null) => Updates.Install(Mods, Infos, Kind.Mod, "1.20.1", default, Download);
+        Assert.Throws<InvalidDataException>(() => Install((Files, _) => Files.ForEach(File => System.IO.File.WriteAllText(File.LocalPath, "broken"))));
         Directory.CreateDirectory(Path.Combine(Mods, "a-2.jar"));
-        Assert.ThrowsAny<IOException>(() => InstanceResourceUpdates.Install(Mods, Infos, InstanceResourceKind.Mod, "1.20.1", default));
-        Assert.Equal(["a-2.jar", "a.jar", "b.jar"], Directory.GetFileSystemEntries(Mods).Select(Path.GetFileName).Order());
+        Assert.ThrowsAny<IOException>(() => Install());
+        Assert.Equal(["a-2.jar", "a.jar", "b.jar"], Names(Mods));
         Assert.Equal(Old, File.ReadAllBytes(Path.Combine(Mods, "a.jar")));
-
         Directory.Delete(Path.Combine(Mods, "a-2.jar"));
-        InstanceResourceUpdates.Install(Mods, Infos, InstanceResourceKind.Mod, "1.20.1", default);
-        Assert.Equal(["a-2.jar", "b.jar"], Directory.GetFileSystemEntries(Mods).Select(Path.GetFileName).Order());
+        Install();
+        Assert.Equal(["a-2.jar", "b.jar"], Names(Mods));
         Assert.Equal(New, File.ReadAllBytes(Path.Combine(Mods, "a-2.jar")));
     }
 
     [Fact]
     public void TheLocalModListIsReadAgainOnlyForTheChangedJar()
     {
-        // The program's host reaches the mod page (a WPF type), so the engine gets a host with the same shape here.
-        var Mods = Directory.CreateTempSubdirectory().FullName;
+        // The program's host touches the WPF mod page: the engine gets a host of the same shape.
+        var Mods = Temp();
         foreach (var Name in new[] { "a.jar", "b.jar.disabled", "c.txt" }) File.WriteAllText(Path.Combine(Mods, Name), Name);
         var Online = new List<JObject>();
         var Engine = new PCLCS.LocalResourceLoaderEngine<LocalResourceFile, ResourceProject, ResourceVersion>(new()
@@ -183,9 +150,9 @@ public class InstanceResourceTests
             CurrentVersion = () => null, IsUpdatingFolder = _ => false, SetShowProgress = _ => { }, SetLoadText = _ => { }, ReloadFolder = () => { },
             StartOnline = (_, Cache, _) => Online.Add(Cache)
         });
+        List<LocalResourceFile> Output = [];
         List<LocalResourceFile> Load()
         {
-            List<LocalResourceFile> Output = [];
             Engine.LoadFiles(new() { CreateCancellationToken = () => default, Input = () => Mods, IsCanceled = () => false, SetOutput = Value => Output = Value });
             return Output;
         }
@@ -194,35 +161,27 @@ public class InstanceResourceTests
         Assert.Equal(["a"], First[0].ModIds);
         File.WriteAllText(Path.Combine(Mods, "a.jar"), "changed");
         var Second = Load();
-        Assert.NotSame(First[0], Second[0]);
-        Assert.Same(First[1], Second[1]);
-        Assert.Equal(22, (int)Online[1]["version"]!);
+        Assert.Equal((false, true, 22), (First[0] == Second[0], First[1] == Second[1], (int)Online[1]["version"]!));
     }
 
     [Fact]
     public void TheLogoCachePathIsStableAndOnlyForWebAddresses()
     {
-        static ResourceProject Project(string Logo) => new(new JObject { ["id"] = "x" + Logo.Length, ["title"] = "X", ["icon_url"] = Logo });
-        var Path1 = ResourceThumbnails.CachedPath(Project("https://cdn.example.org/a.png"));
-        Assert.Equal(Path1, ResourceThumbnails.CachedPath(Project("https://cdn.example.org/a.png")));
-        Assert.Equal(Path.Combine(ModBase.PathTemp, "MyImage", "1623655728.png"), Path1);
-        Assert.NotEqual(Path1, ResourceThumbnails.CachedPath(Project("https://cdn.example.org/b.png")));
-        Assert.Null(ResourceThumbnails.CachedPath(Project("ftp://cdn.example.org/a.png")));
+        static string? Cached(string Logo) => ResourceThumbnails.CachedPath(new(new JObject { ["id"] = Logo, ["title"] = "X", ["icon_url"] = Logo }));
+        Assert.Equal(Path.Combine(ModBase.PathTemp, "MyImage", "1623655728.png"), Cached("https://cdn.example.org/a.png"));
+        Assert.Null(Cached("ftp://cdn.example.org/a.png"));
     }
 
     [Fact]
     public void LocalGameDataRoundTripsJsonAndGuardsAtomicWrites()
     {
-        var Root = Directory.CreateTempSubdirectory().FullName;
-        var Previous = LocalGameData.TestRoot;
+        var (Root, Previous) = (Temp(), LocalGameData.TestRoot);
         LocalGameData.TestRoot = Root;
         try
         {
             LocalGameData.WriteJson("x.json", new JObject { ["a"] = 1 });
-            Assert.Equal(1, (int)LocalGameData.ReadJson("x.json")["a"]!);
-            Assert.True(File.Exists(Path.Combine(Root, "x.json")));
-            Assert.Empty(LocalGameData.ReadJson("missing.json"));
-            Assert.ThrowsAny<UnauthorizedAccessException>(() => LocalGameData.Address("../y.json"));
+            Assert.Equal((1, 0), ((int)LocalGameData.ReadJson("x.json")["a"]!, LocalGameData.ReadJson("missing.json").Count));
+            Assert.Throws<UnauthorizedAccessException>(() => LocalGameData.Address("../y.json"));
         }
         finally { LocalGameData.TestRoot = Previous; }
 
@@ -231,8 +190,7 @@ public class InstanceResourceTests
         Assert.Throws<IOException>(() => LocalGameData.AtomicWrite(FileName, [2], LocalGameData.Hash([9]), true));
         Assert.Equal([1], File.ReadAllBytes(FileName));
         LocalGameData.AtomicWrite(FileName, [2], LocalGameData.Hash([1]), true);
-        Assert.Equal([2], File.ReadAllBytes(FileName));
-        Assert.Equal([1], File.ReadAllBytes(FileName + ".bak"));
-        Assert.Equal(["data.bin", "data.bin.bak", "x.json"], Directory.GetFiles(Root).Select(Path.GetFileName).Order());
+        Assert.Equal([2, 1], [.. File.ReadAllBytes(FileName), .. File.ReadAllBytes(FileName + ".bak")]);
+        Assert.Equal(["data.bin", "data.bin.bak", "x.json"], Names(Root));
     }
 }

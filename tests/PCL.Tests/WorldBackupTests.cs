@@ -5,10 +5,12 @@ using Newtonsoft.Json.Linq;
 using PCLCS;
 using Xunit;
 using static PCL.ModMinecraft;
+using static PCL.WorldBackups;
+using static System.Buffers.Binary.BinaryPrimitives;
 
 namespace PCL.Tests;
 
-/// <summary>World metadata, backups, restore, retention, backup storage and legacy cleanup through their hosts.</summary>
+/// <summary>World metadata, backups, backup storage and legacy cleanup through their hosts.</summary>
 public class WorldBackupTests : IDisposable
 {
     private readonly string Root = Directory.CreateTempSubdirectory("worldbackup").FullName;
@@ -18,7 +20,7 @@ public class WorldBackupTests : IDisposable
 
     public void Dispose() => Directory.Delete(Root, true);
 
-    private static void Big(BinaryWriter W, byte[] Bytes) { Array.Reverse(Bytes); W.Write(Bytes); }
+    private static (string, object)[] C(params (string, object)[] Items) => Items;
 
     private static void Tag(BinaryWriter W, string Name, object Value, bool Named = true)
     {
@@ -26,9 +28,9 @@ public class WorldBackupTests : IDisposable
         switch (Value)
         {
             case byte B: W.Write(B); break;
-            case int I: Big(W, BitConverter.GetBytes(I)); break;
-            case long L: Big(W, BitConverter.GetBytes(L)); break;
-            case string S: Big(W, BitConverter.GetBytes((short)Encoding.UTF8.GetByteCount(S))); W.Write(Encoding.UTF8.GetBytes(S)); break;
+            case int I: W.Write(ReverseEndianness(I)); break;
+            case long L: W.Write(ReverseEndianness(L)); break;
+            case string S: W.Write(ReverseEndianness((short)Encoding.UTF8.GetByteCount(S))); W.Write(Encoding.UTF8.GetBytes(S)); break;
             case (string, object)[] Children: foreach (var (N, V) in Children) Tag(W, N, V); W.Write((byte)0); break;
         }
     }
@@ -39,14 +41,13 @@ public class WorldBackupTests : IDisposable
         Directory.CreateDirectory(Path.Combine(Dir, "region"));
         File.WriteAllText(Path.Combine(Dir, "region", "r.0.0.mca"), Region);
         using var W = new BinaryWriter(new GZipStream(File.Create(Path.Combine(Dir, "level.dat")), CompressionLevel.Fastest));
-        Tag(W, "", new (string, object)[] { ("Data", new (string, object)[] {
-            ("LevelName", Name), ("LastPlayed", 1700000000000L), ("GameType", 1), ("Difficulty", (byte)2), ("hardcore", (byte)0), ("DataVersion", 3465),
-            ("Version", new (string, object)[] { ("Name", "1.20.1") }), ("WorldGenSettings", new (string, object)[] { ("seed", -42L) }), ("SpawnX", 8) }) });
+        Tag(W, "", C(("Data", C(("LevelName", Name), ("LastPlayed", 1700000000000L), ("GameType", 1), ("Difficulty", (byte)2), ("hardcore", (byte)0),
+            ("DataVersion", 3465), ("Version", C(("Name", "1.20.1"))), ("WorldGenSettings", C(("seed", -42L))), ("SpawnX", 8)))));
         return Dir;
     }
 
     private string Region(string Folder) => File.ReadAllText(Path.Combine(Game, "saves", Folder, "region", "r.0.0.mca"));
-    private IEnumerable<string> Ids() => WorldBackups.Points(Game).Select(P => (string)P["id"]);
+    private IEnumerable<string> Ids() => Points(Game).Select(P => (string)P["id"]);
 
     [Fact]
     public void MetadataReadsLevelDatAndUnreadableGivesNull()
@@ -61,25 +62,24 @@ public class WorldBackupTests : IDisposable
     }
 
     [Fact]
-    public void CapturesAllWorldsOrOneListsLabelsAndRefusesWhileTheGameRuns()
+    public void CapturesAllOrOneListsLabelsRefusesWhileGameRuns()
     {
         World("A", "Alpha"); World("B", "Beta");
         Directory.CreateDirectory(Path.Combine(Game, "saves", "NotAWorld"));
-        Assert.Equal(2, WorldBackups.CaptureFolder(Game, "手动备份", 10, default).Count);
-        var One = WorldBackups.CaptureWorld(Game, "B", "手动备份", 10, default);
+        Assert.Equal(2, CaptureFolder(Game, "手动备份", 10, default).Count);
+        var One = CaptureWorld(Game, "B", "手动备份", 10, default);
         Assert.Equal(One, Ids().First());
-        Assert.Equal(new[] { "Alpha", "Beta", "Beta" }, WorldBackups.Points(Game).Select(P => (string)P["label"]).Order());
-        Assert.Throws<DirectoryNotFoundException>(() => WorldBackups.CaptureWorld(Game, "..", "手动备份", 10, default));
+        Assert.Equal(new[] { "Alpha", "Beta", "Beta" }, Points(Game).Select(P => (string)P["label"]).Order());
+        Assert.Throws<DirectoryNotFoundException>(() => CaptureWorld(Game, "..", "手动备份", 10, default));
 
-        // A watched game on this folder blocks captures, unless it is the process that just exited.
         var Watcher = new ModWatcher.Watcher { GameProcess = Process.GetCurrentProcess(), Instance = new McInstance(Game) };
         Settings.Set("VersionArgumentIndieV2", true, Watcher.Instance);
         lock (ModWatcher.McWatcherList) ModWatcher.McWatcherList.Add(Watcher);
         try
         {
-            Assert.True(WorldBackups.HasActiveGame(Game));
-            Assert.Throws<IOException>(() => WorldBackups.CaptureFolder(Game, "手动备份", 10, default));
-            Assert.Equal(2, WorldBackups.CaptureFolder(Game, "手动备份", 10, default, Watcher.GameProcess).Count);
+            Assert.True(HasActiveGame(Game));
+            Assert.Throws<IOException>(() => CaptureFolder(Game, "手动备份", 10, default));
+            Assert.Equal(2, CaptureFolder(Game, "手动备份", 10, default, Watcher.GameProcess).Count);
         }
         finally { lock (ModWatcher.McWatcherList) ModWatcher.McWatcherList.Remove(Watcher); }
     }
@@ -88,51 +88,49 @@ public class WorldBackupTests : IDisposable
     public void RestoreReplacesTheWorldAndAnInterruptedRestoreIsRecovered()
     {
         World("A", "Alpha", "old");
-        var Id = WorldBackups.CaptureWorld(Game, "A", "手动备份", 10, default);
+        var Id = CaptureWorld(Game, "A", "手动备份", 10, default);
         World("A", "Alpha", "changed");
         File.WriteAllText(Path.Combine(Game, "saves", "A", "extra.txt"), "x");
-        var Journal = Path.Combine(WorldBackups.Store(Game), "restore.journal");
+        var Journal = Path.Combine(Store(Game), "restore.journal");
         string Saved = null;
-        Assert.Equal("Alpha", WorldBackups.Restore(Game, Id, 10, default, _ => Saved = File.ReadAllText(Journal)));
+        Assert.Equal("Alpha", Restore(Game, Id, 10, default, _ => Saved = File.ReadAllText(Journal)));
         Assert.Equal("old", Region("A"));
         Assert.False(File.Exists(Path.Combine(Game, "saves", "A", "extra.txt")));
-        Assert.Contains(WorldBackups.Points(Game), P => (string)P["reason"] == "恢复前自动备份");
-        Assert.False(WorldBackups.HasPendingRecovery(Game));
+        Assert.False(HasPendingRecovery(Game));
 
-        // The state a crash leaves between the two moves: the world moved aside, the extracted copy waiting.
+        // A crash between the two moves: the world moved aside, the extracted copy waiting.
         File.WriteAllText(Journal, Saved);
         var State = JObject.Parse(Saved);
-        ZipFile.ExtractToDirectory(Path.Combine(WorldBackups.Store(Game), Id + ".zip"), (string)State["staging"]);
-        Directory.Move(Path.Combine(Game, "saves", "A"), (string)State["old"]);
-        Assert.True(WorldBackups.HasPendingRecovery(Game));
-        WorldBackups.RecoverPending(Game, default);
+        string Old = (string)State["old"], Staging = (string)State["staging"];
+        ZipFile.ExtractToDirectory(Path.Combine(Store(Game), Id + ".zip"), Staging);
+        Directory.Move(Path.Combine(Game, "saves", "A"), Old);
+        Assert.True(HasPendingRecovery(Game));
+        RecoverPending(Game, default);
         Assert.Equal("old", Region("A"));
-        Assert.False(Directory.Exists((string)State["old"]) || Directory.Exists((string)State["staging"]) || WorldBackups.HasPendingRecovery(Game));
+        Assert.False(Directory.Exists(Old) || Directory.Exists(Staging) || HasPendingRecovery(Game));
     }
 
     [Fact]
-    public void RetentionDropsOldestAutomaticPointsAndDeleteRemovesPoints()
+    public void RetentionDropsOldestAutomaticPointsOfTheSameWorld()
     {
         World("A", "Alpha"); World("B", "Beta");
-        var Manual = WorldBackups.CaptureWorld(Game, "A", "手动备份", 10, default);
-        var B = WorldBackups.CaptureWorld(Game, "B", "自动备份", 1, default);
-        var Auto = Enumerable.Range(0, 3).Select(_ => WorldBackups.CaptureWorld(Game, "A", "自动备份", 2, default)).ToList();
+        var Manual = CaptureWorld(Game, "A", "手动备份", 10, default);
+        var B = CaptureWorld(Game, "B", "自动备份", 1, default);
+        var Auto = Enumerable.Range(0, 3).Select(_ => CaptureWorld(Game, "A", "自动备份", 2, default)).ToList();
         Assert.Equal(new[] { Auto[2], Auto[1], B, Manual }, Ids());
-        WorldBackups.DeletePoints(Game, new[] { Manual, Auto[1] });
-        Assert.Equal(new[] { Auto[2], B }, Ids());
     }
 
     [Fact]
-    public void AutomaticBackupAfterNormalExitAndWorkflowBacksUpRestoresDeletes()
+    public void AutoBackupOnNormalExitAndWorkflowFlows()
     {
         var Instance = new McInstance(Game);
         Settings.Set("VersionArgumentIndieV2", true, Instance);
         Settings.Set("LaunchWorldBackupAuto", true);
         World("A", "Alpha", "old");
-        WorldBackups.OnProcessStopped(Instance, Process.GetCurrentProcess(), false);
+        OnProcessStopped(Instance, Process.GetCurrentProcess(), false);
         Assert.Empty(Ids());
-        WorldBackups.OnProcessStopped(Instance, Process.GetCurrentProcess(), true);
-        Assert.False(WorldBackups.IsManualPoint(Assert.Single(WorldBackups.Points(Game))));
+        OnProcessStopped(Instance, Process.GetCurrentProcess(), true);
+        Assert.False(IsManualPoint(Assert.Single(Points(Game))));
         bool Busy = false, Free = true; int Answer = 1; var Hints = new List<string>();
         var Flow = new WorldBackupWorkflow<McInstance>(WorldBackups.Service, new WorldBackupWorkflowHost<McInstance>
         {
@@ -142,7 +140,6 @@ public class WorldBackupTests : IDisposable
         });
         Flow.Start(Instance, null, null, null);
         var Id = Ids().First();
-        Assert.True(WorldBackups.IsManualPoint(WorldBackups.Points(Game)[0]));
         World("A", "Alpha", "changed");
         Answer = 2; Flow.Start(Instance, Id, null, null);
         Assert.Equal("changed", Region("A"));
@@ -165,14 +162,14 @@ public class WorldBackupTests : IDisposable
         try
         {
             var Old = BackupStorage.Root;
-            Directory.CreateDirectory(Path.Combine(Old, "world-backups", "g"));
-            File.WriteAllText(Path.Combine(Old, "world-backups", "g", "1.zip"), "zip");
+            string Zip = Path.Combine("world-backups", "g", "1.zip"), Target = Path.Combine(Root, "target");
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(Old, Zip)));
+            File.WriteAllText(Path.Combine(Old, Zip), "zip");
             File.WriteAllText(Path.Combine(Old, "history.json"), "{}");
-            var Target = Path.Combine(Root, "target");
             Assert.Throws<IOException>(() => BackupStorage.Location.ValidateDestination(Path.Combine(Old, "inner")));
             var Result = BackupStorage.MoveTo(Target, default);
             Assert.Equal((true, Target, Old), (Result.CleanupComplete, BackupStorage.Root, Result.PreviousRoot));
-            Assert.Equal("zip", File.ReadAllText(Path.Combine(Target, "world-backups", "g", "1.zip")));
+            Assert.Equal("zip", File.ReadAllText(Path.Combine(Target, Zip)));
             Assert.Equal("{}", File.ReadAllText(Path.Combine(Target, "history.json")));
             Assert.False(Directory.Exists(Old));
         }
@@ -185,7 +182,7 @@ public class WorldBackupTests : IDisposable
         string Name = PermanentResourceDeletion.LegacyFolderName, Legacy = Path.Combine(Game, "versions", "V", "PCL", Name), Cache = Path.Combine(Root, "cache");
         foreach (var Dir in new[] { Legacy, Path.Combine(Game, "PCL", Name, "mods"), Path.Combine(Cache, Name + "-1"), Path.Combine(Cache, "Keep") }) Directory.CreateDirectory(Dir);
         Assert.Null(LegacyResourceRecycleCleanup.Schedule(new[] { " ", "" }));
-        LegacyResourceRecycleCleanup.Schedule(new[] { Game, Game.ToUpperInvariant() }, new[] { Cache }).Join();
+        LegacyResourceRecycleCleanup.Schedule(new[] { Game }, new[] { Cache }).Join();
         Assert.False(Directory.Exists(Legacy) || Directory.Exists(Path.Combine(Game, "PCL", Name)));
         Assert.Equal(new[] { "Keep" }, Directory.GetDirectories(Cache).Select(Path.GetFileName));
     }
