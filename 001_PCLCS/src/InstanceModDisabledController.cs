@@ -8,16 +8,16 @@ namespace PCLCS;
 /// </summary>
 internal sealed class InstanceModDisabledController
 {
-    public Button Download { get; set; }
-    public Button Version { get; set; }
-    public Func<bool> Modpack { get; set; }
-    public Func<bool> DownloadHidden { get; set; }
-    public Func<bool> HiddenForceShow { get; set; }
-    public Func<bool> SelectShowHidden { get; set; }
-    public Action DownloadPage { get; set; }
-    public Action LaunchPage { get; set; }
-    public Action SelectPage { get; set; }
-    public Action Resize { get; set; }
+    public Button Download;
+    public Button Version;
+    public Func<bool> Modpack;
+    public Func<bool> DownloadHidden;
+    public Func<bool> HiddenForceShow;
+    public Func<bool> SelectShowHidden;
+    public Action DownloadPage;
+    public Action LaunchPage;
+    public Action SelectPage;
+    public Action Resize;
 
     public void OpenDownload() => DownloadPage();
 

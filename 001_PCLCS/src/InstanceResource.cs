@@ -265,7 +265,7 @@ internal sealed class InstanceResourceTransactions
         catch
         {
             while (Undo.Count > 0)
-                Undo.Pop();
+                try { Undo.Pop()(); } catch (Exception) { }
             throw;
         }
     }
@@ -405,21 +405,21 @@ internal class InstanceResourceOnlineInfoData<TEntry, TVersion>
 
 internal class InstanceResourceOnlineHost<TVersion, TNetFile>
 {
-    public Func<JObject, int, TVersion> ParseVersion { get; set; }
-    public Func<TVersion, bool> DownloadAvailable { get; set; }
-    public Func<TVersion, long> Size { get; set; }
-    public Func<TVersion, int> ReleaseType { get; set; }
-    public Func<TVersion, string> Hash { get; set; }
-    public Func<TVersion, string> FileName { get; set; }
-    public Func<TVersion, string> Version { get; set; }
-    public Func<TVersion, string> Display { get; set; }
-    public Func<TVersion, List<string>> DownloadUrls { get; set; }
-    public Func<TVersion, DateTime> ReleaseDate { get; set; }
-    public Func<TVersion, string, string, TNetFile> ToNetFile { get; set; }
-    public Func<string, HttpMethod, string?, JToken?> Request { get; set; }
-    public Func<string, uint> Fingerprint { get; set; }
-    public Action<List<TNetFile>, CancellationToken> Download { get; set; }
-    public Action<Exception, string> Warn { get; set; }
+    public Func<JObject, int, TVersion> ParseVersion;
+    public Func<TVersion, bool> DownloadAvailable;
+    public Func<TVersion, long> Size;
+    public Func<TVersion, int> ReleaseType;
+    public Func<TVersion, string> Hash;
+    public Func<TVersion, string> FileName;
+    public Func<TVersion, string> Version;
+    public Func<TVersion, string> Display;
+    public Func<TVersion, List<string>> DownloadUrls;
+    public Func<TVersion, DateTime> ReleaseDate;
+    public Func<TVersion, string, string, TNetFile> ToNetFile;
+    public Func<string, HttpMethod, string?, JToken?> Request;
+    public Func<string, uint> Fingerprint;
+    public Action<List<TNetFile>, CancellationToken> Download;
+    public Action<Exception, string> Warn;
 }
 
 /// <summary>Looks up an instance's resource files on the mod platforms and installs their updates.</summary>

@@ -10,9 +10,9 @@ namespace PCLCS;
 /// </summary>
 internal class LocalResourceCompatibilityContext
 {
-    public string Folder { get; set; } = "";
-    public Func<string, CancellationToken, object> Inspect { get; set; }
-    public Func<string, CancellationToken, Dictionary<string, string[]>> ReadIds { get; set; }
+    public string Folder = "";
+    public Func<string, CancellationToken, object> Inspect;
+    public Func<string, CancellationToken, Dictionary<string, string[]>> ReadIds;
 }
 
 /// <summary>A local mod file: its path, the mod ids in it, and what the platforms know of it.</summary>
@@ -27,45 +27,45 @@ internal class LocalResourceFileData<TProject, TVersion>
 
 internal class LocalResourceFileTask<TLocal>
 {
-    public Func<CancellationToken> CreateCancellationToken { get; set; }
-    public Func<string> Input { get; set; }
-    public Func<bool> IsCanceled { get; set; }
-    public Action<List<TLocal>> SetOutput { get; set; }
+    public Func<CancellationToken> CreateCancellationToken;
+    public Func<string> Input;
+    public Func<bool> IsCanceled;
+    public Action<List<TLocal>> SetOutput;
 }
 
 internal class LocalResourceOnlineTask<TLocal>
 {
     public Func<(List<TLocal> Mods, JObject Cache, McVersion? Target)> Input { get; set; }
-    public Func<bool> IsCanceled { get; set; }
-    public Func<Thread, bool> IsCanceledWithThread { get; set; }
+    public Func<bool> IsCanceled;
+    public Func<Thread, bool> IsCanceledWithThread;
 }
 
 internal class LocalResourceLoaderHost<TLocal, TProject, TVersion>
 {
-    public Func<LocalResourceCompatibilityContext?> ReadCompatibility { get; set; }
-    public Func<string, TLocal> CreateLocal { get; set; }
-    public Func<JObject, TProject> CreateProject { get; set; }
-    public Func<JObject, ResourceTypes, TVersion> ReadVersion { get; set; }
-    public Func<Dictionary<string, TProject>> ProjectCache { get; set; }
-    public Func<string, HttpMethod, string, string, JToken> Request { get; set; }
-    public Func<Action, string, Thread> StartThread { get; set; }
-    public Func<string> TempPath { get; set; }
-    public Func<bool> DebugMode { get; set; }
-    public Func<int> CacheVersion { get; set; }
-    public Func<McVersion?> CurrentVersion { get; set; }
-    public Func<string, bool> IsUpdatingFolder { get; set; }
-    public Action<bool> SetShowProgress { get; set; }
-    public Action<string> SetLoadText { get; set; }
-    public Action ReloadFolder { get; set; }
-    public Action<List<TLocal>, JObject, McVersion?> StartOnline { get; set; }
-    public Func<bool> IsUpdateFilter { get; set; }
-    public Action RefreshUi { get; set; }
-    public Action RefreshBars { get; set; }
-    public Action<string> Info { get; set; }
-    public Action<string> Warning { get; set; }
-    public Action<string> WarnQuiet { get; set; }
-    public Action<string> Trace { get; set; }
-    public Action<Exception, string> Warn { get; set; }
+    public Func<LocalResourceCompatibilityContext?> ReadCompatibility;
+    public Func<string, TLocal> CreateLocal;
+    public Func<JObject, TProject> CreateProject;
+    public Func<JObject, ResourceTypes, TVersion> ReadVersion;
+    public Func<Dictionary<string, TProject>> ProjectCache;
+    public Func<string, HttpMethod, string, string, JToken> Request;
+    public Func<Action, string, Thread> StartThread;
+    public Func<string> TempPath;
+    public Func<bool> DebugMode;
+    public Func<int> CacheVersion;
+    public Func<McVersion?> CurrentVersion;
+    public Func<string, bool> IsUpdatingFolder;
+    public Action<bool> SetShowProgress;
+    public Action<string> SetLoadText;
+    public Action ReloadFolder;
+    public Action<List<TLocal>, JObject, McVersion?> StartOnline;
+    public Func<bool> IsUpdateFilter;
+    public Action RefreshUi;
+    public Action RefreshBars;
+    public Action<string> Info;
+    public Action<string> Warning;
+    public Action<string> WarnQuiet;
+    public Action<string> Trace;
+    public Action<Exception, string> Warn;
 }
 
 /// <summary>

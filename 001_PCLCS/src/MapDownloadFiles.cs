@@ -30,14 +30,23 @@ internal sealed class MapDownloadFiles
         for (var i = 1; Directory.Exists(target) || File.Exists(target); i++) target = Path.Combine(saves, $"{name} ({i})");
         var root = Path.GetFullPath(target) + Path.DirectorySeparatorChar;
         Directory.CreateDirectory(root);
-        foreach (var entry in zip.Entries.Where(e => e.FullName.StartsWith(prefix)))
+        try
         {
-            token.ThrowIfCancellationRequested();
-            var path = Path.GetFullPath(Path.Combine(root, entry.FullName[prefix.Length..].Replace('\\', '/')));
-            if (!path.StartsWith(root)) throw new InvalidDataException("压缩包中的路径越出了存档文件夹：" + entry.FullName);
-            if (entry.FullName.EndsWith('/') || entry.FullName.EndsWith('\\')) { Directory.CreateDirectory(path); continue; }
-            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            entry.ExtractToFile(path, true);
+            foreach (var entry in zip.Entries.Where(e => e.FullName.StartsWith(prefix)))
+            {
+                token.ThrowIfCancellationRequested();
+                var path = Path.GetFullPath(Path.Combine(root, entry.FullName[prefix.Length..].Replace('\\', '/')));
+                if (!path.StartsWith(root)) throw new InvalidDataException("压缩包中的路径越出了存档文件夹：" + entry.FullName);
+                if (entry.FullName.EndsWith('/') || entry.FullName.EndsWith('\\')) { Directory.CreateDirectory(path); continue; }
+                Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+                entry.ExtractToFile(path, true);
+            }
+        }
+        catch
+        {
+            // 失败或取消时不留下解压了一半的存档
+            Directory.Delete(root, true);
+            throw;
         }
         return target;
     }

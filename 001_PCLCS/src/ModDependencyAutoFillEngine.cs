@@ -240,7 +240,9 @@ internal sealed class ModDependencyAutoFillEngine<TContext, TMod, TDep, TEdge, T
         }
         finally { Host.DeleteStage(Root, Stage); }
         Host.Info($"[Mod] 已补全前置：下载 {Items.Count} 个，启用 {Plan.Activations.Count} 个");
-        Host.RefreshOptions();
+        // The files are in place by now, so a refresh that fails is only logged.
+        try { Host.RefreshOptions(); }
+        catch (Exception Ex) { Host.Warn(Ex, "刷新启动选项失败"); }
         return Items.Count + Plan.Activations.Count;
     }
 

@@ -43,7 +43,7 @@ namespace PCLCS
             return Path.Combine(TestRoot ?? host.ProfileAddress("world-backups"), Path.GetFileName(full) + "-" + hash);
         }
 
-        /// <summary>Whether a watched, still running game uses this folder; exitedProcess has just ended and does not count.</summary>
+        /// <summary>exitedProcess has just ended and does not count.</summary>
         public bool HasActiveGame(string gameFolder, Process? exitedProcess) => host.Watchers().Any(watcher =>
             watcher != null && watcher.Process != exitedProcess && !watcher.Process.HasExited && Same(host.GameFolder(watcher.Instance), gameFolder));
 
@@ -71,7 +71,6 @@ namespace PCLCS
 
         public void ClearSummaryCache() { lock (summaries) summaries.Clear(); }
 
-        /// <summary>Reads the point's archive in the store folder; with a destination it is extracted there.</summary>
         public void ReadArchive(string folder, JObject point, CancellationToken token, string? destination = null) =>
             Extract(Path.Combine(folder, (string)point["id"]! + ".zip"), destination, token, null);
 
@@ -99,7 +98,6 @@ namespace PCLCS
 
         public bool IsManualPoint(JObject point) => (bool?)point["manual"] ?? false;
 
-        /// <summary>Counts the run as busy and holds the gate; the summaries are refreshed afterwards.</summary>
         private T Run<T>(Func<T> work)
         {
             Interlocked.Increment(ref busy);
@@ -174,7 +172,6 @@ namespace PCLCS
         public List<string> CaptureAllWithProgress(TI instance, string reason, CancellationToken token, Action<double> progress) =>
             CaptureFolderWithProgress(host.GameFolder(instance), reason, host.Retention(instance), token, progress, null);
 
-        /// <summary>Backs up every world (a folder under saves with a level.dat).</summary>
         public List<string> CaptureFolderWithProgress(string gameFolder, string reason, int retention, CancellationToken token, Action<double> progress, Process? exitedProcess) => Run(() =>
         {
             var saves = Path.Combine(gameFolder, "saves");

@@ -2,6 +2,7 @@ namespace PCL;
 
 /// <summary>
 /// 世界备份与环境还原点的用户偏好（启动器设置页中的“备份”一组）。
+/// 设置页的 CheckWorldBackupAuto、TextWorldBackupRetention、CheckHistoryAutoCreate、TextHistoryRetention 依次绑定下面读取的四个键。
 /// </summary>
 internal static class BackupPreferences
 {

@@ -195,6 +195,21 @@ public sealed class FormMain : Window
         if (FrmMain?.PageCurrent == PageType.Setup) FrmMain.PageChange(PageType.Setup, FrmMain.PageCurrentSub);
     }
 
+    /// <summary>另一个启动器进程请求激活时（见 LauncherWindowActivation），还原并激活本窗口。</summary>
+    protected override void OnSourceInitialized(EventArgs e)
+    {
+        base.OnSourceInitialized(e);
+        System.Windows.Interop.HwndSource.FromHwnd(new System.Windows.Interop.WindowInteropHelper(this).Handle)?.AddHook(
+            (IntPtr Hwnd, int Msg, IntPtr WParam, IntPtr LParam, ref bool Handled) =>
+            {
+                if ((uint)Msg != PCLCS.Startup.LauncherWindowActivation.ActivationMessage) return IntPtr.Zero;
+                if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
+                Activate();
+                Handled = true;
+                return IntPtr.Zero;
+            });
+    }
+
     internal static bool IsCurrentUpdateLogSuppressed =>
         Settings.Get<string>("SystemUpdateLogSuppressed") == typeof(FormMain).Assembly.GetName().Version?.ToString();
 

@@ -82,8 +82,13 @@ internal static class ModBase
         StartProcess("explorer", (File.Exists(Location) ? "/select," : "") + $"\"{Location}\"");
     }
 
-    internal static void RunAsAdmin(string Argument) =>
-        Process.Start(new ProcessStartInfo(Environment.ProcessPath!, Argument) { UseShellExecute = true, Verb = "runas" });
+    /// <summary>以管理员身份运行本程序并等待其结束，返回退出代码。</summary>
+    internal static int RunAsAdmin(string Argument)
+    {
+        using var Process = System.Diagnostics.Process.Start(new ProcessStartInfo(Environment.ProcessPath!, Argument) { UseShellExecute = true, Verb = "runas" })!;
+        Process.WaitForExit();
+        return Process.ExitCode;
+    }
 
     internal static void ClipboardSet(string Text, bool ShowSuccessHint = true) => RunInUi(() =>
     {

@@ -44,6 +44,9 @@ internal static class Settings
         ["LaunchWorldBackupRetention"] = 10,
         ["LaunchEnvironmentHistoryAuto"] = true,
         ["LaunchEnvironmentHistoryRetention"] = 10,
+        ["ToolDownloadThread"] = 63,
+        ["ToolDownloadSpeed"] = 42,
+        ["SystemDebugAnim"] = 9,
         ["ToolLauncherUpdateAutoCheck"] = true,
         ["ToolLauncherUpdateChannel"] = 0,
         ["ToolLauncherUpdateSource"] = 0,
@@ -89,7 +92,7 @@ internal static class Settings
     /// <summary>把文本值转为该键的类型后写入；无法转换时记录并忽略。</summary>
     internal static void SetSafe(string Key, string Value, McInstance? Instance = null)
     {
-        try { Set(Key, Convert(Value, Entries[Key].Default.GetType()), Instance); }
+        try { Set(Key, Value, Instance); }
         catch (Exception ex) { Logger.Warn(ex, $"无法写入设置 {Key}：{Value}"); }
     }
 

@@ -5,5 +5,9 @@ namespace PCL;
 /// </summary>
 internal static class SetupPageRuntime
 {
-    internal static readonly object Common = new();
+    internal static readonly PCLCS.LegacyPageCommon Common = new()
+    {
+        Hint = (Text, IsError) => ModMain.Hint(Text, IsError ? ModMain.HintType.Red : ModMain.HintType.Green),
+        Message = (Text, Title) => ModMain.MyMsgBox(Text, Title)
+    };
 }

@@ -12,7 +12,6 @@ public static class Configs
     public static ConfigItem<ConcurrentList<Java>?> JavaList { get; } = new("JavaList", null);
 }
 
-/// <summary>One setting: read from disk on first use, written back on each change.</summary>
 public class ConfigItem<T>(string key, T defaultValue)
 {
     private readonly object Gate = new();

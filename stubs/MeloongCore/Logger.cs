@@ -30,7 +30,7 @@ public static class Logger
         }
         catch (IOException) { }
         catch (UnauthorizedAccessException) { }
-        // A box needs a running WPF application; in a test or a command line the line is only logged.
+        // A box needs a running WPF application.
         if (behavior == LogBehavior.MsgBox && AppDomain.CurrentDomain.GetAssemblies().Any(a => a.GetName().Name == "PresentationFramework"))
             Wpf.Dialogs.ShowMessage(text, level);
     }

@@ -13,7 +13,6 @@ public static class Paths
 
 public static class PathUtils
 {
-    /// <summary>Drops a leading \\?\ (or \\?\UNC\).</summary>
     public static string RemoveExtendedPrefix(this string path) =>
         path.StartsWith(@"\\?\UNC\", StringComparison.OrdinalIgnoreCase) ? @"\\" + path[8..] : path.StartsWith(@"\\?\") ? path[4..] : path;
 
@@ -44,7 +43,6 @@ public static class FileUtils
 
 public static class DirectoryUtils
 {
-    /// <summary>Full paths of the subfolders matching the pattern; none for a missing folder.</summary>
     public static IEnumerable<string> EnumerateDirectories(string folder, bool recursive, string pattern) =>
         Directory.Exists(folder) ? Directory.EnumerateDirectories(folder, pattern, recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly) : [];
 }

@@ -22,7 +22,6 @@ public class GlassValidatedTextBox : TextBox
 
     public ObservableCollection<object> ValidateRules { get; } = [];
 
-    /// <summary>Returns the first rule's error, or "" when the text passes.</summary>
     public string Validate()
     {
         var error = ValidateRules.Select(rule => rule.GetType().GetMethod("Validate", [typeof(string)])?.Invoke(rule, [Text]) as string)

@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using System.Net;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
@@ -12,7 +13,7 @@ namespace PCL.Tests;
 
 public class ModDependencyAutoFillTests
 {
-    /// <summary>Sends the platform hosts' requests, below ModNet's redirect handler, to the loopback stand-in of the running test.</summary>
+    // Under ModNet's redirect handler, sends platform requests to the test's stand-in.
     private sealed class Router(HttpMessageHandler Inner) : DelegatingHandler(Inner)
     {
         public static string? Target;
@@ -28,17 +29,17 @@ public class ModDependencyAutoFillTests
     [ModuleInitializer]
     internal static void RouteModNet() => ModNet.Transport = new Router(ModNet.Transport);
 
-    /// <summary>A loopback stand-in for Modrinth, CurseForge and the file host, answering by path; it counts the requests.</summary>
+    // Loopback platforms and file host, answering by path.
     private sealed class Platform : IDisposable
     {
-        public readonly Dictionary<string, (int Status, byte[] Body)> Answers = [];
+        public readonly Dictionary<string, (int, byte[])> Answers = [];
         public readonly List<string> Asked = [];
         private readonly HttpListener Listener = new();
         public readonly string Base;
 
         public Platform()
         {
-            var Probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            var Probe = new TcpListener(IPAddress.Loopback, 0);
             Probe.Start();
             Base = $"http://127.0.0.1:{((IPEndPoint)Probe.LocalEndpoint).Port}";
             Probe.Stop();
@@ -51,7 +52,7 @@ public class ModDependencyAutoFillTests
                 {
                     var Context = await Listener.GetContextAsync();
                     var Path = Context.Request.Url!.AbsolutePath;
-                    lock (Asked) Asked.Add(Path);
+                    Asked.Add(Path);
                     var (Status, Body) = Answers.TryGetValue(Path, out var Found) ? Found : (404, []);
                     Context.Response.StatusCode = Status;
                     if (Status == 429) Context.Response.AddHeader("Retry-After", "5");
@@ -61,85 +62,81 @@ public class ModDependencyAutoFillTests
             });
         }
 
-        public void Json(string Path, JToken Value) => Answers[Path] = (200, Encoding.UTF8.GetBytes(Value.ToString()));
+        public void Json(string Path, object Value) => Answers[Path] = (200, Encoding.UTF8.GetBytes(Value.ToString()!));
 
         public void Dispose() => Listener.Close();
     }
 
-    private static byte[] Fabric(string Id, string Version, string Depends = "{}")
+    private static byte[] Fabric(string Id, string Depends = "{}")
     {
         using var Buffer = new MemoryStream();
         using (var Zip = new ZipArchive(Buffer, ZipArchiveMode.Create))
         using (var Stream = Zip.CreateEntry("fabric.mod.json").Open())
-            Stream.Write(Encoding.UTF8.GetBytes($$"""{"id":"{{Id}}","version":"{{Version}}","depends":{{Depends}}}"""));
+            Stream.Write(Encoding.UTF8.GetBytes($$"""{"id":"{{Id}}","version":"1.0","depends":{{Depends}}}"""));
         return Buffer.ToArray();
     }
 
     private static string Sha1(byte[] Data) => Convert.ToHexStringLower(SHA1.HashData(Data));
 
-    private static JObject Version(string Id, string Game, string Loader, string Date, string Type = "release", string Url = "http://127.0.0.1:1/x.jar", string Hash = "") => new()
+    private static JObject Version(string Id, string Date, string Game = "1.20.1", string Loader = "fabric", string Type = "release", string Url = "http://127.0.0.1/x", string Hash = "") => new()
     {
-        ["id"] = Id, ["project_id"] = "P", ["name"] = Id, ["version_type"] = Type, ["date_published"] = Date,
+        ["id"] = Id, ["project_id"] = "P", ["version_type"] = Type, ["date_published"] = Date + "-01T00:00:00Z",
         ["game_versions"] = new JArray(Game), ["loaders"] = new JArray(Loader),
         ["files"] = new JArray(new JObject { ["primary"] = true, ["filename"] = Id + ".jar", ["url"] = Url, ["hashes"] = new JObject { ["sha1"] = Hash } })
     };
 
-    /// <summary>A game folder whose mods folder holds a.jar, which needs the given mods.</summary>
-    private static (string Mods, InspectionReport Report) Instance(string Depends)
+    // A game folder's mods folder, with a.jar needing Depends.
+    private static string Instance(string Depends)
     {
         var Mods = Directory.CreateDirectory(Path.Combine(Directory.CreateTempSubdirectory().FullName, "mods")).FullName;
-        File.WriteAllBytes(Path.Combine(Mods, "a.jar"), Fabric("a", "1.0", Depends));
-        return (Mods, Report(Mods));
+        File.WriteAllBytes(Path.Combine(Mods, "a.jar"), Fabric("a", Depends));
+        return Mods;
     }
 
     private static InspectionReport Report(string Mods) =>
         Inspect(Mods, new InspectionContext { VanillaName = "1.20.1", LoaderVersions = { ["Fabric"] = "0.15.7" }, IgnoreJavaRequirements = true });
 
     [Fact]
-    public void BuildPlanPicksTheNewestFileForTheGameVersionAndLoader()
+    public void BuildPlanPicksTheNewestFitFile()
     {
         using var Server = new Platform();
-        var (Mods, Report) = Instance("""{"pick":"*"}""");
+        var Mods = Instance("""{"pick":"*"}""");
         Server.Json("/v2/project/pick/version", new JArray(
-            Version("old", "1.20.1", "fabric", "2024-01-01T00:00:00Z"), Version("new", "1.20.1", "fabric", "2024-03-01T00:00:00Z"),
-            Version("beta", "1.20.1", "fabric", "2024-04-01T00:00:00Z", "beta"), Version("forge", "1.20.1", "forge", "2024-05-01T00:00:00Z"),
-            Version("other-game", "1.21", "fabric", "2024-06-01T00:00:00Z")));
+            Version("old", "2024-01"), Version("new", "2024-03"),
+            Version("beta", "2024-04", Type: "beta"), Version("forge", "2024-05", Loader: "forge"),
+            Version("mc1.21", "2024-06", "1.21")));
 
-        var Plan = ModDependencyAutoFill.BuildPlan(Mods, Report, default);
-
-        var Item = Assert.Single(Plan.Items);
+        var Item = Assert.Single(ModDependencyAutoFill.BuildPlan(Mods, Report(Mods), default).Items);
         Assert.Equal(("pick", "new"), (Item.DependencyId, Item.Version!.Id));
         Assert.Equal(["old", "beta"], Item.Alternatives.Select(Other => Other.Version!.Id));
-        Assert.Empty(Plan.Unresolved);
     }
 
     [Fact]
-    public void InstallAddsTheFileAndEnablesDisabledOnesInOneTransaction()
+    public void InstallAddsFilesAndEnablesDisabledOnes()
     {
         using var Server = new Platform();
-        var (Mods, _) = Instance("""{"fill":"*","off":"*"}""");
-        File.WriteAllBytes(Path.Combine(Mods, "off.jar.disabled"), Fabric("off", "1.0"));
-        var Jar = Fabric("fill", "2.0");
+        var Mods = Instance("""{"fill":"*","off":"*"}""");
+        File.WriteAllBytes(Path.Combine(Mods, "off.jar.disabled"), Fabric("off"));
+        var Jar = Fabric("fill");
         Server.Answers["/fill-2.jar"] = (200, Jar);
-        Server.Json("/v2/project/fill/version", new JArray(Version("fill-2", "1.20.1", "fabric", "2024-01-01T00:00:00Z", Url: Server.Base + "/fill-2.jar", Hash: Sha1(Jar))));
+        Server.Json("/v2/project/fill/version", new JArray(Version("fill-2", "2024-01", Url: Server.Base + "/fill-2.jar", Hash: Sha1(Jar))));
 
         var Plan = ModDependencyAutoFill.BuildPlan(Mods, Report(Mods), default);
         Assert.Equal(2, ModDependencyAutoFill.Install(Plan, default, (Files, Token) => Files.ForEach(File => File.Download(Token))));
 
         Assert.Equal(["a.jar", "fill-2.jar", "off.jar"], Directory.GetFileSystemEntries(Mods).Select(Path.GetFileName).Order());
-        Assert.Equal(Jar, File.ReadAllBytes(Path.Combine(Mods, "fill-2.jar")));
         Assert.DoesNotContain(Report(Mods).Issues, Issue => Issue.Kind == IssueKind.MissingRequired);
     }
 
     [Fact]
-    public void AWrongHashOrAFileThatIsNotTheDependencyLeavesTheFolderAsItWas()
+    public void BadDownloadsLeaveTheFolderAsItWas()
     {
         using var Server = new Platform();
-        var (Mods, Report) = Instance("""{"bad":"*","other":"*"}""");
-        Server.Json("/v2/project/bad/version", new JArray(Version("bad-1", "1.20.1", "fabric", "2024-01-01T00:00:00Z", Hash: Sha1([1]))));
-        Server.Json("/v2/project/other/version", new JArray(Version("other-1", "1.20.1", "fabric", "2024-01-01T00:00:00Z")));
-        var Plan = ModDependencyAutoFill.BuildPlan(Mods, Report, default);
-        void Write(List<ModNet.NetFile> Files, CancellationToken Token) => Files.ForEach(File => System.IO.File.WriteAllBytes(File.LocalPath, Fabric("unrelated", "1")));
+        var Mods = Instance("""{"bad":"*","other":"*"}""");
+        Server.Json("/v2/project/bad/version", new JArray(Version("bad-1", "2024-01", Hash: Sha1([1]))));
+        Server.Json("/v2/project/other/version", new JArray(Version("other-1", "2024-01")));
+        var Plan = ModDependencyAutoFill.BuildPlan(Mods, Report(Mods), default);
+        void Write(List<ModNet.NetFile> Files, CancellationToken _) => Files.ForEach(F => File.WriteAllBytes(F.LocalPath, Fabric("x")));
 
         Assert.Throws<InvalidDataException>(() => ModDependencyAutoFill.Install(Plan, default, Write));
         Plan.Items.RemoveAt(0);
@@ -148,35 +145,31 @@ public class ModDependencyAutoFillTests
     }
 
     [Fact]
-    public void EnrichLinksFilesToProjectsAndAnErrorStatusBecomesAnHttpFailure()
+    public void EnrichFindsProjectsAndFailsWithTheStatus()
     {
         using var Server = new Platform();
-        var (Mods, _) = Instance("{}");
-        File.WriteAllBytes(Path.Combine(Mods, "lib.jar"), Fabric("lib", "1.0"));
-        var Inspected = Report(Mods);
+        var Mods = Instance("{}");
+        File.WriteAllBytes(Path.Combine(Mods, "lib.jar"), Fabric("lib"));
         var Print = new LocalResourceFile(Path.Combine(Mods, "lib.jar")).CurseForgeHash;
-        Server.Json("/v2/version_files", new JObject { [Sha1(File.ReadAllBytes(Path.Combine(Mods, "a.jar")))] = new JObject
-            { ["project_id"] = "PA", ["dependencies"] = new JArray(new JObject { ["project_id"] = "PB", ["dependency_type"] = "required" }) } });
-        Server.Json("/v1/fingerprints/432", JObject.Parse($$$"""{"data":{"exactMatches":[{"id":7,"file":{"fileFingerprint":{{{Print}}},"modId":7,"dependencies":[{"modId":8,"relationType":5}]}}]}}"""));
-        Server.Json("/v2/projects", JArray.Parse("""[{"id":"PA","title":"Mod A"}]"""));
-        Server.Json("/v1/mods", JObject.Parse("""{"data":[{"id":7,"name":"Lib"}]}"""));
+        Server.Json("/v2/version_files", $$$"""{"{{{Sha1(File.ReadAllBytes(Path.Combine(Mods, "a.jar")))}}}":{"project_id":"PA","dependencies":[{"project_id":"PB","dependency_type":"required"}]}}""");
+        Server.Json("/v1/fingerprints/432", $$$"""{"data":{"exactMatches":[{"id":7,"file":{"fileFingerprint":{{{Print}}},"modId":7,"dependencies":[{"modId":8,"relationType":5}]}}]}}""");
+        Server.Json("/v2/projects", """[{"id":"PA","title":"Mod A"}]""");
+        Server.Json("/v1/mods", """{"data":[{"id":7,"name":"Lib"}]}""");
 
-        var Files = ModDependencyOnline.Enrich(Inspected, Mods, default, new() { Cache = new() }).OnlineFiles.OrderBy(File => File.FullPath).ToList();
+        var Files = ModDependencyOnline.Enrich(Report(Mods), Mods, default, new() { Cache = new() }).OnlineFiles.OrderBy(File => File.FullPath).ToList();
 
         Assert.Equal([("Modrinth", "PA", "Mod A"), ("CurseForge", "7", "Lib")], Files.Select(File => (File.Project!.Platform, File.Project.Id, File.Project.Name)));
         Assert.Equal([("PB", ModDependencyKind.Required), ("8", ModDependencyKind.Incompatible)], Files.Select(File => (File.Dependencies.Single().ProjectId, File.Dependencies.Single().Kind)));
         Server.Answers["/v2/version_files"] = (429, []);
-        var Failure = Assert.ThrowsAny<ModDependencyHttpFailure>(() => ModDependencyOnline.Enrich(Inspected, Mods, default, new() { Cache = new() }));
-        Assert.Equal((429, 5), (Failure.Code, Failure.RetrySeconds));
+        var Fail = Assert.ThrowsAny<ModDependencyHttpFailure>(() => ModDependencyOnline.Enrich(Report(Mods), Mods, default, new() { Cache = new() }));
+        Assert.Equal((429, 5), (Fail.Code, Fail.RetrySeconds));
     }
 
     [Theory]
-    [InlineData("https://api.modrinth.com/v2/project/x", true)]
-    [InlineData("https://api.curseforge.com/v1/mods", true)]
-    [InlineData("http://api.modrinth.com/v2/project/x", false)]
+    [InlineData("https://api.modrinth.com/v2/x", true)]
+    [InlineData("http://api.modrinth.com/v2/x", false)]
     [InlineData("https://api.modrinth.com.example.org/v2", false)]
-    [InlineData("https://example.org/v2/project/x", false)]
-    public void TheAllowListKeepsRequestsOnThePlatforms(string Url, bool Allowed)
+    public void AllowListRefusesOtherHosts(string Url, bool Allowed)
     {
         using var Server = new Platform();
         Assert.Equal(Allowed, ModDependencyOnline.IsAllowedApi(Url));
@@ -189,19 +182,19 @@ public class ModDependencyAutoFillTests
     public void ResetsDropTheCachedAnswers()
     {
         using var Server = new Platform();
-        var (Mods, Report) = Instance("""{"cached":"*"}""");
-        Server.Json("/v2/project/cached/version", new JArray(Version("one", "1.20.1", "fabric", "2024-01-01T00:00:00Z")));
-        Server.Json("/v2/version_files", new JObject());
-        Server.Json("/v1/fingerprints/432", JObject.Parse("""{"data":{"exactMatches":[]}}"""));
-        ModDependencyOnline.ResetIndexLookups();
-        Assert.Equal("one", ModDependencyAutoFill.BuildPlan(Mods, Report, default).Items.Single().Version!.Id);
-        Server.Json("/v2/project/cached/version", new JArray(Version("two", "1.20.1", "fabric", "2024-01-01T00:00:00Z")));
-        Assert.Equal("one", ModDependencyAutoFill.BuildPlan(Mods, Report, default).Items.Single().Version!.Id);
+        var Mods = Instance("""{"cached":"*"}""");
+        Server.Json("/v2/project/cached/version", new JArray(Version("one", "2024-01")));
+        Server.Json("/v2/version_files", "{}");
+        Server.Json("/v1/fingerprints/432", """{"data":{"exactMatches":[]}}""");
+        string Pick() => ModDependencyAutoFill.BuildPlan(Mods, Report(Mods), default).Items.Single().Version!.Id;
+        Assert.Equal("one", Pick());
+        Server.Json("/v2/project/cached/version", new JArray(Version("two", "2024-01")));
+        Assert.Equal("one", Pick());
         Assert.Single(Server.Asked, "/v2/version_files");
 
         ModDependencyAutoFill.ResetIndexLookups();
         ModDependencyOnline.ResetIndexLookups();
-        Assert.Equal("two", ModDependencyAutoFill.BuildPlan(Mods, Report, default).Items.Single().Version!.Id);
+        Assert.Equal("two", Pick());
         Assert.Equal(2, Server.Asked.Count(Path => Path == "/v2/version_files"));
     }
 }

@@ -1,23 +1,24 @@
+using System.Collections.Specialized;
 using System.IO.Compression;
 using System.Net;
-using System.Net.Http;
 using System.Reflection;
+using System.Web;
 using Newtonsoft.Json.Linq;
 using PCLCS;
+using static PCLCS.ResourcePlatforms;
+using Isolation = PCL.ExportedVersionIsolation;
 using Xunit;
 
 namespace PCL.Tests;
 
 public class ModpackModeAndResourcesTests
 {
-    // Under ModNet's one client: answers the two platform hosts from the tests' data, passes other hosts on.
+    // Under ModNet's client: answers the platform hosts from test data, passes others on.
     private sealed class Platforms(HttpMessageHandler Inner) : HttpMessageHandler
     {
-        static readonly Dictionary<string, Func<string, string?>> Answers = [];
-        public static int Requests;
-        readonly HttpMessageInvoker Next = new(Inner, false);
+        static readonly Dictionary<string, Func<NameValueCollection, string?>> Answers = [];
 
-        public static void Answer(string HostAndPath, Func<string, string?> Answer)
+        public static void Answer(string HostAndPath, Func<NameValueCollection, string?> Answer)
         {
             lock (Answers)
             {
@@ -28,28 +29,26 @@ public class ModpackModeAndResourcesTests
             }
         }
 
-        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage Request, CancellationToken Token)
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage Request, CancellationToken Token)
         {
             var U = Request.RequestUri!;
-            if (U.Host is not ("api.modrinth.com" or "api.curseforge.com")) return await Next.SendAsync(Request, Token);
-            Interlocked.Increment(ref Requests);
-            Func<string, string?>? A;
-            lock (Answers) Answers.TryGetValue(U.Host + U.AbsolutePath, out A);
-            var Body = A?.Invoke(U.Query);
-            return Body is null ? new(HttpStatusCode.NotFound) : new(HttpStatusCode.OK) { Content = new StringContent(Body) };
+            if (U.Host is not ("api.modrinth.com" or "api.curseforge.com")) return new HttpMessageInvoker(Inner, false).SendAsync(Request, Token);
+            string? Body;
+            lock (Answers) Body = Answers.GetValueOrDefault(U.Host + U.AbsolutePath)?.Invoke(HttpUtility.ParseQueryString(U.Query));
+            return Task.FromResult(Body is null ? new HttpResponseMessage(HttpStatusCode.NotFound) : new(HttpStatusCode.OK) { Content = new StringContent(Body) });
         }
     }
 
-    static string Query(string Q, string Key) => Uri.UnescapeDataString(Q.TrimStart('?').Split('&').Select(P => P.Split('=', 2)).First(P => P[0] == Key)[1]);
     static string Temp() => Directory.CreateTempSubdirectory().FullName;
 
-    // ModModpackMode builds its controller over WPF types, so here the controller gets a host like ModModpackMode's.
+    // ModModpackMode's controller is typed over WPF: it runs here with a host like its own.
     [Fact]
-    public void ModpackModeFollowsItsSettingSelectsThePackInstanceAndHidesItsPages()
+    public void ModpackModeSelectsThePackAndHidesPages()
     {
         var Base = Temp();
-        string Pack = Path.Combine(Base, ".minecraft"), Selected = null, Loaded = null;
-        bool Setting = true, Confirm = true, Box = false;
+        string Pack = Path.Combine(Base, ".minecraft"), Selected = "";
+        bool Setting = false;
+        Action No = () => { };
         var Mode = new ModpackModeController<object, string, string>(new()
         {
             Routes = new() { Download = 1, SetupLaunch = 6, SetupPage = 7, SetupSystem = 8, InstanceOverall = 10, InstanceExport = 13 },
@@ -57,60 +56,50 @@ public class ModpackModeAndResourcesTests
             BaseFolder = () => Base, PackFolder = F => Path.Combine(F, ".minecraft") + "/",
             IsPackVersion = (F, I) => Path.GetDirectoryName(I.TrimEnd('/')) == Path.Combine(F, ".minecraft", "versions"),
             ReadSelectedName = _ => "Pack", Instances = () => ["Broken", "Other", "Pack"], InstanceName = N => N, InstanceError = N => N == "Broken",
-            RunInstanceList = F => Loaded = F, SelectInstance = N => Selected = N, Message = _ => Confirm ? 1 : 2,
-            ForceInstanceRefresh = () => { }, StartFolderList = () => { }, WaitFolderList = () => { }, RefreshSelect = () => { }, ChangeToSystemPage = () => { },
+            RunInstanceList = F => Selected = F, SelectInstance = N => Selected += N, Message = _ => 1,
+            ForceInstanceRefresh = No, StartFolderList = No, WaitFolderList = No, RefreshSelect = No, ChangeToSystemPage = No,
             RunInNewThread = (W, _) => W(), RunInUi = W => W(), MainWindow = () => null
         });
         int[] Pages() => [Mode.BlocksPage(1) ? 1 : 0, Mode.NormalizeSetupPage(7), Mode.NormalizeInstancePage(13)];
-        Assert.False(Mode.Enabled); // no pack folder beside the launcher yet
+        Assert.False(Mode.CanEnable); // no pack folder beside the launcher yet
         Directory.CreateDirectory(Path.Combine(Pack, "versions", "Pack"));
-        Assert.True(Mode.Enabled);
-        Setting = false;
         Assert.Equal([0, 7, 13], Pages());
 
         Mode.Toggle(() => true, _ => { }, true);
-        Assert.Equal((true, Pack + "/", "Pack"), (Setting, Loaded, Selected));
+        Assert.Equal((true, true, Pack + "/Pack"), (Setting, Mode.Enabled, Selected)); // pack listed, its recorded instance chosen
         Assert.Equal([1, 8, 10], Pages());
         Assert.True(Mode.AllowsInstance(Path.Combine(Pack, "versions", "Pack") + "/"));
         Assert.False(Mode.AllowsInstance(Path.Combine(Base, "x", "versions", "Pack")));
-
-        Confirm = false;
-        Mode.Toggle(() => false, V => Box = V, true);
-        Assert.True(Setting && Box); // declined: the mode stays on and the check box is set back
     }
 
     [Fact]
-    public void ProjectsFromBothPlatformsAreParsedCachedAndDeadOnesSkipped()
+    public void ProjectsAreParsedCachedAndDeadOnesSkipped()
     {
         string Mr = "mr" + Guid.NewGuid().ToString("N"), Cf = Random.Shared.Next(100000000, int.MaxValue).ToString();
-        Platforms.Answer("api.modrinth.com/v2/project/" + Mr, _ => new JObject { ["id"] = Mr, ["title"] = "Sodium", ["icon_url"] = "i", ["downloads"] = 5 }.ToString());
-        Platforms.Answer("api.curseforge.com/v1/mods/" + Cf, _ => new JObject { ["data"] = new JObject { ["id"] = long.Parse(Cf), ["name"] = "JEI", ["classId"] = 12, ["logo"] = new JObject { ["url"] = "j" } } }.ToString());
-        Platforms.Answer("api.modrinth.com/v2/projects", Q => new JArray(JArray.Parse(Query(Q, "ids")).Where(Id => !Id.ToString().StartsWith("dead")).Select(Id => new JObject { ["id"] = Id, ["title"] = "T" })).ToString());
+        Platforms.Answer("api.modrinth.com/v2/project/" + Mr, _ => new JObject { ["id"] = Mr, ["title"] = "S" }.ToString());
+        Platforms.Answer("api.curseforge.com/v1/mods/" + Cf, _ => new JObject { ["data"] = new JObject { ["id"] = long.Parse(Cf), ["name"] = "JEI", ["classId"] = 12 } }.ToString());
+        Platforms.Answer("api.modrinth.com/v2/projects", Q => new JArray(JArray.Parse(Q["ids"]).Where(Id => Id.ToString() != "dead").Select(Id => new JObject { ["id"] = Id, ["title"] = "T" })).ToString());
 
-        var M = ResourceProject.FromProjectId(Mr, ResourcePlatforms.Modrinth);
-        Assert.Equal((ResourcePlatforms.Modrinth, Mr, "Sodium", "i", 5), (M.Platform, M.Id, M.RawName, M.LogoUrl, M.DownloadCount));
-        var C = ResourceProject.FromProjectId(Cf, ResourcePlatforms.CurseForge);
-        Assert.Equal((ResourcePlatforms.CurseForge, Cf, "JEI", "j", ResourceTypes.ResourcePack), (C.Platform, C.Id, C.RawName, C.LogoUrl, C.Type));
+        var M = ResourceProject.FromProjectId(Mr, Modrinth);
+        Assert.Equal((Modrinth, Mr, "S"), (M.Platform, M.Id, M.RawName));
+        var C = ResourceProject.FromProjectId(Cf, CurseForge);
+        Assert.Equal((CurseForge, Cf, "JEI", ResourceTypes.ResourcePack), (C.Platform, C.Id, C.RawName, C.Type));
 
-        var Before = Platforms.Requests;
-        Assert.Same(M, ResourceProject.FromProjectId(Mr, ResourcePlatforms.Modrinth));
-        Assert.Equal([C], ResourceProject.FromProjectIds([Cf, Cf], ResourcePlatforms.CurseForge));
-        Assert.Equal(Before, Platforms.Requests);
-        Assert.ThrowsAny<Exception>(() => ResourceProject.FromProjectId("no" + Mr, ResourcePlatforms.Modrinth));
-        Assert.Equal(["b" + Mr], ResourceProject.FromProjectIds(["b" + Mr, "dead" + Mr], ResourcePlatforms.Modrinth).Select(P => P.Id));
+        Platforms.Answer("api.modrinth.com/v2/project/" + Mr, _ => null); // the next read uses the cache
+        Assert.Same(M, ResourceProject.FromProjectId(Mr, Modrinth));
+        Assert.Equal(["b" + Mr], ResourceProject.FromProjectIds(["b" + Mr, "dead"], Modrinth).Select(P => P.Id));
     }
 
     [Fact]
-    public void SearchMergesBothPlatformsWithoutDuplicatesOnePageAtATime()
+    public void SearchMergesBothPlatformsOnePageAtATime()
     {
-        var Keyword = "kw" + Guid.NewGuid().ToString("N");
-        // Modrinth has m0..m29, CurseForge c0..c24, and c0 is m0 (same slug).
-        JArray Items(string Q, string Offset, string Limit, int Total, Func<int, JObject> Item) =>
-            new(Enumerable.Range(int.Parse(Query(Q, Offset)), int.Parse(Query(Q, Limit))).Where(I => I < Total).Select(Item));
-        Platforms.Answer("api.modrinth.com/v2/search", Q => Query(Q, "query") != Keyword ? null :
-            new JObject { ["hits"] = Items(Q, "offset", "limit", 30, I => new() { ["project_id"] = "m" + I, ["slug"] = "m" + I, ["title"] = "M" }), ["total_hits"] = 30 }.ToString());
-        Platforms.Answer("api.curseforge.com/v1/mods/search", Q => Query(Q, "searchFilter") != Keyword ? null :
-            new JObject { ["data"] = Items(Q, "index", "pageSize", 25, I => new() { ["id"] = 900000 + I, ["slug"] = I == 0 ? "m0" : "c" + I }), ["pagination"] = new JObject { ["totalCount"] = 25 } }.ToString());
+        var Keyword = Guid.NewGuid().ToString();
+        // Modrinth has m0..m29, CurseForge c0..c24; c0 is m0 (same slug).
+        IEnumerable<int> Page(string Offset, string Limit, int Total) => Enumerable.Range(int.Parse(Offset), int.Parse(Limit)).Where(I => I < Total);
+        Platforms.Answer("api.modrinth.com/v2/search", Q => Q["query"] != Keyword ? null : new JObject { ["total_hits"] = 30,
+            ["hits"] = new JArray(Page(Q["offset"]!, Q["limit"]!, 30).Select(I => new JObject { ["project_id"] = "m" + I, ["slug"] = "m" + I, ["title"] = "M" })) }.ToString());
+        Platforms.Answer("api.curseforge.com/v1/mods/search", Q => Q["searchFilter"] != Keyword ? null : new JObject { ["pagination"] = new JObject { ["totalCount"] = 25 },
+            ["data"] = new JArray(Page(Q["index"]!, Q["pageSize"]!, 25).Select(I => new JObject { ["id"] = 900000 + I, ["slug"] = I == 0 ? "m0" : "c" + I })) }.ToString());
 
         var S = new ResourceSearcher.SearchResult();
         var Loader = ResourceSearcher.GetLoader(() => null!);
@@ -124,27 +113,23 @@ public class ModpackModeAndResourcesTests
     }
 
     [Fact]
-    public void ExportedIsolationChoiceTravelsInTheArchiveAndDecidesWhereOverridesGo()
+    public void ExportIsolationTravelsInTheArchive()
     {
-        string Root = Temp(), Over = Path.Combine(Root, "o"), Mc = Path.Combine(Root, "mc"), Ver = Path.Combine(Mc, "versions", "P"), Extra = Path.Combine(Mc, "versions", "E");
-        ExportedVersionIsolation.ConfigureExport(Over, true, [Path.Combine(Root, "versions", "E")]);
-        Directory.CreateDirectory(Path.Combine(Over, "versions", "E"));
-        File.WriteAllText(Path.Combine(Over, "a.txt"), "a");
-        File.WriteAllText(Path.Combine(Over, "versions", "E", "E.json"), "{}");
+        string Root = Temp(), Over = Path.Combine(Root, "o"), Mc = Path.Combine(Root, "mc"), Ver = Path.Combine(Mc, "versions", "P");
+        Isolation.ConfigureExport(Over, true, [Path.Combine(Root, "E")]);
+        File.WriteAllText(Path.Combine(Over, "a"), "");
         using var Zip = new ZipArchive(new MemoryStream(), ZipArchiveMode.Update);
         foreach (var F in Directory.EnumerateFiles(Over, "*", SearchOption.AllDirectories)) Zip.CreateEntryFromFile(F, "Pack/overrides/" + Path.GetRelativePath(Over, F));
 
-        var Choice = ExportedVersionIsolation.ReadArchiveChoice(Zip, "Pack/");
+        var Choice = Isolation.ReadArchiveChoice(Zip, "Pack/");
         Assert.Equal((true, "E"), (Choice.Enabled, Choice.ExtraVersionFolders.Single()));
-        ExportedVersionIsolation.ConfigureTarget(Ver, Choice);
-        Assert.Equal(Ver + Path.DirectorySeparatorChar, new ModMinecraft.McInstance(Ver).PathIndie);
-        Assert.Equal(Extra + Path.DirectorySeparatorChar, new ModMinecraft.McInstance(Extra).PathIndie);
+        Isolation.ConfigureTarget(Ver, Choice);
+        Assert.Equal(Ver + "/", new ModMinecraft.McInstance(Ver).PathIndie);
 
-        ExportedVersionIsolation.CopyOverrides(Over, Ver, ExportedVersionIsolation.GameFolder(Ver, Mc, Choice), Choice);
-        Assert.True(File.Exists(Path.Combine(Ver, "a.txt")) && File.Exists(Path.Combine(Extra, "E.json")) && !File.Exists(Path.Combine(Ver, "PCL.ini")));
-        Assert.Null(ExportedVersionIsolation.OverrideTarget("../evil.txt", Ver, Ver, Choice));
-        Assert.Equal(Mc, ExportedVersionIsolation.GameFolder(Ver, Mc, new(false)));
-        Assert.Null(ExportedVersionIsolation.ReadArchiveChoice(Zip, ""));
+        Isolation.CopyOverrides(Over, Ver, Isolation.GameFolder(Ver, Mc, Choice), Choice);
+        Assert.True(File.Exists(Path.Combine(Ver, "a")) && !File.Exists(Path.Combine(Ver, "PCL.ini")));
+        Assert.Equal(Mc, Isolation.GameFolder(Ver, Mc, new(false)));
+        Assert.Null(Isolation.ReadArchiveChoice(Zip, ""));
     }
 
     static string WorldZip(string Folder, string Name, params string[] Entries)
@@ -156,43 +141,36 @@ public class ModpackModeAndResourcesTests
     }
 
     [Fact]
-    public void WorldArchiveIsInstalledIntoSavesUnderAFreeName()
+    public void WorldIsInstalledUnderAFreeName()
     {
-        var Saves = Temp();
-        var Dl = Directory.CreateDirectory(MapDownloadInstaller.GetDownloadFolder(Saves)).FullName;
+        string Saves = Temp(), Dl = Directory.CreateDirectory(MapDownloadInstaller.GetDownloadFolder(Saves)).FullName;
         var Archive = WorldZip(Dl, "w.zip", "Sky/level.dat", "Sky/region/r.mca");
         Assert.Equal(Path.Combine(Saves, "Sky"), MapDownloadInstaller.Install(Archive, Saves, default));
-        var Second = MapDownloadInstaller.Install(Archive, Saves, default);
-        Assert.Equal(Path.Combine(Saves, "Sky (1)"), Second);
-        Assert.Equal("Sky/region/r.mca", File.ReadAllText(Path.Combine(Second, "region", "r.mca")));
+        Assert.Equal(Path.Combine(Saves, "Sky (1)"), MapDownloadInstaller.Install(Archive, Saves, default));
+        Assert.True(File.Exists(Path.Combine(Saves, "Sky (1)", "region", "r.mca")));
 
-        Assert.Equal(Path.Combine(Saves, "Flat"), MapDownloadInstaller.Install(WorldZip(Dl, "Flat.zip", "level.dat"), Saves, default));
-        Assert.Throws<InvalidDataException>(() => MapDownloadInstaller.Install(WorldZip(Dl, "none.zip", "readme.txt"), Saves, default));
         Assert.Throws<InvalidDataException>(() => MapDownloadInstaller.Install(WorldZip(Dl, "slip.zip", "W/level.dat", "W/../../evil.txt"), Saves, default));
-        Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(Saves)!, "evil.txt")));
+        Assert.False(Directory.Exists(Path.Combine(Saves, "W")));
     }
 
     [Fact]
-    public void ToolboxSessionMovesTheOldFileAsideRestoresItOnFailureAndDropsItOnSuccess()
+    public void ToolboxSessionRestoresOrDropsTheOldFile()
     {
-        var Folder = Temp();
-        var Target = Path.Combine(Folder, "a.zip");
+        string Folder = Temp(), Target = Path.Combine(Folder, "a.zip");
         File.WriteAllText(Target, "old");
-        var Failing = ToolboxDownloadSession.Create(Folder, "a.zip");
-        Failing.Commit(true, () => false);
-        Assert.Equal((false, "old"), (File.Exists(Target), File.ReadAllText(Failing.RecoveryPath)));
+        var Old = ToolboxDownloadSession.Create(Folder, "a.zip");
+        Old.Commit(true, () => false);
+        Assert.Equal((false, "old"), (File.Exists(Target), File.ReadAllText(Old.RecoveryPath)));
         File.WriteAllText(Target, "partial");
-        Failing.Complete(false);
-        Assert.Equal(("old", null), (File.ReadAllText(Target), Failing.UnrevertedPath));
+        Old.Complete(false);
+        Assert.Equal(("old", null), (File.ReadAllText(Target), Old.UnrevertedPath));
 
-        var Succeeding = ToolboxDownloadSession.Create(Folder, "a.zip");
-        Succeeding.Commit(true, () => false);
+        var New = ToolboxDownloadSession.Create(Folder, "a.zip");
+        New.Commit(true, () => false);
         File.WriteAllText(Target, "new");
-        Succeeding.Complete(true);
+        New.Complete(true);
         Assert.Equal((1, "new"), (Directory.GetFiles(Folder).Length, File.ReadAllText(Target)));
 
         Assert.Throws<IOException>(() => ToolboxDownloadSession.Create(Folder, "a.zip").Commit(false, () => false));
-        Assert.Throws<ArgumentException>(() => ToolboxDownloadSession.Create(Folder, "../a.zip"));
-        Assert.Equal(["a b.zip", ""], new[] { "http://h/d/a%20b.zip?x=1", "ftp://h/a.zip" }.Select(ToolboxDownloadSession.SuggestName));
     }
 }

@@ -6,7 +6,7 @@ using Microsoft.Web.WebView2.Core;
 namespace PCL.Music;
 
 /// <summary>网页音乐平台；数值与供应商 Id 一一对应。</summary>
-internal enum WebMusicSite { Netease, QQ, Kugou, Qishui }
+internal enum WebMusicSite { Netease, NetEase = Netease, QQ, Kugou, Qishui }
 
 /// <summary>一个音乐供应商：搜索、取播放地址、取歌词。</summary>
 internal interface IMusicProvider
@@ -26,10 +26,31 @@ internal sealed record SongSource(string Url, string? Error);
 /// <summary>已接入的供应商，按 Id 排列。</summary>
 internal static class MusicProviders
 {
-    internal static IReadOnlyList<IMusicProvider> All { get; } = new IMusicProvider[] { new NeteaseProvider() };
+    internal static IReadOnlyList<IMusicProvider> All { get; } = new IMusicProvider[]
+    {
+        new NeteaseProvider(), new WebSiteProvider(WebMusicSite.QQ), new WebSiteProvider(WebMusicSite.Kugou),
+        new WebSiteProvider(WebMusicSite.Qishui)
+    };
 
     /// <summary>Throws on an unknown id.</summary>
     internal static IMusicProvider For(int id) => All[id];
+}
+
+/// <summary>只接了网页登录的平台：能保存登录状态，但还不能在启动器里搜索和播放。</summary>
+internal sealed class WebSiteProvider(WebMusicSite site) : IMusicProvider
+{
+    public int Id => (int)site;
+    public string DisplayName => WebMusicSites.DisplayName(site);
+    public bool SignedIn => MusicSession.HasCookie(site);
+
+    public Task<IReadOnlyList<MusicTrack>> SearchAsync(string keyword, int limit, CancellationToken token = default) =>
+        throw new NotSupportedException($"暂不支持在启动器里搜索{DisplayName}。");
+
+    public Task<SongSource> GetPlayUrlAsync(MusicTrack track, CancellationToken token = default) =>
+        Task.FromResult(new SongSource("", $"暂不支持播放{DisplayName}的歌曲。"));
+
+    public Task<LyricDocument> GetLyricAsync(MusicTrack track, CancellationToken token = default) =>
+        Task.FromResult(new LyricDocument("", "", []));
 }
 
 /// <summary>各网页平台保存在设置里的登录 Cookie。</summary>
@@ -61,11 +82,27 @@ internal static class MusicSession
     internal static void Clear(WebMusicSite site) => Store(site, "");
 
     /// <summary>把粘贴的 Cookie 文本整理成 "a=1; b=2"；找不到 name=value 时为空串。</summary>
-    internal static string NormalisePastedCookies(string text) => throw new NotImplementedException();
+    internal static string NormalisePastedCookies(string text)
+    {
+        var parts = new List<string>();
+        foreach (var raw in text.Split(';', '\n', '\r'))
+        {
+            var part = raw.Trim();
+            // A copied request header starts with "Cookie:".
+            if (part.StartsWith("Cookie:", StringComparison.OrdinalIgnoreCase)) part = part[7..].Trim();
+            var equals = part.IndexOf('=');
+            if (equals > 0 && !part[..equals].Contains(' ')) parts.Add(part);
+        }
+        return string.Join("; ", parts);
+    }
 }
 
 /// <summary>登录窗口共用的 WebView2 环境，数据目录归启动器私有。</summary>
 internal static class WebMusicEnvironment
 {
-    internal static Task<CoreWebView2Environment?> GetAsync() => throw new NotImplementedException();
+    private static CoreWebView2Environment? _environment;
+
+    /// <summary>Created once; a failed creation is tried again on the next call.</summary>
+    internal static async Task<CoreWebView2Environment?> GetAsync() =>
+        _environment ??= await CoreWebView2Environment.CreateAsync(null, Path.Combine(ModBase.PathExe, "PCL", "WebView2"));
 }

@@ -30,7 +30,7 @@ public static class EnumExtensions
 
 public static class ExceptionExtensions
 {
-    /// <summary>Whether the exception is a cancellation or thread interrupt, also inside an aggregate or as an inner exception.</summary>
+    /// <summary>A cancellation or thread interrupt, also as the inner exceptions.</summary>
     public static bool IsCanceled(this Exception? ex) => ex switch
     {
         null => false,

@@ -21,7 +21,7 @@ public static class Dialogs
         return dialog.ShowDialog() == true ? dialog.FolderNames : [];
     }
 
-    /// <summary>Asks where to save a file; null when the user cancels. Each filter is an extension (without the dot) and its name.</summary>
+    /// <summary>Null when the user cancels.</summary>
     public static string? SaveFile(string title, string fileName, string? initialDirectory = null, IEnumerable<(string Extension, string Name)>? filters = null)
     {
         var dialog = new SaveFileDialog { Title = title, FileName = fileName, InitialDirectory = initialDirectory ?? "",
