@@ -1,4 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
 using System.Windows;
 
 namespace PCLCS
@@ -110,13 +114,106 @@ namespace PCLCS
 
         public CustomEventController(CustomEventHost<TPage, TSubPage, TInstance, THint> Host) => this.Host = Host;
 
-        /// <summary>Runs one event; Arg may be null.</summary>
-        public void Raise(TEvent Type, string? Arg) => throw new NotImplementedException();
+        /// <summary>Values set by 修改变量 / 写入变量; ${Name} in an argument reads them.</summary>
+        private readonly Dictionary<string, string> Variables = [];
+
+        /// <summary>Runs one event; Arg may be null. Parts of Arg are separated by |.</summary>
+        public void Raise(TEvent Type, string? Arg)
+        {
+            Host.Info($"[Control] 执行自定义事件：{Type}，{Arg}");
+            try
+            {
+                Arg = Regex.Replace(Arg ?? "", @"\$\{([^}]+)\}", Match => Variables.GetValueOrDefault(Match.Groups[1].Value, ""));
+                var Parts = Arg.Split('|');
+                string Part(int Index, string Default = "") => Parts.Length > Index && Parts[Index] != "" ? Parts[Index] : Default;
+                switch (Type.ToString())
+                {
+                    case "打开网页": Host.OpenWebsite(GetAbsoluteUrls(Arg, Type).FirstOrDefault(Url => Url.StartsWith("http", StringComparison.OrdinalIgnoreCase) || Host.FileExists(Url)) ?? Arg); break;
+                    case "打开文件":
+                    case "执行命令":
+                        if (Type.ToString() == "执行命令" && !Host.HintCustomCommand())
+                        {
+                            if (!SafetyConfirm($"自定义页面请求执行以下命令：\n{Arg}\n\n请确认其来源可信。")) return;
+                            Host.RememberCustomCommand();
+                        }
+                        var File = GetAbsoluteUrls(Part(0), Type).FirstOrDefault(Host.FileExists) ?? Part(0);
+                        Host.RunInThread(() => Host.StartProcess(File, Part(1)));
+                        break;
+                    case "启动游戏":
+                        var Instance = Part(0) == "" ? Host.SelectedInstance() : Host.CreateInstance(Part(0));
+                        if (Instance is null) { Host.Hint("请先选择一个实例！", Host.Red); return; }
+                        Host.Info($"[Control] 自定义事件启动实例：{Host.InstanceName(Instance)}");
+                        Host.Launch(Instance, Part(1));
+                        break;
+                    case "复制文本": Host.Clipboard(Arg); break;
+                    case "刷新主页": Host.RunInUi(Host.RefreshHome); break;
+                    case "刷新页面":
+                        Host.RunInUi(() => { if (Host.CanRefreshCurrent()) Host.RefreshCurrent(); else Host.Hint("当前页面不支持刷新！", Host.Red); });
+                        break;
+                    case "刷新帮助": Host.RunInUi(Host.RefreshHelp); break;
+                    case "今日人品": Host.Jrrp(); break;
+                    case "内存优化": Host.MemoryOptimize(); break;
+                    case "清理垃圾": Host.RubbishClear(); break;
+                    case "弹出窗口": Host.Message(Part(1), Part(0, "提示"), Part(2, "确定"), Part(3), Part(4)); break;
+                    case "弹出提示":
+                        Host.Hint(Part(0), Part(1).ToLowerInvariant() switch { "green" or "绿" => Host.Green, "red" or "红" => Host.Red, _ => Host.Blue });
+                        break;
+                    case "切换页面":
+                        var Page = Enum.Parse<TPage>(Part(0), true);
+                        var SubPage = Part(1) == "" ? Host.DefaultSubPage : Enum.Parse<TSubPage>(Part(1), true);
+                        if (Page.Equals(Host.InstanceSetup))
+                        {
+                            var Edited = Host.SelectedInstance();
+                            if (Edited is null) { Host.Hint("请先选择一个实例！", Host.Red); return; }
+                            if (Host.Locked(Edited)) { Host.Hint("该实例正在被其他操作占用，请稍后再试！", Host.Red); return; }
+                            Host.SetEditedInstance(Edited);
+                        }
+                        Host.RunInUi(() => Host.ChangePage(Page, SubPage));
+                        break;
+                    case "导入整合包":
+                        Host.InstallModpack(Arg == "" ? null : GetAbsoluteUrls(Arg, Type).FirstOrDefault(Host.FileExists) ?? Arg);
+                        break;
+                    case "安装整合包":
+                        Host.RunInThread(() =>
+                        {
+                            try
+                            {
+                                var Target = Path.Combine(Host.RequestTempFolder(), Part(1, "modpack.zip"));
+                                Host.DownloadFile(Part(0), Target);
+                                Host.InstallModpack(Target);
+                            }
+                            catch (Exception Ex) { Host.ErrorAlert(Ex, "下载整合包失败"); }
+                        });
+                        break;
+                    case "下载文件": Host.Download(Part(0), Part(1, Path.GetFileName(new Uri(Part(0)).AbsolutePath))); break;
+                    case "修改设置": Host.SetSetting(Part(0), Part(1), default); break;
+                    case "写入设置": Host.SetSetting(Part(0), Part(1), Host.SelectedInstance()); break;
+                    case "修改变量": Variables[Part(0)] = Part(1); break;
+                    case "写入变量":
+                        Variables[Part(0)] = Part(1);
+                        Host.WriteRegistry(Host.RegistryFolder(), Part(0), Part(1));
+                        break;
+                    case "检查更新": Host.CheckUpdates(); break;
+                    default: Host.Hint($"当前版本不支持此操作：{Type}", Host.Red); break;
+                }
+            }
+            catch (Exception Ex)
+            {
+                Host.ErrorAlert(Ex, $"执行自定义事件失败（{Type}）");
+            }
+        }
 
         /// <summary>Candidate absolute addresses for a relative one, in the order they are tried.</summary>
-        public string[] GetAbsoluteUrls(string RelativeUrl, TEvent Type) => throw new NotImplementedException();
+        public string[] GetAbsoluteUrls(string RelativeUrl, TEvent Type)
+        {
+            if (Path.IsPathRooted(RelativeUrl) || RelativeUrl.Contains("://")) return [RelativeUrl];
+            var Relative = RelativeUrl.Replace('\\', '/').TrimStart('/').Replace('/', Path.DirectorySeparatorChar);
+            if (Type.ToString() != "打开帮助") return [Path.Combine(Host.BaseFolder(), Relative), Path.Combine(Host.CacheFolder(), Relative)];
+            Host.ExtractHelp();
+            return [Path.Combine(Host.BaseFolder(), "Help", Relative), Path.Combine(Host.CacheFolder(), "Help", Relative)];
+        }
 
         /// <summary>Shows a warning; true when the user goes on.</summary>
-        public bool SafetyConfirm(string Message) => throw new NotImplementedException();
+        public bool SafetyConfirm(string Message) => Host.Message(Message, "安全确认", "继续", "取消", "") == 1;
     }
 }

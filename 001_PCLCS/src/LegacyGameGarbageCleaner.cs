@@ -10,10 +10,7 @@ namespace PCLCS
         private static readonly string[] JunkFolders = ["logs", "crash-reports", "debug", "*natives*"];
         private static readonly string[] JunkFiles = ["hs_err_pid*.log", "*.dmp"];
 
-        /// <summary>
-        /// Cleans each game folder and each of its versions/* folders (isolated versions keep their own logs).
-        /// shouldStop is asked between items; null never stops.
-        /// </summary>
+        /// <summary>Cleans each game folder and its versions/* folders (isolated versions keep their own logs). shouldStop is asked between items; null never stops.</summary>
         public static TResult Clean<TResult>(IEnumerable<string> gameFolders, Func<TResult> createResult, Func<bool>? shouldStop)
             where TResult : LegacyGameGarbageCleanupResult
         {
@@ -24,9 +21,9 @@ namespace PCLCS
                 var versions = Path.Combine(gameFolder, "versions");
                 foreach (var root in Directory.Exists(versions) ? Directory.GetDirectories(versions).Prepend(gameFolder) : [gameFolder])
                 {
-                    var files = JunkFiles.SelectMany(pattern => Directory.EnumerateFiles(root, pattern)).ToList();
-                    var folders = JunkFolders.SelectMany(pattern => Directory.EnumerateDirectories(root, pattern)).ToList();
-                    files.AddRange(folders.SelectMany(folder => Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories)));
+                    var files = JunkFiles.SelectMany(pattern => Directory.EnumerateFiles(root, pattern)).Concat(JunkFolders
+                        .SelectMany(pattern => Directory.EnumerateDirectories(root, pattern))
+                        .SelectMany(folder => Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories))).ToList();
                     foreach (var file in files)
                     {
                         if (shouldStop?.Invoke() == true) { result.Stopped = true; return result; }

@@ -22,14 +22,10 @@ internal static class LegacyMinecraftDirectoryScanner
     }
 }
 
-/// <summary>
-/// 设置页面与工具箱共用的界面回调。
-/// </summary>
+/// <summary>设置页面与工具箱共用的界面回调：提示 (文本, 是否为错误) 与弹窗 (内容, 标题)。</summary>
 internal sealed class LegacyPageCommon
 {
-    /// <summary>(文本, 是否为错误) → 提示。</summary>
     public Action<string, bool> Hint { get; init; }
-    /// <summary>(内容, 标题) → 弹窗。</summary>
     public Action<string, string> Message { get; init; }
 }
 
@@ -104,17 +100,11 @@ internal sealed class LegacyToolboxPageRuntime<TFile, TDownload, TSave, TCombo>(
         if (Host.LuckTimeChanged()) { Hint("系统时间在启动后被修改过，请重启启动器后再试！", true); return; }
         var hash = SHA256.HashData(Encoding.UTF8.GetBytes(Host.LuckIdentify() + DateTime.Now.ToString("yyyyMMdd")));
         var luck = (int)(BitConverter.ToUInt32(hash) % 101);
-        var comment = Host.RandomOne(luck switch
-        {
-            >= 90 => ["好评如潮！", "今天做什么都会很顺利！"],
-            >= 60 => ["还不错哦！", "今天是普通而美好的一天。"],
-            >= 30 => ["平平淡淡才是真。", "小心行事。"],
-            _ => ["今天还是别出门了……", "挖矿时小心岩浆！"]
-        });
+        var comment = Host.RandomOne(luck >= 60 ? ["好评如潮！", "今天做什么都会顺利！"] : ["平平淡淡才是真。", "挖矿时小心岩浆！"]);
         Host.Common.Message($"你今天的人品值是：{luck}！\r\n{comment}", "今日人品");
     }
 
-    /// <summary>有管理员权限时直接优化，否则以管理员身份启动辅助进程。同时只进行一次。</summary>
+    /// <summary>有管理员权限时直接优化，否则经管理员身份的辅助进程优化。同时只进行一次。</summary>
     public void MemoryOptimize(bool showHint)
     {
         if (!Host.AcquireMemory()) { if (showHint) Hint("内存优化正在进行中，请稍候！", true); return; }
@@ -126,11 +116,7 @@ internal sealed class LegacyToolboxPageRuntime<TFile, TDownload, TSave, TCombo>(
                     () => Host.RunElevated(LegacyMemoryOptimizationOperation.HelperArgument));
                 if (showHint) Hint(freed > 0 ? $"内存优化完成，可用内存增加了 {freed / 1048576} MB！" : "内存优化完成，可用内存没有增加。", false);
             }
-            catch (Exception ex)
-            {
-                Logger.Warn(ex, "内存优化失败");
-                if (showHint) Hint("内存优化失败：" + ex.Message, true);
-            }
+            catch (Exception ex) { Logger.Warn(ex, "内存优化失败"); if (showHint) Hint("内存优化失败：" + ex.Message, true); }
             finally { Host.ReleaseMemory(); }
         }, "Memory Optimize");
     }
@@ -149,19 +135,12 @@ internal sealed class LegacyToolboxPageRuntime<TFile, TDownload, TSave, TCombo>(
                 Hint(result.Stopped ? "清理已中止。" : $"清理完成，删除了 {result.DeletedFiles} 个文件，释放了 {result.FreedBytes / 1048576.0:0.##} MB 空间！"
                     + (result.FailedFiles > 0 ? $"（{result.FailedFiles} 个文件无法删除）" : ""), false);
             }
-            catch (Exception ex)
-            {
-                Logger.Warn(ex, "清理垃圾失败");
-                Hint("清理垃圾失败：" + ex.Message, true);
-            }
+            catch (Exception ex) { Logger.Warn(ex, "清理垃圾失败"); Hint("清理垃圾失败：" + ex.Message, true); }
             finally { Host.ReleaseCleanup(); }
         }, "Rubbish Clear");
     }
 
-    /// <summary>
-    /// 选择保存位置后下载：已有文件先移开，下载并保存成功后删除，失败或取消时还原。
-    /// 文件名为空时从地址推断。
-    /// </summary>
+    /// <summary>选择保存位置后下载；旧文件在成功后删除，失败或取消时还原。文件名为空时从地址推断。</summary>
     public void StartCustomDownload(string url, string fileName)
     {
         var uri = LegacyToolboxDownloadSession.ParseUrl(url);

@@ -22,7 +22,6 @@ public sealed record McVanillaVersion(int Major);
 
 public class McVersion
 {
-    /// <summary>版本信息是否能被可靠地读出。</summary>
     public bool Reliable { get; set; }
     public bool Valid => VanillaName != "Unknown";
     public string VanillaName { get; set; } = "Unknown";

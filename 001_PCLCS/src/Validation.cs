@@ -196,7 +196,15 @@ namespace PCLCS.Validation
             this.ExistingPaths = ExistingPaths?.ToList();
         }
 
-        public override string Validate(string Str) => throw new NotImplementedException();
+        public override string Validate(string Str)
+        {
+            var Error = LegacyNameRules.Check(Str, UseMinecraftCharCheck, "文件夹名");
+            if (Error != "" || IgnoreList?.Contains(Str, StringComparer.OrdinalIgnoreCase) == true) return Error;
+            // Without a list given at construction, the subfolders of Folder are read now.
+            var Existing = ExistingPaths ?? (System.IO.Directory.Exists(Folder) ? System.IO.Directory.GetDirectories(Folder!).ToList() : []);
+            return Existing.Any(Item => string.Equals(System.IO.Path.GetFileName(Item.TrimEnd('\\', '/')), Str, StringComparison.OrdinalIgnoreCase))
+                ? "不可与现有文件夹重名！" : "";
+        }
     }
 
     /// <summary>
@@ -219,7 +227,17 @@ namespace PCLCS.Validation
             this.IgnoreCase = IgnoreCase;
         }
 
-        public override string Validate(string Str) => throw new NotImplementedException();
+        public override string Validate(string Str)
+        {
+            var Error = LegacyNameRules.Check(Str, UseMinecraftCharCheck, "文件名");
+            if (Error != "" || ParentFolder is null) return Error;
+            if (!System.IO.Directory.Exists(ParentFolder))
+                return Convert.ToBoolean(RequireParentFolderExists ?? false) ? "文件夹不存在！" : "";
+            var Comparison = IgnoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
+            if (string.Equals(Str, Name, Comparison)) return "";
+            return System.IO.Directory.EnumerateFileSystemEntries(ParentFolder).Any(Item => string.Equals(System.IO.Path.GetFileName(Item), Str, Comparison))
+                ? "不可与现有文件重名！" : "";
+        }
     }
 
     /// <summary>
@@ -232,6 +250,36 @@ namespace PCLCS.Validation
         public LegacyValidateFolderPath() { }
         public LegacyValidateFolderPath(bool UseMinecraftCharCheck) => this.UseMinecraftCharCheck = UseMinecraftCharCheck;
 
-        public override string Validate(string Str) => throw new NotImplementedException();
+        public override string Validate(string Str)
+        {
+            // A Windows absolute path: a drive (C:\) or a network share (\\server\share).
+            var Match = System.Text.RegularExpressions.Regex.Match(Str ?? "", @"^([a-zA-Z]:|\\\\)[\\/](.*)$");
+            if (!Match.Success) return "请输入完整的文件夹路径！";
+            foreach (var Segment in Match.Groups[2].Value.Split('\\', '/', StringSplitOptions.RemoveEmptyEntries))
+            {
+                var Error = LegacyNameRules.Check(Segment, UseMinecraftCharCheck, "文件夹名");
+                if (Error != "") return Error;
+            }
+            return "";
+        }
+    }
+
+    /// <summary>
+    /// Windows 对单级文件或文件夹名称的要求；Minecraft 检查另外排除 Java 类路径中无法使用的字符。
+    /// </summary>
+    internal static class LegacyNameRules
+    {
+        private static readonly char[] Illegal = [.. "\\/:*?\"<>|", .. Enumerable.Range(0, 32).Select(Code => (char)Code)];
+        private static readonly string[] Reserved = ["CON", "PRN", "AUX", "NUL", .. Enumerable.Range(1, 9).SelectMany(Number => new[] { "COM" + Number, "LPT" + Number })];
+
+        public static string Check(string? Name, bool UseMinecraftCharCheck, string Kind)
+        {
+            if (string.IsNullOrWhiteSpace(Name)) return $"{Kind}不能为空！";
+            var Index = Name.IndexOfAny(UseMinecraftCharCheck ? [.. Illegal, '!', ';'] : Illegal);
+            if (Index >= 0) return $"{Kind}不能包含 {Name[Index]}";
+            if (Name.StartsWith(' ') || Name.EndsWith(' ') || Name.EndsWith('.')) return $"{Kind}不能以空格开头，或以空格或小数点结尾！";
+            if (Reserved.Contains(Name.Split('.')[0].ToUpperInvariant())) return $"{Kind}不能为 {Name}！";
+            return Name.Length > 255 ? $"{Kind}过长！" : "";
+        }
     }
 }

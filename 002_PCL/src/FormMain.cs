@@ -31,6 +31,8 @@ public sealed class FormMain : Window
     public bool IsCurrentGlassPage(FrameworkElement Page) => ReferenceEquals(PageRight, Page);
 
     private readonly ContentControl PanPage = new();
+    /// <summary>当前页面自己的侧栏项（音乐页的各板块）。</summary>
+    private readonly StackPanel PageNav = new() { Margin = new Thickness(0, 12, 0, 0) };
     private readonly TextBlock LabHint = new() { Margin = new Thickness(12, 6, 12, 6), TextWrapping = TextWrapping.Wrap };
     private readonly Button BtnTask = new() { Margin = new Thickness(12, 6, 12, 6), Visibility = Visibility.Collapsed };
     private readonly DispatcherTimer HintTimer = new() { Interval = TimeSpan.FromSeconds(4) };
@@ -53,6 +55,7 @@ public sealed class FormMain : Window
             Button.Click += (_, _) => PageChange(Type, Sub);
             Nav.Children.Add(Button);
         }
+        Nav.Children.Add(PageNav);
 
         BtnTask.Click += (_, _) => RefreshTaskButton();
         var Bottom = new DockPanel();
@@ -94,11 +97,14 @@ public sealed class FormMain : Window
     /// <summary>切换到某类页面；显示的是该类中本程序具有的页面。</summary>
     public void PageChange(PageType Type, PageSubType Sub = PageSubType.Default)
     {
+        // 整合包模式拦截或改道的页面
+        if (ModModpackMode.BlocksPage(Type)) return;
+        Sub = Type == PageType.Setup ? ModModpackMode.NormalizeSetupPage(Sub) : Type == PageType.InstanceSetup ? ModModpackMode.NormalizeInstancePage(Sub) : Sub;
         FrameworkElement? Page = Type switch
         {
             PageType.InstanceSetup => GlassInstanceNavigation.GetPage(Sub),
             PageType.Setup => Sub == PageSubType.SetupSystem
-                ? FrmSetupSystem ??= new PageSetupSystem()
+                ? ModModpackMode.LauncherSettingsPage()
                 : FrmSetupPlus ??= new PagePlusSettings(),
             PageType.Music => new PageMusic(),
             _ => null
@@ -107,6 +113,7 @@ public sealed class FormMain : Window
         PageCurrentSub = Sub;
         PageRight = Page;
         PanPage.Content = Page;
+        RefreshPageNav();
         PageNameRefresh();
     }
 
@@ -130,7 +137,6 @@ public sealed class FormMain : Window
         HintTimer.Start();
     }
 
-    /// <summary>按任务列表刷新任务按钮：显示正在进行的任务数与总进度。</summary>
     public void RefreshTaskButton(bool Pulse = false)
     {
         List<ModLoader.LoaderBase> Running;
@@ -146,6 +152,22 @@ public sealed class FormMain : Window
         UpdateTitleBar();
         RefreshTaskButton();
         TryRefreshDirectPage();
+        RefreshPageNav();
+    }
+
+    /// <summary>按当前页面的 SidebarItems 重建它的侧栏。</summary>
+    private void RefreshPageNav()
+    {
+        PageNav.Children.Clear();
+        if (PageRight is not PageMusic Music) return;
+        foreach (var Item in Music.SidebarItems())
+        {
+            if (Item.IsHeader) { PageNav.Children.Add(Theme.Note(Item.Label)); continue; }
+            var Button = GlassDialogControls.Button(Item.IsSelected ? "● " + Item.Label : Item.Label);
+            Button.Margin = new Thickness(0, 0, 0, 6);
+            Button.Click += (_, _) => Item.Invoked?.Invoke();
+            PageNav.Children.Add(Button);
+        }
     }
 
     public void RefreshGlassPackUpdate() => RefreshGlassShell();
@@ -172,7 +194,6 @@ public sealed class FormMain : Window
     /// <summary>系统时间自启动以来与单调计时相差是否超过一分钟。</summary>
     public bool IsSystemTimeChanged => Math.Abs((DateTime.Now - StartTime - StartWatch.Elapsed).TotalMinutes) > 1;
 
-    /// <summary>结束程序；SendWarning 时若有任务进行则先询问。</summary>
     public void EndProgram(bool SendWarning)
     {
         if (SendWarning && ModNet.HasDownloadingTask() &&

@@ -24,7 +24,6 @@ public class GlassWorkspacePage : UserControl
         set => Content = value;
     }
 
-    /// <summary>登记页面的主滚动区域；ResetOnLoad 时每次进入页面都回到顶部。</summary>
     public void AttachScroll(ScrollViewer Scroll, bool ResetOnLoad)
     {
         if (ResetOnLoad) Loaded += (_, _) => Scroll.ScrollToHome();
@@ -129,7 +128,6 @@ internal class GlassSettingItem : ContentControl
 
 internal static class GlassSettingRows
 {
-    /// <summary>在 Parent 中加入带标题的一组，返回放置行的面板。</summary>
     internal static StackPanel Group(Panel Parent, string Title)
     {
         var Rows = new StackPanel();
@@ -167,7 +165,6 @@ internal static class GlassSettingRows
     }
 }
 
-/// <summary>弹窗中的单选行：同一 Group 中只有一行被选中。</summary>
 internal sealed class GlassDialogChoiceRow : RadioButton
 {
     public event EventHandler? Selected;

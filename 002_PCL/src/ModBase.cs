@@ -19,7 +19,6 @@ internal static class ModBase
     /// <summary>界面线程的同步上下文，由 App 设置；没有界面时为 null，工作直接执行。</summary>
     internal static SynchronizationContext? UiContext;
     internal static Thread? UiThread;
-    /// <summary>当前是否在界面线程（没有界面时视为是）。</summary>
     internal static bool RunInUi() => UiContext == null || Thread.CurrentThread == UiThread;
 
     internal static void RunInUi(Action Work, bool ForceWait = false)
@@ -101,7 +100,6 @@ internal static class ModBase
 
     internal static T RandomOne<T>(IList<T> Values) => Values[Random.Shared.Next(Values.Count)];
 
-    /// <summary>本机的识别码：由机器名与用户名得到的稳定摘要。</summary>
     internal static string Identify => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Environment.MachineName + "|" + Environment.UserName)), 0, 8);
 
     private static readonly Dictionary<string, Dictionary<string, string>> IniCache = new(StringComparer.OrdinalIgnoreCase);
@@ -125,7 +123,6 @@ internal static class ModBase
         return Values;
     }
 
-    /// <summary>读取 ini 文件（每行“键:值”）中的值，不存在时返回 DefaultValue。</summary>
     internal static string? ReadIni(string FileName, string Key, string? DefaultValue = "")
     {
         lock (IniCache) return IniGet(FileName).TryGetValue(Key, out var Value) ? Value : DefaultValue;

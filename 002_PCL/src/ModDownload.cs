@@ -18,7 +18,6 @@ internal static class ModDownload
     internal static IEnumerable<string> DlVersionListOrder(IEnumerable<string> Official, IEnumerable<string>? Mirror) =>
         Order(Settings.Get<int>("ToolDownloadVersion"), Official, Mirror);
 
-    /// <summary>资源平台地址的可用来源；本程序不使用镜像，只有原地址。</summary>
     internal static List<string> DlSourceModGet(string Url) => [Url];
 
     /// <summary>Minecraft 各大版本（drop），以有意义的版本号表示（1.21 → 21），从新到旧。</summary>

@@ -210,7 +210,6 @@ internal static class ModLoader
 
     private static readonly Dictionary<string, DateTime> FolderWriteTimes = [];
 
-    /// <summary>根据文件夹的修改时间决定是否运行加载器；返回是否启动了加载器。</summary>
     internal static bool LoaderFolderRun(LoaderBase Loader, string FolderPath, LoaderFolderRunType Type, int MaxDepth = 0, string ExtraPath = "", bool WaitForExit = false)
     {
         string Folder = Path.Combine(FolderPath, ExtraPath.Replace('\\', Path.DirectorySeparatorChar));

@@ -53,7 +53,6 @@ public static partial class ModMinecraft
     internal static bool McInstanceListForceRefresh;
     internal static Dictionary<McInstanceCardType, List<McInstance>> McInstanceList = [];
 
-    /// <summary>读取某个游戏文件夹（输入）下 versions 中的实例。</summary>
     internal static readonly LoaderTask<string, int> McInstanceListLoader = new("Minecraft Instance List", Loader =>
     {
         var Result = new Dictionary<McInstanceCardType, List<McInstance>>();
@@ -226,13 +225,11 @@ public static partial class ModMinecraft
 
         internal static bool IsLocked(McInstance Instance) => IsLocked(Instance.PathVersion);
 
-        /// <summary>实例被锁定时不能进入它的页面。</summary>
         internal static bool BlocksNavigation(McInstance Instance) => Instance != null && IsLocked(Instance);
     }
 
     internal sealed record McLibToken(string Name, string LocalPath);
 
-    /// <summary>实例（及其继承的版本）json 中列出的支持库文件。</summary>
     internal static List<McLibToken> McLibListGet(McInstance Instance, bool IncludeInherited)
     {
         var Result = new List<McLibToken>();

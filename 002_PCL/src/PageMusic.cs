@@ -538,10 +538,12 @@ public sealed class PageMusic : GlassWorkspacePage
 
         // 轮询跟随面板的生命周期：切换平台会把整张卡片摘掉，
         // 不取消的话轮询会继续往已经不在界面上的元素写字。
-        var cancellation = new CancellationTokenSource();
-        row.Loaded += (_, _) => LoadQrAsync(image, line, cancellation.Token);
-        refresh.Click += (_, _) => LoadQrAsync(image, line, cancellation.Token);
-        row.Unloaded += (_, _) => cancellation.Cancel();
+        // Each load or refresh stops the previous poll and starts with a fresh token.
+        CancellationTokenSource? cancellation = null;
+        void Start() { cancellation?.Cancel(); cancellation = new(); _ = LoadQrAsync(image, line, cancellation.Token); }
+        row.Loaded += (_, _) => Start();
+        refresh.Click += (_, _) => Start();
+        row.Unloaded += (_, _) => cancellation?.Cancel();
         return row;
     }
 
@@ -703,6 +705,8 @@ public sealed class PageMusic : GlassWorkspacePage
         try
         {
             var lyric = await _provider.GetLyricAsync(track);
+            // A later click may have replaced the queue while this lyric was loading.
+            if (!ReferenceEquals(OnlineQueue.Current?.Track, track)) return;
             _currentLyric = lyric;
             BuildLyricView(_currentLyric);
         }

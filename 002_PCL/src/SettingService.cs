@@ -28,10 +28,10 @@ namespace PCL
             ["TextHistoryRetention"] = ("LaunchEnvironmentHistoryRetention", null),
             ["CheckModDownloadDependencies"] = ("ToolModDownloadDependencies", null),
             ["ComboDownloadMod"] = ("ToolDownloadMod", Sources),
-            ["ComboDownloadTranslateV2"] = ("ToolDownloadTranslateV2", ["中文译名（英文原名）", "英文原名（中文译名）", "仅英文原名"]),
+            ["ComboDownloadTranslateV2"] = ("ToolDownloadTranslateV2", ["中文译名在前", "英文原名在前", "仅英文原名"]),
             ["ComboModLocalNameStyle"] = ("ToolModLocalNameStyle", ["显示名称", "显示文件名"]),
             ["CheckHelpChinese"] = ("ToolHelpChinese", null),
-            ["ComboSystemActivity"] = ("SystemSystemActivity", ["显示全部公告", "只显示重要公告", "关闭公告"]),
+            ["ComboSystemActivity"] = ("SystemSystemActivity", ["显示全部公告", "仅重要公告", "关闭公告"]),
             ["TextSystemCache"] = ("SystemSystemCache", null),
             ["SliderDebugAnim"] = ("SystemDebugAnim", null),
             ["CheckDebugMode"] = ("SystemDebugMode", null),
@@ -68,7 +68,7 @@ namespace PCL
         /// <summary>Shows the saved values; the controls' change handlers write nothing meanwhile.</summary>
         internal static void RefreshSettings(FrameworkElement Page)
         {
-            var Instance = Instances.TryGetValue(Page, out var Box) ? Box.Value : null;
+            var Instance = InstanceOf(Page);
             Refreshing = true;
             try
             {
@@ -89,10 +89,11 @@ namespace PCL
         /// <summary>Removes the saved values of the page's controls, so their defaults apply again.</summary>
         internal static void ResetSettings(FrameworkElement Page)
         {
-            var Instance = Instances.TryGetValue(Page, out var Box) ? Box.Value : null;
             foreach (var (Name, (Key, _)) in Controls)
-                if (Page.FindName(Name) != null) Settings.Reset(Key, Instance);
+                if (Page.FindName(Name) != null) Settings.Reset(Key, InstanceOf(Page));
         }
+
+        private static McInstance InstanceOf(FrameworkElement Page) => Instances.TryGetValue(Page, out var Box) ? Box.Value : null;
 
         /// <summary>Saves a control's value under its key; a text that does not fit the key's type is logged and not saved.</summary>
         internal static void Write(string Name, object Value, McInstance Instance)

@@ -12,7 +12,6 @@ internal static class Settings
         public string Key { get; } = Key;
         public object Default { get; } = Default;
         public bool IsInstance => Key.StartsWith("Version", StringComparison.Ordinal);
-        /// <summary>已读取的值，键为实例的版本文件夹（启动器设置为 ""）。</summary>
         public Dictionary<string, object?> ValueCache { get; } = [];
     }
 
@@ -89,7 +88,6 @@ internal static class Settings
         }
     }
 
-    /// <summary>把文本值转为该键的类型后写入；无法转换时记录并忽略。</summary>
     internal static void SetSafe(string Key, string Value, McInstance? Instance = null)
     {
         try { Set(Key, Value, Instance); }

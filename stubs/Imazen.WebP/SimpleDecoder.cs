@@ -8,7 +8,6 @@ namespace Imazen.WebP;
 
 public class SimpleDecoder
 {
-    /// <summary>Decodes the first length bytes of data into a frozen BGRA bitmap.</summary>
     public BitmapSource DecodeFromBytes(byte[] data, long length)
     {
         var image = WebpDecoder.Decode(data.AsSpan(0, checked((int)length)));

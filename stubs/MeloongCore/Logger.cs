@@ -5,7 +5,6 @@ namespace MeloongCore;
 
 public enum LogBehavior { None, SilentLog, Trace, Warning, Hint, MsgBox }
 
-/// <summary>Writes the launcher log: one line per call, appended to Paths.Base/PCL/Log.txt.</summary>
 public static class Logger
 {
     private static readonly object Gate = new();

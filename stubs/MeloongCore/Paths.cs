@@ -6,7 +6,6 @@ namespace MeloongCore;
 
 public static class Paths
 {
-    /// <summary>The launcher's folder (where its executable sits), with a trailing separator.</summary>
     public static string Base { get; } = PathUtils.AddSlashSuffix(AppContext.BaseDirectory);
     public static string AppData => Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
 }

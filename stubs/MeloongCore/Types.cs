@@ -11,7 +11,6 @@ public readonly struct OneOf<T1, T2>
     public static implicit operator OneOf<T1, T2>(T2 value) => new(value);
 }
 
-/// <summary>A closed range Min..Max; a null end is open.</summary>
 public class ValueRange<T>(T? min = null, T? max = null) where T : class, IComparable<T>
 {
     public T? Min { get; init; } = min;

@@ -3,7 +3,6 @@ using System.Windows.Controls;
 
 namespace PCLLF.Wpf.Glass;
 
-/// <summary>A busy indicator: a running bar while IsActive.</summary>
 public class BlockCurveLoader : ProgressBar
 {
     public BlockCurveLoader()

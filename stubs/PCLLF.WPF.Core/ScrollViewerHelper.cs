@@ -6,7 +6,6 @@ namespace PCLLF.Wpf.Glass;
 
 public enum TouchScrollMode { None, Direct, Inertia }
 
-/// <summary>Smooth (pixel) wheel scrolling and touch panning for a ScrollViewer.</summary>
 public static class ScrollViewerHelper
 {
     /// <summary>Typed object: XAML sets it from Boolean.TrueString as well as from a bool.</summary>

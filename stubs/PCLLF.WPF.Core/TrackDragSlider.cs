@@ -3,7 +3,6 @@ using System.Windows.Controls;
 
 namespace PCLLF.Wpf.Glass;
 
-/// <summary>An integer slider that jumps to wherever on the track it is pressed.</summary>
 public class TrackDragSlider : Slider
 {
     public TrackDragSlider()

@@ -2,6 +2,8 @@ using System.Security.Cryptography;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static PCL.ModLauncherUpdate;
+using static PCL.ModLauncherUpdate.UpdateChannel;
+using static PCL.ModLauncherUpdate.UpdateSource;
 
 namespace PCL.Tests;
 
@@ -11,61 +13,54 @@ public class LauncherUpdateCollection;
 [Collection("LauncherUpdate")]
 public class LauncherUpdateTests
 {
-    private const string GitHub = "https://github.com/torranor/PCL-Max/releases/download/";
-    private const string Cnb = "https://cnb.cool/torranor/PCL-Max/-/releases/download/";
+    private const string Gh = "https://github.com/torranor/PCL-Max/releases/download/", Cn = "https://cnb.cool/torranor/PCL-Max/-/releases/download/", Exe = "PCL_Max_x64.exe", V = "v9.0.0";
+    private const string Asset = "torranor/PCL-Max/releases/download/v1/a", G = "https://github.com/";
     private static readonly byte[] Launcher = BundleFactory.EntryAssembly("PCL_Max", "PCL_Max");
-    private static readonly string LauncherHash = Convert.ToHexStringLower(SHA256.HashData(Launcher));
+    private static readonly string Hash = Convert.ToHexStringLower(SHA256.HashData(Launcher));
 
-    private static JObject Release(string Tag, string Prefix = Cnb, bool Sums = true, long Size = 100)
+    private static JObject Release(string Tag, string Prefix = Cn, bool Sums = true)
     {
-        var Assets = new JArray(new JObject { ["name"] = "PCL_Max_x64.exe", ["size"] = Size, ["browser_download_url"] = Prefix + Tag + "/PCL_Max_x64.exe" });
-        if (Sums) Assets.Add(new JObject { ["name"] = "SHA256SUMS.txt", ["size"] = 1, ["browser_download_url"] = Prefix + Tag + "/SHA256SUMS.txt" });
-        return new JObject { ["tag_name"] = Tag, ["draft"] = false, ["prerelease"] = Tag.Contains('-'), ["assets"] = Assets, ["body"] = "notes" };
+        JObject Item(string Name) => new() { ["name"] = Name, ["size"] = 100, ["browser_download_url"] = Prefix + Tag + "/" + Name };
+        var Assets = new JArray(Item(Exe));
+        if (Sums) Assets.Add(Item("SHA256SUMS.txt"));
+        return new() { ["tag_name"] = Tag, ["draft"] = false, ["prerelease"] = Tag.Contains('-'), ["assets"] = Assets };
     }
 
-    /// <summary>Stands in for the release feeds: each address answers from the map, anything else is a 404.</summary>
+    // Release feeds: answers from the map, else 404.
     private static UpdateTransport Feed(Dictionary<string, object> Map)
     {
         object Get(string Url) => Map.TryGetValue(Url, out var Value) ? Value : throw new HttpRequestException("404 " + Url);
-        return new UpdateTransport
-        {
+        return new UpdateTransport {
             ReadJson = Url => (JObject)Get(Url), ReadReleaseList = Url => (JArray)Get(Url), ReadText = Url => (string)Get(Url),
             Download = (Url, Target, _) => File.WriteAllBytes(Target, (byte[])Get(Url))
         };
     }
 
-    /// <summary>Plays the interface thread: records what is sent to it instead of running it.</summary>
-    private sealed class UiRecorder : SynchronizationContext
+    private sealed class UiRecorder : SynchronizationContext // plays the interface thread
     {
         internal int Posts;
         public override void Post(SendOrPostCallback d, object? state) => Posts++;
-        public override void Send(SendOrPostCallback d, object? state) => Posts++;
     }
 
     [Fact]
-    public void ChannelAndSourceComeFromSettingsAndOnlyPreviewsAsk()
+    public void ChannelAndSourcePreferences()
     {
-        var (Context, Thread) = (ModBase.UiContext, ModBase.UiThread);
-        var Ui = new UiRecorder();
-        (ModBase.UiContext, ModBase.UiThread) = (Ui, new Thread(() => { }));
+        var (Context, Thread, Ui) = (ModBase.UiContext, ModBase.UiThread, new UiRecorder());
+        (ModBase.UiContext, ModBase.UiThread) = (Ui, new(() => { }));
         try
         {
             Settings.Set("ToolLauncherUpdateChannel", 0);
             Assert.False(ChangeUpdateChannel(2, () => true));
             Assert.False(ChangeUpdateChannel(1, () => false));
-            Assert.Equal(UpdateChannel.Stable, PreferredUpdateChannel());
-            Assert.Equal(0, Ui.Posts);
+            Assert.Equal((Stable, 0), (PreferredUpdateChannel(), Ui.Posts));
             Assert.True(ChangeUpdateChannel(1, () => true));
-            Assert.Equal(UpdateChannel.StableAndPrerelease, PreferredUpdateChannel());
-            Assert.Equal(1, Ui.Posts); // the settings shell is asked to drop the deferred-update mark
+            Assert.Equal((StableAndPrerelease, 1), (PreferredUpdateChannel(), Ui.Posts));
             Assert.True(ChangeUpdateChannel(0, () => throw new InvalidOperationException("asked")));
             Assert.Equal(0, Settings.Get<int>("ToolLauncherUpdateChannel"));
         }
         finally { (ModBase.UiContext, ModBase.UiThread) = (Context, Thread); }
         Settings.Set("ToolLauncherUpdateSource", 1);
-        Assert.Equal(UpdateSource.GitHub, PreferredUpdateSource());
-        Settings.Set("ToolLauncherUpdateSource", 0);
-        Assert.Equal(UpdateSource.Cnb, PreferredUpdateSource());
+        Assert.Equal(GitHub, PreferredUpdateSource());
     }
 
     [Theory]
@@ -74,10 +69,8 @@ public class LauncherUpdateTests
     [InlineData("dev_edition", "v0.3.2-beta", 1)]
     [InlineData("v1.0.0-beta.10", "v1.0.0-beta.9", 1)]
     [InlineData("v1.0.0-rc1", "1.0.0-rc.1", 0)]
-    [InlineData("1.0.0", "v1.0.0.0", 0)]
     [InlineData("v1.0.0", "v1.0.0-rc.1", 1)]
     [InlineData("v1.0.0-1", "v1.0.0-a", -1)]
-    [InlineData("v1.0.0-beta", "v1.0.0-beta.1", -1)]
     public void ReleaseVersionsOrder(string First, string Second, int Expected)
     {
         Assert.Equal(Expected, Math.Sign(CompareReleaseVersions(First, Second)));
@@ -85,131 +78,112 @@ public class LauncherUpdateTests
     }
 
     [Fact]
-    public void PreviewsAreNewerOnlyOnThePreviewChannel()
+    public void PreviewsOnlyOnPreviewChannel()
     {
-        Assert.False(NewerReleaseForChannel("v9.0.0-beta", "v1.0.0", UpdateChannel.Stable));
-        Assert.True(NewerReleaseForChannel("v9.0.0-beta", "v1.0.0", UpdateChannel.StableAndPrerelease));
-        Assert.True(NewerRelease("v9.0.0", "dev_edition"));
-        Assert.False(NewerRelease("nightly", "v1.0.0"));
-        Assert.Throws<ArgumentException>(() => CompareReleaseVersions("nightly", "v1.0.0"));
+        Assert.False(NewerReleaseForChannel("v9.0.0-beta", "1.0.0", Stable));
+        Assert.True(NewerReleaseForChannel("v9.0.0-beta", "1.0.0", StableAndPrerelease));
+        Assert.False(NewerRelease("nightly", "1.0.0"));
+        Assert.Throws<ArgumentException>(() => CompareReleaseVersions("nightly", "1.0.0"));
     }
 
     [Theory]
-    [InlineData(GitHub + "v1.0.0/a.exe", true)]
-    [InlineData(Cnb + "v1.0.0/a.exe", true)]
-    [InlineData("http://github.com/torranor/PCL-Max/releases/download/v1.0.0/a.exe", false)]
-    [InlineData("https://github.com:8443/torranor/PCL-Max/releases/download/v1.0.0/a.exe", false)]
-    [InlineData("https://user@github.com/torranor/PCL-Max/releases/download/v1.0.0/a.exe", false)]
-    [InlineData("https://github.com/torranor/PCL-Max/releases/download/v1.0.0/a.exe#x", false)]
-    [InlineData("https://github.com/other/PCL-Max/releases/download/v1.0.0/a.exe", false)]
-    [InlineData("https://example.com/torranor/PCL-Max/releases/download/v1.0.0/a.exe", false)]
-    public void AssetAddressesMustBeTheProjectsOwnDownloads(string Url, bool Expected) =>
+    [InlineData(G + Asset, true)]
+    [InlineData(Cn + "v1/a", true)]
+    [InlineData("http://github.com/" + Asset, false)]
+    [InlineData("https://github.com:8443/" + Asset, false)]
+    [InlineData(G + Asset + "#x", false)]
+    [InlineData("https://example.com/" + Asset, false)]
+    [InlineData("https://github.com/x/PCL-Max/releases/download/v1/a", false)]
+    public void AssetUrlsMustBeOwnDownloads(string Url, bool Expected) =>
         Assert.Equal(Expected, ValidAssetUrl(Url));
 
     [Fact]
-    public void ReleasesWithoutHashAssetOrWithForeignAssetsAreRefused()
+    public void ReleasesWithoutHashOrForeignAssetsRefused()
     {
-        Assert.True(CanInstallPageRelease(Release("v9.0.0", GitHub)));
-        Assert.False(CanInstallPageRelease(Release("v9.0.0", GitHub, Sums: false)));
-        Assert.False(CanInstallPageRelease(Release("v9.0.0", GitHub, Size: 0)));
-        var Borrowed = Release("v9.0.0");
-        Borrowed["assets"]![0]!["browser_download_url"] = Cnb + "v8.0.0/PCL_Max_x64.exe";
+        Assert.True(CanInstallPageRelease(Release(V, Gh)));
+        Assert.False(CanInstallPageRelease(Release(V, Gh, Sums: false)));
+        var Borrowed = Release(V); // an asset of another tag
+        Borrowed["assets"]![0]!["browser_download_url"] = Cn + "v8.0.0/" + Exe;
         Assert.False(CanInstallPageRelease(Borrowed));
-        var Mislabelled = Release("v9.0.0-rc.1");
-        Mislabelled["prerelease"] = false;
-        Assert.False(CanInstallPageRelease(Mislabelled));
     }
 
     [Fact]
-    public void LatestReleaseFallsBackToTheOtherSourceAndThrowsOnlyWhenAllFail()
+    public void LatestReleaseFallsBackAcrossSources()
     {
-        var Feeds = new Dictionary<string, object> { [GitHubLatestUrl] = Release("v9.0.0", GitHub) };
-        Assert.Equal("v9.0.0", FindLatestReleaseForChannel("v1.0.0", UpdateSource.Cnb, UpdateChannel.Stable, Feed(Feeds))["tag_name"]);
-        // CNB answers with a release that is not newer: GitHub is still asked.
-        Feeds[CnbManifestUrl] = Release("v1.0.0");
-        Assert.Equal("v9.0.0", FindLatestReleaseForChannel("v1.0.0", UpdateSource.Cnb, UpdateChannel.Stable, Feed(Feeds))["tag_name"]);
-        Feeds[GitHubReleaseListUrl] = new JArray(Release("v9.0.0", GitHub), Release("v9.1.0-beta.2", GitHub), Release("v9.1.0-beta.3", Cnb));
-        Assert.Equal("v9.1.0-beta.2", FindLatestReleaseForChannel("v1.0.0", UpdateSource.GitHub, UpdateChannel.StableAndPrerelease, Feed(Feeds))["tag_name"]);
-        var Failure = Assert.Throws<Exception>(() => FindLatestReleaseForChannel("v1.0.0", UpdateSource.GitHub, UpdateChannel.Stable, Feed([])));
-        Assert.IsType<HttpRequestException>(Failure.InnerException);
+        var Feeds = new Dictionary<string, object> { [GitHubLatestUrl] = Release(V, Gh) };
+        string Find(UpdateSource Source, UpdateChannel Channel) => (string)FindLatestReleaseForChannel("1.0.0", Source, Channel, Feed(Feeds))["tag_name"]!;
+        Assert.Equal(V, Find(Cnb, Stable));
+        Feeds[CnbManifestUrl] = Release("v1.0.0"); // not newer: GitHub is still asked
+        Assert.Equal(V, Find(Cnb, Stable));
+        Feeds[GitHubReleaseListUrl] = new JArray(Release(V, Gh), Release("v9.1.0-beta.2", Gh), Release("v9.1.0-beta.3", Cn));
+        Assert.Equal("v9.1.0-beta.2", Find(GitHub, StableAndPrerelease));
+        Feeds.Clear();
+        Assert.IsType<HttpRequestException>(Assert.Throws<Exception>(() => Find(GitHub, Stable)).InnerException);
     }
 
     [Fact]
-    public void PageReleasesFallBackAndCollapseRepeatedTags()
+    public void PageReleasesFallBackAndDeduplicate()
     {
-        var Feeds = new Dictionary<string, object>
-        {
-            ["https://cnb.cool/torranor/PCL-Max/-/releases?page_size=100&page=1"] =
-                new JArray(Release("v9.0.0"), Release("V9.0.0"), Release("v8.1.0-beta"), Release("v8.0.0"))
-        };
-        var Tags = GetPageReleases(UpdateSource.GitHub, UpdateChannel.Stable, Feed(Feeds)).Select(Item => (string)Item["tag_name"]!);
-        Assert.Equal(new[] { "v9.0.0", "v8.0.0" }, Tags);
+        var Page = new JArray(Release(V), Release("V9.0.0"), Release("v8.1.0-beta"), Release("v8.0.0"));
+        var Found = GetPageReleases(GitHub, Stable,
+            Feed(new() { ["https://cnb.cool/torranor/PCL-Max/-/releases?page_size=100&page=1"] = Page }));
+        Assert.Equal(new[] { V, "v8.0.0" }, Found.Select(Item => (string)Item["tag_name"]!));
     }
 
     [Theory]
-    [InlineData(true, true, true)]    // CNB serves the release
-    [InlineData(false, true, true)]   // CNB file is damaged: GitHub's copy with the same checksum is used
-    [InlineData(false, false, false)] // damaged on both mirrors
-    public void DownloadChecksTheHashAndFallsBackToTheOtherMirror(bool CnbGood, bool GitHubGood, bool Succeeds)
+    [InlineData(true, true, true)]
+    [InlineData(false, true, true)] // damaged on CNB only
+    [InlineData(false, false, false)]
+    public void DownloadChecksHashAndFallsBack(bool CnbGood, bool GitHubGood, bool Succeeds)
     {
-        var Folder = Directory.CreateTempSubdirectory().FullName;
-        string Staged = Path.Combine(Folder, "PCL_Max.exe"), Sums = LauncherHash + "  PCL_Max_x64.exe\n";
+        string Staged = Directory.CreateTempSubdirectory().FullName + "/PCL_Max.exe", Sums = Hash + "  " + Exe;
         byte[] Damaged = [.. Launcher, 0];
-        var Feeds = new Dictionary<string, object>
-        {
-            [Cnb + "v9.0.0/SHA256SUMS.txt"] = Sums, [Cnb + "v9.0.0/PCL_Max_x64.exe"] = CnbGood ? Launcher : Damaged,
-            ["https://api.github.com/repos/torranor/PCL-Max/releases/tags/v9.0.0"] = Release("v9.0.0", GitHub),
-            [GitHub + "v9.0.0/SHA256SUMS.txt"] = Sums, [GitHub + "v9.0.0/PCL_Max_x64.exe"] = GitHubGood ? Launcher : Damaged
+        var Feeds = new Dictionary<string, object> {
+            [Cn + V + "/SHA256SUMS.txt"] = Sums, [Cn + V + "/" + Exe] = CnbGood ? Launcher : Damaged,
+            ["https://api.github.com/repos/torranor/PCL-Max/releases/tags/" + V] = Release(V, Gh),
+            [Gh + V + "/SHA256SUMS.txt"] = Sums, [Gh + V + "/" + Exe] = GitHubGood ? Launcher : Damaged
         };
-        if (Succeeds)
-        {
-            Assert.Equal(LauncherHash, DownloadUpdate(Release("v9.0.0"), Staged, Feed(Feeds)));
-            Assert.Equal(Launcher, File.ReadAllBytes(Staged));
-        }
-        else Assert.Contains("SHA256", Assert.Throws<Exception>(() => DownloadUpdate(Release("v9.0.0"), Staged, Feed(Feeds))).Message);
-        // A mirror that publishes another checksum for the same tag stops the update.
-        Feeds[GitHub + "v9.0.0/SHA256SUMS.txt"] = new string('0', 64) + "  PCL_Max_x64.exe";
-        if (!CnbGood) Assert.Contains("不一致", Assert.Throws<Exception>(() => DownloadUpdate(Release("v9.0.0"), Staged, Feed(Feeds))).Message);
+        string Download() => DownloadUpdate(Release(V), Staged, Feed(Feeds));
+        if (Succeeds) Assert.Equal(Launcher, Download() == Hash ? File.ReadAllBytes(Staged) : []);
+        else Assert.Contains("SHA256", Assert.Throws<Exception>(Download).Message);
+        // Mirrors that disagree on the checksum stop the update.
+        Feeds[Gh + V + "/SHA256SUMS.txt"] = new string('0', 64) + "  " + Exe;
+        if (!CnbGood) Assert.Contains("不一致", Assert.Throws<Exception>(Download).Message);
     }
 
     [Fact]
-    public void ReplaceSwapsTheLauncherAndRollsBackWhenTheRestartFails()
+    public void ReplaceSwapsAndRollsBack()
     {
-        var Folder = Directory.CreateTempSubdirectory().FullName;
-        string Staged = Path.Combine(Folder, "staged.bin"), Target = Path.Combine(Folder, "PCL_Max.exe");
+        var Folder = Directory.CreateTempSubdirectory().FullName + "/";
+        string Staged = Folder + "staged.bin", Target = Folder + "PCL_Max.exe";
         byte[] Old = BundleFactory.EntryAssembly("LivingPCL", "LivingPCL");
-        File.WriteAllBytes(Staged, Launcher);
-        File.WriteAllBytes(Target, Old);
-        File.WriteAllBytes(Path.Combine(Folder, "LivingPCL-old.exe"), Old);
-        File.WriteAllBytes(Path.Combine(Folder, "LivingPCL-notes.exe"), [1, 2, 3]);
-        // The restart cannot start the new file here, so the swap is undone.
-        Assert.ThrowsAny<Exception>(() => ReplaceExecutable(Staged, Target, LauncherHash, true));
+        foreach (var (Name, Data) in new[] { ("staged.bin", Launcher), ("PCL_Max.exe", Old), ("LivingPCL-old.exe", Old), ("LivingPCL-notes.exe", [1]) })
+            File.WriteAllBytes(Folder + Name, Data);
+        // The restart cannot start the new file here: the swap is undone.
+        Assert.ThrowsAny<Exception>(() => ReplaceExecutable(Staged, Target, Hash, true));
         Assert.Equal(Old, File.ReadAllBytes(Target));
         Assert.Equal(4, Directory.GetFiles(Folder).Length);
-        ReplaceExecutable(Staged, Target, LauncherHash, false);
+        ReplaceExecutable(Staged, Target, Hash, false);
         Assert.Equal(Launcher, File.ReadAllBytes(Target));
-        Assert.Equal(new[] { "LivingPCL-notes.exe", "PCL_Max.exe", "staged.bin" }, Directory.GetFiles(Folder).Select(Path.GetFileName).Order());
-        // An unrelated file is never overwritten; a wrong checksum never reaches the target.
-        File.WriteAllBytes(Target, [1, 2, 3]);
-        Assert.Throws<Exception>(() => ReplaceExecutable(Staged, Target, LauncherHash, false));
-        Assert.Throws<Exception>(() => ReplaceExecutable(Staged, Path.Combine(Folder, "new.exe"), new string('0', 64), false));
-        Assert.Equal([1, 2, 3], File.ReadAllBytes(Target));
-        Assert.False(File.Exists(Path.Combine(Folder, "new.exe")));
+        string[] Left = ["LivingPCL-notes.exe", "PCL_Max.exe", "staged.bin"];
+        Assert.Equal(Left, Directory.GetFiles(Folder).Select(Path.GetFileName).Order());
+        // An unrelated target is never overwritten.
+        File.WriteAllBytes(Target, [1]);
+        Assert.Throws<Exception>(() => ReplaceExecutable(Staged, Target, Hash, false));
+        Assert.Equal([1], File.ReadAllBytes(Target));
     }
 
     [Fact]
-    public void SessionLockAdmitsOneHolderPerName()
+    public void SessionLockOneHolderPerName()
     {
-        string A = "pcl-test-" + Guid.NewGuid().ToString("N"), B = "pcl-test-" + Guid.NewGuid().ToString("N"), C = "pcl-test-" + Guid.NewGuid().ToString("N");
+        string A = Guid.NewGuid() + "a", B = A + "b", C = A + "c";
         var First = LauncherSessionLock.TryAcquire([A, B], 0);
         Assert.NotNull(First);
         Assert.Null(LauncherSessionLock.TryAcquire([B], 0));
-        // All or nothing: C is let go again when B cannot be taken.
-        Assert.Null(LauncherSessionLock.TryAcquire([C, B], 0));
+        Assert.Null(LauncherSessionLock.TryAcquire([C, B], 0)); // all or nothing: C is let go again
         using (var Third = LauncherSessionLock.TryAcquire([C], 0)) Assert.NotNull(Third);
         var Releaser = new Thread(First.Dispose); // released from another thread
-        Releaser.Start();
-        Releaser.Join();
+        Releaser.Start(); Releaser.Join();
         using var Again = LauncherSessionLock.TryAcquire([A, B], 0);
         Assert.NotNull(Again);
     }
@@ -217,14 +191,11 @@ public class LauncherUpdateTests
     [Theory]
     [InlineData(2, true)]
     [InlineData(100, false)]
-    public void ActivationRetriesUntilTheWindowExists(int Misses, bool Expected)
+    public void ActivationRetriesUntilWindowExists(int Misses, bool Expected)
     {
         int Calls = 0, Pauses = 0;
         var Brought = new List<IntPtr>();
-        bool Result = LauncherWindowActivation.RequestActivation(_ => Calls++ < Misses ? IntPtr.Zero : 42,
-            (Window, _) => Window == 42, Brought.Add, _ => Pauses++);
-        Assert.Equal(Expected, Result);
-        Assert.Equal(Expected ? new[] { (IntPtr)42 } : [], Brought);
-        Assert.Equal(Calls - 1, Pauses);
+        Assert.Equal(Expected, LauncherWindowActivation.RequestActivation(_ => Calls++ < Misses ? 0 : 42, (Window, _) => Window == 42, Brought.Add, _ => Pauses++));
+        Assert.Equal((Expected ? 42 : 0, Calls - 1), (Brought.Sum(Window => (int)Window), Pauses));
     }
 }

@@ -11,6 +11,8 @@ using static PCL.ModDependencyInspector;
 
 namespace PCL.Tests;
 
+// Alone, after the parallel classes: a test that swaps ModNet's transport would catch these requests.
+[CollectionDefinition(nameof(ModDependencyAutoFillTests), DisableParallelization = true), Collection(nameof(ModDependencyAutoFillTests))]
 public class ModDependencyAutoFillTests
 {
     // Under ModNet's redirect handler, sends platform requests to the test's stand-in.

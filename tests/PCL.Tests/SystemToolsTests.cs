@@ -48,7 +48,7 @@ public class SystemToolsTests
     {
         long Available = 1L << 30;
         long Run() => MemoryOptimizationOperation.Execute(Elevated, () => Available, () => Available += 512L << 20, () => ExitCode);
-        if (Freed < 0) Assert.Throws<InvalidOperationException>(Run);
+        if (Freed < 0) Assert.Throws<InvalidOperationException>(() => Run());
         else Assert.Equal(Freed, Run());
         // Less memory afterwards counts as nothing freed.
         Assert.Equal(0, MemoryOptimizationOperation.Execute(true, () => Available -= 100, () => { }, null));

@@ -12,6 +12,8 @@ internal static class LyricParser
 
     private static readonly Regex YrcLine = new(@"\[(\d+),(\d+)\](.*)", RegexOptions.Compiled);
     private static readonly Regex YrcWord = new(@"\((\d+),(\d+),(\d+)\)([^()]*)", RegexOptions.Compiled);
+    /// <summary>A credit line such as "作词 : 某人": a short label, a space, then a colon.</summary>
+    private static readonly Regex CreditLine = new(@"^[^:：]{1,15}\s[:：]", RegexOptions.Compiled);
     private static readonly Regex MetadataLine = new(@"^\[(ti|ar|al|by|offset|length|re|ve):.*\]$", RegexOptions.Compiled);
 
     /// <summary>普通 LRC：每行整体计时，没有逐词信息。</summary>
@@ -42,15 +44,16 @@ internal static class LyricParser
             }
             long start = long.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture) * 60000
                        + long.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture) * 1000
-                       + fraction - adjust;
+                       + fraction;
+            var body = match.Groups[4].Value.Trim();
+            // Translations are found only by an exact millisecond match on the time as written,
+            // before the offset. With no match the translation is empty.
+            translations.TryGetValue(start, out var translation);
+            start -= adjust;
             // A large offset can push early lines below zero, so clamp them to the start of the
             // track.
             if (start < 0) start = 0;
-            var body = match.Groups[4].Value.Trim();
-            // Translations are found only by an exact millisecond match. With no match the
-            // translation is empty.
-            translations.TryGetValue(start, out var translation);
-            lines.Add(new LyricLine(start, 0, body, translation ?? "", false, Array.Empty<LyricWord>()));
+            lines.Add(new LyricLine(start, 0, body, translation ?? "", CreditLine.IsMatch(body), Array.Empty<LyricWord>()));
         }
         // List.Sort is not stable, so lines with equal start times may change order.
         lines.Sort((a, b) => a.StartMs.CompareTo(b.StartMs));
@@ -92,8 +95,11 @@ internal static class LyricParser
             }
             // Lines with no usable words are dropped entirely.
             if (words.Count == 0) continue;
-            translations.TryGetValue(start, out var translation);
-            lines.Add(new LyricLine(start, duration, plain.ToString(), translation ?? "", false, words));
+            // YRC starts are exact milliseconds while translations carry LRC times, so the nearest
+            // translation within a second is taken.
+            var translation = translations.Where(t => Math.Abs(t.Key - start) < 1000)
+                .OrderBy(t => Math.Abs(t.Key - start)).Select(t => t.Value).FirstOrDefault();
+            lines.Add(new LyricLine(start, duration, plain.ToString(), translation ?? "", CreditLine.IsMatch(plain.ToString()), words));
         }
         lines.Sort((a, b) => a.StartMs.CompareTo(b.StartMs));
         return lines;

@@ -24,9 +24,9 @@ internal sealed class NeteaseProvider : IMusicProvider
 
     /// <summary>
     /// One HttpClient and client serve every instance, and the 20-second timeout applies to each
-    /// request.
+    /// request. It keeps no cookies of its own: the login travels only in the client's CookieString.
     /// </summary>
-    private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
+    private static readonly HttpClient Http = new HttpClient(new HttpClientHandler { UseCookies = false }) { Timeout = TimeSpan.FromSeconds(20) };
     private static readonly NeteaseMusicClient Client = new NeteaseMusicClient(Http);
     private static bool _restored;
 

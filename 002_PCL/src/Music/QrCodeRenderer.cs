@@ -10,15 +10,24 @@ internal static class QrCodeRenderer
 {
     internal static BitmapSource Render(string text, int size)
     {
+        var image = BitmapSource.Create(size, size, 96, 96, PixelFormats.Bgra32, null, Pixels(text, size), size * 4);
+        // Frozen so other threads can use it.
+        image.Freeze();
+        return image;
+    }
+
+    /// <summary>The Bgra32 pixels of the code, one int per pixel, row by row.</summary>
+    internal static int[] Pixels(string text, int size)
+    {
         using var generator = new QRCodeGenerator();
         using var data = generator.CreateQrCode(text, QRCodeGenerator.ECCLevel.M, forceUtf8: true);
         var matrix = data.ModuleMatrix;
         var modules = matrix.Count;
-        // 四周留 4 模块的静区，是二维码被扫到的最小留白要求。
-        var cell = Math.Max(1, size / (modules + 8));
-        // Example: size 256 with 25 modules gives cell 7 (256 / 33), pixelSize 231 and offset 12,
-        // which centres the code.
-        var pixelSize = (modules + 8) * cell;
+        // 四周 4 模块的静区（二维码被扫到的最小留白要求）已经含在矩阵里。
+        var cell = Math.Max(1, size / modules);
+        // Example: size 256 with 33 modules (25 plus the quiet zone) gives cell 7 (256 / 33),
+        // pixelSize 231 and offset 12, which centres the code.
+        var pixelSize = modules * cell;
         var offset = (size - pixelSize) / 2;
         var pixels = new int[size * size];
         for (var i = 0; i < pixels.Length; i += 1)
@@ -29,24 +38,21 @@ internal static class QrCodeRenderer
             for (var c = 0; c < modules; c += 1)
             {
                 if (!matrix[r][c]) continue;
-                var x0 = offset + (c + 4) * cell;
-                var y0 = offset + (r + 4) * cell;
+                var x0 = offset + c * cell;
+                var y0 = offset + r * cell;
                 for (var dy = 0; dy < cell; dy += 1)
                 {
                     var row = (y0 + dy) * size;
                     for (var dx = 0; dx < cell; dx += 1)
                     {
                         var index = row + x0 + dx;
-                        // When size is below modules + 8, cell stays 1 and the code outgrows the
+                        // When size is below modules, cell stays 1 and the code outgrows the
                         // bitmap; this check keeps writes inside the array.
                         if (index >= 0 && index < pixels.Length) pixels[index] = Dark;
                     }
                 }
             }
         }
-        var image = BitmapSource.Create(size, size, 96, 96, PixelFormats.Bgra32, null, pixels, size * 4);
-        // Frozen so other threads can use it.
-        image.Freeze();
-        return image;
+        return pixels;
     }
 }

@@ -90,7 +90,7 @@ internal sealed class WebLoginWindow : Window
     }
 
     /// <summary>弹出登录窗口，阻塞到登录成功/关闭。成功时返回会话 Cookie 头。</summary>
-    internal static string TrySignIn(Window owner, WebMusicSite site, out string failure)
+    internal static string? TrySignIn(Window owner, WebMusicSite site, out string failure)
     {
         var window = new WebLoginWindow(site);
         // CenterOwner only takes effect once Owner is set.
@@ -154,10 +154,10 @@ internal sealed class WebLoginWindow : Window
     private async Task DetectAsync()
     {
         // Both the timer and NavigationCompleted call this; _finished stops a second detection
-        // after success.
+        // after success, checked again after the await because the other caller may have finished.
         if (!_ready || _finished) return;
         var cookie = await HarvestAsync();
-        if (cookie.Length == 0) return;
+        if (cookie.Length == 0 || _finished) return;
         if (!HasSessionCookie(cookie)) return;
         _finished = true;
         _poll.Stop();
@@ -208,25 +208,14 @@ internal sealed class WebLoginWindow : Window
         return string.Join("; ", parts);
     }
 
-    private bool HasSessionCookie(string header)
-    {
-        foreach (var names in WebMusicSites.SessionCookies(_site))
-        {
-            var index = header.IndexOf(names + "=", StringComparison.Ordinal);
-            if (index < 0) continue;
-            var end = header.IndexOf(';', index);
-            // The value runs from after "name=" to the next ';' or the end: in "a=1; MUSIC_U=xyz;
-            // b=2" it is "xyz". Only a non-blank value counts.
-            var value = end < 0 ? header.Substring(index + names.Length + 1) : header.Substring(index + names.Length + 1, end - index - names.Length - 1);
-            if (value.Trim().Length > 0) return true;
-        }
-        return false;
-    }
+    /// <summary>Cookie names are matched whole, so "wxuin" does not count as "uin".</summary>
+    private bool HasSessionCookie(string header) => MusicSession.HasSessionCookie(header, _site);
 
     private async Task FinishAsync()
     {
         if (_finished) return;
         var cookie = await HarvestAsync();
+        if (_finished) return;
         // Manual finish demands the same session cookie as automatic detection; without it the
         // window stays open and only the status changes.
         if (!HasSessionCookie(cookie))
