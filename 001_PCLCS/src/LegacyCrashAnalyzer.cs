@@ -1,5 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace PCLCS
 {
@@ -60,17 +64,110 @@ namespace PCLCS
             this.Target = Target;
         }
 
+        /// <summary>Known causes: a pattern over the collected logs and its text ($1, $2 are its groups).</summary>
+        private static readonly (string Pattern, string Text)[] Rules =
+        [
+            (@"java\.lang\.OutOfMemoryError|Could not reserve enough space", "Minecraft 内存不足，请在设置中增加游戏内存，或减少 Mod 与光影。"),
+            (@"Mod '([^']+)' \([^)]*\) \S+ requires .*? of (?:mod )?'?([\w\-]+)'?, which is missing", "Mod $1 缺少前置 Mod：$2。"),
+            (@"Mod ID: '([\w\-]+)', Requested by: '([\w\-]+)'", "Mod $2 缺少前置 Mod：$1。"),
+            (@"UnsupportedClassVersionError|compiled by a more recent version of the Java Runtime", "Java 版本过低，请使用更新版本的 Java 启动游戏。"),
+            (@"Pixel format not accelerated|GLFW error 65542|Couldn't set pixel format", "显卡驱动不支持或未安装，请更新显卡驱动。"),
+            (@"DuplicateModsFoundException|Found duplicate mods", "有 Mod 被重复安装，请删除重复的 Mod。"),
+            (@"Mixin apply for mod ([\w\-]+) failed", "Mod $1 注入失败，它可能与游戏版本或其他 Mod 不兼容。"),
+            (@"EXCEPTION_ACCESS_VIOLATION", "Java 虚拟机崩溃，可能由显卡驱动或 Mod 中的本地库导致。")
+        ];
+
+        /// <summary>Folder holding the collected files, with user names and tokens masked.</summary>
+        private string? Folder;
+        /// <summary>Text of every collected log, by its path in Folder.</summary>
+        private readonly Dictionary<string, string> Logs = [];
+        private readonly List<string> Causes = [];
+        private string Result = "";
+        private TReport? Report;
+        private bool HasBaseline => Report is not null && Host.HasBaseline(Report);
+
+        private void Save(string Name, string Text) =>
+            File.WriteAllText(Path.Combine(Folder!, Name), Host.FilterAccessToken(Host.FilterUserName(Text)));
+
+        private static string? Newest(string Folder, string Pattern) => Directory.Exists(Folder)
+            ? Directory.GetFiles(Folder, Pattern).OrderByDescending(File.GetLastWriteTime).FirstOrDefault() : null;
+
         /// <summary>Copies the instance's logs, crash reports and JVM error logs; LatestLog holds the captured game output.</summary>
-        public void Collect(string VersionPathIndie, IList<string>? LatestLog) => throw new NotImplementedException();
+        public void Collect(string VersionPathIndie, IList<string>? LatestLog)
+        {
+            Folder = Host.RequestTaskTempFolder();
+            foreach (var File in new[] { Path.Combine(VersionPathIndie, "logs", "latest.log"),
+                Newest(Path.Combine(VersionPathIndie, "crash-reports"), "*.txt"), Newest(VersionPathIndie, "hs_err_pid*.log") })
+                if (System.IO.File.Exists(File)) Save(Path.GetFileName(File), System.IO.File.ReadAllText(File));
+            if (LatestLog is { Count: > 0 }) Save("游戏输出.log", string.Join("\n", LatestLog));
+        }
 
         /// <summary>Takes a log file or report archive chosen by the user.</summary>
-        public void Import(string FilePath) => throw new NotImplementedException();
+        public void Import(string FilePath)
+        {
+            Folder = Host.RequestTaskTempFolder();
+            if (FilePath.EndsWith(".zip", StringComparison.OrdinalIgnoreCase)) ZipFile.ExtractToDirectory(FilePath, Folder, true);
+            else Save(Path.GetFileName(FilePath), File.ReadAllText(FilePath));
+        }
 
         /// <summary>Reads the collected files; false when there is nothing to analyse.</summary>
-        public bool Prepare() => throw new NotImplementedException();
+        public bool Prepare()
+        {
+            Logs.Clear();
+            if (Folder is not null)
+                foreach (var File in Directory.GetFiles(Folder, "*", SearchOption.AllDirectories).Where(Name => Name.EndsWith(".log") || Name.EndsWith(".txt")))
+                    Logs[Path.GetRelativePath(Folder, File)] = System.IO.File.ReadAllText(File);
+            return Logs.Values.Any(Text => Text.Trim() != "");
+        }
 
-        public void Analyze() => throw new NotImplementedException();
+        /// <summary>Finds the known causes in the logs and writes the result text.</summary>
+        public void Analyze()
+        {
+            Causes.Clear();
+            var All = string.Join("\n", Logs.Values);
+            foreach (var (Pattern, Text) in Rules)
+                foreach (Match Found in Regex.Matches(All, Pattern))
+                    if (!Causes.Contains(Found.Result(Text))) Causes.Add(Found.Result(Text));
+            Result = Causes.Count == 0
+                ? "未能找到游戏崩溃的具体原因。你可以导出错误报告并向他人求助，或向启动器反馈此问题。"
+                : "你的游戏遇到了以下问题：\n" + string.Join("\n", Causes.Select(Cause => " - " + Cause));
+            if (Target is null) return;
+            Report = Host.BuildRecentChanges(Target);
+            Result = Host.AppendRecentAnalysis(Result, Report);
+        }
 
-        public void Output(bool IsManualAnalyze, List<string>? ExtraFiles) => throw new NotImplementedException();
+        /// <summary>Shows the result; button 2 exports the report, button 3 opens the restore point or the issue page.</summary>
+        public void Output(bool IsManualAnalyze, List<string>? ExtraFiles)
+        {
+            if (!IsManualAnalyze) Host.RunInUi(Host.ShowWindowToTop);
+            var Clicked = Host.MessageBox(Result, IsManualAnalyze ? "错误报告分析结果" : "Minecraft 出现错误", "确定", "导出错误报告",
+                HasBaseline ? "打开还原点" : Causes.Count == 0 ? "反馈问题" : "", () => Export(ExtraFiles));
+            if (Clicked != 3) return;
+            if (HasBaseline) Host.RunInUi(() => Host.OpenRestorePoint(Target!, Report!));
+            else Host.StartProcess(Host.LauncherIssuesUrl());
+        }
+
+        /// <summary>Writes the collected logs, the extra files, the launcher info and the result into a zip.</summary>
+        private void Export(List<string>? ExtraFiles)
+        {
+            var Target = Host.SaveReportPath("保存错误报告", $"错误报告-{DateTime.Now:yyyy-M-d_HH.mm.ss}.zip");
+            if (Target is null) return;
+            File.Delete(Target);
+            using (var Zip = ZipFile.Open(Target, ZipArchiveMode.Create))
+            {
+                void Write(string Name, string Text)
+                {
+                    using var Writer = new StreamWriter(Zip.CreateEntry(Name).Open());
+                    Writer.Write(Host.FilterAccessToken(Host.FilterUserName(Text)));
+                }
+                foreach (var (Name, Text) in Logs) Write(Name, Text);
+                foreach (var Extra in ExtraFiles ?? []) if (File.Exists(Extra)) Write(Path.GetFileName(Extra), File.ReadAllText(Extra));
+                Write("启动器信息.txt", Host.FeedbackInfo());
+                Write("分析结果.txt", Result);
+                if (HasBaseline) Write("环境变化.txt", Host.ChangesText(Report!, int.MaxValue));
+            }
+            Host.ExportedHint("错误报告已导出！");
+            Host.OpenExplorer(Target);
+        }
     }
 }

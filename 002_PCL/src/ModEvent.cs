@@ -172,7 +172,7 @@ public class CustomEvent : CustomEventObject<CustomEvent.EventType>
             return;
         }
 
-        if (Type == EventType.打开网页) Arg = new Uri(Arg, UriKind.Absolute).AbsoluteUri;
+        if (Type == EventType.打开网页 && Uri.TryCreate(Arg, UriKind.Absolute, out var Url)) Arg = Url.AbsoluteUri;
         Controller.Raise(Type, Arg);
     }
 

@@ -36,14 +36,14 @@ public class LauncherUpdateTests
         };
     }
 
-    private sealed class UiRecorder : SynchronizationContext // plays the interface thread
+    private sealed class UiRecorder : SynchronizationContext
     {
         internal int Posts;
         public override void Post(SendOrPostCallback d, object? state) => Posts++;
     }
 
     [Fact]
-    public void ChannelAndSourcePreferences()
+    public void UpdatePreferences()
     {
         var (Context, Thread, Ui) = (ModBase.UiContext, ModBase.UiThread, new UiRecorder());
         (ModBase.UiContext, ModBase.UiThread) = (Ui, new(() => { }));
@@ -98,7 +98,7 @@ public class LauncherUpdateTests
         Assert.Equal(Expected, ValidAssetUrl(Url));
 
     [Fact]
-    public void ReleasesWithoutHashOrForeignAssetsRefused()
+    public void UnsafeReleasesRefused()
     {
         Assert.True(CanInstallPageRelease(Release(V, Gh)));
         Assert.False(CanInstallPageRelease(Release(V, Gh, Sums: false)));
@@ -108,7 +108,7 @@ public class LauncherUpdateTests
     }
 
     [Fact]
-    public void LatestReleaseFallsBackAcrossSources()
+    public void LatestReleaseFallsBack()
     {
         var Feeds = new Dictionary<string, object> { [GitHubLatestUrl] = Release(V, Gh) };
         string Find(UpdateSource Source, UpdateChannel Channel) => (string)FindLatestReleaseForChannel("1.0.0", Source, Channel, Feed(Feeds))["tag_name"]!;
@@ -122,7 +122,7 @@ public class LauncherUpdateTests
     }
 
     [Fact]
-    public void PageReleasesFallBackAndDeduplicate()
+    public void PageReleasesFallBackAndDedupe()
     {
         var Page = new JArray(Release(V), Release("V9.0.0"), Release("v8.1.0-beta"), Release("v8.0.0"));
         var Found = GetPageReleases(GitHub, Stable,
@@ -132,7 +132,7 @@ public class LauncherUpdateTests
 
     [Theory]
     [InlineData(true, true, true)]
-    [InlineData(false, true, true)] // damaged on CNB only
+    [InlineData(false, true, true)]
     [InlineData(false, false, false)]
     public void DownloadChecksHashAndFallsBack(bool CnbGood, bool GitHubGood, bool Succeeds)
     {
@@ -191,7 +191,7 @@ public class LauncherUpdateTests
     [Theory]
     [InlineData(2, true)]
     [InlineData(100, false)]
-    public void ActivationRetriesUntilWindowExists(int Misses, bool Expected)
+    public void ActivationRetries(int Misses, bool Expected)
     {
         int Calls = 0, Pauses = 0;
         var Brought = new List<IntPtr>();

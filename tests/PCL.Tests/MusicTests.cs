@@ -190,12 +190,13 @@ public class MusicTests
     }
 
     [Theory]
-    [InlineData(WebMusicSite.NetEase, "https://music.163.com/", "UiMusicNeteaseCookie", "a=1; MUSIC_U=x", "MUSIC_U=; b=2")]
-    [InlineData(WebMusicSite.QQ, "https://y.qq.com/", "UiMusicCookieQQ", "p_uin=; uin=o123", "wxuin=123")]
-    [InlineData(WebMusicSite.Kugou, "https://www.kugou.com/", "UiMusicCookieKugou", "KuGoo=k", "kugoo=k")]
-    [InlineData(WebMusicSite.Qishui, "https://music.douyin.com/", "UiMusicCookieQishui", "sid_tt=s", "xsessionid=s")]
-    public void WebSitesLoginPageKeyAndCookieCheck(WebMusicSite Site, string Url, string Key, string SignedIn, string NotSignedIn)
+    [InlineData(0, "https://music.163.com/", "UiMusicNeteaseCookie", "a=1; MUSIC_U=x", "MUSIC_U=; b=2")]
+    [InlineData(1, "https://y.qq.com/", "UiMusicCookieQQ", "p_uin=; uin=o123", "wxuin=123")]
+    [InlineData(2, "https://www.kugou.com/", "UiMusicCookieKugou", "KuGoo=k", "kugoo=k")]
+    [InlineData(3, "https://music.douyin.com/", "UiMusicCookieQishui", "sid_tt=s", "xsessionid=s")]
+    public void WebSitesLoginPageKeyAndCookieCheck(int Id, string Url, string Key, string SignedIn, string NotSignedIn)
     {
+        var Site = (WebMusicSite)Id;
         Assert.Equal((Url, Key), (WebMusicSites.LoginUrl(Site), WebMusicSites.CookieKey(Site)));
         var P = MusicProviders.For((int)Site);
         Assert.Equal((int)Site, P.Id);
