@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO.Compression;
+using System.Text.RegularExpressions;
+using Newtonsoft.Json.Linq;
 
 namespace PCLCS
 {
@@ -29,10 +32,74 @@ namespace PCLCS
     {
         private readonly Func<string, string, string, TItem> CreateItem = CreateItem;
 
-        public List<TItem> Describe(McVersion Version, McComponents? Components, IDictionary<string, string>? LocalMods) =>
-            throw new NotImplementedException();
+        private const string Blocks = "pack://application:,,,/PCL_Max;component/Images/Blocks/";
+
+        /// <summary>Components 给出时以它为准，否则取版本信息；作为组件的 Mod 只在 LocalMods 里有它、且加载器行里没有它时列出。</summary>
+        public List<TItem> Describe(McVersion Version, McComponents? Components, IDictionary<string, string>? LocalMods)
+        {
+            var Loaders = Components?.Loaders ?? Version.ModLoaderVersions;
+            var Result = new List<TItem> { CreateItem("Minecraft", Components?.Minecraft ?? Version.VanillaName, Blocks + "Grass.png") };
+            foreach (var Loader in Enum.GetValues<ModLoaders>())
+                if (Loader != ModLoaders.None && Loaders.TryGetValue(Loader, out var Text))
+                    Result.Add(CreateItem(Loader.ToString(), Text, Blocks + (Loader switch
+                    {
+                        ModLoaders.Forge => "Anvil", ModLoaders.NeoForge => "NeoForge", ModLoaders.Fabric or ModLoaders.Quilt => "Fabric",
+                        ModLoaders.OptiFine => "GrassPath", ModLoaders.LiteLoader => "Egg", _ => "CommandBlock"
+                    }) + ".png"));
+            foreach (var (Id, Name, Icon) in new[] { ("optifine", "OptiFine", "GrassPath"), ("optifabric", "OptiFabric", "OptiFabric"), ("fabric-api", "Fabric API", "Fabric") })
+                if (LocalMods != null && LocalMods.TryGetValue(Id, out var Text) && !Result.Exists(Item => Item.Name == Name))
+                    Result.Add(CreateItem(Name, Text, Blocks + Icon + ".png"));
+            return Result;
+        }
 
         /// <summary>Mod id to version, read from the jars in ModsFolder.</summary>
-        public static Dictionary<string, string> ReadLocalMods(string ModsFolder) => throw new NotImplementedException();
+        public static Dictionary<string, string> ReadLocalMods(string ModsFolder)
+        {
+            var Result = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            if (!Directory.Exists(ModsFolder)) return Result;
+            foreach (var Jar in Directory.EnumerateFiles(ModsFolder, "*.jar"))
+            {
+                try
+                {
+                    using var Zip = ZipFile.OpenRead(Jar);
+                    string? Read(string Name)
+                    {
+                        using var Stream = Zip.GetEntry(Name)?.Open();
+                        return Stream == null ? null : new StreamReader(Stream).ReadToEnd();
+                    }
+                    if (Read("fabric.mod.json") is { } Fabric)
+                    {
+                        var Json = JObject.Parse(Fabric);
+                        Result[(string)Json["id"]!] = (string?)Json["version"] ?? "";
+                    }
+                    else if (Read("quilt.mod.json") is { } Quilt)
+                    {
+                        var Json = JObject.Parse(Quilt)["quilt_loader"]!;
+                        Result[(string)Json["id"]!] = (string?)Json["version"] ?? "";
+                    }
+                    else if ((Read("META-INF/neoforge.mods.toml") ?? Read("META-INF/mods.toml")) is { } Toml)
+                    {
+                        // ${file.jarVersion} 指清单里的 Implementation-Version
+                        var JarVersion = Regex.Match(Read("META-INF/MANIFEST.MF") ?? "", @"Implementation-Version:\s*(\S+)").Groups[1].Value;
+                        foreach (var Section in Toml.Split("[[mods]]")[1..])
+                        {
+                            var Id = Regex.Match(Section, @"modId\s*=\s*""([^""]+)""");
+                            if (!Id.Success) continue;
+                            var Text = Regex.Match(Section, @"\bversion\s*=\s*""([^""]+)""").Groups[1].Value;
+                            Result[Id.Groups[1].Value] = Text == "${file.jarVersion}" ? JarVersion : Text;
+                        }
+                    }
+                    else if (Read("mcmod.info") is { } Info)
+                    {
+                        var Json = JToken.Parse(Info);
+                        foreach (var Mod in Json is JArray ? Json : Json["modList"]!)
+                            Result[(string)Mod["modid"]!] = (string?)Mod["version"] ?? "";
+                    }
+                }
+                // 损坏或不是 Mod 的 jar 不计入
+                catch (Exception) { }
+            }
+            return Result;
+        }
     }
 }

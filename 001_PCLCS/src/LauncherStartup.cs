@@ -34,7 +34,7 @@ namespace PCLCS.Startup
                         bool got;
                         try { got = mutex.WaitOne(timeout); }
                         catch (AbandonedMutexException) { got = true; }
-                        if (!got) { mutex.Dispose(); held.Clear(); return; }
+                        if (!got) { mutex.Dispose(); return; }
                         held.Add(mutex);
                     }
                     acquired = true;

@@ -150,10 +150,10 @@ namespace PCLCS
         /// <summary>Writes the collected logs, the extra files, the launcher info and the result into a zip.</summary>
         private void Export(List<string>? ExtraFiles)
         {
-            var Target = Host.SaveReportPath("保存错误报告", $"错误报告-{DateTime.Now:yyyy-M-d_HH.mm.ss}.zip");
-            if (Target is null) return;
-            File.Delete(Target);
-            using (var Zip = ZipFile.Open(Target, ZipArchiveMode.Create))
+            var ZipPath = Host.SaveReportPath("保存错误报告", $"错误报告-{DateTime.Now:yyyy-M-d_HH.mm.ss}.zip");
+            if (ZipPath is null) return;
+            File.Delete(ZipPath);
+            using (var Zip = ZipFile.Open(ZipPath, ZipArchiveMode.Create))
             {
                 void Write(string Name, string Text)
                 {
@@ -167,7 +167,7 @@ namespace PCLCS
                 if (HasBaseline) Write("环境变化.txt", Host.ChangesText(Report!, int.MaxValue));
             }
             Host.ExportedHint("错误报告已导出！");
-            Host.OpenExplorer(Target);
+            Host.OpenExplorer(ZipPath);
         }
     }
 }

@@ -34,7 +34,7 @@ internal sealed class MinecraftLogoCompatibility
             try
             {
                 if (string.IsNullOrWhiteSpace(Folder) || !Path.IsPathRooted(Folder)) continue;
-                string Root = Path.GetFullPath(Folder).TrimEnd('\\', '/');
+                string Root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(Folder));
                 if (!Seen.Add(Root) || IsLink(Root)) continue;
                 string VersionsFolder = Path.Combine(Root, "versions");
                 if (!Directory.Exists(VersionsFolder) || IsLink(VersionsFolder)) continue;

@@ -1,3 +1,5 @@
+// Stand-in for the game installer: McInstallLoadersGet writes the instance json that names the Minecraft
+// version and its loaders; downloading the game files belongs to the game host and is not rebuilt here.
 using Newtonsoft.Json.Linq;
 using PCLCS;
 using static PCL.ModBase;

@@ -1,3 +1,5 @@
+// Stand-in for the game host: starting the Minecraft process is not part of this program. The launch loader
+// checks the instance and records the request; the game itself is started by the host.
 using static PCL.ModLoader;
 using static PCL.ModMinecraft;
 

@@ -1156,7 +1156,7 @@ public static class ModLauncherUpdate
             {
                 if (TargetExisted && File.Exists(Backup))
                 {
-                    //File.Copy(Backup, Target, true);
+                    File.Copy(Backup, Target, true);
                     File.Delete(Backup);
                 }
                 else if (!TargetExisted && File.Exists(Target))

@@ -93,7 +93,7 @@ public sealed class PagePlusSettings : GlassWorkspacePage, IRefreshable
         {
             // 首页与设置页只缓存一次页面实例，软件语言变化时重建本次会话的 Max 界面树。
             ModMain.FrmSetupPlus = null;
-            ModMain.FrmMain?.PageChange(FormMain.PageType.Setup, FormMain.PageSubType.DownloadMap);
+            ModMain.FrmMain?.PageChange(FormMain.PageType.Setup, FormMain.PageSubType.SetupPlus);
         });
     }
 

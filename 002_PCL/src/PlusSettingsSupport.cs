@@ -12,7 +12,9 @@ namespace PCL
     /// </summary>
     internal static class Lang
     {
-        internal static CultureInfo Culture { get; set; } = CultureInfo.GetCultureInfo("zh-CN");
+        /// <summary>启动时取上次保存的界面语言（默认值写作 zh_CN）。</summary>
+        internal static CultureInfo Culture { get; set; } =
+            CultureInfo.GetCultureInfo(Settings.Get<string>("UiLanguage").StartsWith("en", System.StringComparison.OrdinalIgnoreCase) ? "en-US" : "zh-CN");
 
         internal static string Text(string Key, string Fallback) =>
             Culture.Name.StartsWith("en", System.StringComparison.OrdinalIgnoreCase) && English.TryGetValue(Key, out var Value) ? Value : Fallback;
@@ -56,7 +58,7 @@ namespace PCL
     /// </summary>
     internal static class LauncherSoftware
     {
-        internal static string CurrentVersion => throw new NotImplementedException();
+        internal static string CurrentVersion => typeof(PCLLF.Wpf.Glass.ScrollViewerHelper).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
     }
 }
 
@@ -77,7 +79,7 @@ namespace PCL.Multiplayer.Diagnostics
     internal static class PlusLog
     {
         /// <summary>Whether diagnostics write their detailed lines.</summary>
-        internal static bool Verbose { get; set; }
+        internal static bool Verbose { get; set; } = PCL.Settings.Get<bool>("PlusVerboseLog");
 
         internal static void Warning(string Area, string Message) => MeloongCore.Logger.Warn($"[{Area}] {Message}");
     }

@@ -1,7 +1,6 @@
 using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json.Linq;
@@ -11,25 +10,20 @@ using static PCL.ModDependencyInspector;
 
 namespace PCL.Tests;
 
-// Alone, after the parallel classes: a test that swaps ModNet's transport would catch these requests.
+// Alone, after the parallel classes, as it puts its stand-in in ModNet's transport.
 [CollectionDefinition(nameof(ModDependencyAutoFillTests), DisableParallelization = true), Collection(nameof(ModDependencyAutoFillTests))]
 public class ModDependencyAutoFillTests
 {
-    // Under ModNet's redirect handler, sends platform requests to the test's stand-in.
-    private sealed class Router(HttpMessageHandler Inner) : DelegatingHandler(Inner)
+    // Under ModNet's redirect handler, sends platform requests to the stand-in.
+    private sealed class Router(HttpMessageHandler Inner, string Target) : DelegatingHandler(Inner)
     {
-        public static string? Target;
-
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage Request, CancellationToken Token)
         {
-            if (Target != null && Request.RequestUri!.Host is "api.modrinth.com" or "api.curseforge.com")
+            if (Request.RequestUri!.Host is "api.modrinth.com" or "api.curseforge.com")
                 Request.RequestUri = new Uri(Target + Request.RequestUri.PathAndQuery);
             return base.SendAsync(Request, Token);
         }
     }
-
-    [ModuleInitializer]
-    internal static void RouteModNet() => ModNet.Transport = new Router(ModNet.Transport);
 
     // Loopback platforms and file host, answering by path.
     private sealed class Platform : IDisposable
@@ -37,6 +31,7 @@ public class ModDependencyAutoFillTests
         public readonly Dictionary<string, (int, byte[])> Answers = [];
         public readonly List<string> Asked = [];
         private readonly HttpListener Listener = new();
+        private readonly HttpMessageHandler Old = ModNet.Transport;
         public readonly string Base;
 
         public Platform()
@@ -47,7 +42,7 @@ public class ModDependencyAutoFillTests
             Probe.Stop();
             Listener.Prefixes.Add(Base + "/");
             Listener.Start();
-            Router.Target = Base;
+            ModNet.Transport = new Router(Old, Base);
             Task.Run(async () =>
             {
                 while (Listener.IsListening)
@@ -66,7 +61,7 @@ public class ModDependencyAutoFillTests
 
         public void Json(string Path, object Value) => Answers[Path] = (200, Encoding.UTF8.GetBytes(Value.ToString()!));
 
-        public void Dispose() => Listener.Close();
+        public void Dispose() { ModNet.Transport = Old; Listener.Close(); }
     }
 
     private static byte[] Fabric(string Id, string Depends = "{}")

@@ -185,8 +185,10 @@ public class MusicTests
         Assert.True(MusicSession.HasCookie(WebMusicSite.Netease));
         // The login now travels with requests: the VIP song gets its address.
         Assert.NotEqual("", (await P.GetPlayUrlAsync(new MusicTrack("netease", "2", "n", "a", "al", 0, "", true))).Url);
+        // Signing out drops the login everywhere: no cookie is kept behind the client's back.
         MusicSession.Clear(WebMusicSite.Netease);
         Assert.False(P.SignedIn);
+        Assert.Equal("", (await P.GetPlayUrlAsync(new MusicTrack("netease", "2", "n", "a", "al", 0, "", true))).Url);
     }
 
     [Theory]
