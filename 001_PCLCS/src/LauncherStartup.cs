@@ -34,19 +34,15 @@ namespace PCLCS.Startup
                         bool got;
                         try { got = mutex.WaitOne(timeout); }
                         catch (AbandonedMutexException) { got = true; }
-                        if (!got) { mutex.Dispose(); return; }
+                        if (!got) { mutex.Dispose(); break; }
                         held.Add(mutex);
                     }
-                    acquired = true;
-                    decided.Set();
-                    lease.Released.Wait();
+                    acquired = held.Count == list.Count;
                 }
                 catch (Exception) { } // 名字无效或无权打开：视为没拿到
-                finally
-                {
-                    foreach (var mutex in held) { mutex.ReleaseMutex(); mutex.Dispose(); }
-                    decided.Set();
-                }
+                if (acquired) { decided.Set(); lease.Released.Wait(); }
+                foreach (var mutex in held) { mutex.ReleaseMutex(); mutex.Dispose(); }
+                if (!acquired) decided.Set();
             }) { IsBackground = true, Name = "Launcher session lock" };
             lease.Owner.Start();
             decided.Wait();

@@ -253,9 +253,9 @@ namespace PCLCS.Validation
         public override string Validate(string Str)
         {
             // A Windows absolute path: a drive (C:\) or a network share (\\server\share).
-            var Match = System.Text.RegularExpressions.Regex.Match(Str ?? "", @"^([a-zA-Z]:|\\\\)[\\/](.*)$");
+            var Match = System.Text.RegularExpressions.Regex.Match(Str ?? "", @"^(?:[a-zA-Z]:[\\/]|\\\\)(.*)$");
             if (!Match.Success) return "请输入完整的文件夹路径！";
-            foreach (var Segment in Match.Groups[2].Value.Split('\\', '/', StringSplitOptions.RemoveEmptyEntries))
+            foreach (var Segment in Match.Groups[1].Value.Split('\\', '/', StringSplitOptions.RemoveEmptyEntries))
             {
                 var Error = LegacyNameRules.Check(Segment, UseMinecraftCharCheck, "文件夹名");
                 if (Error != "") return Error;

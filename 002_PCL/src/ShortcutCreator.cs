@@ -15,7 +15,8 @@ internal static class ShortcutCreator
     /// </summary>
     internal static string? Prompt()
     {
-        var target = ModBase.PathExe;
+        // ModBase.PathExe is the launcher's folder; the shortcut points at the running exe itself.
+        var target = Environment.ProcessPath;
         if (string.IsNullOrEmpty(target) || !File.Exists(target))
         {
             PCL.ModMain.Hint("找不到启动器自身的位置，无法创建快捷方式。", PCL.ModMain.HintType.Red, true);

@@ -100,10 +100,7 @@ public class MiscTests
         Assert.Empty(InstalledComponentSummary.ReadLocalMods(Path.Combine(Folder, "missing")));
     }
 
-    /// <summary>
-    /// AboutLicenses reads through WPF's pack addresses, which cannot run here; this checks that what it
-    /// reads is shipped: the manifest and every file it lists are in the assembly's resources.
-    /// </summary>
+    /// <summary>AboutLicenses reads WPF pack addresses (not here): the manifest and its files must be shipped.</summary>
     [Fact]
     public void TransformerSourceFilesAreShipped()
     {

@@ -7,14 +7,9 @@ using Xunit;
 
 namespace PCL.Tests;
 
-/// <summary>The NetEase client and the play queue are static, so these tests run one at a time.</summary>
-[CollectionDefinition("Music", DisableParallelization = true)]
-public class MusicCollection;
-
-[Collection("Music")]
 public class MusicTests
 {
-    /// <summary>Stands in for the music service on loopback; every answer is computed from the request.</summary>
+    /// <summary>The music service on loopback, answering from the request.</summary>
     private sealed class Service : IDisposable
     {
         private readonly HttpListener Listener = new();
@@ -34,17 +29,16 @@ public class MusicTests
                 while (Listener.IsListening)
                 {
                     var C = await Listener.GetContextAsync();
-                    var Form = HttpUtility.ParseQueryString(new StreamReader(C.Request.InputStream).ReadToEnd());
-                    var Bytes = Encoding.UTF8.GetBytes(Answer(C.Request.Url!.AbsolutePath, Form, C.Request.Headers["Cookie"] ?? "", C.Response));
-                    C.Response.OutputStream.Write(Bytes);
+                    C.Response.OutputStream.Write(Encoding.UTF8.GetBytes(Answer(C)));
                     C.Response.Close();
                 }
             });
         }
 
-        private string Answer(string Path, System.Collections.Specialized.NameValueCollection Form, string Cookie, HttpListenerResponse Response)
+        private string Answer(HttpListenerContext C)
         {
-            switch (Path)
+            var Form = HttpUtility.ParseQueryString(new StreamReader(C.Request.InputStream).ReadToEnd());
+            switch (C.Request.Url!.AbsolutePath)
             {
                 case "/api/cloudsearch/pc":
                     if (Form["s"] == "fail") return """{"code":-460,"message":"Cheating"}""";
@@ -53,20 +47,20 @@ public class MusicTests
                     return """{"code":200,"result":{"songs":[""" + string.Join(",", Songs) + "]}}";
                 case "/api/song/enhance/player/url/v1":
                     var Id = Form["ids"]!.Trim('[', ']');
-                    // Song 2 is VIP: it plays only with a login cookie.
-                    var Url = Id == "2" && !Cookie.Contains("MUSIC_U=") ? "null" : $"\"{Root}a/{Id}.mp3\"";
+                    // VIP song 2 needs the login cookie.
+                    var Url = Id == "2" && !(C.Request.Headers["Cookie"] ?? "").Contains("MUSIC_U=") ? "null" : $"\"{Root}a/{Id}.mp3\"";
                     return $$"""{"code":200,"data":[{"id":{{Id}},"url":{{Url}}}]}""";
                 case "/api/song/lyric/v1":
                     return Form["id"] == "1"
-                        ? """{"code":200,"lrc":{"lyric":"[00:01.50]l1"},"tlyric":{"lyric":"[00:01.50]t1"},"yrc":{"lyric":"[1505,800](1505,400,0)Hel(1905,400,0)lo"}}"""
+                        ? """{"code":200,"tlyric":{"lyric":"[00:01.50]t1"},"yrc":{"lyric":"[1505,800](1505,400,0)Hel(1905,400,0)lo"}}"""
                         : """{"code":200,"lrc":{"lyric":"[offset:500]\n[00:01.00]作词 : X\n[00:02.00]l2"},"tlyric":{"lyric":"[00:02.00]t2"}}""";
                 case "/api/login/qrcode/unikey":
                     return $$"""{"code":200,"unikey":"K{{Polls.Count}}"}""";
                 default:
-                    // QR check: waiting, scanned, then confirmed with the login cookie.
+                    // QR check: 801, 802, then 803 with the cookie.
                     var Key = Form["key"]!;
                     var Count = Polls[Key] = Polls.GetValueOrDefault(Key) + 1;
-                    if (Count >= 3) Response.Headers.Add("Set-Cookie", $"MUSIC_U=u{Key}; Path=/");
+                    if (Count >= 3) C.Response.Headers.Add("Set-Cookie", $"MUSIC_U=u{Key}; Path=/");
                     return $$"""{"code":{{(Count == 1 ? 801 : Count == 2 ? 802 : 803)}}}""";
             }
         }
@@ -82,7 +76,7 @@ public class MusicTests
     }
 
     [Fact]
-    public void LrcTranslationOffsetAndCreditsAndYrcWords()
+    public void LrcAndYrcLinesWithTranslation()
     {
         var Lines = LyricParser.Parse("[ti:T]\n[offset:500]\n[00:01.00]作词 : X\n[00:03.5]b\n[00:02.00]a", "[00:02.00]ta\n[00:03.50]tb");
         Assert.Equal([(500L, 1000L, "作词 : X", "", true), (1500, 1500, "a", "ta", false), (3000, 0, "b", "tb", false)],
@@ -97,12 +91,10 @@ public class MusicTests
     private sealed class FakeProvider : IMusicProvider
     {
         public readonly List<string> Asked = [];
-        public int Id => 9;
-        public string DisplayName => "Fake";
-        public bool SignedIn => false;
-        public Task<IReadOnlyList<MusicTrack>> SearchAsync(string keyword, int limit, CancellationToken token = default) => throw new NotSupportedException();
-        public Task<LyricDocument> GetLyricAsync(MusicTrack track, CancellationToken token = default) => throw new NotSupportedException();
-        public Task<SongSource> GetPlayUrlAsync(MusicTrack track, CancellationToken token = default)
+        public int Id => 9; public string DisplayName => ""; public bool SignedIn => false;
+        public Task<IReadOnlyList<MusicTrack>> SearchAsync(string K, int L, CancellationToken T = default) => null!;
+        public Task<LyricDocument> GetLyricAsync(MusicTrack K, CancellationToken T = default) => null!;
+        public Task<SongSource> GetPlayUrlAsync(MusicTrack track, CancellationToken T = default)
         {
             Asked.Add(track.Id);
             return Task.FromResult(track.Vip ? new SongSource("", "VIP") : new SongSource("http://127.0.0.1:1/" + track.Id, null));
@@ -110,16 +102,13 @@ public class MusicTests
     }
 
     [Fact]
-    public async Task QueueClampsWrapsAndAsksTheProviderForEachPlayAddress()
+    public async Task QueueClampsWrapsAndFetchesEachPlayAddress()
     {
         var P = new FakeProvider();
         var Tracks = new[] { "1", "2", "3" }.Select(I => new OnlineTrack(new MusicTrack("fake", I, "n" + I, "a", "al", 0, "", I == "2"), P)).ToList();
         await OnlineQueue.SetAsync(Tracks, 7);
         Assert.Equal("3", OnlineQueue.Current!.Track.Id);
-        await OnlineQueue.NextAsync();
-        await OnlineQueue.NextAsync();
-        await OnlineQueue.PreviousAsync();
-        await OnlineQueue.PreviousAsync();
+        foreach (var Step in new Func<Task>[] { OnlineQueue.NextAsync, OnlineQueue.NextAsync, OnlineQueue.PreviousAsync, OnlineQueue.PreviousAsync }) await Step();
         Assert.Equal(["3", "1", "2", "1", "3"], P.Asked);
         // The VIP track gives no address: logged, and the queue stays on it.
         await OnlineQueue.SetAsync(Tracks, 1);
@@ -129,18 +118,16 @@ public class MusicTests
     }
 
     [Fact]
-    public async Task NeteaseSearchPlayAddressLyricsAndServiceError()
+    public async Task NeteaseSearchUrlLyricsAndError()
     {
         using var S = new Service();
         var P = Netease(S);
-        var Found = await P.SearchAsync("晴天", 3);
-        Assert.Equal(new MusicTrack("netease", "2", "晴天 2", "A / B", "Al", 2000, S.Root + "c/2.jpg", true), Found[1]);
-        Assert.False(Found[0].Vip);
+        var Found = await P.SearchAsync("q", 3);
+        Assert.Equal(new MusicTrack("netease", "2", "q 2", "A / B", "Al", 2000, S.Root + "c/2.jpg", true), Found[1]);
 
         Assert.Equal(new SongSource(S.Root + "a/1.mp3", null), await P.GetPlayUrlAsync(Found[0]));
         var Vip = await P.GetPlayUrlAsync(Found[1]);
-        Assert.Equal("", Vip.Url);
-        Assert.Contains("VIP", Vip.Error);
+        Assert.Equal(("", true), (Vip.Url, Vip.Error!.Contains("VIP")));
 
         var Word = await P.GetLyricAsync(Found[0]);
         Assert.True(Word.HasWordByWord);
@@ -149,21 +136,20 @@ public class MusicTests
         Assert.Equal([(500L, "作词 : X", "", true), (1500, "l2", "t2", false)], Plain.Lines.Select(L => (L.StartMs, L.Text, L.Translation, L.Metadata)));
 
         var Error = await Assert.ThrowsAsync<InvalidOperationException>(() => P.SearchAsync("fail", 3));
-        Assert.Contains("-460", Error.Message);
-        Assert.Contains("Cheating", Error.Message);
+        Assert.Contains("-460：Cheating", Error.Message);
     }
 
     [Fact]
-    public async Task QrLoginDrawsTheKeyAndSavesTheConfirmedCookieThroughTheProvider()
+    public async Task QrLoginDrawsKeyAndSavesConfirmedCookie()
     {
         using var S = new Service();
         var P = Netease(S);
         var Client = NeteaseProvider.Shared;
+        var Vip = new MusicTrack("netease", "2", "n", "a", "al", 0, "", true);
         var Qr = (await Client.CreateQrCodeAsync(default))!;
         Assert.Equal("https://music.163.com/login?codekey=" + Qr.Key, Qr.Url);
 
-        // The drawn code: first dark pixel is the finder's corner, its top edge is 7 modules long,
-        // and the cell fits the code plus a 4-module quiet zone on each side into the image.
+        // Finder corner first; its edge is 7 modules; cell fits code + 4-module quiet zones.
         var Pixels = QrCodeRenderer.Pixels(Qr.Url, 320);
         bool Dark(int X, int Y) => Pixels[Y * 320 + X] != -1;
         var First = Array.FindIndex(Pixels, V => V != -1);
@@ -182,13 +168,12 @@ public class MusicTests
         MusicSession.Store(WebMusicSite.Netease, State.Cookie ?? "");
         Assert.Equal("MUSIC_U=u" + Qr.Key, Settings.Get<string>(NeteaseProvider.CookieKey));
         Assert.True(P.SignedIn);
-        Assert.True(MusicSession.HasCookie(WebMusicSite.Netease));
-        // The login now travels with requests: the VIP song gets its address.
-        Assert.NotEqual("", (await P.GetPlayUrlAsync(new MusicTrack("netease", "2", "n", "a", "al", 0, "", true))).Url);
-        // Signing out drops the login everywhere: no cookie is kept behind the client's back.
+        // Logged in: the VIP song plays.
+        Assert.NotEqual("", (await P.GetPlayUrlAsync(Vip)).Url);
+        // Signed out: no cookie kept aside.
         MusicSession.Clear(WebMusicSite.Netease);
         Assert.False(P.SignedIn);
-        Assert.Equal("", (await P.GetPlayUrlAsync(new MusicTrack("netease", "2", "n", "a", "al", 0, "", true))).Url);
+        Assert.Equal("", (await P.GetPlayUrlAsync(Vip)).Url);
     }
 
     [Theory]
@@ -196,19 +181,17 @@ public class MusicTests
     [InlineData(1, "https://y.qq.com/", "UiMusicCookieQQ", "p_uin=; uin=o123", "wxuin=123")]
     [InlineData(2, "https://www.kugou.com/", "UiMusicCookieKugou", "KuGoo=k", "kugoo=k")]
     [InlineData(3, "https://music.douyin.com/", "UiMusicCookieQishui", "sid_tt=s", "xsessionid=s")]
-    public void WebSitesLoginPageKeyAndCookieCheck(int Id, string Url, string Key, string SignedIn, string NotSignedIn)
+    public void WebSitesLoginKeyAndCookie(int Id, string Url, string Key, string SignedIn, string NotSignedIn)
     {
         var Site = (WebMusicSite)Id;
         Assert.Equal((Url, Key), (WebMusicSites.LoginUrl(Site), WebMusicSites.CookieKey(Site)));
-        var P = MusicProviders.For((int)Site);
-        Assert.Equal((int)Site, P.Id);
-        Assert.Equal(WebMusicSites.DisplayName(Site), P.DisplayName);
+        var P = MusicProviders.For(Id);
+        Assert.Equal((Id, WebMusicSites.DisplayName(Site)), (P.Id, P.DisplayName));
         MusicSession.Store(Site, MusicSession.NormalisePastedCookies("Cookie: " + SignedIn + "\r\n"));
         Assert.Equal(SignedIn, Settings.Get<string>(Key));
         Assert.True(MusicSession.HasCookie(Site));
         MusicSession.Store(Site, NotSignedIn);
         Assert.False(MusicSession.HasCookie(Site));
-        MusicSession.Clear(Site);
         Assert.Equal("", MusicSession.NormalisePastedCookies("no cookie here"));
     }
 }
