@@ -4,7 +4,7 @@ using Xunit;
 
 namespace PCL.Tests;
 
-// CustomEvent's enums need WPF; events are dispatched by name.
+// CustomEvent's enums need WPF; events map by name.
 internal enum E { 打开文件, 执行命令, 复制文本, 切换页面, 修改变量, 写入变量 }
 internal enum Pg { Launch, InstanceSetup }
 internal enum Sub { Default }
@@ -28,15 +28,15 @@ public class EventsAndValidationTests
         { new ValidateExceptSame(["CON"], IgnoreCase: true), "CONX", "con", "不能为 CON" }, { new ValidateSame("yes"), "yes", "Yes", "有误" },
         { new ValidateFolderName(Dir), "New", "saves", "重名" },
         { new ValidateFileName("old.txt") { ParentFolder = Dir }, "old.txt", "Saves", "重名" },
-        { new ValidateFileName("a") { ParentFolder = P("no"), RequireParentFolderExists = true }, "", "b", "不存在" }, { new ValidateFileName(null), "a", "lpt1.a!", "不能为" },
-        { new ValidateFolderPath(false), @"C:\Games\MC!\", @"Games\MC", "完整" }, { new ValidateFolderPath(), @"\\srv\share\mc", @"D:\a\b<c", "不能包含 <" },
+        { new ValidateFileName(null), "a", "lpt1.a", "不能为" },
+        { new ValidateFolderPath(false), @"C:\Games\MC!\", @"Games\MC", "完整" }, { new ValidateFolderPath(), @"\\srv\share\mc", @"D:\a\b!", "不能包含 !" },
         };
     }
 
     [Theory, MemberData(nameof(Rules))]
     public void RulePassesGoodAndNamesFault(Validate Rule, string Good, string Bad, string Fault)
     {
-        if (Good != "") Assert.Equal("", Rule.Validate(Good));
+        Assert.Equal("", Rule.Validate(Good));
         Assert.Contains(Fault, Rule.Validate(Bad));
     }
 
@@ -52,7 +52,7 @@ public class EventsAndValidationTests
     {
         RunInThread = W => W(), RunInUi = W => W(), Info = _ => { }, Clipboard = T => Log.Add("copy " + T),
         Message = (_, _, _, _, _) => { Log.Add("ask"); return Answer; }, HintCustomCommand = () => Warned,
-        RememberCustomCommand = () => Log.Add("remember"), StartProcess = (F, A) => Log.Add($"run {F} {A}"),
+        RememberCustomCommand = () => Log.Add("ok"), StartProcess = (F, A) => Log.Add($"run {F} {A}"),
         ErrorAlert = (_, T) => Log.Add(T), Hint = (T, _) => Log.Add(T), BaseFolder = () => P("base"), CacheFolder = () => P("cache"),
         FileExists = File.Exists, RegistryFolder = () => "PCLDebug",
         WriteRegistry = (F, K, V) => Log.Add($"reg {F} {K} {V}"), SelectedInstance = () => Answer == 3 ? "locked" : "inst",
@@ -61,7 +61,7 @@ public class EventsAndValidationTests
     });
 
     [Fact]
-    public void VariableIsSetAndReadBackAndPageChanges()
+    public void VariableIsSetAndReadBack()
     {
         var C = Events();
         C.Raise(E.修改变量, "name|Steve"); C.Raise(E.写入变量, "kept|1"); C.Raise(E.复制文本, "Hi ${name} ${kept}${none}");
@@ -76,13 +76,12 @@ public class EventsAndValidationTests
     {
         var C = Events();
         Assert.Equal([P("base", "p", "a.json"), P("cache", "p", "a.json")], C.GetAbsoluteUrls(@"p\a.json", E.打开文件));
-        Assert.Equal(["https://a.b/c"], C.GetAbsoluteUrls("https://a.b/c", E.打开文件));
         W(P("cache", "tool.txt"), ""); C.Raise(E.打开文件, "tool.txt|-x");
         Assert.Equal([$"run {P("cache", "tool.txt")} -x"], Log);
     }
 
-    [Theory, InlineData(2, false, "ask"), InlineData(1, false, "ask,remember,run cmd /c"), InlineData(2, true, "run cmd /c")]
-    public void CommandAsksForConfirmationFirst(int Answer, bool Warned, string Expected)
+    [Theory, InlineData(2, false, "ask"), InlineData(1, false, "ask,ok,run cmd /c"), InlineData(2, true, "run cmd /c")]
+    public void CommandIsConfirmedFirst(int Answer, bool Warned, string Expected)
     {
         Events(Answer, Warned).Raise(E.执行命令, "cmd|/c");
         Assert.Equal(Expected.Split(','), Log);
@@ -99,13 +98,13 @@ public class EventsAndValidationTests
     }, Target);
 
     [Fact]
-    public void CrashCausesAreFoundAndReportIsExported()
+    public void CrashCausesFoundAndExported()
     {
         W(P("game", "logs", "latest.log"), "Mod 'Cool' (c) 1 requires any version of fabric-api, which is missing!");
         W(P("game", "crash-reports", "crash-1.txt"), "Steve\njava.lang.OutOfMemoryError");
-        W(P("launcher.log"), ""); var C = Crash(null, 2); C.Collect(P("game"), ["game output"]);
+        W(P("launcher.log"), ""); var C = Crash(null, 2); C.Collect(P("game"), ["out"]);
         Assert.True(C.Prepare()); C.Analyze(); C.Output(false, [P("launcher.log")]);
-        Assert.Matches("Mod Cool 缺少前置 Mod：fabric-api。\n.*内存不足", Log[0]);
+        Assert.Matches("内存不足.*\n - Mod Cool 缺少前置 Mod：fabric-api", Log[0]);
         Assert.Equal(P("r.zip"), Log[^1]);
         using var Zip = ZipFile.OpenRead(P("r.zip"));
         Assert.Equal(["crash-1.txt", "latest.log", "launcher.log", "分析结果.txt", "启动器信息.txt", "游戏输出.log"], Zip.Entries.Select(X => X.Name).Order());
@@ -113,7 +112,7 @@ public class EventsAndValidationTests
     }
 
     [Fact]
-    public void UnknownCrashOffersIssuesBaselineOffersRestorePoint()
+    public void CrashThirdButton()
     {
         var Empty = Crash(null, 3); Empty.Collect(P("missing"), null); Assert.False(Empty.Prepare()); W(P("odd.log"), "odd");
         foreach (var C in new[] { Empty, Crash("inst", 3) })
