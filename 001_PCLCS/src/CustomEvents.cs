@@ -114,24 +114,28 @@ namespace PCLCS
 
         public CustomEventController(CustomEventHost<TPage, TSubPage, TInstance, THint> Host) => this.Host = Host;
 
-        /// <summary>Values set by 修改变量 / 写入变量; ${Name} in an argument reads them.</summary>
+        /// <summary>Values set by 修改变量 / 写入变量; ${Name} in the text of a text event reads them.</summary>
         private readonly Dictionary<string, string> Variables = [];
 
         /// <summary>Runs one event; Arg may be null. Parts of Arg are separated by |.</summary>
         public void Raise(TEvent Type, string? Arg)
         {
             Host.Info($"[Control] 执行自定义事件：{Type}，{Arg}");
+            var Name = Type.ToString();
             try
             {
-                Arg = Regex.Replace(Arg ?? "", @"\$\{([^}]+)\}", Match => Variables.GetValueOrDefault(Match.Groups[1].Value, ""));
+                // Only text events read variables, so a variable cannot carry an address or a program past the safety rules.
+                Arg ??= "";
+                if (Name is "复制文本" or "弹出窗口" or "弹出提示" or "修改变量" or "写入变量")
+                    Arg = Regex.Replace(Arg, @"\$\{([^}]+)\}", Match => Variables.GetValueOrDefault(Match.Groups[1].Value, ""));
                 var Parts = Arg.Split('|');
                 string Part(int Index, string Default = "") => Parts.Length > Index && Parts[Index] != "" ? Parts[Index] : Default;
-                switch (Type.ToString())
+                switch (Name)
                 {
                     case "打开网页": Host.OpenWebsite(GetAbsoluteUrls(Arg, Type).FirstOrDefault(Url => Url.StartsWith("http", StringComparison.OrdinalIgnoreCase) || Host.FileExists(Url)) ?? Arg); break;
                     case "打开文件":
                     case "执行命令":
-                        if (Type.ToString() == "执行命令" && !Host.HintCustomCommand())
+                        if (Name == "执行命令" && !Host.HintCustomCommand())
                         {
                             if (!SafetyConfirm($"自定义页面请求执行以下命令：\n{Arg}\n\n请确认其来源可信。")) return;
                             Host.RememberCustomCommand();
@@ -188,10 +192,10 @@ namespace PCLCS
                     case "下载文件": Host.Download(Part(0), Part(1, Path.GetFileName(new Uri(Part(0)).AbsolutePath))); break;
                     case "修改设置": Host.SetSetting(Part(0), Part(1), default); break;
                     case "写入设置": Host.SetSetting(Part(0), Part(1), Host.SelectedInstance()); break;
-                    case "修改变量": Variables[Part(0)] = Part(1); break;
+                    case "修改变量":
                     case "写入变量":
                         Variables[Part(0)] = Part(1);
-                        Host.WriteRegistry(Host.RegistryFolder(), Part(0), Part(1));
+                        if (Name == "写入变量") Host.WriteRegistry(Host.RegistryFolder(), Part(0), Part(1));
                         break;
                     case "检查更新": Host.CheckUpdates(); break;
                     default: Host.Hint($"当前版本不支持此操作：{Type}", Host.Red); break;

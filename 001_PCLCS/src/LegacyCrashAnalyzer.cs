@@ -67,14 +67,14 @@ namespace PCLCS
         /// <summary>Known causes: a pattern over the collected logs and its text ($1, $2 are its groups).</summary>
         private static readonly (string Pattern, string Text)[] Rules =
         [
-            (@"java\.lang\.OutOfMemoryError|Could not reserve enough space", "Minecraft 内存不足，请在设置中增加游戏内存，或减少 Mod 与光影。"),
+            (@"java\.lang\.OutOfMemoryError|Could not reserve enough space", "内存不足，请增加游戏内存或减少 Mod。"),
             (@"Mod '([^']+)' \([^)]*\) \S+ requires .*? of (?:mod )?'?([\w\-]+)'?, which is missing", "Mod $1 缺少前置 Mod：$2。"),
             (@"Mod ID: '([\w\-]+)', Requested by: '([\w\-]+)'", "Mod $2 缺少前置 Mod：$1。"),
-            (@"UnsupportedClassVersionError|compiled by a more recent version of the Java Runtime", "Java 版本过低，请使用更新版本的 Java 启动游戏。"),
-            (@"Pixel format not accelerated|GLFW error 65542|Couldn't set pixel format", "显卡驱动不支持或未安装，请更新显卡驱动。"),
-            (@"DuplicateModsFoundException|Found duplicate mods", "有 Mod 被重复安装，请删除重复的 Mod。"),
-            (@"Mixin apply for mod ([\w\-]+) failed", "Mod $1 注入失败，它可能与游戏版本或其他 Mod 不兼容。"),
-            (@"EXCEPTION_ACCESS_VIOLATION", "Java 虚拟机崩溃，可能由显卡驱动或 Mod 中的本地库导致。")
+            (@"UnsupportedClassVersionError|compiled by a more recent version of the Java Runtime", "Java 版本过低，请换用更新的 Java。"),
+            (@"Pixel format not accelerated|GLFW error 65542|Couldn't set pixel format", "显卡驱动不支持，请更新显卡驱动。"),
+            (@"DuplicateModsFoundException|Found duplicate mods", "有 Mod 被重复安装。"),
+            (@"Mixin apply for mod ([\w\-]+) failed", "Mod $1 注入失败，可能与游戏或其他 Mod 不兼容。"),
+            (@"EXCEPTION_ACCESS_VIOLATION", "Java 虚拟机崩溃，可能由显卡驱动或 Mod 的本地库导致。")
         ];
 
         /// <summary>Folder holding the collected files, with user names and tokens masked.</summary>
