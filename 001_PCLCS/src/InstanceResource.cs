@@ -2,7 +2,6 @@ using System.IO.Compression;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
-using System.Threading;
 using System.Windows.Media.Imaging;
 using Newtonsoft.Json.Linq;
 
@@ -14,8 +13,6 @@ internal class InstanceResourceEntryData
     public string FullPath = "", Name = "", Detail = "";
     public bool IsFolder, Disabled;
     public int Kind;
-    public long Size;
-    public DateTime LastWriteTime;
 }
 
 /// <summary>Earlier scans of a folder, reused while a file's size and time are unchanged.</summary>
@@ -24,20 +21,15 @@ internal class InstanceResourceScanCache<TEntry>
     public readonly Dictionary<string, (long Size, DateTime LastWriteTime, TEntry Entry)> Entries = new(StringComparer.OrdinalIgnoreCase);
 }
 
-/// <summary>Kinds are numbered as InstanceResourceKind: Mod, World, ResourcePack, ShaderPack, Schematic, Screenshot.</summary>
+/// <summary>Kinds are numbered as InstanceResourceKind.</summary>
 internal static class InstanceResourceKindRules
 {
-    public static string Title(int Kind) => Kind switch
-    {
-        0 => "模组", 1 => "世界", 2 => "资源包", 3 => "光影包", 4 => "投影原理图", 5 => "截图",
-        _ => throw new ArgumentOutOfRangeException(nameof(Kind))
-    };
+    private static readonly string[] Titles = ["模组", "世界", "资源包", "光影包", "投影原理图", "截图"],
+        Folders = ["mods", "saves", "resourcepacks", "shaderpacks", "schematics", "screenshots"];
 
-    public static string FolderName(int Kind) => Kind switch
-    {
-        0 => "mods", 1 => "saves", 2 => "resourcepacks", 3 => "shaderpacks", 4 => "schematics", 5 => "screenshots",
-        _ => throw new ArgumentOutOfRangeException(nameof(Kind))
-    };
+    public static string Title(int Kind) => Titles[Kind];
+
+    public static string FolderName(int Kind) => Folders[Kind];
 }
 
 internal static class InstanceResourcePaths
@@ -60,7 +52,7 @@ internal static class InstanceResourceNameRules
 {
     public static string SafeName(string Value)
     {
-        var Invalid = Path.GetInvalidFileNameChars().Concat(new[] { '\\', '/', ':', '*', '?', '"', '<', '>', '|' }).ToHashSet();
+        var Invalid = Path.GetInvalidFileNameChars().Concat("\\/:*?\"<>|").ToHashSet();
         var Name = new string(Value.Select(Ch => Invalid.Contains(Ch) || char.IsControl(Ch) ? '_' : Ch).ToArray()).Trim().TrimEnd('.');
         return Name.Length == 0 ? "_" : Name;
     }
@@ -68,7 +60,7 @@ internal static class InstanceResourceNameRules
 
 internal static class InstanceResourcePackageRules
 {
-    /// <summary>Throws unless the file fits the kind: mods, worlds and packs are zip archives, with level.dat, pack.mcmeta or shaders/.</summary>
+    /// <summary>Throws unless the file fits the kind; worlds and packs are archives holding their marker.</summary>
     public static void ValidatePackage(string FileName, int Kind)
     {
         var Name = Path.GetFileName(FileName);
@@ -105,7 +97,7 @@ internal static class InstanceResourceDetailsRules
 
 internal static class InstanceResourceImages
 {
-    /// <summary>Decodes an image (WebP too) to the given width; the result is frozen so it may cross threads.</summary>
+    /// <summary>Decodes an image (WebP too) to the width, frozen so it may cross threads.</summary>
     public static BitmapSource? Decode(Stream Input, int Width)
     {
         var Data = new MemoryStream();
@@ -142,7 +134,7 @@ internal static class InstanceResourceEntryValidator
 
 internal static class InstanceResourceCatalog
 {
-    /// <summary>Hidden names (such as stages) and the world download folder are skipped; worlds and packs may be folders.</summary>
+    /// <summary>Skips hidden names (stages) and the world download folder.</summary>
     public static List<TEntry> ScanCached<TEntry>(string Root, string Folder, int Kind, CancellationToken Token,
         string WorldDownloadFolderName, Func<TEntry> Create, Action<TEntry, string, int> IconFromFile,
         Action<TEntry, Stream, int> IconFromStream, Func<string, string> OneLine, Func<string, string> RemovePrefix,
@@ -165,7 +157,7 @@ internal static class InstanceResourceCatalog
                 continue;
             }
             var Entry = Create();
-            (Entry.FullPath, Entry.Name, Entry.IsFolder, Entry.Kind, Entry.Size, Entry.LastWriteTime) = (Item.FullName, Item.Name, IsFolder, Kind, Size, Time);
+            (Entry.FullPath, Entry.Name, Entry.IsFolder, Entry.Kind) = (Item.FullName, Item.Name, IsFolder, Kind);
             Entry.Disabled = Kind == 0 && Item.Name.EndsWith(".disabled", StringComparison.OrdinalIgnoreCase);
             var Detail = (Entry.Disabled ? "已禁用 · " : "") + (IsFolder ? "" : InstanceResourceDetailsRules.FormatSize(Size));
             try
@@ -181,7 +173,7 @@ internal static class InstanceResourceCatalog
         return Result.OrderBy(Item => Item.Name, StringComparer.OrdinalIgnoreCase).ToList();
     }
 
-    /// <summary>Adds pack.mcmeta's description to the detail and takes pack.png as the icon, from a pack folder or archive.</summary>
+    /// <summary>Adds pack.mcmeta's description to the detail; pack.png is the icon.</summary>
     public static void ReadPackInfo<TEntry>(TEntry Entry, ref string Detail, Action<TEntry, string, int> IconFromFile,
         Action<TEntry, Stream, int> IconFromStream, Func<string, string> OneLine) where TEntry : InstanceResourceEntryData
     {
@@ -206,7 +198,6 @@ internal static class InstanceResourceCatalog
         if (Text.Length > 0) Detail += (Detail.Length == 0 ? "" : " · ") + OneLine(Text);
     }
 
-    /// <summary>A missing or unreadable file gives default instead of an exception.</summary>
     public static T LoadImage<T>(string FileName, int Width, Func<Stream, int, T> Decode)
     {
         try
@@ -215,26 +206,14 @@ internal static class InstanceResourceCatalog
             using var Input = File.OpenRead(FileName);
             return Decode(Input, Width);
         }
-        catch (Exception)
-        {
-            return default!;
-        }
+        catch (Exception) { return default!; }
     }
 }
 
-/// <summary>
-/// Rename, import, export and delete inside an instance's resource folders. New items are put together in a
-/// stage (a hidden folder in the root) and moved into place by Apply, which undoes its moves when one fails.
-/// </summary>
-internal sealed class InstanceResourceTransactions
+/// <summary>Rename, import, export and delete in resource folders. New items are built in a stage (a hidden folder).</summary>
+internal sealed class InstanceResourceTransactions(Func<string, string> RemovePrefix)
 {
-    private readonly Func<string, string> RemovePrefix;
-
-    public InstanceResourceTransactions(Func<string, string> RemovePrefix) => this.RemovePrefix = RemovePrefix;
-
     private void Within(string Root, string FileName) => InstanceResourcePaths.EnsureWithin(Root, FileName, false, RemovePrefix);
-
-    public string CreateStage(string Root) => Directory.CreateDirectory(Path.Combine(Root, ".PCLStage-" + Guid.NewGuid().ToString("N")[..8])).FullName;
 
     public void DeleteStage(string Root, string Stage)
     {
@@ -242,7 +221,14 @@ internal sealed class InstanceResourceTransactions
         if (Directory.Exists(Stage)) Directory.Delete(Stage, true);
     }
 
-    /// <summary>Moves each staged item to its target; the one it replaces is put aside in the stage.</summary>
+    public void InStage(string Root, Func<string, IEnumerable<(string Staged, string Target, string? Replaced)>> Prepare)
+    {
+        var Stage = Directory.CreateDirectory(Path.Combine(Root, ".PCLStage-" + Guid.NewGuid().ToString("N")[..8])).FullName;
+        try { Apply(Root, Stage, Prepare(Stage)); }
+        finally { DeleteStage(Root, Stage); }
+    }
+
+    /// <summary>Moves each staged item to its target (the one it replaces is put aside); a failure undoes all moves.</summary>
     public void Apply(string Root, string Stage, IEnumerable<(string Staged, string Target, string? Replaced)> Moves)
     {
         var Undo = new Stack<Action>();
@@ -288,16 +274,15 @@ internal sealed class InstanceResourceTransactions
     private string Place(string Root, string Folder, string Name, Action<string> Prepare)
     {
         InstanceResourcePaths.EnsureWithin(Root, Folder, true, RemovePrefix);
-        var Stage = CreateStage(Root);
-        try
+        var Target = "";
+        InStage(Root, Stage =>
         {
             var Staged = Path.Combine(Stage, "item");
             Prepare(Staged);
-            var Target = FreeName(Folder, InstanceResourceNameRules.SafeName(Name));
-            Apply(Root, Stage, [(Staged, Target, null)]);
-            return Target;
-        }
-        finally { DeleteStage(Root, Stage); }
+            Target = FreeName(Folder, InstanceResourceNameRules.SafeName(Name));
+            return [(Staged, Target, null)];
+        });
+        return Target;
     }
 
     private static void CopyFolder(string Source, string Target, CancellationToken Token)
@@ -348,10 +333,9 @@ internal sealed class InstanceResourceTransactions
     public string ImportFolder(string Root, string Folder, int Kind, string Source, string Name, CancellationToken Token) =>
         Place(Root, Folder, Name, Staged => CopyFolder(Source, Staged, Token));
 
-    /// <summary>Copies a file, or packs a folder into a zip archive.</summary>
     public void Export(string Root, InstanceResourceEntryData Entry, string Destination, CancellationToken Token)
     {
-        InstanceResourceEntryValidator.ValidateEntry(Root, Entry, Within);
+        Within(Root, Entry.FullPath);
         Token.ThrowIfCancellationRequested();
         File.Delete(Destination);
         if (Entry.IsFolder) ZipFile.CreateFromDirectory(Entry.FullPath, Destination);
@@ -364,11 +348,9 @@ internal sealed class InstanceResourceTransactions
         foreach (var Item in Items) Export(Root, Item, FreeName(Folder, Item.Name + (Item.IsFolder ? ".zip" : "")), Token);
     }
 
-    /// <summary>Moves all items into a stage, then deletes it: an item that fails leaves every item where it was.</summary>
-    public void DeleteMany(string Root, IEnumerable<InstanceResourceEntryData> Items, CancellationToken Token)
-    {
-        var Stage = CreateStage(Root);
-        try
+    /// <summary>Moves all items into a stage, then deletes it: a failure leaves every item where it was.</summary>
+    public void DeleteMany(string Root, IEnumerable<InstanceResourceEntryData> Items, CancellationToken Token) =>
+        InStage(Root, Stage =>
         {
             var Moves = Items.Select((Item, Index) =>
             {
@@ -376,10 +358,8 @@ internal sealed class InstanceResourceTransactions
                 return (Item.FullPath, Path.Combine(Stage, Index.ToString()), (string?)null);
             }).ToList();
             Token.ThrowIfCancellationRequested();
-            Apply(Root, Stage, Moves);
-        }
-        finally { DeleteStage(Root, Stage); }
-    }
+            return Moves;
+        });
 }
 
 /// <summary>A project on one platform, as favourites and update matches identify it.</summary>
@@ -387,12 +367,11 @@ internal readonly record struct ResourceFavoriteIdentity(ResourcePlatforms Platf
 {
     public static bool TryCreate(ResourcePlatforms Platform, string? Id, out ResourceFavoriteIdentity Identity)
     {
-        Identity = string.IsNullOrWhiteSpace(Id) ? default : new ResourceFavoriteIdentity(Platform, Id.Trim());
+        Identity = string.IsNullOrWhiteSpace(Id) ? default : new(Platform, Id.Trim());
         return !string.IsNullOrWhiteSpace(Id);
     }
 }
 
-/// <summary>The online state of one local resource: its project and its current and newest versions.</summary>
 internal class InstanceResourceOnlineInfoData<TEntry, TVersion>
 {
     public TEntry Entry;
@@ -409,10 +388,7 @@ internal class InstanceResourceOnlineHost<TVersion, TNetFile>
     public Func<TVersion, bool> DownloadAvailable;
     public Func<TVersion, long> Size;
     public Func<TVersion, int> ReleaseType;
-    public Func<TVersion, string> Hash;
-    public Func<TVersion, string> FileName;
-    public Func<TVersion, string> Version;
-    public Func<TVersion, string> Display;
+    public Func<TVersion, string> Hash, FileName, Version, Display;
     public Func<TVersion, List<string>> DownloadUrls;
     public Func<TVersion, DateTime> ReleaseDate;
     public Func<TVersion, string, string, TNetFile> ToNetFile;
@@ -423,21 +399,11 @@ internal class InstanceResourceOnlineHost<TVersion, TNetFile>
 }
 
 /// <summary>Looks up an instance's resource files on the mod platforms and installs their updates.</summary>
-internal sealed class InstanceResourceOnlineFiles<TEntry, TVersion, TNetFile, TInfo>
+internal sealed class InstanceResourceOnlineFiles<TEntry, TVersion, TNetFile, TInfo>(Func<string, string> RemovePrefix,
+    InstanceResourceOnlineHost<TVersion, TNetFile> Host, Func<TInfo> CreateInfo)
     where TEntry : InstanceResourceEntryData
     where TInfo : InstanceResourceOnlineInfoData<TEntry, TVersion>
 {
-    private readonly Func<string, string> RemovePrefix;
-    private readonly InstanceResourceOnlineHost<TVersion, TNetFile> Host;
-    private readonly Func<TInfo> CreateInfo;
-
-    public InstanceResourceOnlineFiles(Func<string, string> RemovePrefix, InstanceResourceOnlineHost<TVersion, TNetFile> Host, Func<TInfo> CreateInfo)
-    {
-        this.RemovePrefix = RemovePrefix;
-        this.Host = Host;
-        this.CreateInfo = CreateInfo;
-    }
-
     /// <summary>Mods and resource packs can be matched online.</summary>
     public static bool Supported(int Kind) => Kind is 0 or 2;
 
@@ -447,7 +413,7 @@ internal sealed class InstanceResourceOnlineFiles<TEntry, TVersion, TNetFile, TI
         return Convert.ToHexStringLower(Md5 ? MD5.HashData(Input) : SHA1.HashData(Input));
     }
 
-    /// <summary>Every file gets an info; those found on Modrinth (by SHA-1) or else on CurseForge (by fingerprint) get their versions and project.</summary>
+    /// <summary>Every file gets an info; a match on Modrinth (SHA-1) or else CurseForge (fingerprint) fills it.</summary>
     public List<TInfo> Check(string Root, IEnumerable<TEntry> Items, int Kind, string GameVersion, CancellationToken Token,
         Func<string, HttpMethod, string?, JToken?>? Request, Func<string, uint>? Fingerprint)
     {
@@ -486,15 +452,13 @@ internal sealed class InstanceResourceOnlineFiles<TEntry, TVersion, TNetFile, TI
         return Result;
     }
 
-    /// <summary>Downloads the chosen versions into a stage and checks their hashes, then swaps all files at once; a failure keeps the old files.</summary>
+    /// <summary>Downloads into a stage, checks hashes, then swaps all files at once; a failure keeps the old files.</summary>
     public void Install(string Root, IEnumerable<TInfo> Infos, int Kind, string GameVersion, CancellationToken Token,
         Action<List<TNetFile>, CancellationToken>? Download)
     {
         var Chosen = Infos.Where(Info => Info.Selected && Info.LatestVersion != null).ToList();
         if (Chosen.Count == 0) return;
-        var Transactions = new InstanceResourceTransactions(RemovePrefix);
-        var Stage = Transactions.CreateStage(Root);
-        try
+        new InstanceResourceTransactions(RemovePrefix).InStage(Root, Stage =>
         {
             var Moves = new List<(string Staged, string Target, string? Replaced)>();
             var Files = new List<TNetFile>();
@@ -513,13 +477,12 @@ internal sealed class InstanceResourceOnlineFiles<TEntry, TVersion, TNetFile, TI
                 if (!string.IsNullOrEmpty(Hash) && !Hash.Equals(FileHash(Moves[i].Staged, Hash.Length == 32), StringComparison.OrdinalIgnoreCase))
                     throw new InvalidDataException($"下载的文件校验失败：{Path.GetFileName(Moves[i].Staged)}");
             }
-            Transactions.Apply(Root, Stage, Moves);
-        }
-        finally { Transactions.DeleteStage(Root, Stage); }
+            return Moves;
+        });
     }
 }
 
-/// <summary>Finds files on the platforms; each match gives the file's version, the newest one for the game version, and the project.</summary>
+/// <summary>Finds files on the platforms: each match gives its version, the newest one, and the project.</summary>
 internal static class ResourcePlatformLookup
 {
     public const string ModrinthApi = "https://api.modrinth.com/v2/", CurseForgeApi = "https://api.curseforge.com/v1/";
@@ -528,9 +491,8 @@ internal static class ResourcePlatformLookup
     public static Dictionary<string, (JObject Current, JObject? Latest, JObject? Project)> Modrinth(ICollection<string> Hashes,
         IEnumerable<string>? Loaders, string GameVersion, Func<string, HttpMethod, string?, JToken?> Request)
     {
-        var Result = new Dictionary<string, (JObject, JObject?, JObject?)>();
         var Body = new JObject { ["hashes"] = new JArray(Hashes), ["algorithm"] = "sha1" };
-        if (Hashes.Count == 0 || Request(ModrinthApi + "version_files", HttpMethod.Post, Body.ToString()) is not JObject Current) return Result;
+        if (Hashes.Count == 0 || Request(ModrinthApi + "version_files", HttpMethod.Post, Body.ToString()) is not JObject Current) return [];
         var Versions = Current.Properties().Where(Item => Item.Value is JObject).ToDictionary(Item => Item.Name, Item => (JObject)Item.Value);
         Body["loaders"] = new JArray((Loaders ?? Versions.Values.SelectMany(Item => Item["loaders"]?.Values<string>() ?? [])).Distinct());
         Body["game_versions"] = new JArray(GameVersion);
@@ -538,12 +500,11 @@ internal static class ResourcePlatformLookup
         var Ids = new JArray(Versions.Values.Select(Item => Item["project_id"]?.ToString()).Distinct()).ToString(Newtonsoft.Json.Formatting.None);
         var Projects = (Request(ModrinthApi + "projects?ids=" + Uri.EscapeDataString(Ids), HttpMethod.Get, null) as JArray ?? [])
             .OfType<JObject>().ToDictionary(Item => Item["id"]?.ToString() ?? "");
-        foreach (var (Hash, Version) in Versions)
-            Result[Hash] = (Version, Latest[Hash] as JObject, Projects.GetValueOrDefault(Version["project_id"]?.ToString() ?? ""));
-        return Result;
+        return Versions.ToDictionary(Pair => Pair.Key,
+            Pair => (Pair.Value, Latest[Pair.Key] as JObject, Projects.GetValueOrDefault(Pair.Value["project_id"]?.ToString() ?? "")));
     }
 
-    /// <summary>By fingerprint; the newest file is the latest one listed for the game version.</summary>
+    /// <summary>By fingerprint; the newest is the latest file listed for the game version.</summary>
     public static Dictionary<uint, (JObject Current, JObject? Latest, JObject? Project)> CurseForge(ICollection<uint> Prints,
         string GameVersion, Func<string, HttpMethod, string?, JToken?> Request)
     {

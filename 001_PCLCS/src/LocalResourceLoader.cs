@@ -1,13 +1,10 @@
 using System.Net.Http;
 using System.Security.Cryptography;
-using System.Threading;
 using Newtonsoft.Json.Linq;
 
 namespace PCLCS;
 
-/// <summary>
-/// What the local list needs to mark dependency problems: the checked folder, its report and its mod ids per archive.
-/// </summary>
+/// <summary>The checked mods folder, its dependency report and its mod ids per archive.</summary>
 internal class LocalResourceCompatibilityContext
 {
     public string Folder = "";
@@ -15,7 +12,7 @@ internal class LocalResourceCompatibilityContext
     public Func<string, CancellationToken, Dictionary<string, string[]>> ReadIds;
 }
 
-/// <summary>A local mod file: its path, the mod ids in it, and what the platforms know of it.</summary>
+/// <summary>A local mod file: its path, mod ids, and what the platforms know of it.</summary>
 internal class LocalResourceFileData<TProject, TVersion>
 {
     public string Path { get; protected set; } = "";
@@ -35,7 +32,7 @@ internal class LocalResourceFileTask<TLocal>
 
 internal class LocalResourceOnlineTask<TLocal>
 {
-    public Func<(List<TLocal> Mods, JObject Cache, McVersion? Target)> Input { get; set; }
+    public Func<(List<TLocal> Mods, JObject Cache, McVersion? Target)> Input;
     public Func<bool> IsCanceled;
     public Func<Thread, bool> IsCanceledWithThread;
 }
@@ -50,35 +47,22 @@ internal class LocalResourceLoaderHost<TLocal, TProject, TVersion>
     public Func<string, HttpMethod, string, string, JToken> Request;
     public Func<Action, string, Thread> StartThread;
     public Func<string> TempPath;
-    public Func<bool> DebugMode;
+    public Func<bool> DebugMode, IsUpdateFilter;
     public Func<int> CacheVersion;
     public Func<McVersion?> CurrentVersion;
     public Func<string, bool> IsUpdatingFolder;
     public Action<bool> SetShowProgress;
-    public Action<string> SetLoadText;
-    public Action ReloadFolder;
+    public Action<string> SetLoadText, Info, Warning, WarnQuiet, Trace;
+    public Action ReloadFolder, RefreshUi, RefreshBars;
     public Action<List<TLocal>, JObject, McVersion?> StartOnline;
-    public Func<bool> IsUpdateFilter;
-    public Action RefreshUi;
-    public Action RefreshBars;
-    public Action<string> Info;
-    public Action<string> Warning;
-    public Action<string> WarnQuiet;
-    public Action<string> Trace;
     public Action<Exception, string> Warn;
 }
 
-/// <summary>
-/// Lists the local mod files of a folder, then fetches their online information.
-/// </summary>
-internal sealed class LocalResourceLoaderEngine<TLocal, TProject, TVersion> where TLocal : LocalResourceFileData<TProject, TVersion>
+/// <summary>Lists the local mod files of a folder, then fetches their online information.</summary>
+internal sealed class LocalResourceLoaderEngine<TLocal, TProject, TVersion>(LocalResourceLoaderHost<TLocal, TProject, TVersion> Host)
+    where TLocal : LocalResourceFileData<TProject, TVersion>
 {
-    private readonly LocalResourceLoaderHost<TLocal, TProject, TVersion> Host;
-
-    public LocalResourceLoaderEngine(LocalResourceLoaderHost<TLocal, TProject, TVersion> Host) => this.Host = Host;
-
-    /// <summary>Files read before, by path; reused while their size and time are unchanged.</summary>
-    private readonly Dictionary<string, (long Size, DateTime Time, TLocal Local)> Files = new(StringComparer.OrdinalIgnoreCase);
+    private readonly InstanceResourceScanCache<TLocal> Files = new();
 
     private string CacheFile => Path.Combine(Host.TempPath(), "Cache", "LocalResource.json");
 
@@ -96,13 +80,13 @@ internal sealed class LocalResourceLoaderEngine<TLocal, TProject, TVersion> wher
             var Info = new FileInfo(Name);
             lock (Files)
             {
-                if (!Files.TryGetValue(Name, out var Known) || Known.Size != Info.Length || Known.Time != Info.LastWriteTimeUtc)
-                    Files[Name] = Known = (Info.Length, Info.LastWriteTimeUtc, Host.CreateLocal(Name));
-                Result.Add(Known.Local);
+                if (!Files.Entries.TryGetValue(Name, out var Known) || Known.Size != Info.Length || Known.LastWriteTime != Info.LastWriteTimeUtc)
+                    Files.Entries[Name] = Known = (Info.Length, Info.LastWriteTimeUtc, Host.CreateLocal(Name));
+                Result.Add(Known.Entry);
             }
         }
         if (Host.DebugMode()) Host.Trace($"[Mod] 在 {Folder} 中找到 {Result.Count} 个模组文件");
-        // The mod ids per archive come from the dependency inspection of the instance's mods folder.
+        // The mod ids come from the dependency inspection of the instance's mods folder.
         var Compatibility = Host.ReadCompatibility();
         if (Compatibility != null && Path.GetFullPath(Compatibility.Folder).Equals(Path.GetFullPath(Folder), StringComparison.OrdinalIgnoreCase))
             try
@@ -115,7 +99,7 @@ internal sealed class LocalResourceLoaderEngine<TLocal, TProject, TVersion> wher
         Task.SetOutput(Result.OrderBy(Local => Path.GetFileName(Local.Path), StringComparer.OrdinalIgnoreCase).ToList());
         Host.SetShowProgress(false);
         Host.ReloadFolder();
-        // While the mods of the folder are being updated their files change, so no online lookup is made.
+        // No online lookup while the folder's mods are being updated.
         if (Result.Count == 0 || Host.IsUpdatingFolder(Folder)) return;
         JObject Cache = [];
         try
@@ -127,10 +111,7 @@ internal sealed class LocalResourceLoaderEngine<TLocal, TProject, TVersion> wher
         Host.StartOnline(Result, Cache, Host.CurrentVersion());
     }
 
-    /// <summary>
-    /// Looks the mods up on Modrinth by SHA-1. The cache keeps each file's version and project by hash, for use
-    /// without network; the newest version is asked each time, for the instance's game version and loaders.
-    /// </summary>
+    /// <summary>Looks the mods up on Modrinth by SHA-1; the cache keeps each file's version and project for offline use.</summary>
     public void LoadOnline(LocalResourceOnlineTask<TLocal> Task)
     {
         var (Mods, Cache, Target) = Task.Input();
@@ -140,7 +121,7 @@ internal sealed class LocalResourceLoaderEngine<TLocal, TProject, TVersion> wher
         var Hashes = Mods.ToDictionary(Local => Local, Local => Convert.ToHexStringLower(SHA1.HashData(File.ReadAllBytes(Local.Path))));
         var Loaders = Enum.GetValues<ModLoaders>().Where(Loader => Loader != ModLoaders.None && Target?.ModLoaders.HasFlag(Loader) == true)
             .Select(Loader => Loader.ToString().ToLowerInvariant()).ToList();
-        var Found = new Dictionary<string, (JObject Current, JObject? Latest, JObject? Project)>();
+        Dictionary<string, (JObject Current, JObject? Latest, JObject? Project)> Found = [];
         try
         {
             Found = ResourcePlatformLookup.Modrinth(Hashes.Values.Distinct().ToList(), Loaders.Count > 0 ? Loaders : null,
@@ -167,7 +148,7 @@ internal sealed class LocalResourceLoaderEngine<TLocal, TProject, TVersion> wher
         catch (Exception ex) { Host.Warn(ex, "保存模组缓存失败"); }
         Host.Info($"[Mod] 已获取 {Found.Count} 个模组的在线信息");
         if (Task.IsCanceledWithThread(Worker)) return;
-        // Under the update and duplicate filters the shown list depends on the online info, so it is built again.
+        // The update and duplicate filters depend on the online info.
         if (Host.IsUpdateFilter()) Host.RefreshUi();
         else Host.RefreshBars();
     }

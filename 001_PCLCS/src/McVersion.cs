@@ -17,7 +17,7 @@ public enum ModLoaders
     Cleanroom = 128
 }
 
-/// <summary>游戏版本号：Major 是有意义的那一位（1.20.1 → 20）。</summary>
+/// <summary>1.20.1 → 20。</summary>
 public sealed record McVanillaVersion(int Major);
 
 public class McVersion
@@ -31,7 +31,6 @@ public class McVersion
     public ModLoaders ModLoaders { get; set; }
     public Dictionary<ModLoaders, string> ModLoaderVersions { get; set; } = [];
     public bool HasOptiFine => ModLoaders.HasFlag(ModLoaders.OptiFine);
-    /// <summary>OptiFine 是作为模组放在 mods 文件夹中，而不是装进版本里。</summary>
     public bool OptiFineAsMod { get; set; }
     public string? OptiFine => ModLoaderVersions.GetValueOrDefault(ModLoaders.OptiFine);
 

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Interop;
 using System.Windows.Threading;
 using static PCL.ModBase;
 using static PCL.ModMain;
@@ -31,7 +32,6 @@ public sealed class FormMain : Window
     public bool IsCurrentGlassPage(FrameworkElement Page) => ReferenceEquals(PageRight, Page);
 
     private readonly ContentControl PanPage = new();
-    /// <summary>当前页面自己的侧栏项（音乐页的各板块）。</summary>
     private readonly StackPanel PageNav = new() { Margin = new Thickness(0, 12, 0, 0) };
     private readonly TextBlock LabHint = new() { Margin = new Thickness(12, 6, 12, 6), TextWrapping = TextWrapping.Wrap };
     private readonly Button BtnTask = new() { Margin = new Thickness(12, 6, 12, 6), Visibility = Visibility.Collapsed };
@@ -94,10 +94,8 @@ public sealed class FormMain : Window
         }
     }
 
-    /// <summary>切换到某类页面；显示的是该类中本程序具有的页面。</summary>
     public void PageChange(PageType Type, PageSubType Sub = PageSubType.Default)
     {
-        // 整合包模式拦截或改道的页面
         if (ModModpackMode.BlocksPage(Type)) return;
         Sub = Type == PageType.Setup ? ModModpackMode.NormalizeSetupPage(Sub) : Type == PageType.InstanceSetup ? ModModpackMode.NormalizeInstancePage(Sub) : Sub;
         FrameworkElement? Page = Type switch
@@ -155,7 +153,6 @@ public sealed class FormMain : Window
         RefreshPageNav();
     }
 
-    /// <summary>按当前页面的 SidebarItems 重建它的侧栏。</summary>
     private void RefreshPageNav()
     {
         PageNav.Children.Clear();
@@ -191,7 +188,6 @@ public sealed class FormMain : Window
         Topmost = false;
     }
 
-    /// <summary>系统时间自启动以来与单调计时相差是否超过一分钟。</summary>
     public bool IsSystemTimeChanged => Math.Abs((DateTime.Now - StartTime - StartWatch.Elapsed).TotalMinutes) > 1;
 
     public void EndProgram(bool SendWarning)
@@ -203,7 +199,7 @@ public sealed class FormMain : Window
         Application.Current?.Shutdown();
     }
 
-    // 下列页面不在本程序中，它们的刷新没有可做的事。
+    // 下列页面不在本程序中。
     internal static void RefreshHomepage() { }
     internal static void RefreshLaunchAccount() { }
     internal static void RefreshLaunchDependencyOptions() { }
@@ -216,11 +212,10 @@ public sealed class FormMain : Window
         if (FrmMain?.PageCurrent == PageType.Setup) FrmMain.PageChange(PageType.Setup, FrmMain.PageCurrentSub);
     }
 
-    /// <summary>另一个启动器进程请求激活时（见 LauncherWindowActivation），还原并激活本窗口。</summary>
     protected override void OnSourceInitialized(EventArgs e)
     {
         base.OnSourceInitialized(e);
-        System.Windows.Interop.HwndSource.FromHwnd(new System.Windows.Interop.WindowInteropHelper(this).Handle)?.AddHook(
+        HwndSource.FromHwnd(new WindowInteropHelper(this).Handle)?.AddHook(
             (IntPtr Hwnd, int Msg, IntPtr WParam, IntPtr LParam, ref bool Handled) =>
             {
                 if ((uint)Msg != PCLCS.Startup.LauncherWindowActivation.ActivationMessage) return IntPtr.Zero;
@@ -231,20 +226,16 @@ public sealed class FormMain : Window
             });
     }
 
-    internal static bool IsCurrentUpdateLogSuppressed =>
-        Settings.Get<string>("SystemUpdateLogSuppressed") == typeof(FormMain).Assembly.GetName().Version?.ToString();
-
-    internal static void PersistUpdateLogSuppression(bool Suppressed) =>
-        Settings.Set("SystemUpdateLogSuppressed", Suppressed ? typeof(FormMain).Assembly.GetName().Version?.ToString() : "");
+    private static string? Version => typeof(FormMain).Assembly.GetName().Version?.ToString();
+    internal static bool IsCurrentUpdateLogSuppressed => Settings.Get<string>("SystemUpdateLogSuppressed") == Version;
+    internal static void PersistUpdateLogSuppression(bool Suppressed) => Settings.Set("SystemUpdateLogSuppressed", Suppressed ? Version : "");
 }
 
-/// <summary>实例概览页；本程序中只在整合包模式改变时被通知。</summary>
 internal sealed class PageInstanceOverall : GlassWorkspacePage
 {
     internal void RefreshModpackVisibility() => InvalidateVisual();
 }
 
-/// <summary>下载中的整合包修改页；本程序中只在整合包模式改变时被通知。</summary>
 internal sealed class PageDownloadModify : GlassWorkspacePage
 {
     internal void RefreshModpackRestrictions() => InvalidateVisual();

@@ -40,7 +40,6 @@ public class GlassWorkspacePage : UserControl
     }
 }
 
-/// <summary>页面侧栏中的一项；IsHeader 的项只是分组标题。</summary>
 internal sealed class GlassSidebarItem
 {
     public string Label { get; init; } = "";
@@ -139,7 +138,6 @@ internal static class GlassSettingRows
         return Rows;
     }
 
-    /// <summary>加入一行：左侧标题与说明，右侧控件；ShowDivider 时在行下加分隔线。</summary>
     internal static Grid Row(Panel Group, string Title, string Hint, FrameworkElement Control, bool ShowDivider = true)
     {
         var Row = new Grid { Margin = new Thickness(0, 6, 0, 6) };

@@ -2,14 +2,10 @@ namespace PCL;
 
 internal static class LauncherAppearanceSettings
 {
-    /// <summary>
-    /// Shows the pages the settings hide.
-    /// </summary>
+    /// <summary>Shows the pages the settings hide.</summary>
     internal static bool HiddenForceShow { get; set; }
 
-    /// <summary>
-    /// Applies changed hiding settings to the shell and to the page that hides its download button.
-    /// </summary>
+    /// <summary>Applies changed hiding settings to the shell and the mod-loader page.</summary>
     internal static void HiddenRefresh()
     {
         ModMain.FrmInstanceModDisabled?.BtnDownload_Loaded();

@@ -1,15 +1,10 @@
 namespace PCL;
 
-/// <summary>
-/// A local mod file and the metadata read from it.
-/// </summary>
 internal class LocalResourceFile : PCLCS.LocalResourceFileData<ResourceProject, ResourceVersion>
 {
     public LocalResourceFile(string Path) => this.Path = Path;
 
-    /// <summary>
-    /// CurseForge's fingerprint of the file: MurmurHash2 of its bytes without whitespace.
-    /// </summary>
+    /// <summary>CurseForge's fingerprint of the file: MurmurHash2 of its bytes without whitespace.</summary>
     public uint CurseForgeHash
     {
         get

@@ -13,10 +13,10 @@ internal static class ModBase
 
     internal static readonly string PathExe = Paths.Base;
     internal static string PathTemp => Dir(Path.Combine(Path.GetTempPath(), "PCL") + Path.DirectorySeparatorChar);
-    internal static string PathImage => Dir(PathExe + "PCL" + Path.DirectorySeparatorChar + "Pictures" + Path.DirectorySeparatorChar);
+    internal static string PathImage => Dir(Path.Combine(PathExe, "PCL", "Pictures") + Path.DirectorySeparatorChar);
     private static string Dir(string Folder) { Directory.CreateDirectory(Folder); return Folder; }
 
-    /// <summary>界面线程的同步上下文，由 App 设置；没有界面时为 null，工作直接执行。</summary>
+    /// <summary>由 App 设置；为 null 时工作直接执行。</summary>
     internal static SynchronizationContext? UiContext;
     internal static Thread? UiThread;
     internal static bool RunInUi() => UiContext == null || Thread.CurrentThread == UiThread;
@@ -28,7 +28,6 @@ internal static class ModBase
         else UiContext!.Post(_ => Work(), null);
     }
 
-    /// <summary>在界面线程执行并等待；工作中的异常在调用方抛出。</summary>
     internal static void RunInUiWait(Action Work)
     {
         Exception? Error = null;
@@ -43,7 +42,6 @@ internal static class ModBase
         return Result;
     }
 
-    /// <summary>在工作线程执行：若当前在界面线程则新开线程，否则直接执行。</summary>
     internal static void RunInThread(Action Work)
     {
         if (UiContext != null && RunInUi()) RunInNewThread(Work, "Runtime New Invoke " + GetUuid());
@@ -81,7 +79,6 @@ internal static class ModBase
         StartProcess("explorer", (File.Exists(Location) ? "/select," : "") + $"\"{Location}\"");
     }
 
-    /// <summary>以管理员身份运行本程序并等待其结束，返回退出代码。</summary>
     internal static int RunAsAdmin(string Argument)
     {
         using var Process = System.Diagnostics.Process.Start(new ProcessStartInfo(Environment.ProcessPath!, Argument) { UseShellExecute = true, Verb = "runas" })!;

@@ -5,7 +5,7 @@ namespace PCL;
 
 internal static class ModDownload
 {
-    /// <summary>按下载源设置（0：镜像优先，1：官方优先，2：仅官方）排列地址。</summary>
+    /// <summary>0：镜像优先，1：官方优先，2：仅官方。</summary>
     private static IEnumerable<string> Order(int Setting, IEnumerable<string> Official, IEnumerable<string>? Mirror)
     {
         Mirror ??= [];
@@ -20,7 +20,7 @@ internal static class ModDownload
 
     internal static List<string> DlSourceModGet(string Url) => [Url];
 
-    /// <summary>Minecraft 各大版本（drop），以有意义的版本号表示（1.21 → 21），从新到旧。</summary>
+    /// <summary>1.21 → 21，从新到旧。</summary>
     internal static IEnumerable<int> AllDrops => Enumerable.Range(0, 22).Reverse();
 
     internal static JToken DlModRequest(string Url, HttpMethod? Method = null, string? Content = null, string? ContentType = null) =>

@@ -1,5 +1,4 @@
-// Stand-in for the game installer: McInstallLoadersGet writes the instance json that names the Minecraft
-// version and its loaders; downloading the game files belongs to the game host and is not rebuilt here.
+// Stand-in for the game installer: it writes the instance json; the game host downloads the files.
 using Newtonsoft.Json.Linq;
 using PCLCS;
 using static PCL.ModBase;
@@ -23,12 +22,10 @@ internal static class ModDownloadLib
         public string NewInstanceName { get; set; } = "";
         public string InstanceFolder { get; set; } = "";
         public McComponents? Components { get; set; }
-        /// <summary>安装结果只作为中间产物，不出现在实例列表中。</summary>
         public bool IsIntermediateOutput { get; set; }
         public string MinecraftFolder { get; set; } = "";
     }
 
-    /// <summary>安装组件的加载器：写出记录组件的版本 json（继承原版，加载器列为支持库）；游戏文件由游戏宿主下载，不在本程序中。</summary>
     internal static List<LoaderBase> McInstallLoadersGet(McInstallRequest Request) =>
     [
         new LoaderTask<string, string>("安装 " + Request.NewInstanceName, Loader =>

@@ -12,9 +12,8 @@ internal static class ModLoader
         public double ProgressWeight { get; set; } = 1;
         public virtual double Progress { get; set; }
         public Action<LoaderBase>? OnStateChanged { get; set; }
-        /// <summary>在组合加载器中是否等它结束再开始下一个。</summary>
         public bool Block { get; set; } = true;
-        /// <summary>状态改变时，在改变状态的线程上与在界面线程上触发：(加载器, 新状态, 旧状态)。</summary>
+        /// <summary>(加载器, 新状态, 旧状态)。</summary>
         public event Action<LoaderBase, LoadState, LoadState>? OnStateChangedThread, OnStateChangedUi;
 
         protected LoaderBase(string Name) => this.Name = Name;
@@ -46,7 +45,6 @@ internal static class ModLoader
             if (State == LoadState.Loading || State == LoadState.Waiting) State = LoadState.Canceled;
         }
 
-        /// <summary>等待加载器结束（StartIfNeeded 时先开始它）；失败时抛出其错误，取消时抛出 OperationCanceledException。</summary>
         public void WaitForExit(object? Input = null, LoaderBase? RelatedLoader = null, bool IsForceRestart = false,
             CancellationToken Token = default, ProgressProvider? Progress = null, bool StartIfNeeded = true)
         {
@@ -66,24 +64,14 @@ internal static class ModLoader
         }
     }
 
-    internal class LoaderTask<TInput, TOutput> : LoaderBase
+    internal class LoaderTask<TInput, TOutput>(string Name, Action<LoaderTask<TInput, TOutput>> Work, Func<TInput>? InputGetter = null,
+        ThreadPriority Priority = ThreadPriority.Normal) : LoaderBase(Name)
     {
         public TInput Input { get; set; }
         public TOutput Output { get; set; }
-        private readonly Action<LoaderTask<TInput, TOutput>> Work;
-        private readonly Func<TInput>? InputGetter;
-        private readonly ThreadPriority Priority;
         private readonly object StartLock = new();
 
-        public LoaderTask(string Name, Action<LoaderTask<TInput, TOutput>> Work, Func<TInput>? InputGetter = null,
-            ThreadPriority Priority = ThreadPriority.Normal) : base(Name)
-        {
-            this.Work = Work;
-            this.InputGetter = InputGetter;
-            this.Priority = Priority;
-        }
-
-        /// <summary>上次成功后这么多毫秒内，以相同输入 Start 不再执行；小于 0 时总是执行。</summary>
+        /// <summary>上次成功后这么多毫秒内，相同输入的 Start 不执行；小于 0 时总是执行。</summary>
         public int ReloadTimeout { get; set; } = -1;
         private DateTime LastFinish = DateTime.MinValue;
         private Thread? RunThread;
@@ -138,12 +126,10 @@ internal static class ModLoader
         }
     }
 
-    internal class LoaderCombo<T> : LoaderBase
+    internal class LoaderCombo<T>(string Name, IEnumerable<LoaderBase> Loaders) : LoaderBase(Name)
     {
         public T Input { get; set; }
-        public List<LoaderBase> Loaders { get; }
-
-        public LoaderCombo(string Name, IEnumerable<LoaderBase> Loaders) : base(Name) => this.Loaders = Loaders.ToList();
+        public List<LoaderBase> Loaders { get; } = Loaders.ToList();
 
         public override double Progress
         {
@@ -233,7 +219,6 @@ internal static class ModLoader
     }
 }
 
-/// <summary>把文件夹上的加载器包装为同步的工作：开始并等待其结束，失败时抛出错误。</summary>
 internal static class LoaderFileOperation
 {
     internal static Action CreateWorkload(ModLoader.LoaderBase Loader, string Folder) => CreateWorkloadWithProgress(Loader, Folder, _ => { });

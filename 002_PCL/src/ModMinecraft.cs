@@ -26,7 +26,7 @@ public static partial class ModMinecraft
 
     private static string Slash(string Folder) => Folder.TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
 
-    /// <summary>游戏文件夹：程序目录与官方启动器的 .minecraft，及设置 LaunchFolders（“名称>路径|…”）。</summary>
+    /// <summary>LaunchFolders：“名称>路径|…”。</summary>
     internal static readonly LoaderTask<int, int> McFolderListLoader = new("Minecraft Folder List", Loader =>
     {
         var List = new List<McFolder>();
@@ -79,7 +79,6 @@ public static partial class ModMinecraft
         public string Name { get; }
         public McInstanceState State { get; private set; }
 
-        /// <summary>由版本文件夹路径，或当前游戏文件夹下的实例名创建。</summary>
         public McInstance(string PathOrName)
         {
             if (!Path.IsPathRooted(PathOrName)) PathOrName = Path.Combine(McFolderSelected, "versions", PathOrName);
@@ -89,7 +88,6 @@ public static partial class ModMinecraft
 
         public string PathMinecraft => Slash(Path.GetFullPath(Path.Combine(PathVersion, "..", "..")));
 
-        /// <summary>游戏运行的文件夹：开启版本隔离时为版本文件夹，否则为游戏文件夹。</summary>
         public string PathIndie => (Settings.HasSaved("VersionArgumentIndieV2", this)
             ? Settings.Get<bool>("VersionArgumentIndieV2", this)
             : Settings.Get<int>("LaunchArgumentIndieV2") != 0) ? PathVersion : PathMinecraft;
@@ -165,7 +163,6 @@ public static partial class ModMinecraft
         public string VersionDisplayName() =>
             string.Join(", ", Version.ModLoaderVersions.Select(Pair => $"{Pair.Key} {Pair.Value}").Prepend(Version.VanillaName));
 
-        /// <summary>卡片分类：设置 DisplayType 优先，否则按版本信息。</summary>
         public McInstanceCardType DisplayType
         {
             get
@@ -186,7 +183,7 @@ public static partial class ModMinecraft
         }
     }
 
-    /// <summary>实例文件夹的锁：完整锁独占；快照锁可共存，但与他人的完整锁互斥。RedoableWorker 持有的锁在其停止后释放。</summary>
+    /// <summary>快照锁可共存，完整锁独占；RedoableWorker 的锁在其停止后释放。</summary>
     internal static class McInstanceLock
     {
         private sealed record Hold(object Owner, string Folder, bool Snapshot);

@@ -2,16 +2,11 @@ using System.Windows.Controls;
 
 namespace PCL;
 
-/// <summary>
-/// The mod page of an instance: the local mod list, its filters and loading state.
-/// </summary>
+/// <summary>The mod page of an instance: the local mod list, its filters and loading state.</summary>
 public class PageInstanceMod : GlassWorkspacePage
 {
     internal enum FilterType { All, CanUpdate, Duplicate }
 
-    /// <summary>
-    /// Mods folders whose mods are being updated.
-    /// </summary>
     internal static readonly HashSet<string> UpdatingInstanceModFolders = new(StringComparer.OrdinalIgnoreCase);
 
     internal FilterType Filter { get; set; }
@@ -19,14 +14,13 @@ public class PageInstanceMod : GlassWorkspacePage
     internal Button BtnHintDownload = new();
     internal TextBlock LabEmptyHint = new();
 
-    /// <summary>Loads the mods folder of the page's instance through the local list loader, as the run type asks.</summary>
     internal void LoaderRun(ModLoader.LoaderFolderRunType Type)
     {
         if (LauncherInstanceContext.Instance is { } Instance)
             ModLoader.LoaderFolderRun(LocalResourceLoaders.LocalResourceLoader, Path.Combine(Instance.PathIndie, "mods"), Type);
     }
 
-    /// <summary>The mods the filter shows: those with a newer version, or those that share a mod id with another file.</summary>
+    /// <summary>The mods the filter shows: those with a newer version, or sharing a mod id with another file.</summary>
     internal List<LocalResourceFile> Shown()
     {
         var Mods = LocalResourceLoaders.LocalResourceLoader.Output ?? [];

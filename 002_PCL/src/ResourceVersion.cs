@@ -3,38 +3,26 @@ using PCLCS;
 
 namespace PCL;
 
-/// <summary>
-/// A file version of a CurseForge or Modrinth project. Loaded lists are kept in ProjectFilesCache,
-/// keyed by platform and project ID.
-/// </summary>
+/// <summary>A file version of a CurseForge or Modrinth project; loaded lists are kept in ProjectFilesCache.</summary>
 internal class ResourceVersion
 {
-    public ResourcePlatforms Platform { get; set; }
-    public ResourceTypes ResourceType { get; set; }
-    public string Id { get; set; } = "";
-    public string ProjectId { get; set; } = "";
-    public string Display { get; set; } = "";
-    public string Version { get; set; } = "";
-    public string FileName { get; set; } = "";
-    public string Hash { get; set; } = "";
-    public long Size { get; set; }
-    public bool DownloadAvailable { get; set; }
-    public List<string> DownloadUrls { get; set; } = new();
-    public List<string> GameVersions { get; set; } = new();
-    public List<ModLoaders> ModLoaders { get; set; } = new();
-    public DateTime ReleaseDate { get; set; }
+    public ResourceTypes ResourceType;
+    public string Id = "", Display = "", Version = "", FileName = "", Hash = "";
+    public long Size;
+    public bool DownloadAvailable;
+    public List<string> DownloadUrls = [], GameVersions = [];
+    public List<ModLoaders> ModLoaders = [];
+    public DateTime ReleaseDate;
 
     internal enum ReleaseTypes { Release, Beta, Alpha }
 
     internal enum DownloadReason { Update, Dependency }
 
-    public ReleaseTypes ReleaseType { get; set; }
+    public ReleaseTypes ReleaseType;
 
     internal static Dictionary<string, List<ResourceVersion>> ProjectFilesCache = new();
 
-    /// <summary>
-    /// 通过平台返回的 JSON 解析文件版本。Modrinth 的版本带 project_id，取其主文件；CurseForge 的游戏版本列表中混有加载器名。
-    /// </summary>
+    /// <summary>Modrinth 取主文件；CurseForge 的游戏版本列表中混有加载器名。</summary>
     internal static ResourceVersion FromPlatformJson(JObject Data, ResourceTypes Type)
     {
         static string Text(JToken? Token) => Token?.ToString() ?? "";
@@ -44,8 +32,7 @@ internal class ResourceVersion
         var Url = Text(File?[Modrinth ? "url" : "downloadUrl"]);
         return new ResourceVersion
         {
-            Platform = Modrinth ? ResourcePlatforms.Modrinth : ResourcePlatforms.CurseForge, ResourceType = Type, Id = Text(Data["id"]),
-            ProjectId = Text(Data[Modrinth ? "project_id" : "modId"]), Display = Text(Data[Modrinth ? "name" : "displayName"]),
+            ResourceType = Type, Id = Text(Data["id"]), Display = Text(Data[Modrinth ? "name" : "displayName"]),
             Version = Text(Data[Modrinth ? "version_number" : "displayName"]),
             ReleaseType = Text(Data[Modrinth ? "version_type" : "releaseType"]) switch { "beta" or "2" => ReleaseTypes.Beta, "alpha" or "3" => ReleaseTypes.Alpha, _ => ReleaseTypes.Release },
             ReleaseDate = (DateTime?)Data[Modrinth ? "date_published" : "fileDate"] ?? default,
@@ -60,9 +47,7 @@ internal class ResourceVersion
         };
     }
 
-    /// <summary>
-    /// 获取项目的全部文件版本，结果存入 ProjectFilesCache。
-    /// </summary>
+    /// <summary>项目的全部文件版本，存入 ProjectFilesCache。</summary>
     internal static List<ResourceVersion> FromProjectId(string ProjectId, ResourcePlatforms Platform)
     {
         var Key = ResourceProjectKey.Get(Platform, ProjectId);
@@ -77,9 +62,6 @@ internal class ResourceVersion
         return Result;
     }
 
-    /// <summary>
-    /// The download of this version to FileName; the game version and loaders name the file when needed.
-    /// </summary>
     internal ModNet.NetFile ToNetFile(string FileName, DownloadReason Reason, string GameVersion, ModLoaders Loaders = PCLCS.ModLoaders.None) =>
         new(DownloadUrls, FileName, new MeloongCore.FileChecker { ActualSize = Size > 0 ? Size : -1, Hash = Hash });
 }

@@ -4,7 +4,7 @@ using static PCL.ModMinecraft;
 
 namespace PCL;
 
-/// <summary>设置存于程序目录的 PCL\Setup.ini；以 Version 开头的键存于实例的 PCL\Setup.ini。</summary>
+/// <summary>以 Version 开头的键存于实例的 PCL\Setup.ini。</summary>
 internal static class Settings
 {
     internal sealed class Entry(string Key, object Default)
@@ -24,20 +24,16 @@ internal static class Settings
         }
     }
 
-    /// <summary>各键的默认值；未列出的键默认为空字符串（读为数字时为 0，读为布尔值时为 false）。</summary>
+    /// <summary>未列出的键默认为空字符串。</summary>
     private static readonly Dictionary<string, object> Defaults = new()
     {
-        ["LaunchArgumentIndieV2"] = 0,
-        ["LaunchFolders"] = "",
         ["LaunchRecentWorlds"] = true,
         ["LaunchPersonalOptionsExcluded"] = "[]",
-        ["LaunchPersonalOptionsSync"] = false,
         ["LaunchPersonalOptionsKeys"] = true,
         ["LaunchPersonalOptionsMouse"] = true,
         ["LaunchPersonalOptionsView"] = true,
         ["LaunchPersonalOptionsAccessibility"] = true,
         ["LaunchPersonalOptionsAudio"] = true,
-        ["LaunchWorldBackupKeepAll"] = false,
         ["LaunchEnvironmentHistoryAutoCleanup"] = true,
         ["LaunchWorldBackupAuto"] = true,
         ["LaunchWorldBackupRetention"] = 10,
@@ -47,13 +43,9 @@ internal static class Settings
         ["ToolDownloadSpeed"] = 42,
         ["SystemDebugAnim"] = 9,
         ["ToolLauncherUpdateAutoCheck"] = true,
-        ["ToolLauncherUpdateChannel"] = 0,
-        ["ToolLauncherUpdateSource"] = 0,
-        ["UiMusicProvider"] = 0,
         ["UiLanguage"] = "zh_CN",
         ["VersionPersonalOptionsSync"] = 0,
-        ["VersionArgumentIndieV2"] = false,
-        ["DisplayType"] = 0
+        ["VersionArgumentIndieV2"] = false
     };
 
     internal static readonly EntryList Entries = new();

@@ -1,5 +1,4 @@
-// Replacement for the outside library Imazen.WebP, written from the launcher's calls: the decoding is
-// handed to the served package Sdcb.SimdCodecs.Webp.
+// Replacement for the outside library Imazen.WebP: Sdcb.SimdCodecs.Webp decodes.
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Sdcb.SimdCodecs.Webp;
@@ -12,7 +11,6 @@ public class SimpleDecoder
     {
         var image = WebpDecoder.Decode(data.AsSpan(0, checked((int)length)));
         var pixels = image.Rgba.ToArray();
-        // RGBA to the BGRA order that WPF takes.
         for (var i = 0; i < pixels.Length; i += 4)
             (pixels[i], pixels[i + 2]) = (pixels[i + 2], pixels[i]);
         var bitmap = BitmapSource.Create(image.Width, image.Height, 96, 96, PixelFormats.Bgra32, null, pixels, image.Width * 4);

@@ -1,4 +1,4 @@
-// Replacement for the outside library MeloongCore, written from the launcher's calls.
+// Replacement for the outside library MeloongCore.
 using System.Collections;
 
 namespace MeloongCore;

@@ -1,4 +1,4 @@
-// Replacement for the outside library MeloongCore, written from the launcher's calls.
+// Replacement for the outside library MeloongCore.
 using System.IO;
 using System.Text.Json;
 
@@ -6,7 +6,6 @@ namespace MeloongCore;
 
 public delegate void RefEditor<T>(ref T value);
 
-/// <summary>The library's own settings, each kept as JSON in Paths.Base/PCL/Configs/{Key}.json.</summary>
 public static class Configs
 {
     public static ConfigItem<ConcurrentList<Java>?> JavaList { get; } = new("JavaList", null);

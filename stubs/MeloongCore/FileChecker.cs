@@ -1,15 +1,13 @@
-// Replacement for the outside library MeloongCore, written from the launcher's calls.
+// Replacement for the outside library MeloongCore.
 using System.IO;
 using System.Security.Cryptography;
 
 namespace MeloongCore;
 
-/// <summary>What a downloaded file must meet: a minimum size, an exact size and a hash (-1 / null: not checked).</summary>
 public class FileChecker
 {
     public long MinSize { get; set; } = -1;
     public long ActualSize { get; set; } = -1;
-    /// <summary>Hex digest; its length picks the algorithm (32 MD5, 40 SHA-1, 64 SHA-256, 128 SHA-512).</summary>
     public string? Hash { get; set; }
 
     public string? Check(string localPath)

@@ -1,4 +1,4 @@
-// Replacement for the outside library MeloongCore, written from the launcher's calls.
+// Replacement for the outside library MeloongCore.
 using System.IO;
 
 namespace MeloongCore;
@@ -29,7 +29,6 @@ public static class Logger
         }
         catch (IOException) { }
         catch (UnauthorizedAccessException) { }
-        // A box needs a running WPF application.
         if (behavior == LogBehavior.MsgBox && AppDomain.CurrentDomain.GetAssemblies().Any(a => a.GetName().Name == "PresentationFramework"))
             Wpf.Dialogs.ShowMessage(text, level);
     }

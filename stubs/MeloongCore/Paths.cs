@@ -1,4 +1,4 @@
-// Replacement for the outside library MeloongCore, written from the launcher's calls.
+// Replacement for the outside library MeloongCore.
 using System.IO;
 using IOPath = System.IO.Path;
 
@@ -24,7 +24,6 @@ public static class PathUtils
     public static bool IsSame(string? first, string? second) =>
         !string.IsNullOrEmpty(first) && !string.IsNullOrEmpty(second) && string.Equals(Normalize(first), Normalize(second), Comparison);
 
-    /// <summary>Whether child lies inside parent (not the same path).</summary>
     public static bool IsParentOf(string parent, string child) =>
         !string.IsNullOrEmpty(parent) && !string.IsNullOrEmpty(child) && Normalize(child).StartsWith(AddSlashSuffix(Normalize(parent)), Comparison);
 }

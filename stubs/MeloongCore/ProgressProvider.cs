@@ -1,7 +1,6 @@
-// Replacement for the outside library MeloongCore, written from the launcher's calls.
+// Replacement for the outside library MeloongCore.
 namespace MeloongCore;
 
-/// <summary>Progress of one piece of work, 0 to 1, placed on the span Start..Finish of its owner's bar.</summary>
 public class ProgressProvider(double start = 0, double finish = 1)
 {
     public enum ChildrenAction { None, ChildChanged }
@@ -24,6 +23,5 @@ public class ProgressProvider(double start = 0, double finish = 1)
 
     public double Get() => Volatile.Read(ref Value);
 
-    /// <summary>The start of the span and the part of it done: their sum is the place on the owner's bar.</summary>
     public (double, double) GetRaw() => (Start, Get() * (Finish - Start));
 }

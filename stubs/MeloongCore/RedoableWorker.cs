@@ -1,10 +1,7 @@
-// Replacement for the outside library MeloongCore, written from the launcher's calls.
+// Replacement for the outside library MeloongCore.
 namespace MeloongCore;
 
-/// <summary>
-/// Runs one workload on a background thread. Start while a run is active cancels that run's token and runs
-/// the workload again once it has ended, so the last Start always gets a full run.
-/// </summary>
+/// <summary>Start during a run cancels it and runs again once it has ended.</summary>
 public class RedoableWorker
 {
     private readonly Action<CancellationToken?, ProgressProvider?> Work;

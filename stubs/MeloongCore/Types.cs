@@ -1,4 +1,4 @@
-// Replacement for the outside library MeloongCore, written from the launcher's calls.
+// Replacement for the outside library MeloongCore.
 namespace MeloongCore;
 
 public readonly struct OneOf<T1, T2>

@@ -1,14 +1,11 @@
-// Replacement for the outside library PCLLF.WPF.Core, written from the launcher's calls.
+// Replacement for the outside library PCLLF.WPF.Core.
 using System.Collections.ObjectModel;
 using System.Windows.Controls;
 using System.Windows.Media;
 
 namespace PCLLF.Wpf.Glass;
 
-/// <summary>
-/// A text box that checks its text on each change. A rule is any object with a public
-/// <c>string Validate(string)</c> that returns "" (or null) when the text passes, else the error.
-/// </summary>
+/// <summary>A rule is any object with a public string Validate(string) returning the error or "".</summary>
 public class GlassValidatedTextBox : TextBox
 {
     private readonly Brush NormalBrush;

@@ -1,4 +1,4 @@
-// Replacement for the outside library PCLLF.WPF.Core, written from the launcher's calls.
+// Replacement for the outside library PCLLF.WPF.Core.
 using System.Windows.Controls;
 
 namespace PCLLF.Wpf.Glass;

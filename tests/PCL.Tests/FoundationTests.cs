@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using MeloongCore;
@@ -9,40 +8,13 @@ using Xunit;
 
 namespace PCL.Tests;
 
-/// <summary>Shared state (the Java list, instance locks) is touched, so these run apart from the parallel tests.</summary>
+/// <summary>Shared state (the Java list, instance locks, the running games) is touched, so these run apart from the parallel tests.</summary>
 [CollectionDefinition("Foundation", DisableParallelization = true)]
 public class FoundationCollection;
 
 [Collection("Foundation")]
 public class FoundationTests
 {
-    /// <summary>A loopback HTTP server answering each request with Answer(context).</summary>
-    private sealed class Loopback : IDisposable
-    {
-        private readonly HttpListener Listener = new();
-        public readonly string Root;
-
-        public Loopback(Action<HttpListenerContext> Answer)
-        {
-            var Probe = new TcpListener(IPAddress.Loopback, 0);
-            Probe.Start();
-            Root = $"http://127.0.0.1:{((IPEndPoint)Probe.LocalEndpoint).Port}/";
-            Probe.Stop();
-            Listener.Prefixes.Add(Root);
-            Listener.Start();
-            Task.Run(async () =>
-            {
-                while (Listener.IsListening)
-                {
-                    var Context = await Listener.GetContextAsync();
-                    try { Answer(Context); } finally { Context.Response.Close(); }
-                }
-            });
-        }
-
-        public void Dispose() => Listener.Close();
-    }
-
     private static void Write(HttpListenerResponse Response, string Text)
     {
         var Bytes = Encoding.UTF8.GetBytes(Text);

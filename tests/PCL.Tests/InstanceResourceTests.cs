@@ -1,27 +1,20 @@
-using System.IO.Compression;
-using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static PCL.Tests.TestFiles;
 using Kind = PCL.InstanceResourceKind;
 using Store = PCL.InstanceResourceStore;
 using Updates = PCL.InstanceResourceUpdates;
 
 namespace PCL.Tests;
 
+// In the LocalGameData collection: one test sets LocalGameData.TestRoot, which backup storage reads.
+[Collection("LocalGameData")]
 public class InstanceResourceTests
 {
-    static string Temp() => Directory.CreateTempSubdirectory().FullName;
     static string[] Names(string Folder) => Directory.GetFileSystemEntries(Folder).Select(Path.GetFileName).Order().ToArray()!;
     static byte[] Utf8(string Text) => Encoding.UTF8.GetBytes(Text);
-
-    static void Zip(string FileName, string Entry, string Text)
-    {
-        using var Archive = ZipFile.Open(FileName, ZipArchiveMode.Create);
-        using var Writer = new StreamWriter(Archive.CreateEntry(Entry).Open());
-        Writer.Write(Text);
-    }
 
     [Theory]
     [InlineData("sub/x.jar", false, true)]
@@ -50,8 +43,8 @@ public class InstanceResourceTests
     public void ImportAndDeleteGoThroughAStage()
     {
         string Root = Temp(), Source = Temp();
-        Zip(Path.Combine(Source, "p.zip"), "pack.mcmeta", """{"pack":{"description":[{"text":"Line\nOne"},{"text":"!"}]}}""");
-        Zip(Path.Combine(Source, "bad.zip"), "readme.txt", "");
+        Zip(Path.Combine(Source, "p.zip"), ("pack.mcmeta", """{"pack":{"description":[{"text":"Line\nOne"},{"text":"!"}]}}"""));
+        Zip(Path.Combine(Source, "bad.zip"), ("readme.txt", ""));
         string Import(string Name) => Store.ImportFile(Root, Root, Kind.ResourcePack, Path.Combine(Source, Name), default);
         Import("p.zip");
         Assert.Equal(Path.Combine(Root, "p (2).zip"), Import("p.zip"));
@@ -71,32 +64,19 @@ public class InstanceResourceTests
     sealed class Platform : IDisposable
     {
         public readonly Dictionary<string, byte[]> Answers = [];
-        readonly HttpListener Listener = new();
+        readonly Loopback Server;
         public readonly string Base;
 
         public Platform()
         {
-            var Probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            Probe.Start();
-            Base = $"http://127.0.0.1:{((IPEndPoint)Probe.LocalEndpoint).Port}";
-            Probe.Stop();
-            Listener.Prefixes.Add(Base + "/");
-            Listener.Start();
-            Task.Run(async () =>
-            {
-                while (Listener.IsListening)
-                {
-                    var Context = await Listener.GetContextAsync();
-                    Context.Response.StatusCode = Answers.TryGetValue(Context.Request.Url!.AbsolutePath, out var Body) ? 200 : 404;
-                    Context.Response.Close(Body ?? [], false);
-                }
-            });
+            Server = new(Context => Loopback.Reply(Context.Response, Answers.GetValueOrDefault(Context.Request.Url!.AbsolutePath)));
+            Base = Server.Root.TrimEnd('/');
         }
 
         public JToken? Request(string Url, HttpMethod Method, string? Body) => ModDownload.DlModRequest(
             Url.Replace("https://api.modrinth.com", Base).Replace("https://api.curseforge.com", Base), Method, Body, "application/json");
 
-        public void Dispose() => Listener.Close();
+        public void Dispose() => Server.Dispose();
     }
 
     static byte[] Version(string Hash, string Id, string Date, string FileName, string Url, byte[] Data) => Utf8($$$"""

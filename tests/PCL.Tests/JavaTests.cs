@@ -1,4 +1,3 @@
-using System.Net;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
@@ -172,35 +171,23 @@ public class JavaTests : IDisposable
     // Loopback stand-in for Mojang: ModNet's transport sends every request here.
     sealed class Mojang : DelegatingHandler
     {
-        readonly HttpListener Listener = new();
+        readonly Loopback Server;
         readonly HttpMessageHandler OldTransport = ModNet.Transport;
-        readonly string Address = $"http://127.0.0.1:{Random.Shared.Next(20000, 60000)}/";
 
         public Mojang(Dictionary<string, string> Answers) : base(new SocketsHttpHandler())
         {
-            Listener.Prefixes.Add(Address);
-            Listener.Start();
-            Task.Run(() =>
-            {
-                while (Listener.IsListening)
-                {
-                    var Context = Listener.GetContext();
-                    if (Answers.TryGetValue(Context.Request.Url!.Segments[^1], out var Answer))
-                        Context.Response.OutputStream.Write(Encoding.UTF8.GetBytes(Answer.Replace("{root}", Address)));
-                    else Context.Response.StatusCode = 404;
-                    Context.Response.Close();
-                }
-            });
+            Server = new(Context => Loopback.Reply(Context.Response,
+                Answers.TryGetValue(Context.Request.Url!.Segments[^1], out var Answer) ? Encoding.UTF8.GetBytes(Answer.Replace("{root}", Server.Root)) : null));
             ModNet.Transport = this;
         }
 
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage Request, CancellationToken Token) =>
-            base.SendAsync(new(Request.Method, Address + Request.RequestUri!.PathAndQuery[1..]), Token);
+            base.SendAsync(new(Request.Method, Server.Root + Request.RequestUri!.PathAndQuery[1..]), Token);
 
         protected override void Dispose(bool Disposing)
         {
             ModNet.Transport = OldTransport;
-            Listener.Close();
+            Server.Dispose();
             base.Dispose(Disposing);
         }
     }

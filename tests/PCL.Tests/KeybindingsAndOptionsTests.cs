@@ -1,7 +1,7 @@
 using System.Diagnostics;
-using System.IO.Compression;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static PCL.Tests.TestFiles;
 using static PCL.ModMinecraft;
 
 namespace PCL.Tests;
@@ -11,9 +11,11 @@ namespace PCL.Tests;
 public class LocalGameDataCollection;
 
 [Collection("LocalGameData")]
-public class KeybindingsAndOptionsTests
+public class KeybindingsAndOptionsTests : IDisposable
 {
-    private static string NewFolder() => Directory.CreateTempSubdirectory().FullName;
+    private readonly string OldRoot = LocalGameData.TestRoot;
+
+    public void Dispose() => LocalGameData.TestRoot = OldRoot;
 
     private static McInstance Instance(string root, string id, string options, string extraJson = "")
     {
@@ -26,18 +28,11 @@ public class KeybindingsAndOptionsTests
         return instance;
     }
 
-    private static void Jar(string fileName, params (string, string)[] entries)
-    {
-        using var zip = ZipFile.Open(fileName, ZipArchiveMode.Create);
-        foreach (var (name, text) in entries)
-            using (var writer = new StreamWriter(zip.CreateEntry(name).Open())) writer.Write(text);
-    }
-
     private static JObject Profile() => (JObject)PersonalGameSettings.Management.Profile()["values"];
 
     private static void UseOwnData()
     {
-        LocalGameData.TestRoot = NewFolder();
+        LocalGameData.TestRoot = Temp();
         foreach (var key in new[] { "LaunchPersonalOptionsSync", "LaunchPersonalOptionsKeys", "LaunchPersonalOptionsMouse", "LaunchPersonalOptionsView", "LaunchPersonalOptionsAudio", "LaunchRecentWorlds" })
             Settings.Set(key, true);
         PersonalGameSettings.SetExcluded(["mouseSensitivity"]);
@@ -46,11 +41,11 @@ public class KeybindingsAndOptionsTests
     [Fact]
     public void ReadsBindingsWithModTitlesAndSavesARebinding()
     {
-        var game = NewFolder();
+        var game = Temp();
         File.WriteAllText(Path.Combine(game, "options.txt"), "version:3465\nkey_key.jump:key.keyboard.space\nkey_key.jei.show:key.keyboard.r\nkey_key.map.open:key.keyboard.m\nkey_key.odd:key.keyboard.o\n");
         Directory.CreateDirectory(Path.Combine(game, "mods"));
-        Jar(Path.Combine(game, "mods", "jei.jar"), ("assets/jei/lang/en_us.json", "{\"key.jei.show\":\"Show\"}"), ("assets/jei/lang/zh_cn.json", "{\"key.jei.show\":\"显示配方\"}"));
-        Jar(Path.Combine(game, "mods", "map.jar"), ("assets/map/lang/en_us.json", "{\"key.map.open\":\"Open\\nMap\"}"));
+        Zip(Path.Combine(game, "mods", "jei.jar"), ("assets/jei/lang/en_us.json", "{\"key.jei.show\":\"Show\"}"), ("assets/jei/lang/zh_cn.json", "{\"key.jei.show\":\"显示配方\"}"));
+        Zip(Path.Combine(game, "mods", "map.jar"), ("assets/map/lang/en_us.json", "{\"key.map.open\":\"Open\\nMap\"}"));
         File.WriteAllText(Path.Combine(game, "mods", "broken.jar"), "not a zip");
 
         var bindings = InstanceKeybindings.ReadBindings(game, CancellationToken.None).ToDictionary(item => item.Key);
@@ -68,7 +63,7 @@ public class KeybindingsAndOptionsTests
     public void ImportsChosenKeysAndAppliesOnlyThemToAnotherInstance()
     {
         UseOwnData();
-        var root = NewFolder();
+        var root = Temp();
         var source = Instance(root, "1.20.1", "key_key.jump:key.keyboard.g\nfov:0.25\nmouseSensitivity:0.8\nsoundCategory_music:0.3\nrenderClouds:true\n");
         var target = Instance(root, "1.20.4", "key_key.jump:key.keyboard.space\r\nmouseSensitivity:0.5\r\nrenderClouds:false\r\n");
 
@@ -85,7 +80,7 @@ public class KeybindingsAndOptionsTests
     public void ALaunchSessionMergesBeforeAndCapturesAfterTheGame()
     {
         UseOwnData();
-        var root = NewFolder();
+        var root = Temp();
         var legacy = Instance(root, "1.12.2", "key_key.jump:57\nkey_key.attack:-100\n");
         PersonalGameSettings.ImportFrom(legacy);
         Assert.Equal("key.keyboard.space", (string)Profile()["key_key.jump"]);
@@ -150,13 +145,13 @@ public class KeybindingsAndOptionsTests
     [InlineData("23w14a", ",\"releaseTime\":\"2023-04-05T12:00:00+00:00\"", true)]
     [InlineData("23w13a", ",\"releaseTime\":\"2023-03-29T12:00:00+00:00\"", false)]
     public void QuickPlayIsSupportedFromItsFirstVersion(string id, string json, bool supported)
-        => Assert.Equal(supported, QuickPlayWorlds.Supported(Instance(NewFolder(), id, "", json)));
+        => Assert.Equal(supported, QuickPlayWorlds.Supported(Instance(Temp(), id, "", json)));
 
     [Fact]
     public void QuickPlayPreparesArgumentsAndKeepsTheWorldHistory()
     {
         UseOwnData();
-        var instance = Instance(NewFolder(), "1.20.1", "");
+        var instance = Instance(Temp(), "1.20.1", "");
         foreach (var world in new[] { "My World", "Old World" })
         {
             Directory.CreateDirectory(Path.Combine(instance.PathIndie, "saves", world));

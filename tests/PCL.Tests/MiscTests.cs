@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using System.Net.Security;
 using System.Resources;
 using System.Text;
@@ -81,18 +80,12 @@ public class MiscTests
     [Fact]
     public void ReadLocalModsReadsJarMetadata()
     {
-        var Folder = Directory.CreateTempSubdirectory().FullName;
-        void Jar(string Name, params (string Entry, string Text)[] Entries)
-        {
-            using var Zip = ZipFile.Open(Path.Combine(Folder, Name), ZipArchiveMode.Create);
-            foreach (var (Entry, Text) in Entries)
-                using (var Writer = new StreamWriter(Zip.CreateEntry(Entry).Open())) Writer.Write(Text);
-        }
-        Jar("a.jar", ("fabric.mod.json", """{"id":"sodium","version":"0.5.8"}"""));
-        Jar("b.jar", ("META-INF/neoforge.mods.toml", "modLoader=\"javafml\"\n[[mods]]\nmodId=\"jei\"\nversion=\"${file.jarVersion}\"\n[[dependencies.jei]]\nmodId=\"neoforge\"\nversionRange=\"[21,)\"\n"),
+        var Folder = TestFiles.Temp();
+        TestFiles.Zip(Path.Combine(Folder, "a.jar"), ("fabric.mod.json", """{"id":"sodium","version":"0.5.8"}"""));
+        TestFiles.Zip(Path.Combine(Folder, "b.jar"), ("META-INF/neoforge.mods.toml", "modLoader=\"javafml\"\n[[mods]]\nmodId=\"jei\"\nversion=\"${file.jarVersion}\"\n[[dependencies.jei]]\nmodId=\"neoforge\"\nversionRange=\"[21,)\"\n"),
             ("META-INF/MANIFEST.MF", "Manifest-Version: 1.0\r\nImplementation-Version: 19.8.2\r\n"));
-        Jar("c.jar", ("mcmod.info", """[{"modid":"oldmod","version":"1.0"}]"""));
-        Jar("d.jar", ("quilt.mod.json", """{"quilt_loader":{"id":"qsl","version":"7.0"}}"""));
+        TestFiles.Zip(Path.Combine(Folder, "c.jar"), ("mcmod.info", """[{"modid":"oldmod","version":"1.0"}]"""));
+        TestFiles.Zip(Path.Combine(Folder, "d.jar"), ("quilt.mod.json", """{"quilt_loader":{"id":"qsl","version":"7.0"}}"""));
         File.WriteAllText(Path.Combine(Folder, "broken.jar"), "not a zip");
 
         var Mods = InstalledComponentSummary.ReadLocalMods(Folder);

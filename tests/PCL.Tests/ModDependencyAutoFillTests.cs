@@ -1,6 +1,3 @@
-using System.IO.Compression;
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json.Linq;
@@ -10,8 +7,8 @@ using static PCL.ModDependencyInspector;
 
 namespace PCL.Tests;
 
-// Alone, after the parallel classes, as it puts its stand-in in ModNet's transport.
-[CollectionDefinition(nameof(ModDependencyAutoFillTests), DisableParallelization = true), Collection(nameof(ModDependencyAutoFillTests))]
+// In the Java collection (not in parallel): it puts its stand-in in ModNet's transport, and takes it out after.
+[Collection("Java")]
 public class ModDependencyAutoFillTests
 {
     // Under ModNet's redirect handler, sends platform requests to the stand-in.
@@ -30,47 +27,28 @@ public class ModDependencyAutoFillTests
     {
         public readonly Dictionary<string, (int, byte[])> Answers = [];
         public readonly List<string> Asked = [];
-        private readonly HttpListener Listener = new();
+        private readonly Loopback Server;
         private readonly HttpMessageHandler Old = ModNet.Transport;
         public readonly string Base;
 
         public Platform()
         {
-            var Probe = new TcpListener(IPAddress.Loopback, 0);
-            Probe.Start();
-            Base = $"http://127.0.0.1:{((IPEndPoint)Probe.LocalEndpoint).Port}";
-            Probe.Stop();
-            Listener.Prefixes.Add(Base + "/");
-            Listener.Start();
-            ModNet.Transport = new Router(Old, Base);
-            Task.Run(async () =>
+            Server = new(Context =>
             {
-                while (Listener.IsListening)
-                {
-                    var Context = await Listener.GetContextAsync();
-                    var Path = Context.Request.Url!.AbsolutePath;
-                    Asked.Add(Path);
-                    var (Status, Body) = Answers.TryGetValue(Path, out var Found) ? Found : (404, []);
-                    Context.Response.StatusCode = Status;
-                    if (Status == 429) Context.Response.AddHeader("Retry-After", "5");
-                    await Context.Response.OutputStream.WriteAsync(Body);
-                    Context.Response.Close();
-                }
+                var Path = Context.Request.Url!.AbsolutePath;
+                Asked.Add(Path);
+                var (Status, Body) = Answers.TryGetValue(Path, out var Found) ? Found : (404, []);
+                Context.Response.StatusCode = Status;
+                if (Status == 429) Context.Response.AddHeader("Retry-After", "5");
+                Context.Response.OutputStream.Write(Body);
             });
+            Base = Server.Root.TrimEnd('/');
+            ModNet.Transport = new Router(Old, Base);
         }
 
         public void Json(string Path, object Value) => Answers[Path] = (200, Encoding.UTF8.GetBytes(Value.ToString()!));
 
-        public void Dispose() { ModNet.Transport = Old; Listener.Close(); }
-    }
-
-    private static byte[] Fabric(string Id, string Depends = "{}")
-    {
-        using var Buffer = new MemoryStream();
-        using (var Zip = new ZipArchive(Buffer, ZipArchiveMode.Create))
-        using (var Stream = Zip.CreateEntry("fabric.mod.json").Open())
-            Stream.Write(Encoding.UTF8.GetBytes($$"""{"id":"{{Id}}","version":"1.0","depends":{{Depends}}}"""));
-        return Buffer.ToArray();
+        public void Dispose() { ModNet.Transport = Old; Server.Dispose(); }
     }
 
     private static string Sha1(byte[] Data) => Convert.ToHexStringLower(SHA1.HashData(Data));
@@ -85,8 +63,8 @@ public class ModDependencyAutoFillTests
     // A game folder's mods folder, with a.jar needing Depends.
     private static string Instance(string Depends)
     {
-        var Mods = Directory.CreateDirectory(Path.Combine(Directory.CreateTempSubdirectory().FullName, "mods")).FullName;
-        File.WriteAllBytes(Path.Combine(Mods, "a.jar"), Fabric("a", Depends));
+        var Mods = Directory.CreateDirectory(Path.Combine(TestFiles.Temp(), "mods")).FullName;
+        File.WriteAllBytes(Path.Combine(Mods, "a.jar"), TestFiles.Fabric("a", Depends: Depends));
         return Mods;
     }
 
@@ -113,8 +91,8 @@ public class ModDependencyAutoFillTests
     {
         using var Server = new Platform();
         var Mods = Instance("""{"fill":"*","off":"*"}""");
-        File.WriteAllBytes(Path.Combine(Mods, "off.jar.disabled"), Fabric("off"));
-        var Jar = Fabric("fill");
+        File.WriteAllBytes(Path.Combine(Mods, "off.jar.disabled"), TestFiles.Fabric("off"));
+        var Jar = TestFiles.Fabric("fill");
         Server.Answers["/fill-2.jar"] = (200, Jar);
         Server.Json("/v2/project/fill/version", new JArray(Version("fill-2", "2024-01", Url: Server.Base + "/fill-2.jar", Hash: Sha1(Jar))));
 
@@ -133,7 +111,7 @@ public class ModDependencyAutoFillTests
         Server.Json("/v2/project/bad/version", new JArray(Version("bad-1", "2024-01", Hash: Sha1([1]))));
         Server.Json("/v2/project/other/version", new JArray(Version("other-1", "2024-01")));
         var Plan = ModDependencyAutoFill.BuildPlan(Mods, Report(Mods), default);
-        void Write(List<ModNet.NetFile> Files, CancellationToken _) => Files.ForEach(F => File.WriteAllBytes(F.LocalPath, Fabric("x")));
+        void Write(List<ModNet.NetFile> Files, CancellationToken _) => Files.ForEach(F => File.WriteAllBytes(F.LocalPath, TestFiles.Fabric("x")));
 
         Assert.Throws<InvalidDataException>(() => ModDependencyAutoFill.Install(Plan, default, Write));
         Plan.Items.RemoveAt(0);
@@ -146,7 +124,7 @@ public class ModDependencyAutoFillTests
     {
         using var Server = new Platform();
         var Mods = Instance("{}");
-        File.WriteAllBytes(Path.Combine(Mods, "lib.jar"), Fabric("lib"));
+        File.WriteAllBytes(Path.Combine(Mods, "lib.jar"), TestFiles.Fabric("lib"));
         var Print = new LocalResourceFile(Path.Combine(Mods, "lib.jar")).CurseForgeHash;
         Server.Json("/v2/version_files", $$$"""{"{{{Sha1(File.ReadAllBytes(Path.Combine(Mods, "a.jar")))}}}":{"project_id":"PA","dependencies":[{"project_id":"PB","dependency_type":"required"}]}}""");
         Server.Json("/v1/fingerprints/432", $$$"""{"data":{"exactMatches":[{"id":7,"file":{"fileFingerprint":{{{Print}}},"modId":7,"dependencies":[{"modId":8,"relationType":5}]}}]}}""");

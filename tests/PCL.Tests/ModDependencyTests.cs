@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using Xunit;
 using static PCL.ModDependencyInspector;
 
@@ -6,21 +5,6 @@ namespace PCL.Tests;
 
 public class ModDependencyTests
 {
-    private static byte[] Jar(params (string Name, object Content)[] Entries)
-    {
-        using var Buffer = new MemoryStream();
-        using (var Zip = new ZipArchive(Buffer, ZipArchiveMode.Create))
-            foreach (var (Name, Content) in Entries)
-            {
-                using var Stream = Zip.CreateEntry(Name).Open();
-                Stream.Write(Content as byte[] ?? System.Text.Encoding.UTF8.GetBytes((string)Content));
-            }
-        return Buffer.ToArray();
-    }
-
-    private static byte[] Fabric(string Id, string Version, string Depends = "{}") =>
-        Jar(("fabric.mod.json", $$"""{"id":"{{Id}}","version":"{{Version}}","depends":{{Depends}}}"""));
-
     private static InspectionContext FabricContext() =>
         new() { VanillaName = "1.20.1", LoaderVersions = { ["Fabric"] = "0.15.7" }, IgnoreJavaRequirements = true };
 
@@ -28,12 +12,12 @@ public class ModDependencyTests
     private static string Folder()
     {
         var Mods = Directory.CreateTempSubdirectory().FullName;
-        File.WriteAllBytes(Path.Combine(Mods, "a.jar"), Fabric("a", "1.0",
+        File.WriteAllBytes(Path.Combine(Mods, "a.jar"), TestFiles.Fabric("a", "1.0",
             """{"b":">=2.0","c":"*","lib":"^1.0","minecraft":"1.20.x","fabricloader":">=0.14"}"""));
-        File.WriteAllBytes(Path.Combine(Mods, "b.jar"), Fabric("b", "1.5"));
-        File.WriteAllBytes(Path.Combine(Mods, "c.jar.disabled"), Fabric("c", "3.0"));
-        File.WriteAllBytes(Path.Combine(Mods, "lib.jar"), Fabric("lib", "1.4.2"));
-        File.WriteAllBytes(Path.Combine(Mods, "forge.jar"), Jar(("META-INF/mods.toml", "[[mods]]\nmodId=\"f\"\nversion=\"1\"")));
+        File.WriteAllBytes(Path.Combine(Mods, "b.jar"), TestFiles.Fabric("b", "1.5"));
+        File.WriteAllBytes(Path.Combine(Mods, "c.jar.disabled"), TestFiles.Fabric("c", "3.0"));
+        File.WriteAllBytes(Path.Combine(Mods, "lib.jar"), TestFiles.Fabric("lib", "1.4.2"));
+        File.WriteAllBytes(Path.Combine(Mods, "forge.jar"), TestFiles.Zip(("META-INF/mods.toml", "[[mods]]\nmodId=\"f\"\nversion=\"1\"")));
         return Mods;
     }
 
@@ -57,8 +41,8 @@ public class ModDependencyTests
     public void ForgeMetadataNestedJarsAndMavenRangesAreRead()
     {
         var Mods = Directory.CreateTempSubdirectory().FullName;
-        var Lib = Jar(("META-INF/mods.toml", "[[mods]]\nmodId=\"lib\"\nversion=\"1.2\""));
-        File.WriteAllBytes(Path.Combine(Mods, "main.jar"), Jar(
+        var Lib = TestFiles.Zip(("META-INF/mods.toml", "[[mods]]\nmodId=\"lib\"\nversion=\"1.2\""));
+        File.WriteAllBytes(Path.Combine(Mods, "main.jar"), TestFiles.Zip(
             ("META-INF/MANIFEST.MF", "Implementation-Version: 3.1\n"),
             ("META-INF/mods.toml", """
 modLoader="javafml"
@@ -115,7 +99,7 @@ mandatory=false
         Assert.Equal("a", Assert.Single(GetImpacts(Report, Removed)).Owner.Id);
         Assert.Contains("lib", DescribeImpacts(Report, Removed));
 
-        File.WriteAllBytes(Path.Combine(Mods, "lib2.jar"), Jar(("fabric.mod.json", """{"id":"other","version":"1.9","provides":["lib"]}""")));
+        File.WriteAllBytes(Path.Combine(Mods, "lib2.jar"), TestFiles.Zip(("fabric.mod.json", """{"id":"other","version":"1.9","provides":["lib"]}""")));
         Assert.Empty(GetImpacts(Inspect(Mods, FabricContext()), Removed));
     }
 
@@ -162,8 +146,8 @@ mandatory=false
     {
         var Mods = Folder();
         var Stage = Directory.CreateTempSubdirectory().FullName;
-        File.WriteAllBytes(Path.Combine(Stage, "lib-new.jar"), Fabric("lib", "1.6"));
-        File.WriteAllBytes(Path.Combine(Stage, "lib-gone.jar"), Fabric("renamed", "2.0"));
+        File.WriteAllBytes(Path.Combine(Stage, "lib-new.jar"), TestFiles.Fabric("lib", "1.6"));
+        File.WriteAllBytes(Path.Combine(Stage, "lib-gone.jar"), TestFiles.Fabric("renamed", "2.0"));
         var Original = Path.Combine(Mods, "lib.jar");
 
         Assert.Empty(FindNewUpdateProblems(Mods, FabricContext(),

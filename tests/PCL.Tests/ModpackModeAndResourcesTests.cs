@@ -1,32 +1,31 @@
 using System.Collections.Specialized;
 using System.IO.Compression;
 using System.Net;
-using System.Reflection;
 using System.Web;
 using Newtonsoft.Json.Linq;
 using PCLCS;
 using static PCLCS.ResourcePlatforms;
 using Isolation = PCL.ExportedVersionIsolation;
 using Xunit;
+using static PCL.Tests.TestFiles;
 
 namespace PCL.Tests;
 
+// In the Java collection (not in parallel): two tests put their platforms in ModNet's transport.
+[Collection("Java")]
 public class ModpackModeAndResourcesTests
 {
-    // Under ModNet's client: answers the platform hosts from test data, passes others on.
-    private sealed class Platforms(HttpMessageHandler Inner) : HttpMessageHandler
+    // Put in ModNet's transport until disposed: answers the platform hosts from test data, passes others on.
+    private sealed class Platforms : HttpMessageHandler
     {
-        static readonly Dictionary<string, Func<NameValueCollection, string?>> Answers = [];
+        readonly HttpMessageHandler Inner = ModNet.Transport;
+        readonly Dictionary<string, Func<NameValueCollection, string?>> Answers = [];
 
-        public static void Answer(string HostAndPath, Func<NameValueCollection, string?> Answer)
+        public Platforms() => ModNet.Transport = this;
+
+        public void Answer(string HostAndPath, Func<NameValueCollection, string?> Answer)
         {
-            lock (Answers)
-            {
-                Answers[HostAndPath] = Answer;
-                if (ModNet.Transport is Platforms) return;
-                ModNet.Transport = new Platforms(ModNet.Transport);
-                typeof(ModNet).GetField("_Client", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
-            }
+            lock (Answers) Answers[HostAndPath] = Answer;
         }
 
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage Request, CancellationToken Token)
@@ -37,9 +36,13 @@ public class ModpackModeAndResourcesTests
             lock (Answers) Body = Answers.GetValueOrDefault(U.Host + U.AbsolutePath)?.Invoke(HttpUtility.ParseQueryString(U.Query));
             return Task.FromResult(Body is null ? new HttpResponseMessage(HttpStatusCode.NotFound) : new(HttpStatusCode.OK) { Content = new StringContent(Body) });
         }
-    }
 
-    static string Temp() => Directory.CreateTempSubdirectory().FullName;
+        protected override void Dispose(bool Disposing)
+        {
+            ModNet.Transport = Inner;
+            base.Dispose(Disposing);
+        }
+    }
 
     // ModModpackMode's controller is typed over WPF: it runs here with a host like its own.
     [Fact]
@@ -75,17 +78,18 @@ public class ModpackModeAndResourcesTests
     [Fact]
     public void ProjectsAreParsedCachedAndDeadOnesSkipped()
     {
+        using var Server = new Platforms();
         string Mr = "mr" + Guid.NewGuid().ToString("N"), Cf = Random.Shared.Next(100000000, int.MaxValue).ToString();
-        Platforms.Answer("api.modrinth.com/v2/project/" + Mr, _ => new JObject { ["id"] = Mr, ["title"] = "S" }.ToString());
-        Platforms.Answer("api.curseforge.com/v1/mods/" + Cf, _ => new JObject { ["data"] = new JObject { ["id"] = long.Parse(Cf), ["name"] = "JEI", ["classId"] = 12 } }.ToString());
-        Platforms.Answer("api.modrinth.com/v2/projects", Q => new JArray(JArray.Parse(Q["ids"]).Where(Id => Id.ToString() != "dead").Select(Id => new JObject { ["id"] = Id, ["title"] = "T" })).ToString());
+        Server.Answer("api.modrinth.com/v2/project/" + Mr, _ => new JObject { ["id"] = Mr, ["title"] = "S" }.ToString());
+        Server.Answer("api.curseforge.com/v1/mods/" + Cf, _ => new JObject { ["data"] = new JObject { ["id"] = long.Parse(Cf), ["name"] = "JEI", ["classId"] = 12 } }.ToString());
+        Server.Answer("api.modrinth.com/v2/projects", Q => new JArray(JArray.Parse(Q["ids"]).Where(Id => Id.ToString() != "dead").Select(Id => new JObject { ["id"] = Id, ["title"] = "T" })).ToString());
 
         var M = ResourceProject.FromProjectId(Mr, Modrinth);
         Assert.Equal((Modrinth, Mr, "S"), (M.Platform, M.Id, M.RawName));
         var C = ResourceProject.FromProjectId(Cf, CurseForge);
         Assert.Equal((CurseForge, Cf, "JEI", ResourceTypes.ResourcePack), (C.Platform, C.Id, C.RawName, C.Type));
 
-        Platforms.Answer("api.modrinth.com/v2/project/" + Mr, _ => null); // the next read uses the cache
+        Server.Answer("api.modrinth.com/v2/project/" + Mr, _ => null); // the next read uses the cache
         Assert.Same(M, ResourceProject.FromProjectId(Mr, Modrinth));
         Assert.Equal(["b" + Mr], ResourceProject.FromProjectIds(["b" + Mr, "dead"], Modrinth).Select(P => P.Id));
     }
@@ -93,12 +97,13 @@ public class ModpackModeAndResourcesTests
     [Fact]
     public void SearchMergesBothPlatformsOnePageAtATime()
     {
+        using var Server = new Platforms();
         var Keyword = Guid.NewGuid().ToString();
         // Modrinth has m0..m29, CurseForge c0..c24; c0 is m0 (same slug).
         IEnumerable<int> Page(string Offset, string Limit, int Total) => Enumerable.Range(int.Parse(Offset), int.Parse(Limit)).Where(I => I < Total);
-        Platforms.Answer("api.modrinth.com/v2/search", Q => Q["query"] != Keyword ? null : new JObject { ["total_hits"] = 30,
+        Server.Answer("api.modrinth.com/v2/search", Q => Q["query"] != Keyword ? null : new JObject { ["total_hits"] = 30,
             ["hits"] = new JArray(Page(Q["offset"]!, Q["limit"]!, 30).Select(I => new JObject { ["project_id"] = "m" + I, ["slug"] = "m" + I, ["title"] = "M" })) }.ToString());
-        Platforms.Answer("api.curseforge.com/v1/mods/search", Q => Q["searchFilter"] != Keyword ? null : new JObject { ["pagination"] = new JObject { ["totalCount"] = 25 },
+        Server.Answer("api.curseforge.com/v1/mods/search", Q => Q["searchFilter"] != Keyword ? null : new JObject { ["pagination"] = new JObject { ["totalCount"] = 25 },
             ["data"] = new JArray(Page(Q["index"]!, Q["pageSize"]!, 25).Select(I => new JObject { ["id"] = 900000 + I, ["slug"] = I == 0 ? "m0" : "c" + I })) }.ToString());
 
         var S = new ResourceSearcher.SearchResult();
@@ -132,13 +137,7 @@ public class ModpackModeAndResourcesTests
         Assert.Null(Isolation.ReadArchiveChoice(Zip, ""));
     }
 
-    static string WorldZip(string Folder, string Name, params string[] Entries)
-    {
-        using var Zip = ZipFile.Open(Path.Combine(Folder, Name), ZipArchiveMode.Create);
-        foreach (var E in Entries)
-            using (var W = new StreamWriter(Zip.CreateEntry(E).Open())) W.Write(E);
-        return Path.Combine(Folder, Name);
-    }
+    static string WorldZip(string Folder, string Name, params string[] Entries) => Zip(Path.Combine(Folder, Name), Entries.Select(E => (E, (object)E)));
 
     [Fact]
     public void WorldIsInstalledUnderAFreeName()

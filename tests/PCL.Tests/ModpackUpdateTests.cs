@@ -1,28 +1,23 @@
 using System.IO.Compression;
-using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json.Linq;
 using PCLCS;
 using Xunit;
+using static PCL.Tests.TestFiles;
 
 namespace PCL.Tests;
 
 using Preview = ModpackUpdatePreviewController<PackUpdateFile, PackUpdatePackage, PackUpdateChange, PackUpdatePlan, DayOfWeek, object, object>;
 using Choice = ModpackVersionSelectController<ResourceVersion, object, object, object>;
 
+// In the Foundation collection: one test puts a running game in ModWatcher.McWatcherList, which other hosts read.
+[Collection("Foundation")]
 public class ModpackUpdateTests
 {
     static string Sha1(string text) => Convert.ToHexStringLower(SHA1.HashData(Encoding.UTF8.GetBytes(text)));
     static string Read(string root, string relative) => File.ReadAllText(Path.Combine(root, relative));
-    static string Temp() => Directory.CreateTempSubdirectory().FullName;
-
-    static string Zip(string path, Dictionary<string, string> entries)
-    {
-        using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
-        foreach (var entry in entries) { using var writer = new StreamWriter(zip.CreateEntry(entry.Key).Open()); writer.Write(entry.Value); }
-        return path;
-    }
+    static string Zip(string path, Dictionary<string, string> entries) => TestFiles.Zip(path, entries.Select(entry => (entry.Key, (object)entry.Value)));
 
     // Remote files: (path, sha1 source, url).
     static string Mrpack(string version, (string Path, string Content, string Url)[] remote, Dictionary<string, string> entries)
@@ -32,38 +27,19 @@ public class ModpackUpdateTests
         return Zip(Path.Combine(Temp(), version + ".mrpack"), entries);
     }
 
-    private sealed class Server : IDisposable
-    {
-        private readonly HttpListener Listener = new();
-        public readonly string Prefix = $"http://127.0.0.1:{Random.Shared.Next(20000, 60000)}/";
-
-        public Server(Dictionary<string, string> answers)
-        {
-            Listener.Prefixes.Add(Prefix);
-            Listener.Start();
-            Task.Run(() => { while (Listener.IsListening) Answer(Listener.GetContext(), answers); });
-        }
-
-        private static void Answer(HttpListenerContext context, Dictionary<string, string> answers)
-        {
-            if (answers.TryGetValue(context.Request.Url!.AbsolutePath, out var answer)) context.Response.OutputStream.Write(Encoding.UTF8.GetBytes(answer));
-            else context.Response.StatusCode = 404;
-            context.Response.Close();
-        }
-
-        public void Dispose() => Listener.Close();
-    }
+    static Loopback Server(Dictionary<string, string> answers) => new(context =>
+        Loopback.Reply(context.Response, answers.TryGetValue(context.Request.Url!.AbsolutePath, out var answer) ? Encoding.UTF8.GetBytes(answer) : null));
 
     // Pack 1.0 installed plus the player's files; pack 4.0 to come.
-    static (string Root, string Version, PackUpdatePlan Plan, Server Server) Scenario()
+    static (string Root, string Version, PackUpdatePlan Plan, Loopback Server) Scenario()
     {
         var root = Path.Combine(Temp(), ".minecraft");
-        var server = new Server(new() { ["/a2"] = "a2", ["/n"] = "n" });
+        var server = Server(new() { ["/a2"] = "a2", ["/n"] = "n" });
         var v1 = ModpackUpdate.ReadPackage(Mrpack("1.0", [("mods/a.jar", "a1", ""), ("mods/b.jar", "b1", "")],
             new() { ["overrides/options.txt"] = "o1", ["overrides/config/c.cfg"] = "c1", ["overrides/config/d.cfg"] = "d1" }), Temp(), default);
         ZipFile.ExtractToDirectory(Zip(Path.Combine(Temp(), "disk.zip"), new() { ["mods/a.jar"] = "a1", ["mods/b.jar"] = "b1", ["mods/own.jar"] = "own",
             ["options.txt"] = "mine", ["config/c.cfg"] = "c1", ["config/d.cfg"] = "edit", ["saves/W/level.dat"] = "world" }), root);
-        var v2 = ModpackUpdate.ReadPackage(Mrpack("4.0", [("mods/a.jar", "a2", server.Prefix + "a2"), ("mods/n.jar", "n", server.Prefix + "n")],
+        var v2 = ModpackUpdate.ReadPackage(Mrpack("4.0", [("mods/a.jar", "a2", server.Root + "a2"), ("mods/n.jar", "n", server.Root + "n")],
             new() { ["overrides/options.txt"] = "o2", ["overrides/config/c.cfg"] = "c1", ["overrides/saves/W/level.dat"] = "pack" }), Temp(), default);
         return (root, Path.Combine(root, "versions", "Pack"), ModpackUpdate.Plan(root, ModpackUpdate.Manifest(v1), v2), server);
     }
@@ -80,14 +56,14 @@ public class ModpackUpdateTests
         Assert.Equal(("1.20.1", "0.15.0", "config/x.cfg mods/a.jar"), (modrinth.Minecraft, modrinth.Loaders[ModLoaders.Fabric], Names(modrinth)));
         Assert.Equal("client", Read(folder + "/m", "config/x.cfg"));
 
-        using var server = new Server(new()
+        using var server = Server(new()
         {
             ["/v1/mods/files"] = "{data:[{id:1001,modId:10,fileName:'b.jar'},{id:2002,modId:20,fileName:'r.zip',downloadUrl:'http://127.0.0.1/r'}]}",
             ["/v1/mods"] = "{data:[{id:10,classId:6},{id:20,classId:12}]}"
         });
         var manifest = "{overrides:'overrides',minecraft:{version:'1.20.1',modLoaders:[{id:'forge-47.1.0'}]},files:[{projectID:10,fileID:1001},{projectID:20,fileID:2002}]}";
         var curse = ModpackUpdate.ReadPackage(Zip(Path.Combine(folder, "cf.zip"), new() { ["manifest.json"] = manifest, ["overrides/options.txt"] = "o" }), Temp(), default,
-            (url, method, body) => ModDownload.DlModRequest(url.Replace("https://api.curseforge.com/", server.Prefix), method, body, "application/json"));
+            (url, method, body) => ModDownload.DlModRequest(url.Replace("https://api.curseforge.com/", server.Root), method, body, "application/json"));
         Assert.Equal(("47.1.0", "mods/b.jar options.txt resourcepacks/r.zip"), (curse.Loaders[ModLoaders.Forge], Names(curse)));
         Assert.Equal("https://edge.forgecdn.net/files/1/1/b.jar", curse.Files[0].Urls[0]);
     }
@@ -119,7 +95,7 @@ public class ModpackUpdateTests
         using var _ = server;
         ModpackUpdate.DownloadChanges(plan, plan.Package.Stage, default);
         Assert.Equal(("a2", "n"), (Read(plan.Package.Stage, "mods/a.jar"), Read(plan.Package.Stage, "mods/n.jar")));
-        var bad = ModpackUpdate.ReadPackage(Mrpack("3.0", [("mods/x.jar", "x", server.Prefix + "a2")], new()), Temp(), default);
+        var bad = ModpackUpdate.ReadPackage(Mrpack("3.0", [("mods/x.jar", "x", server.Root + "a2")], new()), Temp(), default);
         Assert.ThrowsAny<Exception>(() => ModpackUpdate.DownloadChanges(ModpackUpdate.Plan(root, null, bad), bad.Stage, default));
     }
 

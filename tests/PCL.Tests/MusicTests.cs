@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Web;
 using PCL.Music;
@@ -12,28 +11,11 @@ public class MusicTests
     /// <summary>The music service on loopback, answering from the request.</summary>
     private sealed class Service : IDisposable
     {
-        private readonly HttpListener Listener = new();
-        public readonly string Root;
+        private readonly Loopback Server;
+        public string Root => Server.Root;
         private readonly Dictionary<string, int> Polls = [];
 
-        public Service()
-        {
-            var Probe = new TcpListener(IPAddress.Loopback, 0);
-            Probe.Start();
-            Root = $"http://127.0.0.1:{((IPEndPoint)Probe.LocalEndpoint).Port}/";
-            Probe.Stop();
-            Listener.Prefixes.Add(Root);
-            Listener.Start();
-            Task.Run(async () =>
-            {
-                while (Listener.IsListening)
-                {
-                    var C = await Listener.GetContextAsync();
-                    C.Response.OutputStream.Write(Encoding.UTF8.GetBytes(Answer(C)));
-                    C.Response.Close();
-                }
-            });
-        }
+        public Service() => Server = new(C => C.Response.OutputStream.Write(Encoding.UTF8.GetBytes(Answer(C))));
 
         private string Answer(HttpListenerContext C)
         {
@@ -65,7 +47,7 @@ public class MusicTests
             }
         }
 
-        public void Dispose() => Listener.Close();
+        public void Dispose() => Server.Dispose();
     }
 
     private static IMusicProvider Netease(Service S)

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using MeloongCore;
 using PCLCS;
 using Xunit;
@@ -106,22 +104,13 @@ public class SystemToolsTests
         var Folder = Directory.CreateTempSubdirectory().FullName;
         var Target = Path.Combine(Folder, "pack.zip");
         File.WriteAllText(Target, "old file");
-        var Probe = new TcpListener(IPAddress.Loopback, 0);
-        Probe.Start();
-        var Address = $"http://127.0.0.1:{((IPEndPoint)Probe.LocalEndpoint).Port}/";
-        Probe.Stop();
-        using var Listener = new HttpListener();
-        Listener.Prefixes.Add(Address);
-        Listener.Start();
-        _ = Task.Run(() =>
+        using var Server = new Loopback(Context =>
         {
-            var Context = Listener.GetContext();
             Context.Response.StatusCode = Status;
             Context.Response.OutputStream.Write("new file"u8);
-            Context.Response.Close();
         });
         var Hints = new List<(string Text, bool Error)>();
-        Tools(Hints, SaveTo: Target).StartCustomDownload(Address + "files/pack.zip", "");
+        Tools(Hints, SaveTo: Target).StartCustomDownload(Server.Root + "files/pack.zip", "");
         for (int I = 0; I < 500 && Hints.Count == 0; I++) Thread.Sleep(20);
         Assert.Equal(Status != 200, Hints.Single().Error);
         Assert.Equal(Expected, File.ReadAllText(Target));

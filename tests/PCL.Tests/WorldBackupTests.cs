@@ -11,6 +11,8 @@ using static System.Buffers.Binary.BinaryPrimitives;
 namespace PCL.Tests;
 
 /// <summary>World metadata, backups, backup storage and legacy cleanup through their hosts.</summary>
+/// <remarks>In the Foundation collection: one test puts a running game in ModWatcher.McWatcherList, which backup storage reads.</remarks>
+[Collection("Foundation")]
 public class WorldBackupTests : IDisposable
 {
     private readonly string Root = Directory.CreateTempSubdirectory("worldbackup").FullName;

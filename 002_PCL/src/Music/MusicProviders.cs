@@ -1,3 +1,5 @@
+// Stand-in for the QQ, Kugou and Qishui music services: WebSiteProvider keeps their web sign-in but does not
+// search or play; only NetEase has a client (NeteaseMusicClient).
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;

@@ -1,4 +1,4 @@
-// Replacement for the outside library MeloongCore, written from the launcher's calls.
+// Replacement for the outside library MeloongCore.
 using System.Net.Http;
 using System.Runtime.ExceptionServices;
 using System.Text;
@@ -7,7 +7,6 @@ namespace MeloongCore.Extensions;
 
 public static class HttpRequestMessageExtensions
 {
-    /// <summary>A deep copy: method, address, version, headers, options, and the content bytes with their headers.</summary>
     public static async Task<HttpRequestMessage> CloneAsync(this HttpRequestMessage request)
     {
         var clone = new HttpRequestMessage(request.Method, request.RequestUri) { Version = request.Version, VersionPolicy = request.VersionPolicy };
@@ -30,7 +29,6 @@ public static class EnumExtensions
 
 public static class ExceptionExtensions
 {
-    /// <summary>A cancellation or thread interrupt, also as the inner exceptions.</summary>
     public static bool IsCanceled(this Exception? ex) => ex switch
     {
         null => false,
@@ -51,7 +49,7 @@ public static class TaskExtensions
 
 public static class StringExtensions
 {
-    /// <summary>A hash of the text that stays the same across runs (FNV-1a over UTF-8).</summary>
+    // FNV-1a over UTF-8: the same across runs.
     public static int GetStableHashCode(this string text)
     {
         unchecked

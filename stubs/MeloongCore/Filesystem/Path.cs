@@ -1,4 +1,4 @@
-// Replacement for the outside library MeloongCore, written from the launcher's calls (only named, as an alias).
+// Replacement for the outside library MeloongCore (only named, as an alias).
 namespace MeloongCore.Filesystem;
 
 public static class Path { }

@@ -1,4 +1,4 @@
-// Replacement for the outside library MeloongCore, written from the launcher's calls.
+// Replacement for the outside library MeloongCore.
 using Microsoft.Win32;
 
 namespace MeloongCore.Wpf;
@@ -21,7 +21,6 @@ public static class Dialogs
         return dialog.ShowDialog() == true ? dialog.FolderNames : [];
     }
 
-    /// <summary>Null when the user cancels.</summary>
     public static string? SaveFile(string title, string fileName, string? initialDirectory = null, IEnumerable<(string Extension, string Name)>? filters = null)
     {
         var dialog = new SaveFileDialog { Title = title, FileName = fileName, InitialDirectory = initialDirectory ?? "",
