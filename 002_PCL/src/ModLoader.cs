@@ -39,6 +39,29 @@ internal static class ModLoader
 
         public abstract void Start(object? Input = null, bool isForceRestart = false);
 
+        /// <summary>在新线程运行工作：完成时 Finished，取消时 Canceled，出错时 Failed。</summary>
+        protected Thread RunWork(Action<CancellationToken> Work, string ThreadName)
+        {
+            Cancellation = new CancellationTokenSource();
+            var Token = Cancellation.Token;
+            Error = null;
+            State = LoadState.Loading;
+            return RunInNewThread(() =>
+            {
+                try
+                {
+                    Work(Token);
+                    if (!Token.IsCancellationRequested) State = LoadState.Finished;
+                }
+                catch (Exception ex)
+                {
+                    if (Token.IsCancellationRequested || ex is OperationCanceledException) { State = LoadState.Canceled; return; }
+                    Error = ex;
+                    State = LoadState.Failed;
+                }
+            }, ThreadName);
+        }
+
         public virtual void Cancel()
         {
             Cancellation.Cancel();
@@ -144,32 +167,18 @@ internal static class ModLoader
         public override void Start(object? Input = null, bool isForceRestart = false)
         {
             if (State == LoadState.Loading && !isForceRestart) return;
-            Cancellation = new CancellationTokenSource();
-            var Token = Cancellation.Token;
             if (Input is T Value) this.Input = Value;
-            Error = null;
-            State = LoadState.Loading;
-            RunInNewThread(() =>
+            RunWork(Token =>
             {
-                try
+                object? Current = this.Input;
+                var Parallel = new List<LoaderBase>();
+                foreach (var Loader in Loaders)
                 {
-                    object? Current = this.Input;
-                    var Parallel = new List<LoaderBase>();
-                    foreach (var Loader in Loaders)
-                    {
-                        if (!Loader.Block) { Loader.Start(Current, true); Parallel.Add(Loader); continue; }
-                        Loader.WaitForExit(Current, this, true, Token);
-                        if (Loader is LoaderTask<T, T> Task) Current = Task.Output;
-                    }
-                    foreach (var Loader in Parallel) Loader.WaitForExit(null, this, false, Token, null, false);
-                    if (!Token.IsCancellationRequested) State = LoadState.Finished;
+                    if (!Loader.Block) { Loader.Start(Current, true); Parallel.Add(Loader); continue; }
+                    Loader.WaitForExit(Current, this, true, Token);
+                    if (Loader is LoaderTask<T, T> Task) Current = Task.Output;
                 }
-                catch (Exception ex)
-                {
-                    if (Token.IsCancellationRequested || ex is OperationCanceledException) { State = LoadState.Canceled; return; }
-                    Error = ex;
-                    State = LoadState.Failed;
-                }
+                foreach (var Loader in Parallel) Loader.WaitForExit(null, this, false, Token, null, false);
             }, "Loader Combo " + Name);
         }
 
@@ -200,8 +209,8 @@ internal static class ModLoader
     {
         string Folder = Path.Combine(FolderPath, ExtraPath.Replace('\\', Path.DirectorySeparatorChar));
         DateTime Time = Directory.Exists(Folder) ? Directory.GetLastWriteTime(Folder) : DateTime.MinValue;
-        for (int Depth = 1; Depth <= MaxDepth && Directory.Exists(Folder); Depth++)
-            foreach (var Sub in Directory.GetDirectories(Folder))
+        if (MaxDepth > 0 && Directory.Exists(Folder))
+            foreach (var Sub in Directory.EnumerateDirectories(Folder, "*", new EnumerationOptions { RecurseSubdirectories = MaxDepth > 1, MaxRecursionDepth = MaxDepth - 1 }))
             {
                 var SubTime = Directory.GetLastWriteTime(Sub);
                 if (SubTime > Time) Time = SubTime;

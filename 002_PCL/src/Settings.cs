@@ -114,7 +114,6 @@ internal static class Settings
         if (Target.IsEnum) return int.TryParse(Text, out int Number) ? Enum.ToObject(Target, Number) : Enum.Parse(Target, Text, true);
         if (Target == typeof(bool)) return Text.Equals("True", StringComparison.OrdinalIgnoreCase) || Text == "1";
         if (Target == typeof(string)) return Text;
-        if (Target == typeof(object)) return Value;
         return System.Convert.ChangeType(Text, Target, CultureInfo.InvariantCulture);
     }
 }
