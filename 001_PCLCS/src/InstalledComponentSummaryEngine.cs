@@ -1,8 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO.Compression;
-using System.Text.RegularExpressions;
-using Newtonsoft.Json.Linq;
 
 namespace PCLCS
 {
@@ -52,7 +49,8 @@ namespace PCLCS
             return Result;
         }
 
-        /// <summary>Mod id to version, read from the jars in ModsFolder.</summary>
+        /// <summary>Mod id to version, read from the jars in ModsFolder by the dependency inspection's reader: a jar's own mods
+        /// of its first metadata kind, not the jars nested in it.</summary>
         public static Dictionary<string, string> ReadLocalMods(string ModsFolder)
         {
             var Result = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -61,42 +59,10 @@ namespace PCLCS
             {
                 try
                 {
-                    using var Zip = ZipFile.OpenRead(Jar);
-                    string? Read(string Name)
-                    {
-                        using var Stream = Zip.GetEntry(Name)?.Open();
-                        return Stream == null ? null : new StreamReader(Stream).ReadToEnd();
-                    }
-                    if (Read("fabric.mod.json") is { } Fabric)
-                    {
-                        var Json = JObject.Parse(Fabric);
-                        Result[(string)Json["id"]!] = (string?)Json["version"] ?? "";
-                    }
-                    else if (Read("quilt.mod.json") is { } Quilt)
-                    {
-                        var Json = JObject.Parse(Quilt)["quilt_loader"]!;
-                        Result[(string)Json["id"]!] = (string?)Json["version"] ?? "";
-                    }
-                    else if ((Read("META-INF/neoforge.mods.toml") ?? Read("META-INF/mods.toml")) is { } Toml)
-                    {
-                        // ${file.jarVersion} 指清单里的 Implementation-Version
-                        var JarVersion = Regex.Match(Read("META-INF/MANIFEST.MF") ?? "", @"Implementation-Version:\s*(\S+)").Groups[1].Value;
-                        foreach (var Section in Toml.Split("[[mods]]")[1..])
-                        {
-                            var Id = Regex.Match(Section, @"modId\s*=\s*""([^""]+)""");
-                            if (!Id.Success) continue;
-                            var Text = Regex.Match(Section, @"\bversion\s*=\s*""([^""]+)""").Groups[1].Value;
-                            Result[Id.Groups[1].Value] = Text == "${file.jarVersion}" ? JarVersion : Text;
-                        }
-                    }
-                    else if (Read("mcmod.info") is { } Info)
-                    {
-                        var Json = JToken.Parse(Info);
-                        foreach (var Mod in Json is JArray ? Json : Json["modList"]!)
-                            Result[(string)Mod["modid"]!] = (string?)Mod["version"] ?? "";
-                    }
+                    // 损坏或不是 Mod 的 jar 只有按文件名的占位项，不计入
+                    var Mods = PCL.ModDependencyInspector.ReadSingleArchive(Jar, null!).Mods.Where(Mod => !Mod.IsNested && !Mod.IsMetadataOnly && Mod.Id != "").ToList();
+                    foreach (var Mod in Mods.Where(Mod => Mod.Loader == Mods[0].Loader)) Result[Mod.Id] = Mod.Version ?? "";
                 }
-                // 损坏或不是 Mod 的 jar 不计入
                 catch (Exception) { }
             }
             return Result;

@@ -2,7 +2,6 @@ using System.IO.Compression;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 
 namespace PCLCS;
@@ -113,30 +112,10 @@ internal sealed class PackUpdateEngine<TFile, TPackage, TChange, TPlan, TNetFile
         })))
     };
 
-    /// <summary>模组文件元数据中声明的模组 ID（fabric、quilt、forge/neoforge 与旧版 mcmod.info）。</summary>
-    public static HashSet<string> ModIds(string file)
-    {
-        var ids = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        using var zip = ZipFile.OpenRead(file);
-        foreach (var entry in zip.Entries)
-        {
-            string Text() { using var reader = new StreamReader(entry.Open()); return reader.ReadToEnd(); }
-            switch (entry.FullName.ToLowerInvariant())
-            {
-                case "fabric.mod.json": ids.Add((string)JObject.Parse(Text())["id"]); break;
-                case "quilt.mod.json": ids.Add((string)JObject.Parse(Text())["quilt_loader"]?["id"]); break;
-                case "meta-inf/mods.toml" or "meta-inf/neoforge.mods.toml":
-                    foreach (Match match in Regex.Matches(Text(), "^\\s*modId\\s*=\\s*\"([^\"]+)\"", RegexOptions.Multiline)) ids.Add(match.Groups[1].Value);
-                    break;
-                case "mcmod.info":
-                    var info = JToken.Parse(Text());
-                    foreach (var mod in info is JArray list ? list : info["modList"] ?? new JArray()) ids.Add((string)mod["modid"]);
-                    break;
-            }
-        }
-        ids.Remove(null);
-        return ids;
-    }
+    /// <summary>模组文件元数据中声明的模组 ID，由依赖检查的读取器读出；不含内嵌的模组。</summary>
+    public static HashSet<string> ModIds(string file) =>
+        PCL.ModDependencyInspector.ReadSingleArchive(file, null!).Mods.Where(mod => !mod.IsNested && !mod.IsMetadataOnly && mod.Id != "")
+            .Select(mod => mod.Id).ToHashSet(StringComparer.OrdinalIgnoreCase);
 
     public static void ReplaceFrom(string source, string destination) => File.Move(source, destination, true);
 
