@@ -31,6 +31,18 @@ public partial class Application : System.Windows.Application
             Args.Handled = true;
         };
         ModMinecraft.McFolderListLoader.Start();
+        ModBase.RunInNewThread(() =>
+        {
+            LauncherGameFolders.LoadAtStartup();
+            ModBase.RunInUi(() =>
+            {
+                LauncherInstanceContext.Instance ??= ModMinecraft.McInstanceSelected;
+                ModMain.FrmMain?.TryRefreshDirectPage();
+            });
+        }, "Instance List");
+        ModJava.JavaInit();
+        QuickPlayWorlds.RecoverExitedSessions();
+        PersonalGameSettings.RecoverExitedSessions();
         LegacyResourceRecycleCleanup.ScheduleBackupCleanup();
         ModMain.FrmMain = new FormMain();
         MainWindow = ModMain.FrmMain;

@@ -16,9 +16,10 @@ public sealed class FormMain : Window
     {
         Default,
         DownloadInstall, DownloadMod, DownloadMap, ToolDownloadFavorites, HelpOtherLink,
-        SetupLaunch, SetupPage, SetupSystem, SetupPlus,
+        // ModModpackMode.NormalizeSetupPage passes 4 to 6 through unchanged, so no setup sub-page stands there.
         InstanceOverall, InstanceSave, InstanceBackup, InstanceExport, InstanceJava, InstanceRestorePoints,
-        InstanceModDisabled, InstanceClone, InstanceKeybindings
+        InstanceModDisabled, InstanceClone, InstanceKeybindings, InstanceMod,
+        SetupLaunch, SetupPage, SetupSystem, SetupPlus
     }
 
     public PageType PageCurrent { get; private set; } = PageType.Launch;
@@ -45,9 +46,13 @@ public sealed class FormMain : Window
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
 
         var Nav = new StackPanel { Width = 160, Margin = new Thickness(8) };
-        foreach (var (Text, Type, Sub) in new[] { ("禁用的模组", PageType.InstanceSetup, PageSubType.InstanceModDisabled),
+        foreach (var (Text, Type, Sub) in new[] { ("启动", PageType.Launch, PageSubType.Default), ("选择实例", PageType.InstanceSelect, PageSubType.Default),
+            ("实例概览", PageType.InstanceSetup, PageSubType.InstanceOverall), ("模组", PageType.InstanceSetup, PageSubType.InstanceMod),
+            ("禁用的模组", PageType.InstanceSetup, PageSubType.InstanceModDisabled), ("Java", PageType.InstanceSetup, PageSubType.InstanceJava),
+            ("存档备份", PageType.InstanceSetup, PageSubType.InstanceBackup),
             ("复制实例", PageType.InstanceSetup, PageSubType.InstanceClone), ("按键绑定", PageType.InstanceSetup, PageSubType.InstanceKeybindings),
-            ("还原点", PageType.InstanceSetup, PageSubType.InstanceRestorePoints), ("系统设置", PageType.Setup, PageSubType.SetupSystem),
+            ("还原点", PageType.InstanceSetup, PageSubType.InstanceRestorePoints), ("下载", PageType.Download, PageSubType.Default),
+            ("工具箱", PageType.Tools, PageSubType.Default), ("系统设置", PageType.Setup, PageSubType.SetupSystem),
             ("更多设置", PageType.Setup, PageSubType.SetupPlus), ("音乐", PageType.Music, PageSubType.Default) })
         {
             var Button = GlassDialogControls.Button(Text);
@@ -77,19 +82,24 @@ public sealed class FormMain : Window
 
     internal sealed class InstanceNavigation
     {
-        private readonly Dictionary<PageSubType, FrameworkElement> Pages = [];
+        private readonly Dictionary<PageSubType, FrameworkElement?> Pages = [];
 
-        public FrameworkElement GetPage(PageSubType Sub)
+        /// <summary>The page of an instance sub-page; null for a sub-page that has no page in this program.</summary>
+        public FrameworkElement? GetPage(PageSubType Sub)
         {
-            if (Pages.TryGetValue(Sub, out var Page)) return Page;
-            Page = Sub switch
-            {
-                PageSubType.InstanceClone => new PageInstanceClone(),
-                PageSubType.InstanceKeybindings => new PageInstanceKeybindings(),
-                PageSubType.InstanceRestorePoints => new PageInstanceRestorePoints(),
-                _ => FrmInstanceModDisabled ??= new PageInstanceModDisabled()
-            };
-            Pages[Sub] = Page;
+            if (!Pages.TryGetValue(Sub, out var Page))
+                Pages[Sub] = Page = Sub switch
+                {
+                    PageSubType.InstanceOverall => FrmInstanceOverall ??= new PageInstanceOverall(),
+                    PageSubType.InstanceMod => FrmInstanceMod ??= new PageInstanceMod(),
+                    PageSubType.InstanceModDisabled => FrmInstanceModDisabled ??= new PageInstanceModDisabled(),
+                    PageSubType.InstanceJava => new PageInstanceJava(),
+                    PageSubType.InstanceBackup => new PageInstanceBackup(),
+                    PageSubType.InstanceClone => new PageInstanceClone(),
+                    PageSubType.InstanceKeybindings => new PageInstanceKeybindings(),
+                    PageSubType.InstanceRestorePoints => new PageInstanceRestorePoints(),
+                    _ => null
+                };
             return Page;
         }
     }
@@ -98,9 +108,13 @@ public sealed class FormMain : Window
     {
         if (ModModpackMode.BlocksPage(Type)) return;
         Sub = Type == PageType.Setup ? ModModpackMode.NormalizeSetupPage(Sub) : Type == PageType.InstanceSetup ? ModModpackMode.NormalizeInstancePage(Sub) : Sub;
+        if (Type == PageType.InstanceSetup) LauncherInstanceContext.Instance ??= ModMinecraft.McInstanceSelected;
         FrameworkElement? Page = Type switch
         {
             PageType.InstanceSetup => GlassInstanceNavigation.GetPage(Sub),
+            PageType.InstanceSelect => new PageInstanceSelect(),
+            PageType.Download => new PageDownloadResources(),
+            PageType.Tools => FrmOtherTest ??= new PageOtherTest(),
             PageType.Setup => Sub == PageSubType.SetupSystem
                 ? ModModpackMode.LauncherSettingsPage()
                 : FrmSetupPlus ??= new PagePlusSettings(),
@@ -229,11 +243,6 @@ public sealed class FormMain : Window
     private static string? Version => typeof(FormMain).Assembly.GetName().Version?.ToString();
     internal static bool IsCurrentUpdateLogSuppressed => Settings.Get<string>("SystemUpdateLogSuppressed") == Version;
     internal static void PersistUpdateLogSuppression(bool Suppressed) => Settings.Set("SystemUpdateLogSuppressed", Suppressed ? Version : "");
-}
-
-internal sealed class PageInstanceOverall : GlassWorkspacePage
-{
-    internal void RefreshModpackVisibility() => InvalidateVisual();
 }
 
 internal sealed class PageDownloadModify : GlassWorkspacePage

@@ -38,6 +38,40 @@ public class GlassWorkspacePage : UserControl
         Box.TextChanged += (_, _) => Update();
         Update();
     }
+
+    /// <summary>The plain list page: a bar of controls above the list.</summary>
+    protected void ListLayout(ListBox List, params FrameworkElement[] Controls)
+    {
+        var Top = Bar(Controls);
+        var Root = new DockPanel();
+        DockPanel.SetDock(Top, Dock.Top);
+        Root.Children.Add(Top);
+        List.Margin = new Thickness(12);
+        Root.Children.Add(List);
+        Child = Root;
+    }
+
+    /// <summary>A row of controls that wraps.</summary>
+    protected static WrapPanel Bar(params FrameworkElement[] Controls)
+    {
+        var Bar = new WrapPanel { Margin = new Thickness(12, 12, 12, 0) };
+        foreach (var Control in Controls)
+        {
+            Control.Margin = new Thickness(0, 0, 8, 6);
+            Bar.Children.Add(Control);
+        }
+        return Bar;
+    }
+
+    protected static Button Action(string Text, Action Click)
+    {
+        var Button = GlassDialogControls.Button(Text);
+        Button.Click += (_, _) => Click();
+        return Button;
+    }
+
+    /// <summary>The tag of the selected list item, or null.</summary>
+    protected static T? Selected<T>(ListBox List) where T : class => (List.SelectedItem as ListBoxItem)?.Tag as T;
 }
 
 internal sealed class GlassSidebarItem

@@ -12,4 +12,11 @@ internal static class LauncherGameFolders
         ModMinecraft.McInstanceSelected ??= ModMinecraft.McInstanceList.Values.SelectMany(List => List)
             .FirstOrDefault(Instance => Instance.State != ModMinecraft.McInstance.McInstanceState.Error);
     }
+
+    /// <summary>启动时：等文件夹列表读取完成，再读取实例列表并选择实例。</summary>
+    internal static void LoadAtStartup()
+    {
+        ModMinecraft.McFolderListLoader.WaitForExit();
+        RefreshInstances();
+    }
 }

@@ -5,11 +5,25 @@ namespace PCL;
 /// <summary>
 /// 实例设置中的还原点页面。
 /// </summary>
-internal sealed class PageInstanceRestorePoints : GlassWorkspacePage
+internal sealed class PageInstanceRestorePoints : GlassWorkspacePage, IRefreshable
 {
-    private readonly ListBox ListPoints = new() { Margin = new System.Windows.Thickness(12) };
+    private readonly ListBox ListPoints = new();
 
-    public PageInstanceRestorePoints() => Child = ListPoints;
+    public PageInstanceRestorePoints()
+    {
+        ListLayout(ListPoints, Action("还原", () => Start(true)), Action("删除", () => Start(false)));
+        EnvironmentHistoryUi.Changed += () => ModBase.RunInUi(Refresh);
+        Loaded += (_, _) => Refresh();
+    }
+
+    /// <summary>Lists the points again, keeping the selected one.</summary>
+    public void Refresh() => FocusPoint(Selected<string>(ListPoints) ?? "");
+
+    /// <summary>With no point selected, the history asks which one.</summary>
+    private void Start(bool Restore)
+    {
+        if (LauncherInstanceContext.Instance is { } Instance) EnvironmentHistoryUi.Start(Instance, Restore, Selected<string>(ListPoints));
+    }
 
     /// <summary>Selects and scrolls to the restore point of this baseline.</summary>
     internal void FocusPoint(string BaselineId)

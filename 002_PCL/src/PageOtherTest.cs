@@ -1,10 +1,22 @@
+using System.Windows.Controls;
+
 namespace PCL;
 
 /// <summary>
 /// 工具箱页面的入口；功能由 AuxiliaryPageRuntime.Tools 完成。清理与内存优化各自只允许同时进行一次。
 /// </summary>
-internal sealed class PageOtherTest
+internal sealed class PageOtherTest : GlassWorkspacePage
 {
+    public PageOtherTest()
+    {
+        var TextUrl = new TextBox { MinWidth = 320 };
+        var TextFileName = new TextBox { MinWidth = 160 };
+        AttachPlaceholder(TextUrl, "下载地址");
+        AttachPlaceholder(TextFileName, "文件名（可留空）");
+        Child = Bar(Action("清理游戏垃圾", RubbishClear), Action("内存优化", () => MemoryOptimize(true)), Action("今日人品", Jrrp),
+            TextUrl, TextFileName, Action("下载", () => StartCustomDownload(TextUrl.Text, TextFileName.Text)));
+    }
+
     /// <summary>页面当前的控制器，工具箱运行时通过它更新页面；页面未创建时为 null。</summary>
     internal object? Controller { get; set; }
 
