@@ -184,6 +184,7 @@ internal sealed class InstanceCloneHost<TInstance>
     public Func<TInstance, bool> HasModLoaders { get; init; }
     public Func<TInstance, bool> ApiType { get; init; }
     public Func<int> IsolationMode { get; init; }
+    public Func<string, bool?> OwnIsolation { get; init; }
     public Func<string, string, string, CancellationToken, string> CaptureEnvironment { get; init; }
     public Func<string, string, List<Tuple<string, string, string>>, CancellationToken, Action<int>?, string> ApplyTransaction { get; init; }
 }
@@ -266,15 +267,18 @@ internal sealed class InstanceCloneEngine<TInstance, TOptions, TResult, TChange,
         var json = Path.Combine(versionFolder, name + ".json");
         var version = McVersion.FromJson(File.Exists(json) ? JObject.Parse(File.ReadAllText(json)) : null);
         return CloneCore(versionFolder, gameRoot, newName, options, token, progress, afterFileCopied,
-            Isolated(version.ModLoaders != ModLoaders.None, version.IsSnapshot || version.IsFool));
+            Isolated(versionFolder, version.ModLoaders != ModLoaders.None, version.IsSnapshot || version.IsFool));
     }
 
     public TResult CloneInstanceWithProgress(TInstance instance, string newName, TOptions options, CancellationToken token, Action<double> progress) =>
-        CloneCore(Host.VersionPath(instance), GameRootForInstance(instance), newName, options, token, progress, null,
-            Isolated(Host.HasModLoaders(instance) || Host.ApiType(instance), Host.IsSnapshot(instance) || Host.IsFool(instance)));
+        CloneCore(Host.VersionPath(instance), GameRootForInstance(instance), newName, options, token, progress, null, Isolated(instance));
 
-    /// <summary>版本隔离设置：0 关闭，1 隔离可安装 Mod 的版本，2 隔离非正式版，3 两者，其余隔离所有版本。</summary>
-    private bool Isolated(bool modded, bool unofficial) => Host.IsolationMode() switch
+    /// <summary>实例是否隔离；McInstance.PathIndie 也按此判断。</summary>
+    public bool Isolated(TInstance instance) =>
+        Isolated(Host.VersionPath(instance), Host.HasModLoaders(instance) || Host.ApiType(instance), Host.IsSnapshot(instance) || Host.IsFool(instance));
+
+    /// <summary>实例自己的隔离设置优先；没有时按版本隔离设置：0 关闭，1 隔离可安装 Mod 的版本，2 隔离非正式版，3 两者，其余隔离所有版本。</summary>
+    private bool Isolated(string versionFolder, bool modded, bool unofficial) => Host.OwnIsolation(versionFolder) ?? Host.IsolationMode() switch
     {
         0 => false,
         1 => modded,

@@ -180,6 +180,7 @@ internal sealed class InstanceCloner
             HasModLoaders = Instance => Instance.Version.ModLoaders.Flags().Any(),
             ApiType = Instance => Instance.DisplayType == McInstanceCardType.API,
             IsolationMode = () => Settings.Get<int>("LaunchArgumentIndieV2"),
+            OwnIsolation = VersionFolder => new McInstance(VersionFolder) is var Instance && Settings.HasSaved("VersionArgumentIndieV2", Instance) ? Settings.Get<bool>("VersionArgumentIndieV2", Instance) : null,
             CaptureEnvironment = (VersionFolder, GameRoot, Label, Token) => EnvironmentHistory.Capture(VersionFolder, GameRoot, Label, Token, null, ""),
             ApplyTransaction = (GameRoot, VersionFolder, Operations, Token, BeforeApply) => ModpackUpdate.ApplyTransaction(GameRoot, VersionFolder, Operations, Token, BeforeApply)
         };

@@ -88,9 +88,7 @@ public static partial class ModMinecraft
 
         public string PathMinecraft => Slash(Path.GetFullPath(Path.Combine(PathVersion, "..", "..")));
 
-        public string PathIndie => (Settings.HasSaved("VersionArgumentIndieV2", this)
-            ? Settings.Get<bool>("VersionArgumentIndieV2", this)
-            : Settings.Get<int>("LaunchArgumentIndieV2") != 0) ? PathVersion : PathMinecraft;
+        public string PathIndie => InstanceCloner.Service.Isolated(this) ? PathVersion : PathMinecraft;
 
         private JObject? _JsonObject;
         public JObject JsonObject

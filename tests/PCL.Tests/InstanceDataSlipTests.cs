@@ -1,0 +1,39 @@
+using Xunit;
+using static PCL.ModMinecraft;
+using static PCL.Tests.TestFiles;
+
+namespace PCL.Tests;
+
+/// <summary>Slips in instance data; runs alone: it sets the global isolation mode.</summary>
+[Collection("LocalGameData")]
+public class InstanceDataSlipTests : IDisposable
+{
+    private readonly string Root = Temp();
+
+    public void Dispose() => Settings.Reset("LaunchArgumentIndieV2");
+
+    private McInstance Instance(string Name, string Id = "1.21", string Folder = "saves/W")
+    {
+        var Version = Path.Combine(Root, "versions", Name);
+        Directory.CreateDirectory(Version);
+        File.WriteAllText(Path.Combine(Version, Name + ".json"), $"{{\"id\":\"{Id}\",\"type\":\"release\"}}");
+        Directory.CreateDirectory(Path.Combine(Root, Folder));
+        File.WriteAllText(Path.Combine(Root, Folder, "level.dat"), Name);
+        return new McInstance(Version);
+    }
+
+    [Fact]
+    public void IsolationFollowsTheInstanceSettingThenTheModeByKindForInstancesAndClones()
+    {
+        Settings.Set("LaunchArgumentIndieV2", 1);
+        var Vanilla = Instance("Vanilla");
+        var Copy = new McInstance(InstanceCloner.CloneInstance(Vanilla, "VanillaCopy", new() { CopySaves = true }, default).VersionFolder);
+        Assert.Equal((Vanilla.PathMinecraft, "Vanilla"), (Vanilla.PathIndie, File.ReadAllText(Path.Combine(Copy.PathIndie, "saves/W/level.dat"))));
+
+        Settings.Set("LaunchArgumentIndieV2", 0);
+        var Own = Instance("Own", Folder: "versions/Own/saves/V");
+        Settings.Set("VersionArgumentIndieV2", true, Own);
+        var OwnCopy = new McInstance(InstanceCloner.Clone(Own.PathVersion, Root, "OwnCopy", new() { CopySaves = true }, default).VersionFolder);
+        Assert.Equal("Own", File.ReadAllText(Path.Combine(OwnCopy.PathIndie, "saves/V/level.dat")));
+    }
+}
