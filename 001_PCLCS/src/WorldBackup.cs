@@ -105,7 +105,7 @@ namespace PCLCS
             finally { Interlocked.Decrement(ref busy); NotifyChanged(); }
         }
 
-        private string CaptureCore(string gameFolder, string identifier, string reason, int retention, CancellationToken token, Action<double> progress, Process? exitedProcess)
+        private string CaptureCore(string gameFolder, string identifier, string reason, int retention, CancellationToken token, Action<double> progress, Process? exitedProcess, string? keep = null)
         {
             if (HasActiveGame(gameFolder, exitedProcess)) throw new IOException("游戏正在运行，请先关闭游戏再备份或恢复存档。");
             var world = Path.Combine(gameFolder, "saves", identifier);
@@ -137,8 +137,8 @@ namespace PCLCS
                 ["manual"] = reason == ManualReason, ["time"] = DateTime.UtcNow, ["size"] = size, ["sizeText"] = host.FormatSize(size)
             };
             File.WriteAllText(Path.Combine(store, id + ".json"), point.ToString());
-            // 只清理同一存档的自动备份，手动备份一直保留。
-            foreach (var old in Points(gameFolder).Where(old => (string?)old["world"] == identifier && !IsManualPoint(old)).Skip(retention))
+            // 只清理同一存档的自动备份，手动备份与正要恢复的备份（keep）一直保留。
+            foreach (var old in Points(gameFolder).Where(old => (string?)old["world"] == identifier && !IsManualPoint(old) && (string?)old["id"] != keep).Skip(retention))
                 DeleteCore(gameFolder, (string)old["id"]!);
             return id;
         }
@@ -194,7 +194,7 @@ namespace PCLCS
             var saves = Path.Combine(gameFolder, "saves");
             var target = Path.Combine(saves, world);
             if (HasActiveGame(gameFolder, null)) throw new IOException("游戏正在运行，请先关闭游戏再备份或恢复存档。");
-            if (Directory.Exists(target)) CaptureCore(gameFolder, world, "恢复前自动备份", retention, token, value => progress(value / 2), null);
+            if (Directory.Exists(target)) CaptureCore(gameFolder, world, "恢复前自动备份", retention, token, value => progress(value / 2), null, id);
             string staging = Path.Combine(saves, ".restore-" + id), old = Path.Combine(saves, ".replaced-" + id);
             try
             {

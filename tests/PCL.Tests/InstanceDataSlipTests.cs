@@ -8,9 +8,13 @@ namespace PCL.Tests;
 [Collection("LocalGameData")]
 public class InstanceDataSlipTests : IDisposable
 {
-    private readonly string Root = Temp();
+    private readonly string Root = Temp(), OldBackups = WorldBackups.TestRoot;
 
-    public void Dispose() => Settings.Reset("LaunchArgumentIndieV2");
+    public void Dispose()
+    {
+        Settings.Reset("LaunchArgumentIndieV2");
+        WorldBackups.TestRoot = OldBackups;
+    }
 
     private McInstance Instance(string Name, string Id = "1.21", string Folder = "saves/W")
     {
@@ -35,5 +39,19 @@ public class InstanceDataSlipTests : IDisposable
         Settings.Set("VersionArgumentIndieV2", true, Own);
         var OwnCopy = new McInstance(InstanceCloner.Clone(Own.PathVersion, Root, "OwnCopy", new() { CopySaves = true }, default).VersionFolder);
         Assert.Equal("Own", File.ReadAllText(Path.Combine(OwnCopy.PathIndie, "saves/V/level.dat")));
+    }
+
+    [Fact]
+    public void RestoringTheOldestAutomaticPointThatRetentionKeepsRestoresAndKeepsIt()
+    {
+        WorldBackups.TestRoot = Path.Combine(Root, "backups");
+        var Level = Path.Combine(Root, "saves/W/level.dat");
+        Instance("Old");
+        var Oldest = WorldBackups.CaptureWorld(Root, "W", "自动备份", 2, default);
+        File.WriteAllText(Level, "New");
+        WorldBackups.CaptureWorld(Root, "W", "自动备份", 2, default);
+        WorldBackups.Restore(Root, Oldest, 2, default);
+        Assert.Equal("Old", File.ReadAllText(Level));
+        Assert.Contains(Oldest, WorldBackups.Points(Root).Select(Point => (string)Point["id"]));
     }
 }
