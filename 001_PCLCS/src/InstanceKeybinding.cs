@@ -222,7 +222,7 @@ internal sealed class KeybindingPageHost<TInstance>
     public Func<TInstance, bool> AllowsInstance { get; init; }
     public Func<TInstance, bool> IsLocked { get; init; }
     public Func<TInstance, bool> VersionValid { get; init; }
-    public Func<TInstance, int> VersionMajor { get; init; }
+    public Func<TInstance, bool> Modern { get; init; }
     public Func<bool> HasRunningGame { get; init; }
     public Func<bool> IsCurrentPage { get; init; }
     public Func<bool> AnimationEnabled { get; init; }
@@ -273,7 +273,7 @@ internal sealed class KeybindingPageController<TInstance, TEntry> where TEntry :
     private int CaptureShown;
     private IReadOnlyDictionary<string, KeybindingPersonalState>? Personal;
 
-    private bool Modern => Owner is not null && Host.VersionMajor(Owner) >= 13;
+    private bool Modern => Owner is not null && Host.Modern(Owner);
     private string Binding(TEntry entry) => Host.BindingForVersion(entry.Value, true);
 
     public void PageLoaded()

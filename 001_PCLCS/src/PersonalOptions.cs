@@ -60,6 +60,7 @@ internal interface IPersonalOptionsInstance
     bool SyncEnabled { get; }
     bool VersionValid { get; }
     int VanillaMajor { get; }
+    int? WorldVersion { get; }
 }
 
 /// <summary>
@@ -120,6 +121,9 @@ internal static class PersonalOptionsRules
     public static string CanonicalValue(string key, string value) =>
         key.StartsWith("key_", StringComparison.Ordinal) ? NormalizeBinding(value)
         : key == "fov" && double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var fov) ? Number(70 + fov * 40) : value;
+
+    /// <summary>1.13 起按键使用名称而非数字码；快照按世界数据版本判断（17w43a 起为按键名称）。</summary>
+    public static bool Modern(IPersonalOptionsInstance instance) => instance.VanillaMajor >= 13 || instance.VanillaMajor == 0 && instance.WorldVersion >= 1444;
 
     public static string ForVersion(string key, string value, bool isModern) =>
         key.StartsWith("key_", StringComparison.Ordinal) ? BindingForVersion(value, isModern)
@@ -261,7 +265,7 @@ internal sealed class PersonalOptionsManagement
             var bytes = PersonalOptionsFiles.Read(PersonalOptionsFiles.Options(instance));
             if (LocalGameDataStore.Hash(bytes) != preview.Hash) throw new IOException("options.txt 已被修改，请重新预览。");
             var keys = preview.Rows.Select(row => row.Key).ToHashSet(StringComparer.Ordinal);
-            var text = PersonalOptionsRules.MergeText(PersonalOptionsRules.Decode(bytes), (JObject)Profile()["values"], instance.VanillaMajor >= 13, keys, Selected, true);
+            var text = PersonalOptionsRules.MergeText(PersonalOptionsRules.Decode(bytes), (JObject)Profile()["values"], PersonalOptionsRules.Modern(instance), keys, Selected, true);
             PersonalOptionsFiles.Write(instance, text, HasRunningGame, IniClearCache);
             return keys.Count;
         }
@@ -343,9 +347,6 @@ internal sealed class PersonalOptionsFlow
     public bool Enabled(IPersonalOptionsInstance instance) =>
         instance is not null && instance.SyncEnabled && instance.VersionValid && (Compatible?.Invoke(instance) ?? true) && HasProfile();
 
-    /// <summary>1.13 起按键使用名称而非数字码。</summary>
-    public bool Modern(IPersonalOptionsInstance instance) => instance.VanillaMajor >= 13;
-
     public bool HasProfile()
     {
         lock (Gate) return ((JObject)PersonalOptionsFiles.Profile(Store)["values"]).Count > 0;
@@ -367,13 +368,12 @@ internal sealed class PersonalOptionsFlow
         }
     }
 
-    public PersonalOptionsSessionData Prepare(IPersonalOptionsInstance instance, Func<int?> worldVersion)
+    public PersonalOptionsSessionData Prepare(IPersonalOptionsInstance instance)
     {
         if (!Enabled(instance)) return null;
         lock (Gate)
         {
-            // 快照按世界数据版本判断（17w43a 起为按键名称）。
-            var modern = Modern(instance) || instance.VanillaMajor == 0 && worldVersion() >= 1444;
+            var modern = PersonalOptionsRules.Modern(instance);
             var profile = PersonalOptionsFiles.Profile(Store);
             var fileName = PersonalOptionsFiles.Options(instance);
             var text = PersonalOptionsRules.Decode(PersonalOptionsFiles.Read(fileName));

@@ -246,7 +246,7 @@ public partial class PageInstanceKeybindings : GlassWorkspacePage, IRefreshable
         AllowsInstance = Value => ModModpackMode.AllowsInstance(Value.PathVersion),
         IsLocked = Value => McInstanceLock.IsLocked(Value),
         VersionValid = Value => Value.Version.Valid,
-        VersionMajor = Value => Value.Version.Vanilla.Major,
+        Modern = PersonalGameSettings.Modern,
         HasRunningGame = () => ModWatcher.HasRunningMinecraft,
         IsCurrentPage = () => ModMain.FrmMain is { } main && (ReferenceEquals(main.PageRight, this) || main.IsCurrentGlassPage(this)),
         AnimationEnabled = () => ModAnimation.AniControlEnabled == 0,

@@ -109,7 +109,7 @@ internal static class PersonalGameSettings
 
     private static string Decode(byte[] Bytes) => PersonalOptionsRules.Decode(Bytes);
 
-    private static bool Modern(McInstance Instance) => Flow.Modern(Adapt(Instance));
+    internal static bool Modern(McInstance Instance) => PersonalOptionsRules.Modern(Adapt(Instance));
 
     private static string CanonicalValue(string Key, string Value) => PersonalOptionsRules.CanonicalValue(Key, Value);
 
@@ -154,6 +154,10 @@ internal static class PersonalGameSettings
                                    Settings.Get<int>("VersionPersonalOptionsSync", Owner) == 0;
         public bool VersionValid => Owner.Version.Valid;
         public int VanillaMajor => Owner.Version.Vanilla.Major;
+        /// <summary>
+        /// Only an integer world_version counts. Anything else, or a missing field, becomes null.
+        /// </summary>
+        public int? WorldVersion => Owner.JsonVersion?["world_version"] is { Type: JTokenType.Integer } Value ? (int)Value : null;
     }
 
     private static readonly PersonalOptionsFlow Flow = new(
@@ -166,13 +170,7 @@ internal static class PersonalGameSettings
         instance => Settings.Set("VersionPersonalOptionsSync", 1, ((PersonalOptionsInstance)instance).Owner));
 
     internal static PersonalOptionsSession Prepare(McInstance Instance)
-        => (PersonalOptionsSession)Flow.Prepare(Adapt(Instance), () =>
-        {
-            var value = Instance.JsonVersion?["world_version"];
-            // Only an integer world_version is passed on. Anything else, or a missing field,
-            // becomes null.
-            return value is not null && value.Type == Newtonsoft.Json.Linq.JTokenType.Integer ? (int)value : null;
-        });
+        => (PersonalOptionsSession)Flow.Prepare(Adapt(Instance));
 
     internal static void Track(PersonalOptionsSession Session, Process Game) => Flow.Track(Session, Game);
     internal static string NormalizeBinding(string Value) => PersonalOptionsRules.NormalizeBinding(Value);

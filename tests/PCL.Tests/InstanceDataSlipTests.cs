@@ -8,12 +8,13 @@ namespace PCL.Tests;
 [Collection("LocalGameData")]
 public class InstanceDataSlipTests : IDisposable
 {
-    private readonly string Root = Temp(), OldBackups = WorldBackups.TestRoot;
+    private readonly string Root = Temp(), OldBackups = WorldBackups.TestRoot, OldData = LocalGameData.TestRoot;
 
     public void Dispose()
     {
         Settings.Reset("LaunchArgumentIndieV2");
         WorldBackups.TestRoot = OldBackups;
+        LocalGameData.TestRoot = OldData;
     }
 
     private McInstance Instance(string Name, string Id = "1.21", string Folder = "saves/W")
@@ -53,5 +54,20 @@ public class InstanceDataSlipTests : IDisposable
         WorldBackups.Restore(Root, Oldest, 2, default);
         Assert.Equal("Old", File.ReadAllText(Level));
         Assert.Contains(Oldest, WorldBackups.Points(Root).Select(Point => (string)Point["id"]));
+    }
+
+    [Fact]
+    public void AWeeklySnapshotFromWorldVersion1444GetsKeyNamesFromApplyingAndTheKeybindingPage()
+    {
+        LocalGameData.TestRoot = Temp();
+        var Snapshot = Instance("Snap", "23w14a");
+        Zip(Path.Combine(Snapshot.PathVersion, "Snap.jar"), ("version.json", "{\"world_version\":3329}"));
+        var Options = Path.Combine(Snapshot.PathIndie, "options.txt");
+        File.WriteAllText(Options, "key_key.jump:key.keyboard.g\n");
+        PersonalGameSettings.ImportFrom(Snapshot);
+        File.WriteAllText(Options, "key_key.jump:key.keyboard.space\n");
+        PersonalGameSettings.ApplyNow(Snapshot, PersonalGameSettings.Preview(Snapshot));
+        Assert.Equal("key_key.jump:key.keyboard.g\n", File.ReadAllText(Options));
+        Assert.Equal("key.keyboard.g", PersonalGameSettings.BindingForVersion("key.keyboard.g", PersonalGameSettings.Modern(Snapshot)));
     }
 }
