@@ -165,7 +165,7 @@ public static partial class ModMinecraft
         {
             get
             {
-                int Saved = Settings.Get<int>("DisplayType", this);
+                int Saved = Settings.Get<int>("VersionDisplayType", this);
                 if (Saved != 0) return (McInstanceCardType)Saved;
                 if (State == McInstanceState.Error) return McInstanceCardType.Error;
                 if (Version.IsFool) return McInstanceCardType.Fool;

@@ -70,4 +70,12 @@ public class InstanceDataSlipTests : IDisposable
         Assert.Equal("key_key.jump:key.keyboard.g\n", File.ReadAllText(Options));
         Assert.Equal("key.keyboard.g", PersonalGameSettings.BindingForVersion("key.keyboard.g", PersonalGameSettings.Modern(Snapshot)));
     }
+
+    [Fact]
+    public void ADisplayTypeIsKeptPerInstance()
+    {
+        McInstance Hidden = Instance("Hidden"), Other = Instance("Other");
+        Settings.Set("VersionDisplayType", (int)McInstanceCardType.Hidden, Hidden);
+        Assert.Equal((McInstanceCardType.Hidden, McInstanceCardType.OriginalLike), (Hidden.DisplayType, Other.DisplayType));
+    }
 }
