@@ -23,5 +23,6 @@ public class ProgressProvider(double start = 0, double finish = 1)
 
     public double Get() => Volatile.Read(ref Value);
 
-    public (double, double) GetRaw() => (Start, Get() * (Finish - Start));
+    /// <summary>Own value and the children's share; together this provider's own 0..1. No children are kept here, so the second is 0.</summary>
+    public (double, double) GetRaw() => (Get(), 0);
 }

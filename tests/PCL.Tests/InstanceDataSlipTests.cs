@@ -1,4 +1,8 @@
+using System.Reflection;
+using MeloongCore;
+using PCLCS;
 using Xunit;
+using static PCL.ModLoader;
 using static PCL.ModMinecraft;
 using static PCL.Tests.TestFiles;
 
@@ -77,5 +81,18 @@ public class InstanceDataSlipTests : IDisposable
         McInstance Hidden = Instance("Hidden"), Other = Instance("Other");
         Settings.Set("VersionDisplayType", (int)McInstanceCardType.Hidden, Hidden);
         Assert.Equal((McInstanceCardType.Hidden, McInstanceCardType.OriginalLike), (Hidden.DisplayType, Other.DisplayType));
+    }
+
+    [Fact]
+    public void AModpackUpdateStageReportsItsOwnProgressWhileTheTaskReportsItsShare()
+    {
+        var Engine = typeof(ModpackUpdateFlow).GetField("Engine", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        var Host = Engine.GetType().GetField("Host", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Engine)!;
+        T Member<T>(string Name) => (T)Host.GetType().GetField(Name)!.GetValue(Host)!;
+        var Task = Member<Func<string, Action<LoaderTask<string, string>>, LoaderTask<string, string>>>("CreateStep")("Update", _ => { });
+        Member<Action<LoaderTask<string, string>, PackUpdateStage, PackUpdateStageState, string>>("SetStage")(Task, PackUpdateStage.Download, PackUpdateStageState.Running, null);
+        Member<Func<LoaderTask<string, string>, double, double, ProgressProvider>>("Progress")(Task, 0.2, 0.6).Set(0.5);
+        Assert.Equal(0.5, ModpackUpdateFlow.GetStageSnapshot([Task]).Single(Stage => Stage.Stage == PackUpdateStage.Download).Progress, 9);
+        Assert.Equal(0.4, Task.Progress, 9);
     }
 }
