@@ -100,6 +100,7 @@ public sealed class FormMain : Window
         Sub = Type == PageType.Setup ? ModModpackMode.NormalizeSetupPage(Sub) : Type == PageType.InstanceSetup ? ModModpackMode.NormalizeInstancePage(Sub) : Sub;
         FrameworkElement? Page = Type switch
         {
+            PageType.Launch => FrmLaunch ??= new PageLaunch(),
             PageType.InstanceSetup => GlassInstanceNavigation.GetPage(Sub),
             PageType.Setup => Sub == PageSubType.SetupSystem
                 ? ModModpackMode.LauncherSettingsPage()
@@ -203,8 +204,8 @@ public sealed class FormMain : Window
     internal static void RefreshHomepage() { }
     internal static void RefreshLaunchAccount() { }
     internal static void RefreshLaunchDependencyOptions() { }
-    internal static void RefreshRecentWorlds() { }
-    internal static void RefreshRecentWorldVisibility() { }
+    internal static void RefreshRecentWorlds() => FrmLaunch?.RefreshWorlds();
+    internal static void RefreshRecentWorldVisibility() => FrmLaunch?.RefreshWorldVisibility();
 
     internal static void RefreshLauncherSettingsForModpackMode()
     {
