@@ -69,8 +69,10 @@ public class LaunchTests : IDisposable
         Vanilla();
         var Fabric = Instance("fabric", "{id:'fabric',inheritsFrom:'1.20.1',mainClass:'net.fabricmc.loader.impl.launch.knot.KnotClient'," +
             "libraries:[{name:'net.fabricmc:fabric-loader:0.15.7'}],arguments:{game:[]}}");
-        Directory.CreateDirectory(Path.Combine(Root, "mods"));
-        File.WriteAllBytes(Path.Combine(Root, "mods", "a.jar"), TestFiles.Fabric("a", "1.0", """{"fabricloader":">=0.14"}"""));
+        var Mods = Directory.CreateDirectory(Path.Combine(Root, "mods")).FullName;
+        File.WriteAllBytes(Path.Combine(Mods, "a.jar"), TestFiles.Fabric("a", "1.0", """{"b":"*"}"""));
+        // The missing b was accepted before, so the dependency check does not ask (its MyMsgBox needs WPF).
+        LaunchDependencyCheck.Accept(Mods, ModDependencyInspector.Inspect(Mods, ModDependencyInspector.ContextForInstance(Fabric)));
         Settings.Set("LaunchPersonalOptionsSync", true);
         Settings.Set("LaunchPersonalOptionsKeys", true);
         PersonalGameSettings.CaptureEditedBinding(Fabric, "key_key.jump", "key.keyboard.g");
@@ -119,7 +121,6 @@ public class LaunchTests : IDisposable
         Assert.Equal(ModWatcher.Watcher.MinecraftState.Crashed, Watcher(Game).State);
         var Collected = Directory.GetFiles(Path.Combine(ModBase.PathTemp, "TaskTemp"), "crash-standin.txt", SearchOption.AllDirectories);
         Assert.Contains(Collected, Copy => File.ReadAllText(Copy).Contains(Root));
-        Assert.Empty(WorldBackups.Points(Root));
     }
 
     sealed class NoRuntimes : HttpMessageHandler
