@@ -111,6 +111,7 @@ public sealed class FormMain : Window
         if (Type == PageType.InstanceSetup) LauncherInstanceContext.Instance ??= ModMinecraft.McInstanceSelected;
         FrameworkElement? Page = Type switch
         {
+            PageType.Launch => FrmLaunch ??= new PageLaunch(),
             PageType.InstanceSetup => GlassInstanceNavigation.GetPage(Sub),
             PageType.InstanceSelect => new PageInstanceSelect(),
             PageType.Download => new PageDownloadResources(),
@@ -217,8 +218,8 @@ public sealed class FormMain : Window
     internal static void RefreshHomepage() { }
     internal static void RefreshLaunchAccount() { }
     internal static void RefreshLaunchDependencyOptions() { }
-    internal static void RefreshRecentWorlds() { }
-    internal static void RefreshRecentWorldVisibility() { }
+    internal static void RefreshRecentWorlds() => FrmLaunch?.RefreshWorlds();
+    internal static void RefreshRecentWorldVisibility() => FrmLaunch?.RefreshWorldVisibility();
 
     internal static void RefreshLauncherSettingsForModpackMode()
     {
