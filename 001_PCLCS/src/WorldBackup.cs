@@ -251,11 +251,8 @@ namespace PCLCS
             host.NotifyChanged();
         }
 
-        public void Track(TI instance, Process game)
-        {
-            game.EnableRaisingEvents = true;
-            game.Exited += (_, _) => OnProcessStopped(instance, game, game.ExitCode == 0);
-        }
+        /// <summary>The launcher calls OnProcessStopped when the game exits.</summary>
+        public void Track(TI instance, Process game) => game.EnableRaisingEvents = true;
 
         public void OnProcessStopped(TI instance, Process game, bool normalExit)
         {

@@ -47,6 +47,7 @@ public partial class Application : System.Windows.Application
         ModMain.FrmMain = new FormMain();
         MainWindow = ModMain.FrmMain;
         ModMain.FrmMain.Show();
+        ModMain.FrmMain.PageChange(FormMain.PageType.Launch);
         GlassStartupPreload.Start(ModMain.FrmMain);
         ModLauncherUpdate.CheckForUpdates(true);
     }

@@ -46,10 +46,9 @@ internal static class ModLaunch
         lock (ModWatcher.McWatcherList) ModWatcher.McWatcherList.Add(Watcher);
         if (QuickPlay != null) QuickPlayWorlds.Track(QuickPlay, Game);
         PersonalGameSettings.Track(Personal, Game);
-        // 退出事件按订阅顺序执行：先收尾会话与崩溃分析，再由 WorldBackups.Track 的处理调用 OnProcessStopped 自动备份。
-        Game.EnableRaisingEvents = true;
-        Game.Exited += (_, _) => OnExited(Watcher, QuickPlay, Personal);
         WorldBackups.Track(Instance, Game);
+        Game.Exited += (_, _) => OnExited(Watcher, QuickPlay, Personal);
+        Game.EnableRaisingEvents = true;
     });
 
     internal static void McLaunchStart(McLaunchOptions Options)
@@ -126,7 +125,7 @@ internal static class ModLaunch
     }
 
     /// <summary>
-    /// 游戏退出后：按返回值标记状态，结束快速游戏与个人设置会话，崩溃时分析日志。
+    /// 游戏退出后：按返回值标记状态，结束快速游戏与个人设置会话，正常退出时自动备份存档，崩溃时分析日志。
     /// </summary>
     private static void OnExited(ModWatcher.Watcher Watcher, QuickPlaySession? QuickPlay, PersonalOptionsSession? Personal)
     {
@@ -137,6 +136,7 @@ internal static class ModLaunch
         {
             if (QuickPlay != null) QuickPlayWorlds.Finish(QuickPlay);
             if (Personal != null) PersonalGameSettings.Finish(Personal);
+            WorldBackups.OnProcessStopped(Watcher.Instance, Watcher.GameProcess, Normal);
             if (Normal) return;
             var Analyzer = new CrashAnalyzer(Watcher.Instance);
             Analyzer.Collect(Watcher.Instance.PathIndie);

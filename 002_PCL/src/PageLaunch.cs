@@ -7,7 +7,7 @@ namespace PCL;
 /// <summary>
 /// 启动页面：所选实例与启动按钮、最近的世界，以及个人设置同步开关。
 /// </summary>
-internal sealed class PageLaunch : GlassWorkspacePage
+internal sealed class PageLaunch : GlassWorkspacePage, IRefreshable
 {
     private readonly TextBlock LabInstance = Theme.Text("");
     private readonly StackPanel PanWorlds = new() { Margin = new Thickness(0, 12, 0, 0) };
@@ -23,6 +23,8 @@ internal sealed class PageLaunch : GlassWorkspacePage
         Child = new StackPanel { Margin = new Thickness(12), Children = { LabInstance, BtnLaunch, CheckSync, PanWorlds } };
         Loaded += (_, _) => RefreshWorlds();
     }
+
+    public void Refresh() => RefreshWorlds();
 
     /// <summary>重新读取所选实例与最近的世界，每个世界一个进入按钮。</summary>
     internal void RefreshWorlds()
