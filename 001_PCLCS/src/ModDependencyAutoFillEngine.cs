@@ -146,7 +146,8 @@ internal sealed class ModDependencyAutoFillEngine<TContext, TMod, TDep, TEdge, T
 
     /// <summary>
     /// The files for the game version and the instance's loaders, releases before betas and alphas, newest first: from the
-    /// Modrinth project named like the dependency, else from the projects the owner's file requires online that no local file is.
+    /// Modrinth project named like the dependency, else from the project the owner's file requires online that is this dependency
+    /// ("Platform:ProjectId") and no local file is.
     /// </summary>
     private List<TVersion> Candidates(TReport Report, TIssue Issue, CancellationToken Token)
     {
@@ -154,7 +155,7 @@ internal sealed class ModDependencyAutoFillEngine<TContext, TMod, TDep, TEdge, T
         var Loaders = Accepted(Report.Context);
         var Sources = new List<(string Platform, string Project)> { ("Modrinth", Issue.Requirement!.Id) };
         Sources.AddRange(Report.OnlineFiles.Where(File => ModDependencyInspection<TContext, TMod, TDep, TEdge, TIssue, TImpact, TReport, TOProject, TODep, TOFile>.SameFilePath(File.FullPath, Issue.Owner.RootPath)).SelectMany(File => File.Dependencies
-            .Where(Dependency => Dependency.Kind == ModDependencyKind.Required && ModDependencyInspection<TContext, TMod, TDep, TEdge, TIssue, TImpact, TReport, TOProject, TODep, TOFile>.RuntimeProvidersForPlatformDependency(Report, File.FullPath, Dependency).Count == 0)
+            .Where(Dependency => Dependency.Kind == ModDependencyKind.Required && string.Equals(Dependency.Platform + ":" + Dependency.ProjectId, Issue.Requirement.Id, StringComparison.OrdinalIgnoreCase) && ModDependencyInspection<TContext, TMod, TDep, TEdge, TIssue, TImpact, TReport, TOProject, TODep, TOFile>.RuntimeProvidersForPlatformDependency(Report, File.FullPath, Dependency).Count == 0)
             .Select(Dependency => (Dependency.Platform, Dependency.ProjectId))));
         foreach (var (Platform, Project) in Sources.Distinct())
         {
