@@ -23,6 +23,12 @@ internal static class ModDownload
     /// <summary>1.21 → 21，从新到旧。</summary>
     internal static IEnumerable<int> AllDrops => Enumerable.Range(0, 22).Reverse();
 
-    internal static JToken DlModRequest(string Url, HttpMethod? Method = null, string? Content = null, string? ContentType = null) =>
-        JToken.Parse(ModNet.NetRequestByClient(Url, Method?.Method, Content, ContentType, "application/json"));
+    /// <summary>CurseForge 的请求与 ModDependencyOnline 一样经 ModSecret 签名。</summary>
+    internal static JToken DlModRequest(string Url, HttpMethod? Method = null, string? Content = null, string? ContentType = null)
+    {
+        var Signed = new HttpRequestMessage();
+        ModSecret.SecretHeadersSign(Url, ref Signed, false, true);
+        return JToken.Parse(ModNet.NetRequestByClient(Url, Method?.Method, Content, ContentType, "application/json",
+            Headers: Signed.Headers.ToDictionary(Header => Header.Key, Header => string.Join(",", Header.Value))));
+    }
 }

@@ -2,6 +2,8 @@ using Xunit;
 
 namespace PCL.Tests;
 
+// In the Java collection: DownloadSettingsSlipTests also sets the CurseForge key's variable.
+[Collection("Java")]
 public class BuildCredentialsTests
 {
     [Fact]

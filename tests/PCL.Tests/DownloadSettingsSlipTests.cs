@@ -55,4 +55,17 @@ public class DownloadSettingsSlipTests
         Assert.Empty(Plan.Items.Select(Item => Item.Version!.FileName));
         Assert.Equal(["architectury"], Plan.Unresolved);
     }
+
+    [Fact]
+    public void CurseForgeLookupsOfAPackCarryTheApiKey()
+    {
+        using var Server = new Platforms();
+        Server.Answers["/v1/mods/files"] = "{data:[{id:1001,modId:10,fileName:'b.jar'}]}";
+        Server.Answers["/v1/mods"] = "{data:[{id:10,classId:6}]}";
+        var Pack = TestFiles.Zip(Path.Combine(TestFiles.Temp(), "cf.zip"), ("manifest.json", "{minecraft:{version:'1.20.1',modLoaders:[]},files:[{projectID:10,fileID:1001}]}"));
+        Environment.SetEnvironmentVariable("PCL_CURSEFORGE_API_KEY", "slip-key");
+        try { ModpackUpdate.ReadPackage(Pack, TestFiles.Temp(), default); }
+        finally { Environment.SetEnvironmentVariable("PCL_CURSEFORGE_API_KEY", null); }
+        Assert.Equal([("/v1/mods/files", "slip-key"), ("/v1/mods", "slip-key")], Server.Asked);
+    }
 }
