@@ -38,7 +38,10 @@ internal abstract class ModpackDialogView : UserControl, PCL.IGlassDialogContent
 
     public double PreferredWidth => Compact ? 440 : 620;
 
-    protected internal void SetCanConfirm(bool value) => CanConfirm = value;
+    /// <summary>CanConfirm 改变后触发；对话框的确认按钮随之启用或禁用。</summary>
+    public event Action? CanConfirmChanged;
+
+    protected internal void SetCanConfirm(bool value) { CanConfirm = value; CanConfirmChanged?.Invoke(); }
 
     /// <summary>加入一个标签页按钮。</summary>
     public void AddTab(UIElement tab) => Tabs.Children.Add(tab);
