@@ -189,7 +189,7 @@ namespace PCLCS
                             catch (Exception Ex) { Host.ErrorAlert(Ex, "下载整合包失败"); }
                         });
                         break;
-                    case "下载文件": Host.Download(Part(0), Part(1, Path.GetFileName(new Uri(Part(0)).AbsolutePath))); break;
+                    case "下载文件": Host.Download(Part(0), Part(1, Uri.UnescapeDataString(Path.GetFileName(new Uri(Part(0)).AbsolutePath)))); break;
                     case "修改设置": Host.SetSetting(Part(0), Part(1), default); break;
                     case "写入设置": Host.SetSetting(Part(0), Part(1), Host.SelectedInstance()); break;
                     case "修改变量":

@@ -68,4 +68,15 @@ public class DownloadSettingsSlipTests
         finally { Environment.SetEnvironmentVariable("PCL_CURSEFORGE_API_KEY", null); }
         Assert.Equal([("/v1/mods/files", "slip-key"), ("/v1/mods", "slip-key")], Server.Asked);
     }
+
+    private enum SlipEvent { 下载文件 }
+
+    [Fact]
+    public void CustomDownloadNamesTheFileUnescaped()
+    {
+        var Saved = new List<string>();
+        new PCLCS.CustomEventController<SlipEvent, Pg, Sub, string, int>(new() { Info = _ => { }, Download = (_, Name) => Saved.Add(Name), ErrorAlert = (Ex, _) => throw Ex })
+            .Raise(SlipEvent.下载文件, "https://example.org/maps/Castle%20Map.zip");
+        Assert.Equal(["Castle Map.zip"], Saved);
+    }
 }
