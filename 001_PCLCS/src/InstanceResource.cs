@@ -190,7 +190,8 @@ internal static class InstanceResourceCatalog
             using (var Input = Zip.GetEntry("pack.mcmeta")?.Open())
                 if (Input != null) Meta = new StreamReader(Input).ReadToEnd();
             using var Icon = Zip.GetEntry("pack.png")?.Open();
-            if (Icon != null) IconFromStream(Entry, Icon, 64);
+            // Like LoadImage for a folder's icon: an icon that fails to decode is left out, the description stays.
+            if (Icon != null) try { IconFromStream(Entry, Icon, 64); } catch (Exception) { }
         }
         if (Meta == null) return;
         var Description = JObject.Parse(Meta)["pack"]?["description"];

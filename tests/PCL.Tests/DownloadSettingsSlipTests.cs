@@ -79,4 +79,12 @@ public class DownloadSettingsSlipTests
             .Raise(SlipEvent.下载文件, "https://example.org/maps/Castle%20Map.zip");
         Assert.Equal(["Castle Map.zip"], Saved);
     }
+
+    [Fact]
+    public void PackKeepsItsDescriptionWhenItsIconFailsToDecode()
+    {
+        var Root = TestFiles.Temp();
+        TestFiles.Zip(Path.Combine(Root, "p.zip"), ("pack.mcmeta", """{"pack":{"description":"Castle"}}"""), ("pack.png", new byte[] { 1, 2, 3 }));
+        Assert.EndsWith(" · Castle", InstanceResourceStore.Scan(Root, Root, InstanceResourceKind.ResourcePack, default).Single().Detail);
+    }
 }
