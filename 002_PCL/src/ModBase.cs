@@ -9,10 +9,13 @@ internal static class ModBase
     internal enum LoadState { Waiting, Loading, Finished, Failed, Canceled }
     internal enum BuildTypes { Release, Beta, Debug }
 
-    internal static bool ModeDebug = false;
+    /// <summary>设置页的调试模式开关。</summary>
+    internal static bool ModeDebug => Settings.Get<bool>("SystemDebugMode");
 
     internal static readonly string PathExe = Paths.Base;
-    internal static string PathTemp => Dir(Path.Combine(Path.GetTempPath(), "PCL") + Path.DirectorySeparatorChar);
+    /// <summary>设置页的缓存文件夹，未设置时为系统临时文件夹下的 PCL。</summary>
+    internal static string PathTemp => Dir(Path.TrimEndingDirectorySeparator(Settings.Get<string>("SystemSystemCache") is { Length: > 0 } Cache
+        ? Cache : Path.Combine(Path.GetTempPath(), "PCL")) + Path.DirectorySeparatorChar);
     internal static string PathImage => Dir(Path.Combine(PathExe, "PCL", "Pictures") + Path.DirectorySeparatorChar);
     private static string Dir(string Folder) { Directory.CreateDirectory(Folder); return Folder; }
 

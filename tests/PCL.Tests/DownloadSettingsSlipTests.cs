@@ -87,4 +87,14 @@ public class DownloadSettingsSlipTests
         TestFiles.Zip(Path.Combine(Root, "p.zip"), ("pack.mcmeta", """{"pack":{"description":"Castle"}}"""), ("pack.png", new byte[] { 1, 2, 3 }));
         Assert.EndsWith(" · Castle", InstanceResourceStore.Scan(Root, Root, InstanceResourceKind.ResourcePack, default).Single().Detail);
     }
+
+    [Fact]
+    public void DebugModeAndCacheFolderFollowTheSystemPage()
+    {
+        var Cache = TestFiles.Temp();
+        Settings.Set("SystemDebugMode", true);
+        Settings.Set("SystemSystemCache", Cache);
+        try { Assert.Equal((true, Cache), (ModBase.ModeDebug, Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(ModMain.RequestTaskTempFolder()))))); }
+        finally { Settings.Reset("SystemDebugMode"); Settings.Reset("SystemSystemCache"); }
+    }
 }
