@@ -1,3 +1,4 @@
+// Stand-in for the mod name table: no table ships with the program, so WikiEntry.All is empty.
 using Newtonsoft.Json.Linq;
 
 namespace PCLCS;

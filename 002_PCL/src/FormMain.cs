@@ -236,6 +236,7 @@ internal sealed class PageInstanceOverall : GlassWorkspacePage
     internal void RefreshModpackVisibility() => InvalidateVisual();
 }
 
+// Stand-in for PageDownloadModify, a page not in the program: it only redraws when the modpack mode changes.
 internal sealed class PageDownloadModify : GlassWorkspacePage
 {
     internal void RefreshModpackRestrictions() => InvalidateVisual();
