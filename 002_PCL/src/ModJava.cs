@@ -3,6 +3,7 @@ using MeloongCore.Extensions;
 using MeloongCore.Wpf;
 using Newtonsoft.Json.Linq;
 using PCLCS;
+using PCLLF.MMCC.Core;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;

@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 using System.Text;
 using MeloongCore;
 using PCLCS;
+using PCLLF.MMCC.Core;
 using Xunit;
 using static PCL.ModMinecraft;
 
