@@ -246,6 +246,7 @@ public sealed class FormMain : Window
     internal static void PersistUpdateLogSuppression(bool Suppressed) => Settings.Set("SystemUpdateLogSuppressed", Suppressed ? Version : "");
 }
 
+// Stand-in for PageDownloadModify, a page not in the program: it only redraws when the modpack mode changes.
 internal sealed class PageDownloadModify : GlassWorkspacePage
 {
     internal void RefreshModpackRestrictions() => InvalidateVisual();
