@@ -214,12 +214,13 @@ public sealed class FormMain : Window
         Application.Current?.Shutdown();
     }
 
-    // 下列页面不在本程序中。
+    internal static void RefreshRecentWorlds() => FrmLaunch?.RefreshWorlds();
+    internal static void RefreshRecentWorldVisibility() => FrmLaunch?.RefreshWorldVisibility();
+
+    // 下列页面或其内容不在本程序中。
     internal static void RefreshHomepage() { }
     internal static void RefreshLaunchAccount() { }
     internal static void RefreshLaunchDependencyOptions() { }
-    internal static void RefreshRecentWorlds() => FrmLaunch?.RefreshWorlds();
-    internal static void RefreshRecentWorldVisibility() => FrmLaunch?.RefreshWorldVisibility();
 
     internal static void RefreshLauncherSettingsForModpackMode()
     {
