@@ -75,12 +75,12 @@ namespace PCLCS
         /// A retired heuristic is skipped.
         /// </summary>
         public (ValueRange<Version> Range, string Text) GetManagedJavaRequirement(TI instance,
-            bool minecraftVariableRetired, bool forgeJavaRetired, bool nideLogin)
+            bool minecraftJavaRetired, bool forgeJavaRetired, bool nideLogin)
         {
             var version = host.Version(instance);
             var release = host.ReleaseTime(instance);
             int? declared = (int?)host.JsonObject(instance)["javaVersion"]?["majorVersion"] ?? (int?)host.JsonVersion(instance)?["java_version"];
-            int major = declared ?? (minecraftVariableRetired ? 8
+            int major = declared ?? (minecraftJavaRetired ? 8
                 : release > DateTime.MinValue ? (release >= new DateTime(2024, 4, 23) ? 21 : release >= new DateTime(2021, 11, 30) ? 17 : release >= new DateTime(2021, 6, 8) ? 16 : 8)
                 : version.Vanilla.Major >= 21 ? 21 : version.Vanilla.Major >= 18 ? 17 : version.Vanilla.Major == 17 ? 16 : 8);
             var min = major <= 8 ? new Version(1, 8) : new Version(major, 0);

@@ -16,7 +16,6 @@ public sealed class FormMain : Window
     {
         Default,
         DownloadInstall, DownloadMod, DownloadMap, ToolDownloadFavorites, HelpOtherLink,
-        // ModModpackMode.NormalizeSetupPage passes 4 to 6 through unchanged, so no setup sub-page stands there.
         InstanceOverall, InstanceSave, InstanceBackup, InstanceExport, InstanceJava, InstanceRestorePoints,
         InstanceModDisabled, InstanceClone, InstanceKeybindings, InstanceMod,
         SetupLaunch, SetupPage, SetupSystem, SetupPlus

@@ -143,7 +143,7 @@ public static partial class ModJava
     /// </summary>
     public static (ValueRange<Version> Range, string Text) GetManagedJavaRequirement(McInstance Instance, MmcLaunchAuthorityResult? Authority, bool NideLogin) =>
         Service.GetManagedJavaRequirement(Instance,
-            Authority?.Retires("net.minecraft", MmcRetiredHeuristicKind.Variable) == true,
+            Authority?.Retires("net.minecraft", MmcRetiredHeuristicKind.Java) == true,
             Authority?.Retires("net.minecraftforge", MmcRetiredHeuristicKind.Java) == true,
             NideLogin);
 

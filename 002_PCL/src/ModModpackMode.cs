@@ -45,10 +45,7 @@ internal static class ModModpackMode
 
     internal static FormMain.PageSubType NormalizeSetupPage(FormMain.PageSubType Page)
     {
-        // Sub-pages whose numeric value is 4 to 6 come back unchanged and never reach the
-        // controller's normalization. All other values are cast to int, normalized and cast back.
-        if ((int)Page is >= 4 and <= 6)
-            return Page;
+        // Every value is cast to int, normalized and cast back.
         return (FormMain.PageSubType)Service.NormalizeSetupPage((int)Page);
     }
 

@@ -20,8 +20,20 @@ internal static class ModMusic
             OnlinePlayer.MediaEnded += (_, _) => _ = OnlineQueue.NextAsync();
             OnlinePlayer.MediaFailed += (_, Args) => Logger.Warn(Args.ErrorException, "在线音乐播放失败");
         }
+        OnlinePlayer.Volume = MusicVolume / 100.0;
         OnlinePlayer.Open(new Uri(Url));
         OnlinePlayer.Play();
+    }
+
+    /// <summary>音乐音量（0 到 100），存于 UiMusicVolume；改动对正在播放的曲目立即生效。</summary>
+    internal static int MusicVolume
+    {
+        get => Settings.Get<int>("UiMusicVolume");
+        set
+        {
+            Settings.Set("UiMusicVolume", value);
+            if (OnlinePlayer is not null) OnlinePlayer.Volume = value / 100.0;
+        }
     }
 
     /// <summary>当前曲目的播放位置。</summary>

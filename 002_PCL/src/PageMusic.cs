@@ -607,8 +607,9 @@ public sealed class PageMusic : GlassWorkspacePage
         _root.Children.Add(Heading("播放设置"));
 
         var card = GlassSettingRows.Group(_root, "背景音乐");
-        GlassSettingRows.Row(card, "音量", "影响所有音乐，包括本地文件与在线曲目。",
-            GlassSettingRows.Switch("UiMusicVolume"));
+        var volume = new Slider { Minimum = 0, Maximum = 100, Width = 160, VerticalAlignment = VerticalAlignment.Center, Value = ModMusic.MusicVolume };
+        volume.ValueChanged += (_, e) => ModMusic.MusicVolume = (int)e.NewValue;
+        GlassSettingRows.Row(card, "音量", "影响所有音乐，包括本地文件与在线曲目。", volume);
         GlassSettingRows.Row(card, "随机播放", "按随机顺序播放音乐文件夹中的曲目。",
             GlassSettingRows.Switch("UiMusicRandom"));
     }
@@ -730,10 +731,11 @@ public sealed class PageMusic : GlassWorkspacePage
             bitmap.UriSource = new Uri(url, UriKind.Absolute);
             bitmap.CacheOption = BitmapCacheOption.OnLoad;
             // 264 is twice the 132-unit display size, so the cover stays sharp when scaled up. The
-            // frozen bitmap can be shared across threads.
+            // frozen bitmap can be shared across threads; a remote cover still downloading can't be
+            // frozen and shows once it arrives.
             bitmap.DecodePixelWidth = 264;
             bitmap.EndInit();
-            bitmap.Freeze();
+            if (bitmap.CanFreeze) bitmap.Freeze();
             _cover.Source = bitmap;
         }
         catch (Exception ex) when (ex is UriFormatException or System.NotSupportedException or System.IO.IOException)

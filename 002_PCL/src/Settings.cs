@@ -44,6 +44,7 @@ internal static class Settings
         ["SystemDebugAnim"] = 9,
         ["ToolLauncherUpdateAutoCheck"] = true,
         ["UiLanguage"] = "zh_CN",
+        ["UiMusicVolume"] = 50,
         ["VersionPersonalOptionsSync"] = 0,
         ["VersionArgumentIndieV2"] = false
     };

@@ -100,15 +100,15 @@ public class JavaTests : IDisposable
     [InlineData("1.12.2','2017-09-18'" + Forge, "F", "Java 8 及以上", "1.8")]
     [InlineData("1.17.1','2021-07-06'", "", "Java 16 及以上", "16.0")]
     [InlineData("1.18.2','2022-02-28'", "", "Java 17 及以上", "17.0")]
-    [InlineData("1.18.2','2022-02-28'", "V", "Java 8 及以上", "1.8")]
+    [InlineData("1.18.2','2022-02-28'", "M", "Java 8 及以上", "1.8")]
     [InlineData("1.20.6','2024-04-29'", "", "Java 21 及以上", "21.0")]
     [InlineData("1.21.1',''", "", "Java 21 及以上", "21.0")]
-    [InlineData("1.16.5','2021-01-14',javaVersion:{majorVersion:17}", "V", "Java 17 及以上", "17.0")]
+    [InlineData("1.16.5','2021-01-14',javaVersion:{majorVersion:17}", "M", "Java 17 及以上", "17.0")]
     [InlineData("1.16.5','2021-01-14'", "N", "Java 8 及以上", "1.8.0.101")]
     public void RequirementFollowsTheVersionAndTheRetiredHeuristics(string IdAndDate, string Flags, string Text, string Min)
     {
         var Authority = new MmcLaunchAuthorityResult();
-        if (Flags == "V") Authority.Retired.Add(("net.minecraft", MmcRetiredHeuristicKind.Variable));
+        if (Flags == "M") Authority.Retired.Add(("net.minecraft", MmcRetiredHeuristicKind.Java));
         if (Flags == "F") Authority.Retired.Add(("net.minecraftforge", MmcRetiredHeuristicKind.Java));
         var (Range, Label) = ModJava.GetManagedJavaRequirement(Instance("{id:'" + IdAndDate.Replace("','", "',releaseTime:'") + "}"), Authority, Flags == "N");
         Assert.Equal((Text, Version.Parse(Min)), (Label, Range.Min));

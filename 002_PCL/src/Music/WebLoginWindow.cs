@@ -86,7 +86,8 @@ internal sealed class WebLoginWindow : Window
         Loaded += OnLoadedAsync;
         // 会话 Cookie 在登录跳转链里才齐，只靠 NavigationCompleted 会漏中间态；
         // 用短周期探测兜底。
-        Closed += (_, _) => _poll.Stop();
+        // A detection still awaiting cookies when the window closes must not set DialogResult.
+        Closed += (_, _) => { _finished = true; _poll.Stop(); };
     }
 
     /// <summary>弹出登录窗口，阻塞到登录成功/关闭。成功时返回会话 Cookie 头。</summary>
