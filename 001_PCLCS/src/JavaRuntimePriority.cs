@@ -2,8 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using MeloongCore;
-using MeloongCore.Filesystem;
-using Path = MeloongCore.Filesystem.Path;
 
 namespace PCLCS
 {
