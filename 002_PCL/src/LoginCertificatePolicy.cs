@@ -1,5 +1,3 @@
-using Microsoft.VisualBasic.CompilerServices;
-
 namespace PCL;
 
 internal sealed class LoginCertificatePolicy
@@ -13,7 +11,7 @@ internal sealed class LoginCertificatePolicy
         string Host = null;
         if (Sender is System.Net.HttpWebRequest Request) Host = Request.Address.DnsSafeHost;
         else if (Sender is Uri Address && Address.IsAbsoluteUri && Address.Scheme == "https") Host = Address.DnsSafeHost;
-        else if (Sender is string Text) Host = Conversions.ToString(Sender);
+        else if (Sender is string Text) Host = Text;
         if (string.IsNullOrWhiteSpace(Host)) return false;
         Host = Host.TrimEnd('.');
         if (Uri.CheckHostName(Host) != UriHostNameType.Dns) return false;

@@ -262,7 +262,7 @@ public static partial class ModJava
                                     cancelWork = Task.Run(loader.Cancel);
                                 }
                             });
-                            object? failure = null;
+                            Exception? failure = null;
                             try
                             {
                                 // The token is checked and Start is called under the loader's
@@ -320,7 +320,7 @@ public static partial class ModJava
                             if (cancelFailure is not null)
                                 System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(cancelFailure).Throw();
                             if (failure is not null)
-                                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture((Exception)failure).Throw();
+                                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw();
                         }
                         finally
                         {

@@ -977,7 +977,7 @@ public static class ModLauncherUpdate
     // 用户切换更新渠道表示新的选择；旧渠道的“已延迟”状态和设置页提示不能继续保留。
     private static void ResetDeferredUpdateIndicator()
     {
-        Volatile.Write(ref deferredRelease, (DeferredRelease)null);
+        Volatile.Write(ref deferredRelease, null);
         RefreshDeferredUpdateIndicator();
     }
 

@@ -129,7 +129,7 @@ internal static class ModModpackMode
             MinecraftFolder = () => ModMinecraft.McFolderSelected,
             LauncherDisplayName = () => "PCL_Max 0.3.2Beta2",
             SystemPage = () => ModMain.FrmSetupSystem,
-            SetSystemPage = Page => ModMain.FrmSetupSystem = (PageSetupSystem)(object)Page,
+            SetSystemPage = Page => ModMain.FrmSetupSystem = (PageSetupSystem)Page,
             CreateSystemPage = () => new PageSetupSystem(),
             CreateCompactPage = () => new PageSetupModpack(),
             MainWindow = () => ModMain.FrmMain,
