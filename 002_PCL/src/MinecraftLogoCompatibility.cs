@@ -13,8 +13,7 @@ internal sealed class MinecraftLogoCompatibility
     {
         if (string.IsNullOrEmpty(Value)) return Value;
         var Match = BuiltInAddress.Match(Value);
-        string Replacement = null;
-        return Match.Success && BuiltInFiles.TryGetValue(Match.Groups["File"].Value, out Replacement) ? OfficialImageRoot + "Blocks/" + Replacement : Value;
+        return Match.Success && BuiltInFiles.TryGetValue(Match.Groups["File"].Value, out var Replacement) ? OfficialImageRoot + "Blocks/" + Replacement : Value;
     }
     internal static string ReadVersionLogo(string SetupFile, string DefaultValue = "")
     {
