@@ -20,7 +20,7 @@ internal sealed class InstanceResourceUpdates
         {
             ParseVersion = (Data, Kind) => ResourceVersion.FromPlatformJson(
                 Data,
-                Kind == 2 ? PCLCS.ResourceTypes.ResourcePack : PCLCS.ResourceTypes.Mod),
+                Kind == (int)InstanceResourceKind.ResourcePack ? PCLCS.ResourceTypes.ResourcePack : PCLCS.ResourceTypes.Mod),
             DownloadAvailable = Value => Value.DownloadAvailable,
             Size = Value => Value.Size,
             ReleaseType = Value => (int)Value.ReleaseType,

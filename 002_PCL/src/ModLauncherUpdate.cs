@@ -32,7 +32,7 @@ public static class ModLauncherUpdate
         Settings.Get<bool>("ToolLauncherUpdateAutoCheck");
 
     internal static UpdateChannel PreferredUpdateChannel() =>
-        Settings.Get<int>("ToolLauncherUpdateChannel") == 1
+        Settings.Get<int>("ToolLauncherUpdateChannel") == (int)UpdateChannel.StableAndPrerelease
             ? UpdateChannel.StableAndPrerelease
             : UpdateChannel.Stable;
 
@@ -40,11 +40,11 @@ public static class ModLauncherUpdate
     {
         // Only 0 (Stable) and 1 (StableAndPrerelease) are accepted. Keeping the current channel
         // needs no confirmation. Only a switch to previews asks the user.
-        if (Value != 0 && Value != 1)
+        if (Value != (int)UpdateChannel.Stable && Value != (int)UpdateChannel.StableAndPrerelease)
             return false;
         if (Value == (int)PreferredUpdateChannel())
             return true;
-        if (Value == 1 && (Confirm is null || !Confirm()))
+        if (Value == (int)UpdateChannel.StableAndPrerelease && (Confirm is null || !Confirm()))
             return false;
         Settings.Set("ToolLauncherUpdateChannel", Value);
         ResetDeferredUpdateIndicator();
@@ -52,7 +52,7 @@ public static class ModLauncherUpdate
     }
 
     internal static UpdateSource PreferredUpdateSource() =>
-        Settings.Get<int>("ToolLauncherUpdateSource") == 1 ? UpdateSource.GitHub : UpdateSource.Cnb;
+        Settings.Get<int>("ToolLauncherUpdateSource") == (int)UpdateSource.GitHub ? UpdateSource.GitHub : UpdateSource.Cnb;
 
     private static string UpdateSourceName(UpdateSource Source) =>
         Source == UpdateSource.GitHub ? "GitHub" : "CNB";
@@ -746,7 +746,7 @@ public static class ModLauncherUpdate
         public double PreferredWidth => 570;
 
         internal UpdateSource SelectedSource =>
-            SourcePicker.SelectedIndex == 1 ? UpdateSource.GitHub : UpdateSource.Cnb;
+            SourcePicker.SelectedIndex == (int)UpdateSource.GitHub ? UpdateSource.GitHub : UpdateSource.Cnb;
 
         internal UpdatePromptView(string Tag, UpdateSource Source)
         {

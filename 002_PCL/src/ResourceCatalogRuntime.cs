@@ -22,7 +22,7 @@ internal sealed class ResourceCatalogRuntime
         MirrorUrl = ModDownload.DlSourceModGet,
         AllDrops = () => ModDownload.AllDrops,
         ImageRoot = () => ModBase.PathImage,
-        Info = Message => MeloongCore.Logger.Info(Message, default(MeloongCore.LogBehavior))
+        Info = Message => MeloongCore.Logger.Info(Message, MeloongCore.LogBehavior.None)
     };
 
     internal static readonly PCLCS.ResourceCatalogPipeline<ResourceProject, ResourceVersion> Pipeline = new(new()
@@ -32,7 +32,7 @@ internal sealed class ResourceCatalogRuntime
         CreateProject = Data => new(Data),
         CreateVersion = () => new(),
         Request = (Url, Method, Content, ContentType) => ModDownload.DlModRequest(Url, Method, Content, ContentType),
-        Info = Message => MeloongCore.Logger.Info(Message, default(MeloongCore.LogBehavior)),
+        Info = Message => MeloongCore.Logger.Info(Message, MeloongCore.LogBehavior.None),
         Warn = Message => MeloongCore.Logger.Warn(Message, MeloongCore.LogBehavior.Warning)
     });
 }

@@ -60,7 +60,7 @@ internal sealed class NeteaseProvider : IMusicProvider
 
     internal static NeteaseMusicClient Shared => Client;
 
-    public int Id => 0;
+    public int Id => (int)WebMusicSite.Netease;
     public string DisplayName => "网易云音乐";
     public bool SignedIn => Client.LoggedIn;
 
