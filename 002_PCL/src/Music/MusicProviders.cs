@@ -8,7 +8,7 @@ using Microsoft.Web.WebView2.Core;
 namespace PCL.Music;
 
 /// <summary>网页音乐平台；数值与供应商 Id 一一对应。</summary>
-internal enum WebMusicSite { Netease, NetEase = Netease, QQ, Kugou, Qishui }
+internal enum WebMusicSite { Netease, QQ, Kugou, Qishui }
 
 /// <summary>一个音乐供应商：搜索、取播放地址、取歌词。</summary>
 internal interface IMusicProvider

@@ -47,5 +47,5 @@ internal static class WebMusicSites
 
     /// <summary>持久化槽位（网易云沿用旧键，其余各家用新键）。</summary>
     internal static string CookieKey(WebMusicSite site)
-        => site == WebMusicSite.NetEase ? NeteaseProvider.CookieKey : "UiMusicCookie" + site;
+        => site == WebMusicSite.Netease ? NeteaseProvider.CookieKey : "UiMusicCookie" + site;
 }
