@@ -15,7 +15,7 @@ internal static class InstanceKeybindings {
         // Cast throws InvalidCastException for any item not made by the factory lambda passed
         // here.
         return PCLCS.InstanceKeybindingReader
-            .ReadBindings(GameFolder, Token, (Value, FileName) => InstanceResourceStore.EnsureWithin(Value, FileName), (ErrorValue, Message) => Logger.Warn(ErrorValue, Message), Title => MeloongCore.Extensions.StringExtensions.ReplaceLineEndings(Title, " "), () => new InstanceKeybinding())
+            .ReadBindings(GameFolder, Token, (Root, FileName) => InstanceResourceStore.EnsureWithin(Root, FileName), (ErrorValue, Message) => Logger.Warn(ErrorValue, Message), Title => MeloongCore.Extensions.StringExtensions.ReplaceLineEndings(Title, " "), () => new InstanceKeybinding())
             .Cast<InstanceKeybinding>()
             .ToList();
     }
@@ -32,7 +32,7 @@ internal static class InstanceKeybindings {
             Replacement,
             LocalGameData.Gate,
             () => ModWatcher.HasRunningMinecraft,
-            (Value, FileName) => InstanceResourceStore.EnsureWithin(Value, FileName),
+            (Root, FileName) => InstanceResourceStore.EnsureWithin(Root, FileName),
             ModBase.IniClearCache);
     }
 

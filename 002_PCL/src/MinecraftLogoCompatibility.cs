@@ -41,9 +41,9 @@ internal sealed class MinecraftLogoCompatibility
                 {
                     try
                     {
-                        string PcLFolder = Path.Combine(VersionFolder, "PCL");
-                        if (IsLink(VersionFolder) || !Directory.Exists(PcLFolder) || IsLink(PcLFolder)) continue;
-                        if (RepairFile(Path.Combine(PcLFolder, "Setup.ini"))) Repaired = checked(Repaired + 1);
+                        string PclFolder = Path.Combine(VersionFolder, "PCL");
+                        if (IsLink(VersionFolder) || !Directory.Exists(PclFolder) || IsLink(PclFolder)) continue;
+                        if (RepairFile(Path.Combine(PclFolder, "Setup.ini"))) Repaired = checked(Repaired + 1);
                     }
                     catch (Exception ex) when (IsUnavailable(ex)) { }
                 }

@@ -868,17 +868,17 @@ public static class ModLauncherUpdate
         {
             try
             {
-                var request = transport.ReadJson(url);
-                ValidateReleaseMetadata(request, UpdateChannel.Stable);
+                var release = transport.ReadJson(url);
+                ValidateReleaseMetadata(release, UpdateChannel.Stable);
                 // The CNB manifest only describes the latest release, so it helps only while the
                 // current version is still the latest. Any other tag is skipped.
-                if (!string.Equals(request["tag_name"]?.ToString(), tag, StringComparison.Ordinal) ||
-                    request["body"] is null || request["body"].Type !=
+                if (!string.Equals(release["tag_name"]?.ToString(), tag, StringComparison.Ordinal) ||
+                    release["body"] is null || release["body"].Type !=
                         Newtonsoft.Json.Linq.JTokenType.String)
                 {
                     continue;
                 }
-                string Markdown = request["body"].ToString();
+                string Markdown = release["body"].ToString();
                 // Notes must be non-blank and at most 1,048,576 characters, or the next source is
                 // tried.
                 if (string.IsNullOrWhiteSpace(Markdown) || Markdown.Length > 1024 * 1024)

@@ -43,8 +43,8 @@ internal static class ModernBundleIdentity
     {
         try
         {
-            var i = Read(path);
-            return AllowedAssembly(i.AssemblyName) && AllowedProduct(i.Product, allowedProducts);
+            var identity = Read(path);
+            return AllowedAssembly(identity.AssemblyName) && AllowedProduct(identity.Product, allowedProducts);
         }
         catch (Exception e) when (e is InvalidDataException or BadImageFormatException or EndOfStreamException or OverflowException or DecoderFallbackException or JsonException or KeyNotFoundException or InvalidOperationException)
         {

@@ -10,7 +10,7 @@ namespace PCL;
 /// </summary>
 public sealed class PagePlusSettings : GlassWorkspacePage, IRefreshable
 {
-    private readonly TextBlock _version;
+    private readonly TextBlock _kernelVersion;
     private readonly TextBlock _launcherVersion;
 
     private readonly StackPanel _sections = new()
@@ -27,7 +27,7 @@ public sealed class PagePlusSettings : GlassWorkspacePage, IRefreshable
 
     internal PagePlusSettings()
     {
-        _version = Theme.Text(string.Empty);
+        _kernelVersion = Theme.Text(string.Empty);
         _launcherVersion = Theme.Text(string.Empty);
         var scroll = GlassDialogControls.Scroll();
         scroll.Content = _sections;
@@ -124,9 +124,9 @@ public sealed class PagePlusSettings : GlassWorkspacePage, IRefreshable
         _launcherVersion.VerticalAlignment = VerticalAlignment.Center;
         GlassSettingRows.Row(group, Lang.Text("Plus.LauncherVersion", "启动器版本"), Lang.Text("Plus.LauncherVersion.Hint", "PCL_Max 自身的版本号，随本项目的发布更新。"), _launcherVersion, false);
 
-        _version.FontSize = 13;
-        _version.VerticalAlignment = VerticalAlignment.Center;
-        GlassSettingRows.Row(group, Lang.Text("Plus.KernelVersion", "LF 内核版本"), Lang.Text("Plus.KernelVersion.Hint", "界面壳所基于的 LF 基线，与启动器版本独立迭代。"), _version, false);
+        _kernelVersion.FontSize = 13;
+        _kernelVersion.VerticalAlignment = VerticalAlignment.Center;
+        GlassSettingRows.Row(group, Lang.Text("Plus.KernelVersion", "LF 内核版本"), Lang.Text("Plus.KernelVersion.Hint", "界面壳所基于的 LF 基线，与启动器版本独立迭代。"), _kernelVersion, false);
 
         var open = GlassDialogControls.Button(Lang.Text("Plus.OpenDirectory", "打开目录"));
         open.VerticalAlignment = VerticalAlignment.Center;
@@ -163,7 +163,7 @@ public sealed class PagePlusSettings : GlassWorkspacePage, IRefreshable
             _language.SelectedIndex = Lang.Culture.Name.StartsWith("en", StringComparison.OrdinalIgnoreCase) ? 1 : 0;
             // Strips the app name prefix, so "<AppName> 1.2.3" shows as "1.2.3".
             _launcherVersion.Text = PCL.Plus.IdentityService.Version.Replace(PCL.Plus.IdentityService.AppName + " ", "");
-            _version.Text = LauncherSoftware.CurrentVersion;
+            _kernelVersion.Text = LauncherSoftware.CurrentVersion;
         }
         catch (Exception ex) { PCL.Multiplayer.Diagnostics.PlusLog.Warning("设置页", "刷新 Max 设置页失败：" + ex.Message); }
         finally { _reading = false; }

@@ -41,7 +41,7 @@ internal sealed class WorldMetadata {
     private static WorldMetadata? ReadCore(string Folder, bool Details) {
         // Each file the Core opens goes through InstanceResourceStore.EnsureWithin with its name,
         // keeping reads inside the instance folder.
-        PCLCS.WorldMetadataInfo? Info = PCLCS.WorldMetadataFiles.Read(Folder, Details, (Value, FileName) => InstanceResourceStore.EnsureWithin(Value, FileName));
+        PCLCS.WorldMetadataInfo? Info = PCLCS.WorldMetadataFiles.Read(Folder, Details, (Root, FileName) => InstanceResourceStore.EnsureWithin(Root, FileName));
         return Info == null ? null : new WorldMetadata {
             Name = Info.Name,
             LastPlayedUtc = Info.LastPlayedUtc,
@@ -66,6 +66,6 @@ internal sealed class WorldMetadata {
     internal static string Describe(string Folder) {
         // Uses the same containment check as ReadCore, and warnings from the Core go to the
         // launcher log.
-        return PCLCS.WorldMetadataFiles.Describe(Folder, (Value, FileName) => InstanceResourceStore.EnsureWithin(Value, FileName), (ErrorValue, Message) => Logger.Warn(ErrorValue, Message));
+        return PCLCS.WorldMetadataFiles.Describe(Folder, (Root, FileName) => InstanceResourceStore.EnsureWithin(Root, FileName), (ErrorValue, Message) => Logger.Warn(ErrorValue, Message));
     }
 }
