@@ -265,7 +265,7 @@ internal sealed class ModDependencyAutoFillEngine<TContext, TMod, TDep, TEdge, T
         lock (IndexLookups) IndexLookups.Clear();
     }
 
-    // The launch-check memory and the activation plan live with the inspection (issue 10).
+    // The launch-check memory and the activation plan live with the inspection.
     public void SettingsChanged() => ModDependencyInspection<TContext, TMod, TDep, TEdge, TIssue, TImpact, TReport, TOProject, TODep, TOFile>.SettingsChanged();
 
     public string Fingerprint(TReport Report) => ModDependencyInspection<TContext, TMod, TDep, TEdge, TIssue, TImpact, TReport, TOProject, TODep, TOFile>.Fingerprint(Report);
