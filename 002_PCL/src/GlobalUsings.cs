@@ -1,3 +1,3 @@
-// Usings that the first commit's files assume without writing them.
+// Usings that the files assume without writing them.
 global using System.IO;
 global using MeloongCore;
